@@ -1,0 +1,8 @@
+namespace Pritabex.BrowserBridge
+{
+    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Pritabex.BrowserBridge.BrowserBridgeRequest))]
+    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Pritabex.BrowserBridge.BrowserBridgeResponse))]
+    internal sealed partial class BrowserBridgeJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
+    {
+    }
+}

@@ -1,0 +1,23 @@
+using Pritabex.Application.Accounts;
+using Pritabex.Application.Vaults;
+using Pritabex.Domain;
+
+namespace Pritabex.Application.Imports;
+
+/// <summary>
+/// Has an Update case that the other import dispositions lack.
+/// </summary>
+public enum WinScpImportDisposition
+{
+    Ready,
+    Update,
+    Duplicate,
+    Invalid
+}
+
+internal enum WinScpPasswordDecodeStatus
+{
+    Success,
+    MasterPasswordProtected,
+    Invalid
+}

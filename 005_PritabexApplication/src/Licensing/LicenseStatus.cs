@@ -1,0 +1,29 @@
+namespace Pritabex.Application.Licensing;
+
+/// <summary>
+/// In-process entitlement result.
+/// </summary>
+public sealed record LicenseStatus(
+    LicenseValidationState State,
+    bool HasUnlimitedItems,
+    DateTimeOffset? ExpiresAt,
+    DateTimeOffset? GraceUntil,
+    string? DeviceName,
+    string? KeyFingerprint,
+    DateTimeOffset? LicenseExpiresAt = null,
+    bool HasCommercialExpirationClaim = false)
+{
+    /// <summary>
+    /// Free has no unlimited items, no dates, device or fingerprint, and no commercial expiration
+    /// claim.
+    /// </summary>
+    public static LicenseStatus Free { get; } = new(
+        LicenseValidationState.Free,
+        false,
+        null,
+        null,
+        null,
+        null,
+        null,
+        false);
+}

@@ -1,0 +1,1129 @@
+using System;
+using System.Collections.Generic;
+using Windows.Foundation.Collections;
+
+using Pritabex.App.ViewModels;
+
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+
+using WinRT;
+
+namespace Pritabex.App;
+
+public sealed partial class MainPage : Page
+{
+        private partial class MainPage_obj39_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
+        {
+            /// <summary>
+            /// Initialize
+            /// </summary>
+            public void Initialize()
+            {
+                if (!initialized)
+                {
+                    Update();
+                }
+            }
+            
+            /// <summary>
+            /// Update
+            /// </summary>
+            public void Update()
+            {
+                this.Update_(dataRoot, NOT_PHASED);
+                initialized = true;
+            }
+            
+
+            /// <summary>
+            /// StopTracking
+            /// </summary>
+            public void StopTracking()
+            {
+            }
+            
+            /// <summary>
+            /// DisconnectUnloadedObject
+            /// </summary>
+            public void DisconnectUnloadedObject(int connectionId)
+            {
+                throw new global::System.ArgumentException("No unloadable elements to disconnect.");
+            }
+
+            /// <summary>
+            /// SetDataRoot
+            /// </summary>
+            public bool SetDataRoot(object newDataRoot)
+            {
+                if (newDataRoot is not null)
+                {
+                    dataRoot = newDataRoot.As<global::Pritabex.App.ViewModels.ServerCategoryGroup>();
+                    return true;
+                }
+                return false;
+            }
+            
+            /// <summary>
+            /// Update_
+            /// </summary>
+            /// <param name="obj">Source object to be updated.</param>
+            /// <param name="phase">Current update phase. If NOT_PHASED, then all phases are updated.</param>
+            private void Update_(global::Pritabex.App.ViewModels.ServerCategoryGroup obj, int phase)
+            {
+                if (obj != null)
+                {
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Items(obj.Items, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Name(obj.Name, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_ItemCountLabel(obj.ItemCountLabel, phase);
+                    }
+                }
+            }
+                
+            // Update_Items
+            private void Update_Items(global::System.Collections.Generic.IReadOnlyList<global::Pritabex.App.ViewModels.VaultPreviewItem> obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj40, obj, null);
+                }
+            }
+            // Update_Name
+            private void Update_Name(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj41, obj, null);
+                }
+            }
+            // Update_ItemCountLabel
+            private void Update_ItemCountLabel(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj42, obj, null);
+                }
+            }
+        }
+
+        [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2609")]
+        [System.Diagnostics.DebuggerNonUserCode]
+        [WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
+        [WinRT.WinRTExposedType(typeof(global::WinRT.Pritabex_AppVtableClasses.Pritabex_App_MainPage_MainPage_obj6_BindingsWinRTTypeDetails))]
+        private class MainPage_obj44_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
+        {
+            private global::Pritabex.App.ViewModels.VaultPreviewItem dataRoot;
+            private bool initialized = false;
+            private const int NOT_PHASED = (1 << 31);      // 0x80000000
+            private const int DATA_CHANGED = 0x40000000;
+            private bool removedDataContextHandler = false;
+
+
+            private global::System.WeakReference obj44;
+            private global::Microsoft.UI.Xaml.Controls.Button obj45;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj46;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj47;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj48;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj49;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon obj50;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon obj51;
+            private global::Microsoft.UI.Xaml.Controls.Border obj52;
+            private global::Microsoft.UI.Xaml.Controls.Border obj53;
+            private global::Microsoft.UI.Xaml.Controls.Image obj54;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon obj55;
+
+            public MainPage_obj44_Bindings()
+            {
+            }
+
+            // IComponentConnector
+
+            /// <summary>
+            /// Connect
+            /// </summary>
+            public void Connect(int connectionId, object target)
+            {
+                switch(connectionId)
+                {
+                    default:
+                        break;
+                    case 44:
+                        this.obj44 = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Border>());
+                        break;
+                    case 45:
+                        this.obj45 = target.As<global::Microsoft.UI.Xaml.Controls.Button>();
+                        break;
+                    case 46:
+                        this.obj46 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 47:
+                        this.obj47 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 48:
+                        this.obj48 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 49:
+                        this.obj49 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 50:
+                        this.obj50 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        break;
+                    case 51:
+                        this.obj51 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        break;
+                    case 52:
+                        this.obj52 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        break;
+                    case 53:
+                        this.obj53 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        break;
+                    case 54:
+                        this.obj54 = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
+                        break;
+                    case 55:
+                        this.obj55 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        break;
+                }
+            }
+            [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId ,object target)
+            {
+                global::Microsoft.UI.Xaml.Markup.IComponentConnector returnValue = null;
+                return returnValue;
+            }
+            
+            public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
+            {
+                if (SetDataRoot(args.NewValue))
+                {
+                    Update();
+                }
+            }
+
+            // IDataTemplateComponent
+
+            /// <summary>
+            /// ProcessBinding
+            /// </summary>
+            public bool ProcessBinding(uint phase)
+            {
+                throw new global::System.NotSupportedException();
+            }
+            
+            /// <summary>
+            /// ProcessBindings
+            /// </summary>
+            public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
+            {
+                int nextPhase = -1;
+                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out nextPhase);
+                return nextPhase;
+            }
+
+            /// <summary>
+            /// ResetTemplate
+            /// </summary>
+            public void ResetTemplate()
+            {
+                Recycle();
+            }
+
+            /// <summary>
+            /// ProcessBindings
+            /// </summary>
+            public void ProcessBindings(global::System.Object item, int itemIndex, int phase, out int nextPhase)
+            {
+                nextPhase = -1;
+
+                if (phase == 0)
+                {
+                    SetDataRoot(item);
+
+                    if (!removedDataContextHandler)
+                    {
+                        removedDataContextHandler = true;
+                        if (this.obj44.Target is global::Microsoft.UI.Xaml.Controls.Border rootElement)
+                        {
+                            rootElement.DataContextChanged -= DataContextChangedHandler;
+                        }
+                    }
+                    initialized = true;
+                }
+                Update_(item.As<global::Pritabex.App.ViewModels.VaultPreviewItem>(), 1 << phase);
+            }
+
+            /// <summary>
+            /// Recycle
+            /// </summary>
+            public void Recycle()
+            {
+            }
+
+            /// <summary>
+            /// Initialize
+            /// </summary>
+            public void Initialize()
+            {
+                if (!initialized)
+                {
+                    Update();
+                }
+            }
+            
+            /// <summary>
+            /// Update
+            /// </summary>
+            public void Update()
+            {
+                this.Update_(dataRoot, NOT_PHASED);
+                initialized = true;
+            }
+            
+
+            /// <summary>
+            /// StopTracking
+            /// </summary>
+            public void StopTracking()
+            {
+            }
+            
+            /// <summary>
+            /// DisconnectUnloadedObject
+            /// </summary>
+            public void DisconnectUnloadedObject(int connectionId)
+            {
+                throw new global::System.ArgumentException("No unloadable elements to disconnect.");
+            }
+
+            /// <summary>
+            /// SetDataRoot
+            /// </summary>
+            public bool SetDataRoot(object newDataRoot)
+            {
+                if (newDataRoot is not null)
+                {
+                    dataRoot = newDataRoot.As<global::Pritabex.App.ViewModels.VaultPreviewItem>();
+                    return true;
+                }
+                return false;
+            }
+            
+            /// <summary>
+            /// Update_
+            /// </summary>
+            /// <param name="obj">Source object to be updated.</param>
+            /// <param name="phase">Current update phase. If NOT_PHASED, then all phases are updated.</param>
+            private void Update_(global::Pritabex.App.ViewModels.VaultPreviewItem obj, int phase)
+            {
+                if (obj != null)
+                {
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_CardOpacity(obj.CardOpacity, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Item(obj.Item, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_EditVisibility(obj.EditVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Type(obj.Type, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_UpdatedLabel(obj.UpdatedLabel, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Subtitle(obj.Subtitle, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Title(obj.Title, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_FavoriteVisibility(obj.FavoriteVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_LockedVisibility(obj.LockedVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_IconBackground(obj.IconBackground, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_FallbackIconVisibility(obj.FallbackIconVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_SiteIconVisibility(obj.SiteIconVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_SiteIcon(obj.SiteIcon, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_IconForeground(obj.IconForeground, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_IconGlyph(obj.IconGlyph, phase);
+                    }
+                }
+            }
+                
+            // Update_CardOpacity
+            private void Update_CardOpacity(double obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    if (this.obj44.Target is null) return;
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Opacity((global::Microsoft.UI.Xaml.Controls.Border)this.obj44.Target, obj);
+                }
+            }
+            // Update_Item
+            private void Update_Item(global::Pritabex.Domain.VaultItem obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_FrameworkElement_Tag(obj45, obj, null);
+                }
+            }
+            // Update_EditVisibility
+            private void Update_EditVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj45, obj);
+                }
+            }
+            // Update_Type
+            private void Update_Type(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj46, obj, null);
+                }
+            }
+            // Update_UpdatedLabel
+            private void Update_UpdatedLabel(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj47, obj, null);
+                }
+            }
+            // Update_Subtitle
+            private void Update_Subtitle(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj48, obj, null);
+                }
+            }
+            // Update_Title
+            private void Update_Title(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj49, obj, null);
+                }
+            }
+            // Update_FavoriteVisibility
+            private void Update_FavoriteVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj50, obj);
+                }
+            }
+            // Update_LockedVisibility
+            private void Update_LockedVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj51, obj);
+                }
+            }
+            // Update_IconBackground
+            private void Update_IconBackground(global::Microsoft.UI.Xaml.Media.Brush obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(obj52, obj, null);
+                }
+            }
+            // Update_FallbackIconVisibility
+            private void Update_FallbackIconVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj52, obj);
+                }
+            }
+            // Update_SiteIconVisibility
+            private void Update_SiteIconVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj53, obj);
+                }
+            }
+            // Update_SiteIcon
+            private void Update_SiteIcon(global::Microsoft.UI.Xaml.Media.ImageSource obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(obj54, obj, null);
+                }
+            }
+            // Update_IconForeground
+            private void Update_IconForeground(global::Microsoft.UI.Xaml.Media.Brush obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(obj55, obj, null);
+                }
+            }
+            // Update_IconGlyph
+            private void Update_IconGlyph(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(obj55, obj, null);
+                }
+            }
+
+        }
+        
+
+        [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2609")]
+        [System.Diagnostics.DebuggerNonUserCode]
+        [WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
+        [WinRT.WinRTExposedType(typeof(global::WinRT.Pritabex_AppVtableClasses.Pritabex_App_MainPage_MainPage_obj6_BindingsWinRTTypeDetails))]
+        private class MainPage_obj57_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
+        {
+            private global::Pritabex.App.ViewModels.VaultPreviewItem dataRoot;
+            private bool initialized = false;
+            private const int NOT_PHASED = (1 << 31);      // 0x80000000
+            private const int DATA_CHANGED = 0x40000000;
+            private bool removedDataContextHandler = false;
+
+
+            private global::System.WeakReference obj57;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj58;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj59;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj60;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj61;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj62;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon obj63;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon obj64;
+            private global::Microsoft.UI.Xaml.Controls.Button obj65;
+            private global::Microsoft.UI.Xaml.Controls.Border obj66;
+            private global::Microsoft.UI.Xaml.Controls.Border obj67;
+            private global::Microsoft.UI.Xaml.Controls.Image obj68;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon obj69;
+
+            public MainPage_obj57_Bindings()
+            {
+            }
+
+            // IComponentConnector
+
+            /// <summary>
+            /// Connect
+            /// </summary>
+            public void Connect(int connectionId, object target)
+            {
+                switch(connectionId)
+                {
+                    default:
+                        break;
+                    case 57:
+                        this.obj57 = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Border>());
+                        break;
+                    case 58:
+                        this.obj58 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 59:
+                        this.obj59 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 60:
+                        this.obj60 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 61:
+                        this.obj61 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 62:
+                        this.obj62 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 63:
+                        this.obj63 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        break;
+                    case 64:
+                        this.obj64 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        break;
+                    case 65:
+                        this.obj65 = target.As<global::Microsoft.UI.Xaml.Controls.Button>();
+                        break;
+                    case 66:
+                        this.obj66 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        break;
+                    case 67:
+                        this.obj67 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        break;
+                    case 68:
+                        this.obj68 = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
+                        break;
+                    case 69:
+                        this.obj69 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        break;
+                }
+            }
+            [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId ,object target)
+            {
+                global::Microsoft.UI.Xaml.Markup.IComponentConnector returnValue = null;
+                return returnValue;
+            }
+            
+            public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
+            {
+                if (SetDataRoot(args.NewValue))
+                {
+                    Update();
+                }
+            }
+
+            // IDataTemplateComponent
+
+            /// <summary>
+            /// ProcessBinding
+            /// </summary>
+            public bool ProcessBinding(uint phase)
+            {
+                throw new global::System.NotSupportedException();
+            }
+            
+            /// <summary>
+            /// ProcessBindings
+            /// </summary>
+            public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
+            {
+                int nextPhase = -1;
+                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out nextPhase);
+                return nextPhase;
+            }
+
+            /// <summary>
+            /// ResetTemplate
+            /// </summary>
+            public void ResetTemplate()
+            {
+                Recycle();
+            }
+
+            /// <summary>
+            /// ProcessBindings
+            /// </summary>
+            public void ProcessBindings(global::System.Object item, int itemIndex, int phase, out int nextPhase)
+            {
+                nextPhase = -1;
+
+                if (phase == 0)
+                {
+                    SetDataRoot(item);
+
+                    if (!removedDataContextHandler)
+                    {
+                        removedDataContextHandler = true;
+                        if (this.obj57.Target is global::Microsoft.UI.Xaml.Controls.Border rootElement)
+                        {
+                            rootElement.DataContextChanged -= DataContextChangedHandler;
+                        }
+                    }
+                    initialized = true;
+                }
+                Update_(item.As<global::Pritabex.App.ViewModels.VaultPreviewItem>(), 1 << phase);
+            }
+
+            /// <summary>
+            /// Recycle
+            /// </summary>
+            public void Recycle()
+            {
+            }
+
+            /// <summary>
+            /// Initialize
+            /// </summary>
+            public void Initialize()
+            {
+                if (!initialized)
+                {
+                    Update();
+                }
+            }
+            
+            /// <summary>
+            /// Update
+            /// </summary>
+            public void Update()
+            {
+                this.Update_(dataRoot, NOT_PHASED);
+                initialized = true;
+            }
+            
+
+            /// <summary>
+            /// StopTracking
+            /// </summary>
+            public void StopTracking()
+            {
+            }
+            
+            /// <summary>
+            /// DisconnectUnloadedObject
+            /// </summary>
+            public void DisconnectUnloadedObject(int connectionId)
+            {
+                throw new global::System.ArgumentException("No unloadable elements to disconnect.");
+            }
+
+            /// <summary>
+            /// SetDataRoot
+            /// </summary>
+            public bool SetDataRoot(object newDataRoot)
+            {
+                if (newDataRoot is not null)
+                {
+                    dataRoot = newDataRoot.As<global::Pritabex.App.ViewModels.VaultPreviewItem>();
+                    return true;
+                }
+                return false;
+            }
+            
+            /// <summary>
+            /// Update_
+            /// </summary>
+            /// <param name="obj">Source object to be updated.</param>
+            /// <param name="phase">Current update phase. If NOT_PHASED, then all phases are updated.</param>
+            private void Update_(global::Pritabex.App.ViewModels.VaultPreviewItem obj, int phase)
+            {
+                if (obj != null)
+                {
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_CardOpacity(obj.CardOpacity, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Subtitle(obj.Subtitle, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Type(obj.Type, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_TagsLabel(obj.TagsLabel, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_UpdatedLabel(obj.UpdatedLabel, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Title(obj.Title, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_FavoriteVisibility(obj.FavoriteVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_LockedVisibility(obj.LockedVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Item(obj.Item, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_EditVisibility(obj.EditVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_IconBackground(obj.IconBackground, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_FallbackIconVisibility(obj.FallbackIconVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_SiteIconVisibility(obj.SiteIconVisibility, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_SiteIcon(obj.SiteIcon, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_IconForeground(obj.IconForeground, phase);
+                    }
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_IconGlyph(obj.IconGlyph, phase);
+                    }
+                }
+            }
+                
+            // Update_CardOpacity
+            private void Update_CardOpacity(double obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    if (this.obj57.Target is null) return;
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Opacity((global::Microsoft.UI.Xaml.Controls.Border)this.obj57.Target, obj);
+                }
+            }
+            // Update_Subtitle
+            private void Update_Subtitle(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj58, obj, null);
+                }
+            }
+            // Update_Type
+            private void Update_Type(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj59, obj, null);
+                }
+            }
+            // Update_TagsLabel
+            private void Update_TagsLabel(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj60, obj, null);
+                }
+            }
+            // Update_UpdatedLabel
+            private void Update_UpdatedLabel(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj61, obj, null);
+                }
+            }
+            // Update_Title
+            private void Update_Title(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj62, obj, null);
+                }
+            }
+            // Update_FavoriteVisibility
+            private void Update_FavoriteVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj63, obj);
+                }
+            }
+            // Update_LockedVisibility
+            private void Update_LockedVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj64, obj);
+                }
+            }
+            // Update_Item
+            private void Update_Item(global::Pritabex.Domain.VaultItem obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_FrameworkElement_Tag(obj65, obj, null);
+                }
+            }
+            // Update_EditVisibility
+            private void Update_EditVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj65, obj);
+                }
+            }
+            // Update_IconBackground
+            private void Update_IconBackground(global::Microsoft.UI.Xaml.Media.Brush obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(obj66, obj, null);
+                }
+            }
+            // Update_FallbackIconVisibility
+            private void Update_FallbackIconVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj66, obj);
+                }
+            }
+            // Update_SiteIconVisibility
+            private void Update_SiteIconVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj67, obj);
+                }
+            }
+            // Update_SiteIcon
+            private void Update_SiteIcon(global::Microsoft.UI.Xaml.Media.ImageSource obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(obj68, obj, null);
+                }
+            }
+            // Update_IconForeground
+            private void Update_IconForeground(global::Microsoft.UI.Xaml.Media.Brush obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(obj69, obj, null);
+                }
+            }
+            // Update_IconGlyph
+            private void Update_IconGlyph(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    // global::Pritabex.App.MainPage
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(obj69, obj, null);
+                }
+            }
+
+        }
+        
+
+
+        [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2609")]
+        [System.Diagnostics.DebuggerNonUserCode]
+        [WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
+        [WinRT.WinRTExposedType(typeof(global::WinRT.Pritabex_AppVtableClasses.Pritabex_App_MainPage_MainPage_obj6_BindingsWinRTTypeDetails))]
+        private partial class MainPage_obj152_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
+        {
+            private global::Pritabex.App.ViewModels.FrequentLoginPreview dataRoot;
+            private bool initialized = false;
+            private const int NOT_PHASED = (1 << 31);      // 0x80000000
+            private const int DATA_CHANGED = 0x40000000;
+            private bool removedDataContextHandler = false;
+
+
+            private global::System.WeakReference obj152;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj153;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj154;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj155;
+            private global::Microsoft.UI.Xaml.Controls.Border obj156;
+            private global::Microsoft.UI.Xaml.Controls.Border obj157;
+            private global::Microsoft.UI.Xaml.Controls.Image obj158;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon obj159;
+
+            public MainPage_obj152_Bindings()
+            {
+            }
+
+            // IComponentConnector
+
+            /// <summary>
+            /// Connect
+            /// </summary>
+            public void Connect(int connectionId, object target)
+            {
+                switch(connectionId)
+                {
+                    default:
+                        break;
+                    case 152:
+                        this.obj152 = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Button>());
+                        break;
+                    case 153:
+                        this.obj153 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 154:
+                        this.obj154 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 155:
+                        this.obj155 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 156:
+                        this.obj156 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        break;
+                    case 157:
+                        this.obj157 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        break;
+                    case 158:
+                        this.obj158 = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
+                        break;
+                    case 159:
+                        this.obj159 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        break;
+                }
+            }
+            [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId ,object target)
+            {
+                global::Microsoft.UI.Xaml.Markup.IComponentConnector returnValue = null;
+                return returnValue;
+            }
+            
+            public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
+            {
+                if (SetDataRoot(args.NewValue))
+                {
+                    Update();
+                }
+            }
+
+            // IDataTemplateComponent
+
+            /// <summary>
+            /// ProcessBinding
+            /// </summary>
+            public bool ProcessBinding(uint phase)
+            {
+                throw new global::System.NotSupportedException();
+            }
+            
+            /// <summary>
+            /// ProcessBindings
+            /// </summary>
+            public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
+            {
+                int nextPhase = -1;
+                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out nextPhase);
+                return nextPhase;
+            }
+
+            /// <summary>
+            /// ResetTemplate
+            /// </summary>
+            public void ResetTemplate()
+            {
+                Recycle();
+            }
+
+            /// <summary>
+            /// ProcessBindings
+            /// </summary>
+            public void ProcessBindings(global::System.Object item, int itemIndex, int phase, out int nextPhase)
+            {
+                nextPhase = -1;
+
+                if (phase == 0)
+                {
+                    SetDataRoot(item);
+
+                    if (!removedDataContextHandler)
+                    {
+                        removedDataContextHandler = true;
+                        if (this.obj152.Target is global::Microsoft.UI.Xaml.Controls.Button rootElement)
+                        {
+                            rootElement.DataContextChanged -= DataContextChangedHandler;
+                        }
+                    }
+                    initialized = true;
+                }
+                Update_(item.As<global::Pritabex.App.ViewModels.FrequentLoginPreview>(), 1 << phase);
+            }
+
+            /// <summary>
+            /// Recycle
+            /// </summary>
+            public void Recycle()
+            {
+            }
+
+            /// <summary>
+            /// Initialize
+            /// </summary>
+            public void Initialize()
+            {
+                if (!initialized)
+                {
+                    Update();
+                }
+            }
+            
+            /// <summary>
+            /// Update
+            /// </summary>
+            public void Update()
+            {
+                this.Update_(dataRoot, NOT_PHASED);
+                initialized = true;
+            }
+            
+        }
+        
+}
