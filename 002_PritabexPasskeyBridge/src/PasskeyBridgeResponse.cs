@@ -11,7 +11,7 @@ public sealed record PasskeyBridgeResponse
     /// The binary format needs this to fit in 0..65535.
     /// </summary>
     [JsonPropertyName("v")]
-    public int ProtocolVersion { get; init; } = PasskeyProtectedMessages.ProtocolVersion;
+    public int ProtocolVersion { get; init; } = PasskeyBridgeConstants.ProtocolVersion;
 
     /// <summary>
     /// Id is not written in binary responses.

@@ -10,7 +10,7 @@ public sealed record PasswordGenerationOptions
     public bool IncludeUppercase { get; init; } = true;
     public bool IncludeDigits { get; init; } = true;
     public bool IncludeSymbols { get; init; } = true;
-    public PasswordCharacterCountMode CharacterCountMode { get; init; } = PasswordCharacterCountMode.MinimumTotal;
+    public PasswordCharacterCountMode CharacterCountMode { get; init; } = PasswordCharacterCountMode.Minimum;
     /// <summary>
     /// One of each by default. PasswordStrengthEvaluator ignores these counts and the symbol lists.
     /// </summary>

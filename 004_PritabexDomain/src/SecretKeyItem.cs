@@ -5,10 +5,10 @@ public sealed record SecretKeyItem : VaultItem
 {
     /// <summary>
     /// Computed on each read, so a with-copy that changes KeyKind also changes Type. Every kind
-    /// other than SshKey, including any added later, reports ApiCredential.
+    /// other than SshPrivateKey, including any added later, reports ApiCredential.
     /// </summary>
     public override VaultItemType Type =>
-        KeyKind == SecretKeyKind.SshKey
+        KeyKind == SecretKeyKind.SshPrivateKey
             ? VaultItemType.SshKey
             : VaultItemType.ApiCredential;
 

@@ -19,7 +19,7 @@ public sealed record ServerItem : VaultItem
     public string? Password { get; init; }
 
     /// <summary>
-    /// The vault id of an <see cref="SecretKeyKind.SshKey"/>-kind <see cref="SecretKeyItem"/> used
+    /// The vault id of an <see cref="SecretKeyKind.SshPrivateKey"/>-kind <see cref="SecretKeyItem"/> used
     /// to authenticate to this server, if key-based rather than password-based access is used.
     /// </summary>
     public Guid? SshKeyItemId { get; init; }
