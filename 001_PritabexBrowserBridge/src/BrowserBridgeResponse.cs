@@ -22,6 +22,12 @@ public sealed record BrowserBridgeResponse
 
     [JsonPropertyName("error")]
     public BrowserBridgeError? Error { get; init; }
+
+    /// <summary>
+    /// A failed answer; without a type it reads "error", as the host's own errors do.
+    /// </summary>
+    public static BrowserBridgeResponse Failure(string? id, string code, string message, string? type = null) =>
+        new() { Id = id, Ok = false, Type = type ?? "error", Error = new BrowserBridgeError(code, message) };
 }
 
 public sealed record BrowserBridgeError(
