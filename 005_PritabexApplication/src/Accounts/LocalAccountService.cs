@@ -756,7 +756,7 @@ public sealed class LocalAccountService
         ArgumentNullException.ThrowIfNull(enrollment);
         // No earlier step is passed, so any currently valid code confirms enrollment. Its step is
         // then stored, so the same code cannot also be used to unlock.
-        var verification = totpService.VerifyCode(enrollment.SecretBase32, verificationCode, lastAcceptedTimeStep: null);
+        var verification = totpService.VerifyCode(enrollment.SecretBase32, verificationCode, minimumExclusiveTimeStep: null);
         if (!verification.IsValid)
         {
             throw new InvalidCredentialException("Kod nije ispravan. Provjerite vrijeme na računaru i telefonu.");

@@ -13,7 +13,7 @@ internal static class BrowserOriginPolicy
         ArgumentException.ThrowIfNullOrWhiteSpace(pageUrl);
         if (pageUrl.Length > MaximumPageUrlLength ||
             !Uri.TryCreate(pageUrl, UriKind.Absolute, out var uri) ||
-            !Security.BrowserPageAddressPolicy.IsAllowedPage(uri))
+            !Pritabex.Security.BrowserPageAddressPolicy.IsAllowedPage(uri))
         {
             throw new ArgumentException("Rad s prijavama preglednika dozvoljen je samo na HTTPS ili lokalnoj HTTP adresi.", nameof(pageUrl));
         }
@@ -27,7 +27,7 @@ internal static class BrowserOriginPolicy
         login.Websites.Any(website => Matches(website, pageOrigin));
 
     public static bool Matches(Uri website, BrowserOrigin pageOrigin) =>
-        Security.BrowserPageAddressPolicy.IsAllowedPage(website) &&
+        Pritabex.Security.BrowserPageAddressPolicy.IsAllowedPage(website) &&
         string.Equals(website.Scheme, pageOrigin.Scheme, StringComparison.OrdinalIgnoreCase) &&
         string.Equals(website.IdnHost, pageOrigin.Host, StringComparison.OrdinalIgnoreCase) &&
         website.Port == pageOrigin.Port;

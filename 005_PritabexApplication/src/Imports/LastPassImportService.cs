@@ -347,11 +347,11 @@ public sealed class LastPassImportService
         }
 
         var fields = new List<CustomItemField>();
-        AddField(fields, "URL iz LastPassa", CustomFieldType.Hidden, raw.Url);
+        AddField(fields, "URL iz LastPassa", CustomFieldType.Password, raw.Url);
         AddField(fields, "Korisničko ime", CustomFieldType.Text, raw.Username);
-        AddField(fields, "Lozinka", CustomFieldType.Secret, raw.Password);
-        AddField(fields, "TOTP", CustomFieldType.Secret, raw.Totp);
-        AddField(fields, "Bilješke", CustomFieldType.Notes, raw.Extra);
+        AddField(fields, "Lozinka", CustomFieldType.Password, raw.Password);
+        AddField(fields, "TOTP", CustomFieldType.Password, raw.Totp);
+        AddField(fields, "Bilješke", CustomFieldType.MultilineText, raw.Extra);
         if (fields.Count == 0)
         {
             throw new ArgumentException("Red ne sadrži podatke koji se mogu uvesti.");

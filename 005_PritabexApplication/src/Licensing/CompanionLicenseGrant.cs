@@ -1,5 +1,3 @@
-using Pritabex.Domain.VaultItems;
-
 namespace Pritabex.Application.Licensing;
 
 /// <summary>

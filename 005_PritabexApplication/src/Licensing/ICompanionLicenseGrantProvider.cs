@@ -5,9 +5,10 @@ namespace Pritabex.Application.Licensing;
 public interface ICompanionLicenseGrantProvider
 {
     /// <summary>
-    /// Needs the account session and a target platform given as a plain string.
+    /// Needs the account session and a target platform given as a plain string. Null means no
+    /// grant: the device is not activated or the cached licence has no unlimited items.
     /// </summary>
-    Task<CompanionLicenseGrant> CreateCompanionGrantAsync(
+    Task<CompanionLicenseGrant?> CreateCompanionGrantAsync(
         LocalAccountSession session,
         string targetPlatform,
         CancellationToken cancellationToken = default);

@@ -427,12 +427,12 @@ public sealed partial class LicenseManager : IVaultEntitlementProvider, ICompani
             await SaveStateCoreAsync(session, updated, cancellationToken).ConfigureAwait(false);
             return ValidateCachedState(updated, DateTimeOffset.UtcNow);
         }
-        catch (LicenseActivationException exception) when (exception.Reason is "license_expired" or "license_suspended")
+        catch (LicenseActivationException exception) when (exception.Code is "license_expired" or "license_suspended")
         {
             // "expired" means the signed lease window ended; it does not mean
             // the purchased PRITABEX Pro term ended. Only the server's explicit
             // license_expired error may expire the durable commercial clock.
-            var confirmedExpiration = exception.Reason == "license_expired"
+            var confirmedExpiration = exception.Code == "license_expired"
                 ? exception.LicenseExpiresAt ?? state.LicenseExpiresAt ?? DateTimeOffset.UtcNow
                 : (DateTimeOffset?)null;
             // For suspension both lease bounds are pinned to the Unix epoch, so they are already
@@ -448,14 +448,14 @@ public sealed partial class LicenseManager : IVaultEntitlementProvider, ICompani
                 ServerConfirmedExpiredAt = confirmedExpiration ?? state.ServerConfirmedExpiredAt
             };
             await SaveStateCoreAsync(session, terminalState, cancellationToken).ConfigureAwait(false);
-            var capabilities = exception.Reason == "license_suspended" ? [] : new[] { UnlimitedItemsCapability };
+            var capabilities = exception.Code == "license_suspended" ? [] : new[] { UnlimitedItemsCapability };
             return new LicenseStatus(
-                exception.Reason == "license_expired" ? LicenseValidationState.Expired : LicenseValidationState.Invalid,
+                exception.Code == "license_expired" ? LicenseValidationState.Expired : LicenseValidationState.Invalid,
                 false,
                 terminalState.ExpiresAt,
                 terminalState.GraceUntil,
                 state.DeviceName,
-                exception.Message,
+                state.KeyFingerprint,
                 terminalState.LicenseExpiresAt,
                 true,
                 capabilities);
@@ -522,7 +522,8 @@ public sealed partial class LicenseManager : IVaultEntitlementProvider, ICompani
             throw new InvalidDataException("Uređajska licenca sadrži neočekivano vezivanje servera.");
         }
 
-        // A null expected nonce skips this check. Both callers in this class always pass one.
+        // A null expected nonce skips this check: ValidateCachedState re-reads a lease whose nonce
+        // was checked when it arrived.
         if (expectedNonce is not null && GetRequiredString(payload, "nonce") != expectedNonce)
         {
             throw new CryptographicException("Odgovor licencnog servera nije povezan sa zahtjevom.");

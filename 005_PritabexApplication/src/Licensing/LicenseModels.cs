@@ -9,7 +9,8 @@ public enum LicenseValidationState
     Licensed,
     OfflineGrace,
     RequiresOnlineValidation,
-    Invalid
+    Invalid,
+    Expired
 }
 
 public enum LicenseExpirationNoticeKind

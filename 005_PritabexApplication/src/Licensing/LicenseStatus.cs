@@ -11,7 +11,8 @@ public sealed record LicenseStatus(
     string? DeviceName,
     string? KeyFingerprint,
     DateTimeOffset? LicenseExpiresAt = null,
-    bool HasCommercialExpirationClaim = false)
+    bool HasCommercialExpirationClaim = false,
+    IReadOnlyList<string>? Capabilities = null)
 {
     /// <summary>
     /// Free has no unlimited items, no dates, device or fingerprint, and no commercial expiration

@@ -75,11 +75,11 @@ public sealed record FirstRunChecklistState
         };
 
     /// <summary>
-    /// Only NotStarted becomes Deferred. Completed and Deferred stay as they are, so deferring
+    /// Only Pending becomes Deferred. Completed and Deferred stay as they are, so deferring
     /// twice gives the same state as deferring once.
     /// </summary>
     private static FirstRunChecklistStepStatus Defer(FirstRunChecklistStepStatus status)
-        => status is FirstRunChecklistStepStatus.NotStarted
+        => status is FirstRunChecklistStepStatus.Pending
             ? FirstRunChecklistStepStatus.Deferred
             : status;
 }

@@ -10,9 +10,8 @@ public static class VaultLockPolicy
     {
         // Every other state change returns false and leaves the lock decision elsewhere.
         return stateChange is
-            WorkstationStateChange.ScreenLocked or
-            WorkstationStateChange.LoggingOff or
+            WorkstationStateChange.UserSwitching or
             WorkstationStateChange.SessionLocked or
-            WorkstationStateChange.Sleeping;
+            WorkstationStateChange.Suspending;
     }
 }

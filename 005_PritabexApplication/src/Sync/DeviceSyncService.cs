@@ -1,7 +1,5 @@
 using Pritabex.Application.Accounts;
 using Pritabex.Application.Vaults;
-using Pritabex.Domain.Audits;
-using Pritabex.Domain.Items;
 using Pritabex.Security;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -153,13 +151,10 @@ public sealed class DeviceSyncService
                     "Dostignut je dozvoljeni broj povezanih uređaja. Opozovi neaktivni " +
                     "uređaj ili nadogradi licencu.");
             }
-            var clientKey = DeviceSyncCryptography.ImportPublicKey(hello.ClientPublicKey);
-            var serverPrivate = DeviceSyncCryptography.ImportPrivateKey(state.ServerPrivateKey);
-            var sharedSecret = DeviceSyncCryptography.DeriveSharedSecret(serverPrivate, clientKey);
             // The pairing key mixes the ECDH secret with the offer secret. A client needs both the
             // server public key and the secret shown in the offer.
-            var pairingKey = DeviceSyncCryptography.Hkdf(
-                sharedSecret, Convert.FromBase64String(offer.Secret), "pritabex-pairing-v1");
+            var pairingKey = DeviceSyncCryptography.DerivePairingKey(
+                state.ServerPrivateKey, hello.ClientPublicKey, offer.Secret, offer.OfferId);
             // The AAD binds the payload to this offer and this client key. A payload built for
             // another offer or key fails to decrypt.
             var clientPayload = JsonSerializer.Deserialize<PairingClientPayload>(
@@ -168,7 +163,7 @@ public sealed class DeviceSyncService
                     hello.Payload,
                     PairRequestAad(offer.OfferId, hello.ClientPublicKey)),
                 JsonOptions) ?? throw new InvalidDataException("Uparivaleaetni paket je prazan.");
-            var name = NormalizeDeviceName(clientPayload.Name);
+            var name = NormalizeDeviceName(clientPayload.DeviceName);
             var platform = NormalizePlatform(clientPayload.Platform);
             var device = existing ?? new PairedDevice
             {
@@ -188,20 +183,36 @@ public sealed class DeviceSyncService
                 IsRevoked = false
             };
             Licensing.CompanionLicenseGrant? licenseGrant = null;
-            // Without a grant provider, the completion carries a null grant.
-            if (_companionLicenseGrantProvider is not null)
+            // Only a client that asked for it gets a grant; without a grant provider it is null.
+            if (clientPayload.RequestCompanionLicense && _companionLicenseGrantProvider is not null)
             {
                 licenseGrant = await _companionLicenseGrantProvider
-                    .CreateGrantAsync(session, device.Id, cancellationToken).ConfigureAwait(false);
+                    .CreateCompanionGrantAsync(session, device.Platform, cancellationToken).ConfigureAwait(false);
             }
-            var completion = new PairingCompletion(
-                    device.Id,
-                    state.ServerDeviceId,
-                    offer.Host,
-                    offer.Port,
-                    offer.ServerPublicKey,
-                    companionLimit,
-                    licenseGrant);
+            var vaultKey = session.CopyVaultKey();
+            byte[]? reply = null;
+            PairingCompletion completion;
+            try
+            {
+                reply = JsonSerializer.SerializeToUtf8Bytes(new PairingServerPayload
+                {
+                    AccountId = session.AccountId,
+                    ServerDeviceId = state.ServerDeviceId,
+                    DeviceId = device.Id,
+                    VaultKey = Convert.ToBase64String(vaultKey),
+                    ServerPublicKey = state.ServerPublicKey,
+                    NextSyncCounter = device.LastCounter + 1,
+                    CompanionLicenseGrant = licenseGrant
+                }, JsonOptions);
+                // The reply is sealed with the pairing key and bound to this offer and device.
+                completion = new PairingCompletion(device, DeviceSyncCryptography.Protect(
+                    pairingKey, reply, PairResponseAad(offer.OfferId, device.Id)));
+            }
+            finally
+            {
+                CryptographicOperations.ZeroMemory(vaultKey);
+                if (reply is not null) CryptographicOperations.ZeroMemory(reply);
+            }
             // Replacing by Id keeps exactly one entry per device.
             var devices = state.Devices
                 .Where(candidate => candidate.Id != device.Id)

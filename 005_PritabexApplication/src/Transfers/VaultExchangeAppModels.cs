@@ -21,6 +21,27 @@ public sealed record VaultExchangeImportPreview(
 	internal IReadOnlyList<VaultExchangeCandidate> Candidates { get; init; } = [];
 }
 
+public sealed record VaultExchangePreviewRow(
+	string Title,
+	string ItemTypeName,
+	string CategoryPath,
+	VaultExchangeImportDisposition Disposition,
+	string Message
+)
+{
+	public string StatusText => Disposition switch
+	{
+		VaultExchangeImportDisposition.Ready => "Spremno",
+		VaultExchangeImportDisposition.Duplicate => "Duplikat — preskače se",
+		_ => $"Neispravno — {Message}"
+	};
+
+	public string DisplayText =>
+		string.IsNullOrWhiteSpace(CategoryPath)
+			? $"{Title}  ·  {ItemTypeName}  ·  {StatusText}"
+			: $"{Title}  ·  {ItemTypeName}  ·  {CategoryPath}  ·  {StatusText}";
+}
+
 public sealed record VaultExchangeImportResult(
 	int ImportedCount,
 	int SkippedDuplicateCount,

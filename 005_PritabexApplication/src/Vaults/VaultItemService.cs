@@ -440,7 +440,7 @@ public sealed class VaultItemService
             VaultItemType.PaymentCard => Deserialize<PaymentCardItem>(plaintext),
             VaultItemType.BankAccount => Deserialize<BankAccountItem>(plaintext),
             VaultItemType.Server => Deserialize<ServerItem>(plaintext),
-            VaultItemType.SshKey or VaultItemType.ApiKey => Deserialize<SecretKeyItem>(plaintext),
+            VaultItemType.SshKey or VaultItemType.ApiCredential => Deserialize<SecretKeyItem>(plaintext),
             VaultItemType.Passkey => Deserialize<PasskeyItem>(plaintext),
             VaultItemType.Custom => Deserialize<CustomVaultItem>(plaintext),
             _ => throw new InvalidDataException("Nepoznat tip zapisa u trezoru.")
