@@ -30,6 +30,7 @@ public abstract record VaultItem
     public string? IconImageMediaType { get; init; }
     public Guid? BucketId { get; init; }
     public Guid? CategoryId { get; init; }
-    public IReadOnlySet<string> Tags { get; init; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    // ISet, not IReadOnlySet: System.Text.Json can read the former back, and items are stored as JSON.
+    public ISet<string> Tags { get; init; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public IReadOnlyList<VaultAttachment> Attachments { get; init; } = [];
 }
