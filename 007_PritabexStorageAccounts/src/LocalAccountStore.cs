@@ -81,7 +81,17 @@ public sealed class LocalAccountStore :
             // The document, still carrying the profile, is written before the vault exists. A crash
             // in between leaves an account whose next unlock creates the vault from that profile.
             WriteDocument(account);
-            EnsureVault(account, vaultKey.Span, preferences);
+            try
+            {
+                EnsureVault(account, vaultKey.Span, preferences);
+            }
+            catch
+            {
+                // The caller wipes the key and never shows the recovery code, so the half-made
+                // account goes too and registration can be tried again.
+                File.Delete(_accountPath);
+                throw;
+            }
         }, cancellationToken);
     }
 
