@@ -147,7 +147,7 @@ public sealed class BrowserAutofillPipeServer : IDisposable
                         response = type switch
                         {
                             "handshake" or "status" =>
-                                Success(request, new BrowserBridgeStatus(true, IsVaultUnlocked(), _session!.Settings.Username, "Pritabex", "Pritabex Browser Integration", "0.2.0", BrowserCapabilities)),
+                                Success(request, new BrowserBridgeStatus(true, IsVaultUnlocked(), _session!.Profile.DisplayName, "Pritabex", "Pritabex Browser Integration", "0.2.0", BrowserCapabilities)),
                             _ => await HandleVaultRequestAsync(request, cancellationToken).ConfigureAwait(false)
                         };
                     }
@@ -224,7 +224,7 @@ public sealed class BrowserAutofillPipeServer : IDisposable
 
         if (type == "pending_login")
         {
-            var pending = _captureService.GetPending();
+            var pending = _captureService.GetPending(request.PageUrl!);
             return new BrowserBridgeResponse
             {
                 Id = request.Id,
@@ -241,15 +241,15 @@ public sealed class BrowserAutofillPipeServer : IDisposable
                 Id = request.Id,
                 Ok = true,
                 Type = request.Type,
-                Data = _captureService.DismissPending(request.PendingId ?? string.Empty)
+                Data = _captureService.Dismiss(request.PageUrl!, Guid.Parse(request.PendingId ?? string.Empty))
             };
         }
 
         if (type == "confirm_login")
         {
-            var confirmResult = await _captureService.ConfirmPendingAsync(request.PendingId ?? string.Empty, cancellationToken).ConfigureAwait(false);
-            // Only outcomes other than these count as saved and raise VaultChanged.
-            if (confirmResult.Action is BrowserCaptureAction.Ignored or BrowserCaptureAction.PendingConfirmation or BrowserCaptureAction.ExistingLogin)
+            var confirmResult = await _captureService.ConfirmAsync(_session!, request.PageUrl!, Guid.Parse(request.PendingId ?? string.Empty), cancellationToken).ConfigureAwait(false);
+            // Only "created" and "updated" count as saved and raise VaultChanged.
+            if (confirmResult.Outcome == "unchanged")
             {
                 return BrowserBridgeResponse.Failure(request.Id, "login_capture_failed", "This pending login could not be saved.");
             }
@@ -277,21 +277,9 @@ public sealed class BrowserAutofillPipeServer : IDisposable
                 return BrowserBridgeResponse.Failure(request.Id, "invalid_login", "Enter both username and password before saving.");
             }
 
-            var captureResult = await _captureService.HandleCaptureAsync(new BrowserLoginCapture
-            {
-                Url = request.Url,
-                Username = request.Username,
-                Password = request.Password,
-                Action = request.Action ?? string.Empty
-            }, cancellationToken).ConfigureAwait(false);
-
-            // These outcomes still answer Ok, but only a saved login raises VaultChanged.
-            if (captureResult.Action is BrowserCaptureAction.Ignored or BrowserCaptureAction.PendingConfirmation or BrowserCaptureAction.ExistingLogin)
-            {
-                return new BrowserBridgeResponse { Id = request.Id, Ok = true, Type = request.Type };
-            }
-
-            VaultChanged?.Invoke(this, EventArgs.Empty);
+            // A capture only offers the login as pending; confirm_login saves it and raises
+            // VaultChanged.
+            await _captureService.CaptureAsync(_session, request.PageUrl!, request.Username, request.Password, cancellationToken).ConfigureAwait(false);
             return new BrowserBridgeResponse { Id = request.Id, Ok = true, Type = request.Type };
         }
 
@@ -312,14 +300,14 @@ public sealed class BrowserAutofillPipeServer : IDisposable
         {
             // Item ids go out in "N" form, 32 hex digits with no hyphens. get_login and
             // record_login_use require them back in that form.
-            var candidates = await _autofillService.ListCandidatesAsync(request.Url, cancellationToken).ConfigureAwait(false);
+            var candidates = await _autofillService.ListCandidatesAsync(_session!, request.PageUrl, cancellationToken).ConfigureAwait(false);
             return new BrowserBridgeResponse
             {
                 Id = request.Id,
                 Ok = true,
                 Type = request.Type,
                 Data = candidates.Select(candidate =>
-                    new Pritabex.BrowserBridge.BrowserLoginCandidate(candidate.ItemId.ToString("N"), candidate.Title, candidate.Username))
+                    new Pritabex.BrowserBridge.BrowserLoginCandidate(candidate.ItemId.ToString("N"), candidate.Title, candidate.Username)).ToArray()
             };
         }
 
@@ -331,7 +319,7 @@ public sealed class BrowserAutofillPipeServer : IDisposable
                 return BrowserBridgeResponse.Failure(request.Id, "invalid_login_id", "The login id is not valid.");
             }
 
-            await _autofillService.RecordLoginUsageAsync(parsedItemId, cancellationToken).ConfigureAwait(false);
+            await _autofillService.RecordLoginUsageAsync(_session!, parsedItemId, cancellationToken).ConfigureAwait(false);
             LoginUsageRecorded?.Invoke(this, EventArgs.Empty);
             return new BrowserBridgeResponse { Id = request.Id, Ok = true, Type = request.Type };
         }
@@ -343,7 +331,7 @@ public sealed class BrowserAutofillPipeServer : IDisposable
 
         // The lookup also passes the page URL, and a null result is reported as not found for this
         // site.
-        var credential = await _autofillService.GetLoginAsync(itemId, request.Url, cancellationToken).ConfigureAwait(false);
+        var credential = await _autofillService.GetLoginAsync(_session!, itemId, request.PageUrl, cancellationToken).ConfigureAwait(false);
         if (credential is null)
         {
             return BrowserBridgeResponse.Failure(request.Id, "login_not_found", "Pritabex could not find that login for this site.");
@@ -366,7 +354,7 @@ public sealed class BrowserAutofillPipeServer : IDisposable
     private bool IsVaultUnlocked()
     {
         // A missing session counts as locked.
-        return _session?.VaultUnlocked == true;
+        return _session?.IsDisposed == false;
     }
 
     /// <summary>
