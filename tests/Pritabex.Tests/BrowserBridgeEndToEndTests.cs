@@ -2,7 +2,9 @@ using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using Pritabex.Application.Browser;
 using Pritabex.BrowserBridge;
+using Pritabex.Domain;
 
 namespace Pritabex.Tests;
 
@@ -85,6 +87,19 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
         Assert.Equal(0, process.ExitCode);
     }
 
+    [Fact]
+    public void LaunchIntentIsHandedOutOnceAndOnlyForItsSite()
+    {
+        var intents = new BrowserLaunchIntentService();
+        var login = new LoginItem { Title = "Example", Username = "bob", Password = "pw" };
+        intents.Register(login, new Uri("https://example.com/login"), shouldSubmit: true);
+
+        Assert.Null(intents.Consume("other.example", null).Login);
+        Assert.Null(intents.Consume("example.com", "eve").Login);
+        Assert.Equal(login.Id.ToString("N"), intents.Consume("EXAMPLE.com", "bob").Login?.Id);
+        Assert.Null(intents.Consume("example.com", "bob").Login);
+    }
+
     private static async Task<JsonElement[]> RunHostAsync(params string[] messages)
     {
         var output = new MemoryStream();
@@ -134,7 +149,7 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
                     Type = frame.Request.Type,
                     Data = frame.Request.Type == "status"
                         ? new BrowserBridgeStatus(true, true, "Ana")
-                        : new[] { new BrowserLoginCandidate(Guid.NewGuid().ToString("N"), "Example", "bob") }
+                        : new[] { new Pritabex.BrowserBridge.BrowserLoginCandidate(Guid.NewGuid().ToString("N"), "Example", "bob") }
                 };
                 var reply = BrowserBridgeSecurity.WrapFrame(BrowserBridgeFrame.ForResponse(response), frame.Request);
                 var header = new byte[4];
