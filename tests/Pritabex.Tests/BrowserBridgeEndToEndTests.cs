@@ -2,9 +2,13 @@ using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using Pritabex.Application.Accounts;
 using Pritabex.Application.Browser;
+using Pritabex.Application.Vaults;
 using Pritabex.BrowserBridge;
 using Pritabex.Domain;
+using Pritabex.Security;
+using Pritabex.Storage.Accounts;
 
 namespace Pritabex.Tests;
 
@@ -85,6 +89,29 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
 
         Assert.Equal("p1", JsonDocument.Parse(reply!).RootElement.GetProperty("id").GetString());
         Assert.Equal(0, process.ExitCode);
+    }
+
+    [Fact]
+    public async Task AutofillOffersOnlyThePagesLoginAndRecordsItsUse()
+    {
+        var store = new LocalAccountStore(_directory);
+        var session = (await new LocalAccountService(store, new VaultKeyProtector())
+            .RegisterAsync(new RegisterLocalAccountRequest("Ana", "ana@example.com", "Plavi-Kamion-42-Ljeto!"))).Session;
+        var items = new VaultItemService(store, new VaultKeyProtector());
+        var usage = new LoginUsageService(store, new VaultKeyProtector());
+        var autofill = new BrowserAutofillService(items, usage);
+        var login = await items.SaveAsync(session, new LoginItem { Title = "Example", Username = "bob", Password = "pw1", Websites = [new Uri("https://example.com/login")] });
+        await items.SaveAsync(session, new LoginItem { Title = "Other", Username = "eve", Password = "pw2", Websites = [new Uri("https://other.example/")] });
+        var deleted = await items.SaveAsync(session, new LoginItem { Title = "Old", Username = "old", Password = "pw3", Websites = [new Uri("https://example.com/")] });
+        await items.DeleteAsync(session, deleted);
+
+        Assert.Equal(login.Id, Assert.Single(await autofill.ListCandidatesAsync(session, "https://example.com/account")).ItemId);
+        Assert.Equal("pw1", (await autofill.GetLoginAsync(session, login.Id, "https://example.com/"))?.Password);
+        Assert.Null(await autofill.GetLoginAsync(session, login.Id, "https://other.example/"));
+        await autofill.RecordLoginUsageAsync(session, login.Id);
+        await autofill.RecordLoginUsageAsync(session, login.Id);
+        Assert.Equal(2, Assert.Single(await usage.LoadAsync(session)).UseCount);
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => autofill.RecordLoginUsageAsync(session, deleted.Id));
     }
 
     [Fact]
