@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Pritabex.Application.Models;
 using Pritabex.Domain;
 using Pritabex.App.Localization;
 using Pritabex.App.Services;
@@ -200,7 +199,7 @@ public sealed partial class VaultItemDetailDialog : ContentDialog
                 {
                     // Password fields are masked and Note fields wrap; all other types show as
                     // plain single-line text.
-                    AddField(field.Label, field.Value, field.FieldType == CustomFieldType.Password, field.FieldType == CustomFieldType.Note);
+                    AddField(field.Label, field.Value, field.FieldType == CustomFieldType.Password, field.FieldType == CustomFieldType.MultilineText);
                 }
                 break;
         }

@@ -53,7 +53,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
                 added.Add(LanguageManager.Format("{0}: datoteka je veća od {1} MiB", file.Name, 8));
                 continue;
             }
-            if (_attachmentEditors.Sum(attachment => attachment.Length) + (long)properties.Size > 20971520L)
+            if (_attachmentEditors.Sum(attachment => attachment.Content.Length) + (long)properties.Size > 20971520L)
             {
                 added.Add(LanguageManager.Format("{0}: ukupna veličina bi prešla {1} MiB", file.Name, 20));
                 continue;
@@ -91,7 +91,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
 
             // The total is recomputed with the real length. For example, 15 MiB already attached
             // plus a 6 MiB file gives 21 MiB, which is over the 20 MiB (20971520 bytes) limit.
-            if (_attachmentEditors.Sum(attachment => attachment.Length) + bytes.Length > 20971520L)
+            if (_attachmentEditors.Sum(attachment => attachment.Content.Length) + bytes.Length > 20971520L)
             {
                 CryptographicOperations.ZeroMemory(bytes);
                 added.Add(LanguageManager.Format("{0}: ukupna veličina bi prešla {1} MiB", file.Name, 20));

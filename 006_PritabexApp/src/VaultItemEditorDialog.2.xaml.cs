@@ -6,6 +6,7 @@ using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.AccessCache;
 using Windows.Storage.Pickers;
+using Windows.Storage.Provider;
 using Windows.Storage.Streams;
 using Pritabex.App.Models;
 using Pritabex.App.Services;
@@ -129,10 +130,7 @@ public sealed partial class VaultItemEditorDialog
             // and only when the name has an extension.
             picker.FileTypeChoices.Add("Sve datoteke", new List<string> { ".*" });
 
-            // XamlRoot is null when the dialog is not shown. The exception that follows ends up in
-            // the catch and is shown as an error.
-            IntPtr window = WinRT.Interop.WindowNative.GetWindowHandle(this.XamlRoot!.Content);
-            WinRT.Interop.InitializeWithWindow.Initialize(picker, window);
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, App.WindowHandle);
             StorageFile? destination = await picker.PickSaveFileAsync();
             if (destination == null)
             {
@@ -242,7 +240,7 @@ public sealed partial class VaultItemEditorDialog
 
         AddCustomFieldEditor(CustomFieldType.Url);
         AddCustomFieldEditor(CustomFieldType.Username);
-        AddCustomFieldEditor(CustomFieldType.Secret);
+        AddCustomFieldEditor(CustomFieldType.Password);
         AddCustomFieldEditor(CustomFieldType.Checkbox);
         ValidationInfoBar.IsOpen = false;
     }
@@ -451,7 +449,7 @@ public sealed partial class VaultItemEditorDialog
     {
         switch (fieldType)
         {
-            case CustomFieldType.Secret:
+            case CustomFieldType.Password:
                 return new SecretEditorControl
                 {
                     Header = "Vrijednost",
@@ -483,9 +481,9 @@ public sealed partial class VaultItemEditorDialog
                     Header = "Vrijednost",
                     Text = value,
                     MaxLength = 100000,
-                    AcceptsReturn = fieldType == CustomFieldType.Note,
-                    TextWrapping = fieldType == CustomFieldType.Note ? TextWrapping.Wrap : TextWrapping.NoWrap,
-                    MinHeight = fieldType == CustomFieldType.Note ? 92 : 0,
+                    AcceptsReturn = fieldType == CustomFieldType.MultilineText,
+                    TextWrapping = fieldType == CustomFieldType.MultilineText ? TextWrapping.Wrap : TextWrapping.NoWrap,
+                    MinHeight = fieldType == CustomFieldType.MultilineText ? 92 : 0,
                     PlaceholderText = CustomFieldPlaceholder(fieldType)
                 };
         }
@@ -539,13 +537,13 @@ public sealed partial class VaultItemEditorDialog
     {
         Pritabex.Domain.CustomFieldType.Text => "Tekst",
         Pritabex.Domain.CustomFieldType.Username => "Korisničko ime",
-        Pritabex.Domain.CustomFieldType.Secret => "Lozinka",
+        Pritabex.Domain.CustomFieldType.Password => "Lozinka",
         Pritabex.Domain.CustomFieldType.Url => "URL adresa",
         Pritabex.Domain.CustomFieldType.Email => "E-mail",
         Pritabex.Domain.CustomFieldType.Number => "Broj",
         Pritabex.Domain.CustomFieldType.Date => "Datum",
         Pritabex.Domain.CustomFieldType.Checkbox => "Checkbox",
-        Pritabex.Domain.CustomFieldType.Note => "Višeredni tekst",
+        Pritabex.Domain.CustomFieldType.MultilineText => "Višeredni tekst",
         _ => "Polje"
     };
 
@@ -610,9 +608,9 @@ public sealed partial class VaultItemEditorDialog
             {
                 // The size is checked before any buffer is allocated, so the read is bounded by
                 // the icon limit.
-                if (stream.Size > VaultLimits.MaxItemIconBytes)
+                if (stream.Size > VaultItemIconLimits.MaximumImageBytes)
                 {
-                    IconPickerStatusText.Text = $"Slika je veća od {VaultLimits.MaxItemIconBytes / 1024 / 1024} MiB.";
+                    IconPickerStatusText.Text = $"Slika je veća od {VaultItemIconLimits.MaximumImageBytes / 1024 / 1024} MiB.";
                     return;
                 }
 
@@ -624,7 +622,7 @@ public sealed partial class VaultItemEditorDialog
             }
             // The previous image buffer is cleared before the reference is replaced.
             ClearIconBuffer();
-            _selectedItemIcon = selectedIcon;
+            _selectedIconImageData = selectedIcon;
             ApplySelectedItemIcon();
             _iconManuallySelected = true;
             _selectedIconKey = string.Empty;

@@ -129,7 +129,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
             var prototypeFields = template.CreateFields();
             if (prototypeFields.Count == 0)
             {
-                AddCustomFieldEditor();
+                AddCustomFieldEditor(CustomFieldType.Text);
                 return;
             }
 
@@ -248,13 +248,13 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
     private void UpdatePanels()
     {
         LoginPanel.Visibility = _selectedType == VaultItemType.Login ? Visibility.Visible : Visibility.Collapsed;
-        LicensePanel.Visibility = _selectedType == VaultItemType.License ? Visibility.Visible : Visibility.Collapsed;
+        LicensePanel.Visibility = _selectedType == VaultItemType.SoftwareLicense ? Visibility.Visible : Visibility.Collapsed;
         NotePanel.Visibility = _selectedType == VaultItemType.SecureNote ? Visibility.Visible : Visibility.Collapsed;
         IdentityPanel.Visibility = _selectedType == VaultItemType.Identity ? Visibility.Visible : Visibility.Collapsed;
-        CardPanel.Visibility = _selectedType == VaultItemType.CreditCard ? Visibility.Visible : Visibility.Collapsed;
+        CardPanel.Visibility = _selectedType == VaultItemType.PaymentCard ? Visibility.Visible : Visibility.Collapsed;
         BankPanel.Visibility = _selectedType == VaultItemType.BankAccount ? Visibility.Visible : Visibility.Collapsed;
         ServerPanel.Visibility = _selectedType == VaultItemType.Server ? Visibility.Visible : Visibility.Collapsed;
-        KeyPanel.Visibility = _selectedType is VaultItemType.SshKey or VaultItemType.RecoveryKey
+        KeyPanel.Visibility = _selectedType is VaultItemType.SshKey or VaultItemType.ApiCredential
             ? Visibility.Visible
             : Visibility.Collapsed;
         PasskeyPanel.Visibility = _selectedType == VaultItemType.Passkey ? Visibility.Visible : Visibility.Collapsed;
@@ -281,7 +281,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
             ? kind
             : _selectedType == VaultItemType.SshKey
                 ? SecretKeyKind.SshPrivateKey
-                : SecretKeyKind.RecoveryKey;
+                : SecretKeyKind.RecoveryCode;
     }
 
     private void SelectKeyKind(SecretKeyKind kind)
@@ -390,7 +390,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
 
         var kind = SelectedKeyKind();
         KeySecretBox.IsMultiline =
-            kind is SecretKeyKind.SshPrivateKey or SecretKeyKind.PemCertificate;
+            kind is SecretKeyKind.SshPrivateKey or SecretKeyKind.Certificate;
     }
 
     private void OnPrimaryButtonClick(
@@ -537,8 +537,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
 
         try
         {
-            await using var input = File.OpenRead(file.Path);
-            LoginTotpBox.Value = TotpProvisioningParser.ParseSecret(QrCodeProvisioningReader.DecodeUri(input));
+            LoginTotpBox.Value = await Services.TotpQrImportService.ReadSecretAsync(await StorageFile.GetFileFromPathAsync(file.Path));
             TotpQrImportFlyout.Hide();
             UpdateLoginTotpPreview();
         }

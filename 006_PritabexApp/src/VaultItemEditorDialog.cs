@@ -298,7 +298,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog, IComponentCon
                 TotpSecret = ParseOptionalTotpSecret(LoginTotpBox.Value),
                 Notes = NullIfWhiteSpace(LoginNotesBox.Text)
             },
-            VaultItemType.Software => new SoftwareLicenseItem
+            VaultItemType.SoftwareLicense => new SoftwareLicenseItem
             {
                 Id = id,
                 Revision = revision,
@@ -420,7 +420,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog, IComponentCon
                 Environment = NullIfWhiteSpace(ServerEnvironmentBox.Text),
                 Notes = NullIfWhiteSpace(ServerNotesBox.Text)
             },
-            VaultItemType.Ssh or VaultItemType.Pgp => new SecretKeyItem
+            VaultItemType.SshKey or VaultItemType.ApiCredential => new SecretKeyItem
             {
                 Id = id,
                 Revision = revision,

@@ -8,7 +8,9 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Pritabex.App.Controls;
+using Pritabex.App.Services;
 using Pritabex.Application;
+using Pritabex.Application.IO;
 using Pritabex.Domain;
 using Pritabex.Security;
 using QRCoder;
@@ -19,26 +21,16 @@ namespace Pritabex.App;
 
 public sealed partial class VaultItemEditorDialog
 {
-    private readonly List<AttachmentEditor> _attachmentEditors;
-    private readonly List<CustomFieldEditor> _customFieldEditors;
     private CustomFieldEditor? _draggedCustomField;
-    /// <summary>
-    /// Static, so one client and its connection pool serve every editor dialog rather than one
-    /// client being created per dialog opened.
-    /// </summary>
-    private static readonly HttpClient IconHttpClient = CreateIconHttpClient();
-    private string _selectedIconKey = VaultItemIconException.InferCategoryIconKey("");
+    private string _selectedIconKey;
     private string? _selectedIconImageMediaType;
     private byte[]? _selectedIconImageData;
     private bool _iconManuallySelected;
     private bool _syncingIconSelection;
-    private readonly TotpService _totpService;
-    private readonly DispatcherTimer _totpTimer;
-    private string?_currentLoginTotpCode;
 
     private async void AddAttachmentButton_OnClick(object sender, RoutedEventArgs e)
     {
-        var absolutePath = await ShellInterop.OpenFileAsync("*", XamlWindow!);
+        var absolutePath = await ShellInterop.OpenFileAsync("*", App.Window!);
         // A null, empty or whitespace path returns before the attachment list is touched, so no
         // row is added.
         if (string.IsNullOrWhiteSpace(absolutePath))
@@ -46,11 +38,16 @@ public sealed partial class VaultItemEditorDialog
             return;
         }
 
-        AddAttachmentRow(VaultFileAttachment.FromPath(absolutePath));
+        AddAttachmentEditor(new VaultAttachment
+        {
+            FileName = Path.GetFileName(absolutePath),
+            MediaType = "application/octet-stream",
+            Content = await BoundedFileReader.ReadAllBytesAsync(absolutePath, VaultAttachmentLimits.MaximumFileBytes)
+        });
     }
     
     private VaultItemType _selectedType;
-    private readonly VaultItem _existingItem;
+    private readonly VaultItem? _existingItem;
     private readonly IReadOnlyList<VaultCategory> _buckets;
     private readonly IReadOnlyList<VaultCategory> _categories;
 }

@@ -52,31 +52,31 @@ public static class VaultItemTemplateCatalog
         Login("login-facebook", "Facebook", "https://www.facebook.com/", "\uE774", Indigo),
         Login("login-linkedin", "LinkedIn", "https://www.linkedin.com/", "\uE774", Blue),
 
-        Standard("payment-card", CardsGroup, "Kreditna kartica", VaultItemType.Card, "\uE8C7", Violet),
+        Standard("payment-card", CardsGroup, "Kreditna kartica", VaultItemType.PaymentCard, "\uE8C7", Violet),
         Standard("bank-account", CardsGroup, "Bankovni račun", VaultItemType.BankAccount, "\uE825", Green),
         Custom("crypto-wallet", CardsGroup, "Novčanik za kriptovalute", "\uE7FC", Amber,
-            Field("Naziv valute"), Field("Adresa novčanika"), Field("Recovery fraza", CustomFieldType.Secret),
-            Field("PIN", CustomFieldType.Secret), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Naziv valute"), Field("Adresa novčanika"), Field("Recovery fraza", CustomFieldType.Password),
+            Field("PIN", CustomFieldType.Password), Field("Napomena", CustomFieldType.MultilineText)),
 
         Standard("identity", IdentityGroup, "Identitet", VaultItemType.Identity, "\uE77B", Blue),
         Custom("passport", IdentityGroup, "Pasoš", "\uE8FD", Cyan,
             Field("Ime i prezime"), Field("Broj pasoša"), Field("Državljanstvo"),
             Field("Datum rođenja", CustomFieldType.Date), Field("Datum izdavanja", CustomFieldType.Date),
-            Field("Datum isteka", CustomFieldType.Date), Field("Organ izdavanja"), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Datum isteka", CustomFieldType.Date), Field("Organ izdavanja"), Field("Napomena", CustomFieldType.MultilineText)),
         Custom("address", IdentityGroup, "Adresa", "\uE707", Teal,
             Field("Ime i prezime"), Field("Adresa"), Field("Grad"), Field("Poštanski broj"), Field("Država")),
         Custom("membership-card", IdentityGroup, "Članska kartica", "\uE8D7", Purple,
-            Field("Organizacija"), Field("Broj člana"), Field("Datum isteka", CustomFieldType.Date), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Organizacija"), Field("Broj člana"), Field("Datum isteka", CustomFieldType.Date), Field("Napomena", CustomFieldType.MultilineText)),
 
         Custom("investment", FinanceGroup, "Investicijski račun", "\uE9D2", Green,
             Field("Institucija"), Field("Broj računa"), Field("Korisničko ime", CustomFieldType.Username),
-            Field("Lozinka", CustomFieldType.Secret), Field("Web adresa", CustomFieldType.Url), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Lozinka", CustomFieldType.Password), Field("Web adresa", CustomFieldType.Url), Field("Napomena", CustomFieldType.MultilineText)),
         Custom("insurance", FinanceGroup, "Osiguranje", "\uEA18", Magenta,
             Field("Osiguravajuća kuća"), Field("Broj police"), Field("Datum početka", CustomFieldType.Date),
-            Field("Datum isteka", CustomFieldType.Date), Field("Kontakt"), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Datum isteka", CustomFieldType.Date), Field("Kontakt"), Field("Napomena", CustomFieldType.MultilineText)),
         Custom("loan", FinanceGroup, "Zajam ili hipoteka", "\uE8C7", Green,
             Field("Finansijska institucija"), Field("Broj ugovora"), Field("Mjesečna rata", CustomFieldType.Number),
-            Field("Datum dospijeća", CustomFieldType.Date), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Datum dospijeća", CustomFieldType.Date), Field("Napomena", CustomFieldType.MultilineText)),
 
         Standard("software-license", PermitsGroup, "Softverska licenca", VaultItemType.SoftwareLicense, "\uE8EF", Magenta),
         Standard("ssh-key", OtherGroup, "SSH ključ", VaultItemType.SshKey, "\uE192", Teal),
@@ -84,47 +84,47 @@ public static class VaultItemTemplateCatalog
         Custom("drivers-license", PermitsGroup, "Vozačka dozvola", "\uE8D7", Magenta,
             Field("Ime i prezime"), Field("Broj dozvole"), Field("Kategorije"),
             Field("Datum rođenja", CustomFieldType.Date), Field("Datum izdavanja", CustomFieldType.Date),
-            Field("Datum isteka", CustomFieldType.Date), Field("Organ izdavanja"), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Datum isteka", CustomFieldType.Date), Field("Organ izdavanja"), Field("Napomena", CustomFieldType.MultilineText)),
         Custom("external-permit", PermitsGroup, "Vanjska dozvola", "\uE8D7", Green,
             Field("Naziv dozvole"), Field("Broj dozvole"), Field("Izdavatelj"),
             Field("Datum izdavanja", CustomFieldType.Date), Field("Datum isteka", CustomFieldType.Date)),
         Custom("vehicle-registration", PermitsGroup, "Registracija vozila", "\uE804", Orange,
             Field("Vozilo"), Field("Registracijska oznaka"), Field("Broj šasije"), Field("Broj dokumenta"),
-            Field("Datum isteka", CustomFieldType.Date), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Datum isteka", CustomFieldType.Date), Field("Napomena", CustomFieldType.MultilineText)),
 
         Custom("flight", TravelGroup, "Detalji leta", "\uE709", Orange,
-            Field("Aviokompanija"), Field("Broj leta"), Field("Rezervacijski kod", CustomFieldType.Secret),
+            Field("Aviokompanija"), Field("Broj leta"), Field("Rezervacijski kod", CustomFieldType.Password),
             Field("Polazak"), Field("Odredište"), Field("Datum polaska", CustomFieldType.Date), Field("Sjedište")),
         Custom("travel-visa", TravelGroup, "Putnička viza", "\uE8FD", Cyan,
             Field("Država"), Field("Broj vize"), Field("Vrsta vize"),
-            Field("Datum izdavanja", CustomFieldType.Date), Field("Datum isteka", CustomFieldType.Date), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Datum izdavanja", CustomFieldType.Date), Field("Datum isteka", CustomFieldType.Date), Field("Napomena", CustomFieldType.MultilineText)),
         Custom("hotel", TravelGroup, "Rezervacija hotela", "\uE80F", Purple,
-            Field("Hotel"), Field("Broj rezervacije", CustomFieldType.Secret), Field("Adresa"),
+            Field("Hotel"), Field("Broj rezervacije", CustomFieldType.Password), Field("Adresa"),
             Field("Datum prijave", CustomFieldType.Date), Field("Datum odjave", CustomFieldType.Date), Field("Web adresa", CustomFieldType.Url)),
         Custom("frequent-traveler", TravelGroup, "Česti putnik", "\uE709", Blue,
             Field("Program"), Field("Broj člana"), Field("Korisničko ime", CustomFieldType.Username),
-            Field("Lozinka", CustomFieldType.Secret), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Lozinka", CustomFieldType.Password), Field("Napomena", CustomFieldType.MultilineText)),
 
         Server("server", "Server", null, null, Teal),
         Server("ftp-account", "FTP račun", "FTP", 21, Blue),
         Custom("database", ComputerGroup, "Baza podataka", "\uE8F1", Orange,
             Field("Host"), Field("Port", CustomFieldType.Number), Field("Naziv baze"),
-            Field("Korisničko ime", CustomFieldType.Username), Field("Lozinka", CustomFieldType.Secret), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Korisničko ime", CustomFieldType.Username), Field("Lozinka", CustomFieldType.Password), Field("Napomena", CustomFieldType.MultilineText)),
         Custom("wifi-router", ComputerGroup, "Bežični ruter", "\uE701", Green,
             Field("Naziv mreže"), Field("Adresa rutera", CustomFieldType.Url, "http://192.168.1.1"),
-            Field("Korisničko ime", CustomFieldType.Username), Field("Administratorska lozinka", CustomFieldType.Secret),
-            Field("Wi-Fi lozinka", CustomFieldType.Secret), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Korisničko ime", CustomFieldType.Username), Field("Administratorska lozinka", CustomFieldType.Password),
+            Field("Wi-Fi lozinka", CustomFieldType.Password), Field("Napomena", CustomFieldType.MultilineText)),
         Login("email-account", "E-mail račun", null, "\uE715", Blue, group: ComputerGroup),
         Custom("hosting", ComputerGroup, "Hosting račun", "\uE753", Blue,
             Field("Web adresa", CustomFieldType.Url), Field("Korisničko ime", CustomFieldType.Username),
-            Field("Lozinka", CustomFieldType.Secret), Field("Server ili IP"), Field("Broj klijenta"),
-            Field("Napomena", CustomFieldType.Multiline)),
+            Field("Lozinka", CustomFieldType.Password), Field("Server ili IP"), Field("Broj klijenta"),
+            Field("Napomena", CustomFieldType.MultilineText)),
 
         Standard("secure-note", OtherGroup, "Sigurna bilješka", VaultItemType.SecureNote, "\uE70B", Amber),
         Custom("emergency", OtherGroup, "Kontakt za hitne slučajeve", "\uE717", Orange,
-            Field("Ime i prezime"), Field("Odnos"), Field("Telefon"), Field("E-mail", CustomFieldType.Email), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Ime i prezime"), Field("Odnos"), Field("Telefon"), Field("E-mail", CustomFieldType.Email), Field("Napomena", CustomFieldType.MultilineText)),
         Custom("property", OtherGroup, "Informacije o nekretnini", "\uE80F", Purple,
-            Field("Adresa"), Field("Vlasnik"), Field("Broj dokumenta"), Field("Kontakt"), Field("Napomena", CustomFieldType.Multiline)),
+            Field("Adresa"), Field("Vlasnik"), Field("Broj dokumenta"), Field("Kontakt"), Field("Napomena", CustomFieldType.MultilineText)),
         Custom("custom", OtherGroup, "Prilagođena stavka", "\uE8FD", Slate)
     };
 
@@ -135,7 +135,7 @@ public static class VaultItemTemplateCatalog
     public static string PreferredGroup(VaultItemType type) => type switch
     {
         VaultItemType.Login => LoginGroup,
-        VaultItemType.Card => CardsGroup,
+        VaultItemType.PaymentCard => CardsGroup,
         VaultItemType.BankAccount => FinanceGroup,
         VaultItemType.Identity => IdentityGroup,
         VaultItemType.SoftwareLicense => PermitsGroup,
@@ -181,8 +181,8 @@ public static class VaultItemTemplateCatalog
             "\uE950",
             color,
             name,
-            Protocol: protocol,
-            Port: port);
+            ServerProtocol: protocol,
+            ServerPort: port);
 
     /// <summary>
     /// For built-in item types that carry no preset fields, website, protocol or port.
@@ -213,7 +213,7 @@ public static class VaultItemTemplateCatalog
             glyph,
             color,
             name,
-            Fields: fields);
+            FieldTemplates: fields);
 
     /// <summary>
     /// Fields default to Text with an empty value. The router address is the only field here with a

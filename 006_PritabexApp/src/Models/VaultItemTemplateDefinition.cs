@@ -33,10 +33,10 @@ public sealed record VaultItemTemplateDefinition(
             VaultItemType.Login => DefaultVaultBuckets.PasswordsId,
             VaultItemType.Passkey => DefaultVaultBuckets.PasskeysId,
             VaultItemType.SoftwareLicense => DefaultVaultBuckets.LicensesId,
-            VaultItemType.SshKey or VaultItemType.ApiKey => DefaultVaultBuckets.KeysId,
+            VaultItemType.SshKey or VaultItemType.ApiCredential => DefaultVaultBuckets.KeysId,
             VaultItemType.SecureNote => DefaultVaultBuckets.NotesId,
             VaultItemType.Identity => DefaultVaultBuckets.IdentitiesId,
-            VaultItemType.BankAccount or VaultItemType.CreditCard => DefaultVaultBuckets.PaymentsId,
+            VaultItemType.BankAccount or VaultItemType.PaymentCard => DefaultVaultBuckets.PaymentsId,
             VaultItemType.Server => DefaultVaultBuckets.ServersId,
             VaultItemType.Custom => GroupId switch
             {

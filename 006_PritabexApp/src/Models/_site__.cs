@@ -36,14 +36,12 @@ public static class VaultItemIconCatalog
     public static string DefaultKey(VaultItemType type) => type switch
     {
         VaultItemType.Login => "key",
-        VaultItemType.Card => "card",
+        VaultItemType.PaymentCard => "card",
         VaultItemType.SecureNote => "note",
         VaultItemType.Identity => "person",
-        VaultItemType.Ssn => "card",
-        VaultItemType.License => "card",
+        VaultItemType.SoftwareLicense => "card",
         VaultItemType.Server => "server",
-        VaultItemType.SshKey or VaultItemType.GpgKey or VaultItemType.SigningKey => "key",
-        VaultItemType.Folder => "folder",
+        VaultItemType.SshKey or VaultItemType.ApiCredential => "key",
         _ => "lock"
     };
 

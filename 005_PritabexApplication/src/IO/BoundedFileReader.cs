@@ -1,0 +1,27 @@
+namespace Pritabex.Application.IO;
+
+public static class BoundedFileReader
+{
+    /// <summary>
+    /// Reads a whole file but never more than maximumBytes: the read stops at one byte past the
+    /// limit and throws, so a file that grew after its size was checked cannot fill memory.
+    /// </summary>
+    public static async Task<byte[]> ReadAllBytesAsync(string path, long maximumBytes, CancellationToken cancellationToken = default)
+    {
+        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 16 * 1024, useAsync: true);
+        using var target = new MemoryStream();
+        var buffer = new byte[16 * 1024];
+        int read;
+        while ((read = await stream.ReadAsync(buffer, cancellationToken)) > 0)
+        {
+            if (target.Length + read > maximumBytes)
+            {
+                throw new InvalidDataException($"Datoteka je veća od {maximumBytes} bajtova.");
+            }
+
+            target.Write(buffer, 0, read);
+        }
+
+        return target.ToArray();
+    }
+}
