@@ -13,6 +13,8 @@ using WinRT.Interop;
 
 namespace Pritabex.App;
 
+using Application = Microsoft.UI.Xaml.Application;
+
 public partial class App : Application, IXamlMetadataProvider
 {
     private const string ApplicationMutexName = "PRITABEX-4DB75B82-33C7-43E7-BEE9-A602535D7D58";

@@ -19,6 +19,8 @@ using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace Pritabex.App;
 
+using Application = Microsoft.UI.Xaml.Application;
+
 public sealed partial class VaultItemEditorDialog
 {
     private void AddAttachmentEditor(VaultAttachment attachment)

@@ -1,10 +1,26 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using Pritabex.Application.Accounts;
 
 namespace Pritabex.Application.Licensing;
 
 public sealed partial class LicenseManager
 {
+    private LocalAccountSession? _session;
+
+    /// <summary>
+    /// Binds the unlocked session, so status reads after unlock need not pass it again.
+    /// </summary>
+    public Task InitializeAsync(LocalAccountSession session, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        _session = session;
+        return Task.CompletedTask;
+    }
+
+    public Task<LicenseStatus> GetStatusAsync(CancellationToken cancellationToken = default)
+        => GetStatusAsync(_session ?? throw new InvalidOperationException("Licenca nije inicijalizirana."), cancellationToken);
+
     /// <summary>
     /// Judges the stored state offline. Only a lease whose signature and claims still verify can
     /// license; the stored bounds may shorten the signed ones (suspension, confirmed expiry) but

@@ -15,6 +15,12 @@ public sealed record LicenseStatus(
     IReadOnlyList<string>? Capabilities = null)
 {
     /// <summary>
+    /// Every tier grants companion sync; the tier only sets how many devices DeviceSyncService
+    /// lets pair (Free one, unlimited items five).
+    /// </summary>
+    public bool CanUseSyncCompanion => true;
+
+    /// <summary>
     /// Free has no unlimited items, no dates, device or fingerprint, and no commercial expiration
     /// claim.
     /// </summary>

@@ -112,8 +112,8 @@ public sealed class AppServices
             licenseHttpClient,
             new Uri("https://license.vendor.example/"),
             LicenseSigningPublicKey,
-            clientPlatform: "windows",
-            deviceNameProvider: () => Environment.MachineName,
+            platform: "windows",
+            deviceName: () => Environment.MachineName,
             deviceProtector: new WindowsLicenseDeviceProtector());
         VaultItemService = new VaultItemService(
             store,
@@ -243,7 +243,7 @@ public sealed class AppServices
     public async Task SetSessionAsync(LocalAccountSession session, CancellationToken cancellationToken = default)
     {
         Session = session;
-        Preferences = await AccountService.GetPreferencesAsync(session, cancellationToken);
+        Preferences = await AccountService.LoadPreferencesAsync(session, cancellationToken);
         // The license must be initialized with the session before its status is read.
         await LicenseManager.InitializeAsync(session, cancellationToken).ConfigureAwait(false);
         var licenseStatusForSync = await LicenseManager.GetStatusAsync(cancellationToken).ConfigureAwait(false);
@@ -251,7 +251,7 @@ public sealed class AppServices
         // server knows when the license ends.
         if (licenseStatusForSync.CanUseSyncCompanion)
         {
-            var pairedDevices = await DeviceSyncService.ListPairedDevicesAsync(session, cancellationToken);
+            var pairedDevices = await DeviceSyncService.GetDevicesAsync(session, cancellationToken);
             LanSyncServer.Start(session, pairedDevices, licenseStatusForSync.ExpiresAt);
         }
     }

@@ -54,15 +54,15 @@ public sealed class CrashReportCoordinator
                 return;
             }
 
-            // With Never, the report is discarded without asking.
-            if (preference == CrashReportPreference.Never)
+            // With NeverSend, the report is discarded without asking.
+            if (preference == CrashReportPreference.NeverSend)
             {
                 _store.Delete(report.Id);
                 return;
             }
 
             // Automatic sending shows no dialog on success or on failure.
-            if (preference == CrashReportPreference.SendAutomatically)
+            if (preference == CrashReportPreference.AlwaysSendAnonymous)
             {
                 await TrySubmitAsync(report, xamlRoot, showResult: false, cancellationToken);
                 return;

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Graphics.Imaging;
 using ZXing;
 using ZXing.Common;
+using FormatException = System.FormatException;
 
 namespace Pritabex.App.Services;
 

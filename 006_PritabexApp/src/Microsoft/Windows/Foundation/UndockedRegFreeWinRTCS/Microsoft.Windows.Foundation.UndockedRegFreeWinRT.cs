@@ -8,7 +8,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         /// ExactSpelling means only this exact export name is looked up, with no A or W suffix
         /// tried.
         /// </summary>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Interoperability", "CA1419:Provide a 'SafeHandle' instead of 'IntPtr'", Justification = "PackageActivationContext")]
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Interoperability", "CA1419:Provide a 'SafeHandle' instead of 'IntPtr'", Justification = "PackageActivationContext")]
         [DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
         internal static extern int WindowsAppRuntime_EnsureIsLoaded();
     }
