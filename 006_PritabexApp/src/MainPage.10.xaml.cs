@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml.Input;
 using System.Drawing.Imaging;
 using Pritabex.Domain;
 using Pritabex.Application.Accounts;
-using Pritabex.Application.Accounts.Dtos;
 using Pritabex.App.Localization;
 using Pritabex.App.Services;
 using Windows.Graphics;
@@ -117,10 +116,9 @@ public sealed partial class MainPage : Page
 
         if (dialog.DeleteRequested && existingBucket is not null)
         {
-            // A bucket can be deleted only when it holds no items and no category names it as its
-            // Section, with names compared case-insensitively under the current culture.
+            // A bucket can be deleted only when it holds no items and no category belongs to it.
             if (ViewModel.GetBucketItemCount(existingBucket.Id) > 0 ||
-                ViewModel.Categories.Any(category => string.Equals(category.Section, existingBucket.Name, StringComparison.CurrentCultureIgnoreCase)))
+                ViewModel.Categories.Any(category => category.BucketId == existingBucket.Id))
             {
                 ShowStatus(
                     "Buket nije obrisan",
@@ -183,7 +181,7 @@ public sealed partial class MainPage : Page
         if (session is null || session.IsDisposed)
             return;
 
-        var dialog = new CategoryEditorDialog(existingCategory)
+        var dialog = new CategoryEditorDialog(ViewModel.Buckets, ViewModel.Categories, existingCategory)
         {
             XamlRoot = XamlRoot
         };

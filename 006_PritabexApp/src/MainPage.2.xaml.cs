@@ -4,7 +4,6 @@ using System.Linq;
 using Pritabex.App.Localization;
 using Pritabex.App.Services;
 using Pritabex.App.ViewModels;
-using Pritabex.Application.Installations;
 using Pritabex.Application.Licensing;
 using Pritabex.Domain;
 using Pritabex.Security;
@@ -466,10 +465,10 @@ public sealed partial class MainPage
             LicenseExpirationNoticeKind.Expired => LanguageManager.Format(
                 "Licenca je istekla {0:d}. Produžite je da biste ponovo omogućili sve Pro funkcije.",
                 expiresAt),
-            LicenseExpirationNoticeKind.Today => LanguageManager.Format(
+            LicenseExpirationNoticeKind.ExpiresToday => LanguageManager.Format(
                 "Vaša licenca ističe danas ({0:d}). Produžite je bez prekida Pro funkcija.",
                 expiresAt),
-            LicenseExpirationNoticeKind.ExpiringSoon when notice.DaysRemaining == 1 => LanguageManager.Format(
+            LicenseExpirationNoticeKind.Expiring when notice.DaysRemaining == 1 => LanguageManager.Format(
                 "Vaša licenca ističe za 1 dan ({0:d}).",
                 expiresAt),
             _ => LanguageManager.Format(

@@ -205,157 +205,6 @@ public sealed partial class MainPage : Page
         AppHubQrImage.Source = appHubQrTask.Result;
     }
 
-    /// <summary>
-    /// Pairing creates a pairing, shows its QR code, waits for the phone, asks the user to confirm
-    /// the six-digit code, and then reloads the device list. The button stays disabled for the
-    /// whole flow.
-    /// </summary>
-    private async void PairDeviceButton_OnClick(object sender, RoutedEventArgs e)
-    {
-        var session = AppServices.Current.Session;
-        if (session is null || session.IsDisposed)
-        {
-            return;
-        }
-
-        PairDeviceButton.IsEnabled = false;
-        ViewModel.ClearStatus();
-        try
-        {
-            var pairing = await AppServices.Current.DeviceSyncService
-                .CreatePairingAsync(CancellationToken.None);
-            // The QR code holds the Base64 of the payload's UTF-8 bytes. For example, the payload
-            // "ab" has the bytes 0x61 0x62 and is encoded as "YWI=".
-            var qrPlayload = Convert.ToBase64String(
-                System.Text.Encoding.UTF8.GetBytes(pairing.QrPayload));
-            var qrBitmap = await CreateQrBitmapAsync(qrPlayload);
-            ViewModel.PairingQrBitmap = qrBitmap;
-            PairingScreen.Visibility = Visibility.Visible;
-            PairingScreen.Opacity = 1;
-            // The spin-out animation is not awaited, so listening for the device starts while it
-            // plays.
-            _ = PairingSpinOutStoryboard.BeginAsync();
-
-            // The callback captures this flag, so the confirmation dialog is shown at most once
-            // per pairing even if the callback runs again.
-            var confirmed = false;
-            try
-            {
-                await AppServices.Current.DeviceSyncService
-                    .ListenForPairedDeviceAsync(
-                        pairing,
-                        async completed =>
-                        {
-                            // A response that cannot be unprotected with the pairing payload makes
-                            // the callback return without prompting, and no verification code is
-                            // shown for it.
-                            if (!PairingResponseSecretProtector.TryUnprotect(
-                                    completed.ResponseProtector,
-                                    [.. Convert.FromBase64String(pairing.QrPayload)],
-                                    out var response))
-                            {
-                                return;
-                            }
-
-                            if (!confirmed)
-                            {
-                                var confirmationDialog = new ContentDialog
-                                {
-                                    XamlRoot = XamlRoot,
-                                    Title = LocalizedLanguageManager.Text(
-                                        "Potvrdite Android uparivanje"),
-                                    Content = LocalizedLanguageManager.Text(
-                                        "Provjerite da se ovaj šesteroznamenkasti kôd podudara s prikazom na Android uređaju."),
-                                    PrimaryButtonText =
-                                        LocalizedLanguageManager.Text("Potvrdi"),
-                                    CloseButtonText =
-                                        LocalizedLanguageManager.Text("Odustani"),
-                                    DefaultButton = ContentDialogButton.Close,
-                                };
-                                var verificationPanel = BuildPairingVerificationPanel(
-                                    response.VerificationCode);
-                                confirmationDialog.Content = verificationPanel;
-                                // The show animation waits for the first layout pass of the
-                                // verification panel. The handler removes itself, so the animation
-                                // starts only once.
-                                verificationPanel.LayoutUpdated += OnPairingVerificationLayoutUpdated;
-                                confirmationDialog.Closed += OnPairingConfirmationDialogClosed;
-                                void OnPairingVerificationLayoutUpdated(object? _, object __)
-                                {
-                                    verificationPanel.LayoutUpdated -= OnPairingVerificationLayoutUpdated;
-                                    _ = PairingConfirmationShowStoryboard.BeginAsync();
-                                }
-                                // Closing the dialog detaches both handlers, so a dialog closed
-                                // before any layout pass leaves no handler on the panel.
-                                void OnPairingConfirmationDialogClosed(
-                                    ContentDialog _,
-                                    ContentDialogClosedEventArgs __)
-                                {
-                                    verificationPanel.LayoutUpdated -= OnPairingVerificationLayoutUpdated;
-                                    confirmationDialog.Closed -= OnPairingConfirmationDialogClosed;
-                                }
-                                if (await confirmationDialog.ShowAsync()
-                                    != ContentDialogResult.Primary)
-                                {
-                                    // Cancelling the dialog throws instead of returning. If the
-                                    // exception leaves ListenForPairedDeviceAsync, the outer catch
-                                    // reports its message, and the finally blocks still cancel the
-                                    // pairing and restore the UI.
-                                    throw new InvalidOperationException(
-                                        "Pairing verification was cancelled.");
-                                }
-                                confirmed = true;
-                            }
-                        });
-                // The screen is collapsed before the spin-in plays, so the outer finally sees it
-                // as collapsed and does not play the spin-in a second time after a successful
-                // pairing.
-                PairingScreen.Visibility = Visibility.Collapsed;
-                await PairingSpinInStoryboard.BeginAsync();
-                await LoadPairedDevicesAsync();
-                ViewModel.ReportStatus(
-                    "Android uređaj je uspješno uparen.",
-                    InfoBarSeverity.Success);
-            }
-            catch (TimeoutException)
-            {
-                ViewModel.ReportStatus(
-                    "Uparivanje je isteklo prije završetka potvrde.",
-                    InfoBarSeverity.Warning);
-            }
-            finally
-            {
-                // The pending pairing is cancelled on every path, including success, timeout and a
-                // cancelled verification.
-                AppServices.Current.DeviceSyncService.CancelPendingPairing(pairing);
-            }
-        }
-        catch (Exception exception) when (
-            exception is not OutOfMemoryException &&
-            exception is not StackOverflowException &&
-            exception is not AccessViolationException)
-        {
-            ViewModel.ReportStatus(
-                LocalizedLanguageManager.Format(
-                    "QR kôd za uparivanje uređaja nije moguće prikazati: {0}",
-                    exception.Message),
-                InfoBarSeverity.Error);
-        }
-        finally
-        {
-            // The screen is still visible only when an exception or timeout came before the
-            // success path collapsed it. In that case the spin-in plays first and then the screen
-            // is hidden.
-            if (PairingScreen.Visibility == Visibility.Visible)
-            {
-                await PairingSpinInStoryboard.BeginAsync();
-                PairingScreen.Visibility = Visibility.Collapsed;
-            }
-
-            PairDeviceButton.IsEnabled = true;
-        }
-    }
-
     private async void RevokeDeviceButton_OnClick(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: Guid deviceId } revokeButton)
@@ -529,9 +378,9 @@ public sealed partial class MainPage : Page
         }
 
         GeneratorMinimumModeButton.IsChecked =
-            _generatorCharacterCountMode == PasswordCharacterCountMode.AtLeast;
+            _generatorCharacterCountMode == PasswordCharacterCountMode.Minimum;
         GeneratorExactModeButton.IsChecked =
-            _generatorCharacterCountMode == PasswordCharacterCountMode.Exactly;
+            _generatorCharacterCountMode == PasswordCharacterCountMode.Exact;
         GeneratePasswordFromSelectedOptions();
     }
 

@@ -70,7 +70,7 @@ namespace Pritabex.App
                     ShowStatus("Stavka je trajno obrisana", "Šifrirani zapis je uklonjen iz lokalne baze.", InfoBarSeverity.Success);
                 }
                 // Reloaded only on success, so the list reflects the restored or removed item.
-                await LoadVaultAsync(announceReady: false).ConfigureAwait(true);
+                await LoadVaultAsync(showBusy: false).ConfigureAwait(true);
             }
             catch (Exception exception)
             {

@@ -220,6 +220,7 @@ public sealed class AppServices
     public PasskeyCredentialService PasskeyCredentialService { get; }
     public PasskeyProviderPipeServer PasskeyProviderServer { get; }
     public PwnedPasswordService CompromisedPasswordService { get; }
+    public PwnedPasswordService BreachedPasswordRangeClient => CompromisedPasswordService;
     public SiteIconService SiteIconService { get; }
     public ApplicationUpdateService UpdateService { get; }
     public UpdatePromptPreferenceStore UpdatePromptPreferenceStore { get; }

@@ -92,7 +92,7 @@ public partial class MainPageViewModel
                 matching,
                 SelectedTypeFilter?.ItemType,
                 SelectedSecurityFilter?.Filter ?? VaultSecurityFilter.All,
-                SelectedSort?.SortMode ?? VaultItemSortMode.Updated,
+                SelectedSort?.SortMode ?? VaultItemSortMode.UpdatedNewest,
                 weakIds,
                 reusedIds,
                 compromisedIds,

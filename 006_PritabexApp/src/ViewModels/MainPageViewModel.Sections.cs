@@ -139,7 +139,10 @@ public partial class MainPageViewModel
                 finding.ItemTitle,
                 Localization.SecurityFindingLocalization.FieldLabel(finding.FieldLabel),
                 BuildWeaknessLabel(finding.Weaknesses),
-                LanguageManager.Text("Generišite dugu jedinstvenu lozinku i zamijenite postojeću vrijednost.")));
+                LanguageManager.Text("Generišite dugu jedinstvenu lozinku i zamijenite postojeću vrijednost."))
+            {
+                Severity = LanguageManager.Text("Srednja")
+            });
         }
 
         ReusedPasswordFindings.Clear();
@@ -150,7 +153,10 @@ public partial class MainPageViewModel
                 finding.ItemTitle,
                 Pritabex.App.Localization.SecurityFindingLocalization.FieldLabel(finding.FieldLabel),
                 LanguageManager.Format("Ista lozinka se koristi u {0} polja", finding.ReuseCount),
-                LanguageManager.Text("Zamijenite je jedinstvenom lozinkom koja se ne koristi u drugim stavkama.")));
+                LanguageManager.Text("Zamijenite je jedinstvenom lozinkom koja se ne koristi u drugim stavkama."))
+            {
+                Severity = LanguageManager.Text("Visoka")
+            });
         }
 
         WeakFindingsVisibility = WeakPasswordFindings.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -233,7 +239,7 @@ public partial class MainPageViewModel
             BankAccountItem account => $"{account.AccountHolder} {account.BankName} {account.Iban} {account.SwiftBic}",
             PasskeyItem passkey => $"{passkey.RelyingPartyId} {passkey.RelyingPartyName} {passkey.UserName} {passkey.UserDisplayName}",
             CustomVaultItem custom => string.Join(' ', custom.Fields
-                .Where(field => field.FieldType != CustomFieldType.Hidden)
+                .Where(field => field.FieldType != CustomFieldType.Password)
                 .Select(field => field.Label + " " + field.Value)),
             _ => string.Empty
         };

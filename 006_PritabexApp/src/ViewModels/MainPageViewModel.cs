@@ -7,6 +7,7 @@ using Pritabex.Application.Vaults;
 using Pritabex.Domain;
 using Pritabex.Security;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using System.Linq;
 
@@ -149,11 +150,11 @@ public partial class MainPageViewModel : ObservableObject
         ]);
         SortChoices = new ReadOnlyCollection<VaultSortChoice>(
         [
-            new VaultSortChoice(VaultItemSortMode.Updated, LanguageManager.Text("Posljednje izmijenjeno")),
-            new VaultSortChoice(VaultItemSortMode.Title, LanguageManager.Text("Naziv A–Z")),
-            new VaultSortChoice(VaultItemSortMode.Type, LanguageManager.Text("Vrsta stavke")),
+            new VaultSortChoice(VaultItemSortMode.UpdatedNewest, LanguageManager.Text("Posljednje izmijenjeno")),
+            new VaultSortChoice(VaultItemSortMode.TitleAscending, LanguageManager.Text("Naziv A–Z")),
+            new VaultSortChoice(VaultItemSortMode.TypeAscending, LanguageManager.Text("Vrsta stavke")),
             new VaultSortChoice(VaultItemSortMode.FavoritesFirst, LanguageManager.Text("Omiljene prvo")),
-            new VaultSortChoice(VaultItemSortMode.MostUsedLogin, LanguageManager.Text("Najčešće korišteno"))
+            new VaultSortChoice(VaultItemSortMode.MostUsed, LanguageManager.Text("Najčešće korišteno"))
         ]);
         // The null entry means no type filter. ApplyFilter passes the null through as "all types".
         var typeChoices = new List<VaultTypeFilterChoice> { new(null, LanguageManager.Text("Sve vrste")) };
@@ -167,7 +168,7 @@ public partial class MainPageViewModel : ObservableObject
             new VaultSecurityFilterChoice(VaultSecurityFilter.Weak, LanguageManager.Text("Slabe lozinke")),
             new VaultSecurityFilterChoice(VaultSecurityFilter.Reused, LanguageManager.Text("Ponovljene lozinke")),
             new VaultSecurityFilterChoice(VaultSecurityFilter.Compromised, LanguageManager.Text("Kompromitovane nakon HIBP provjere")),
-            new VaultSecurityFilterChoice(VaultSecurityFilter.NoLocalFindings, LanguageManager.Text("Bez lokalnih nalaza"))
+            new VaultSecurityFilterChoice(VaultSecurityFilter.LocallyHealthy, LanguageManager.Text("Bez lokalnih nalaza"))
         ]);
         // Each assignment raises its change handler, which runs ApplyFilter while all lists are
         // still empty.
@@ -263,7 +264,10 @@ public partial class MainPageViewModel : ObservableObject
                 finding.Occurrences,
                 finding.Occurrences == 1
                     ? LanguageManager.Text("Pronađena jednom u poznatim kompromitovanim podacima")
-                    : LanguageManager.Format("Pronađena {0:N0} puta u poznatim kompromitovanim podacima", finding.Occurrences)));
+                    : LanguageManager.Format("Pronađena {0:N0} puta u poznatim kompromitovanim podacima", finding.Occurrences))
+            {
+                Severity = LanguageManager.Text("Kritična")
+            });
         }
 
         CompromisedPasswordCount = result.Findings.Count;
@@ -278,6 +282,62 @@ public partial class MainPageViewModel : ObservableObject
         // The Compromised security filter reads CompromisedPasswordFindings, so the item list must
         // be re-filtered.
         ApplyFilter();
+    }
+
+    /// <summary>
+    /// The page's one status path: the page shows these on its status banner.
+    /// </summary>
+    public event Action<string, InfoBarSeverity>? StatusReported;
+
+    public event Action? StatusCleared;
+
+    public void ReportStatus(string message, InfoBarSeverity severity) => StatusReported?.Invoke(message, severity);
+
+    public void ClearStatus() => StatusCleared?.Invoke();
+
+    public void RemovePairedDevice(Guid deviceId)
+    {
+        SetPairedDevices(PairedDevices.Where(row => row.Id != deviceId).Select(row => row.Device).ToList());
+    }
+
+    public async Task FindCompromisedPasswordsAsync(
+        Pritabex.Application.Accounts.LocalAccountSession session,
+        PwnedPasswordService client,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        SetCompromisedPasswordScanResult(await client.ScanAsync(ActiveItems, cancellationToken));
+    }
+
+    /// <summary>
+    /// A resolved finding has nothing left to fix, so its dialog offers no action.
+    /// </summary>
+    public void UpdateSecurityFindingDetailChoices(
+        SecurityFindingPreview finding,
+        ref string? primaryButton,
+        ref string secondaryButton)
+    {
+        if (finding.Lifecycle == SecurityFindingLifecycle.Resolved)
+        {
+            primaryButton = null;
+        }
+    }
+
+    /// <summary>
+    /// Nothing stores a finding's lifecycle: it lasts until the next scan or vault change.
+    /// </summary>
+    public Task SetCompromisedPasswordLifecycleAsync(
+        CompromisedPasswordPreview finding,
+        SecurityFindingLifecycle lifecycle,
+        Guid itemId)
+    {
+        var index = CompromisedPasswordFindings.IndexOf(finding);
+        if (index >= 0 && finding.ItemId == itemId)
+        {
+            CompromisedPasswordFindings[index] = finding with { Lifecycle = lifecycle };
+        }
+
+        return Task.CompletedTask;
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using Pritabex.Application.Vaults;
 using Pritabex.Application.Sync;
 using Pritabex.App.Localization;
 using Pritabex.Domain;
+using Pritabex.Security;
 
 namespace Pritabex.App.ViewModels;
 
@@ -16,14 +17,29 @@ public sealed record CompromisedPasswordPreview(
     string ItemTitle,
     string FieldLabel,
     long Occurrences,
-    string OccurrencesLabel);
+    string OccurrencesLabel)
+{
+    public string Severity { get; init; } = string.Empty;
+
+    public SecurityFindingLifecycle Lifecycle { get; init; }
+
+    /// <summary>
+    /// Names the credential (item and field), not its password.
+    /// </summary>
+    public string CredentialHash => $"{ItemId:N}/{FieldLabel}";
+}
 
 public sealed record SecurityFindingPreview(
     Guid ItemId,
     string ItemTitle,
     string FieldLabel,
     string IssueLabel,
-    string Recommendation);
+    string Recommendation)
+{
+    public string Severity { get; init; } = string.Empty;
+
+    public SecurityFindingLifecycle Lifecycle { get; init; }
+}
 
 public sealed record PairedDevicePreview(
     PairedDevice Device,
@@ -31,6 +47,8 @@ public sealed record PairedDevicePreview(
     string Platform,
     string LastSeenLabel)
 {
+    public Guid Id => Device.Id;
+
     /// <summary>
     /// A device with no recorded connection falls back to its pairing time, so the label is never
     /// empty. Both times are converted to local time and shown in the short "g" date-time pattern.

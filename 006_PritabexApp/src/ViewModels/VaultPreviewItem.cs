@@ -113,7 +113,7 @@ public sealed record VaultPreviewItem(
         VaultItemType.BankAccount => Localization.LanguageManager.Text("Bankovni račun"),
         VaultItemType.Server => Localization.LanguageManager.Text("Server"),
         VaultItemType.SshKey => Localization.LanguageManager.Text("SSH ključ"),
-        VaultItemType.SecureApiKey => Localization.LanguageManager.Text("API / sigurni ključ"),
+        VaultItemType.ApiCredential => Localization.LanguageManager.Text("API / sigurni ključ"),
         VaultItemType.Custom => Localization.LanguageManager.Text("Prilagođena stavka"),
         _ => Localization.LanguageManager.Text("Stavka"),
     };
@@ -133,7 +133,7 @@ public sealed record VaultPreviewItem(
         VaultItemType.BankAccount => Palette(16, 185, 129),      // emerald – banking
         VaultItemType.Server => Palette(6, 182, 212),            // cyan – server / network
         VaultItemType.SshKey => Palette(245, 115, 22),           // orange – secure key material
-        VaultItemType.SecureApiKey => Palette(236, 72, 153),     // pink – API secret
+        VaultItemType.ApiCredential => Palette(236, 72, 153),     // pink – API secret
         VaultItemType.Custom => Palette(100, 116, 139),          // slate – extensible item type
         _ => Palette(120, 87, 217),                              // purple – generic catch-all
     };
@@ -160,7 +160,7 @@ public sealed record VaultPreviewItem(
     private static string GetCustomSubtitle(CustomVaultItem item)
     {
         // Secret fields are never used as a subtitle, even when they are the only filled field.
-        var firstValue = item.Fields.FirstOrDefault(candidate => candidate.FieldType != CustomFieldType.Secret && !string.IsNullOrWhiteSpace(candidate.Value));
+        var firstValue = item.Fields.FirstOrDefault(candidate => candidate.FieldType != CustomFieldType.Password && !string.IsNullOrWhiteSpace(candidate.Value));
         if (firstValue is null)
         {
             // Zero fields also take the plural format, giving "0 …".
@@ -170,7 +170,7 @@ public sealed record VaultPreviewItem(
         }
 
         // Boolean text that does not parse as true displays as the "no" text.
-        var display = firstValue.FieldType == CustomFieldType.Boolean
+        var display = firstValue.FieldType == CustomFieldType.Checkbox
             ? bool.TryParse(firstValue.Value, out var value) && value ? Localization.LanguageManager.Text("Da") : Localization.LanguageManager.Text("Ne")
             : Truncate(firstValue.Value);
         return firstValue.Label + ": " + display;
