@@ -143,6 +143,55 @@ public sealed partial class MainPage
 
     private void RenewLicenseButton_OnClick(object sender, RoutedEventArgs e) => OpenLicensePortal_Click(sender, e);
 
+    // The row buttons of the bucket, category and item templates carry their record in Tag.
+    private async void BucketEditButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: VaultCategory bucket })
+        {
+            await ShowBucketEditorAsync(bucket);
+        }
+    }
+
+    private async void CategoryEditButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: VaultCategory category })
+        {
+            await ShowCategoryEditorAsync(category);
+        }
+    }
+
+    private async void EditItemButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: VaultItem item })
+        {
+            await OpenEditorAsync(item.Type, item);
+        }
+    }
+
+    /// <summary>
+    /// Saves whether the bucket shows in the sidebar; the sidebar is rebuilt from the reload.
+    /// </summary>
+    private async void BucketSidebarToggle_OnToggled(object sender, RoutedEventArgs e)
+    {
+        // The switch also toggles when its row is first shown; only a change the user made is saved.
+        if (sender is not ToggleSwitch { Tag: VaultCategory bucket } toggle ||
+            bucket.IsVisibleInSidebar == toggle.IsOn ||
+            AppServices.Current.Session is not { IsDisposed: false } session)
+        {
+            return;
+        }
+
+        try
+        {
+            await AppServices.Current.VaultCategoryService.SaveAsync(session, bucket with { IsVisibleInSidebar = toggle.IsOn });
+            await LoadCategoriesAsync(session);
+        }
+        catch (Exception exception)
+        {
+            ShowStatus("Buket nije moguće spremiti", exception.Message, InfoBarSeverity.Error);
+        }
+    }
+
     private async void ImportWinScpButton_OnClick(object sender, RoutedEventArgs e)
     {
         if (ViewModel.IsBusy || AppServices.Current.Session is not { IsDisposed: false } session)
