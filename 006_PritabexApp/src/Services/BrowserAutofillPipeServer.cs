@@ -5,7 +5,6 @@ using System.Text.Json;
 using Pritabex.Application.Accounts;
 using Pritabex.Application.Browser;
 using Pritabex.BrowserBridge;
-using Pritabex.Domain.Vault;
 
 namespace Pritabex.App.Services;
 
