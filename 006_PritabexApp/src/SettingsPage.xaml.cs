@@ -1,5 +1,4 @@
 using Pritabex.Application.Accounts;
-using Pritabex.Application.Audit;
 using Pritabex.Application.Imports;
 using Pritabex.Application.Licensing;
 using Pritabex.Application.Onboarding;
@@ -111,11 +110,11 @@ public sealed partial class SettingsPage : Page
                 status.LicenseExpiresAt?.ToLocalTime())
             : status.State switch
         {
-            LicenseValidationState.Verified => LanguageManager.Format("Licenca je provjerena. Sljedeća online provjera najkasnije {0:g}.",
+            LicenseValidationState.Licensed => LanguageManager.Format("Licenca je provjerena. Sljedeća online provjera najkasnije {0:g}.",
                 status.ExpiresAt?.ToLocalTime()),
-            LicenseValidationState.VerifiedOfflineGrace => LanguageManager.Format("PRITABEX Pro radi u sigurnom offline periodu do {0:g}. Povežite se na internet radi obnove licence.",
+            LicenseValidationState.OfflineGrace => LanguageManager.Format("PRITABEX Pro radi u sigurnom offline periodu do {0:g}. Povežite se na internet radi obnove licence.",
                 status.GraceUntil?.ToLocalTime()),
-            LicenseValidationState.RenewalRequired => LanguageManager.Text("Potrebna je online provjera licence. Postojeće tajne ostaju dostupne."),
+            LicenseValidationState.RequiresOnlineValidation => LanguageManager.Text("Potrebna je online provjera licence. Postojeće tajne ostaju dostupne."),
             LicenseValidationState.Invalid => LanguageManager.Text("Lokalno stanje licence nije moguće potvrditi. Aktivirajte licencu ponovo."),
             _ => LanguageManager.Text("Aktivirajte PRITABEX Pro za neograničen broj stavki.")
         };
@@ -127,9 +126,9 @@ public sealed partial class SettingsPage : Page
             : LanguageManager.Format("{0} od {1} aktivnih stavki", itemCount, 10);
         // Deactivation is offered only in states that imply an activation on this device. Invalid
         // and unlicensed leave it disabled.
-        DeactivateLicenseButton.IsEnabled = status.State is LicenseValidationState.Verified
-            or LicenseValidationState.VerifiedOfflineGrace
-            or LicenseValidationState.RenewalRequired;
+        DeactivateLicenseButton.IsEnabled = status.State is LicenseValidationState.Licensed
+            or LicenseValidationState.OfflineGrace
+            or LicenseValidationState.RequiresOnlineValidation;
         ((MainWindow)App.Window).SetProductEdition(status.HasUnlimitedItems);
     }
 
@@ -197,9 +196,9 @@ public sealed partial class SettingsPage : Page
             // Priority of the message is expired, then unlicensed, then success. It uses the
             // status returned by RefreshAsync, while the page text comes from the reload above.
             ShowStatus(expired ? "PRITABEX Pro licenca je istekla. Produžite je na N.O.V.A. App Hubu."
-                    : status.State == LicenseValidationState.Unlicensed ? "Nema aktivirane licence na ovom uređaju."
+                    : status.State == LicenseValidationState.Free ? "Nema aktivirane licence na ovom uređaju."
                     : "Licenca je uspješno provjerena.", expired ? InfoBarSeverity.Warning
-                    : status.State == LicenseValidationState.Unlicensed ? InfoBarSeverity.Informational
+                    : status.State == LicenseValidationState.Free ? InfoBarSeverity.Informational
                     : InfoBarSeverity.Success);
         }
         catch (Exception exception) when (IsExpectedLicenseException(exception))
@@ -422,7 +421,7 @@ public sealed partial class SettingsPage : Page
         BitmapImage? bitmap = null;
         try
         {
-            bitmap = await ProfileAvatarImageService.CreateBitmapAsync(avatar);
+            bitmap = await ProfileAvatarImageService.CreateBitmapAsync(avatar, 96);
         }
         catch (Exception exception) when (exception is ArgumentException
                                               or InvalidDataException
@@ -1043,6 +1042,12 @@ public sealed partial class SettingsPage : Page
         SelectByTag(AutoLockComboBox, services.Preferences.AutoLockMinutes.ToString());
         SelectByTag(ClipboardComboBox, services.Preferences.ClipboardClearSeconds.ToString());
         SelectThemeOption(services.Preferences.Theme);
+        LanguageComboBox.Items.Clear();
+        foreach (var language in LanguageManager.SupportedLanguages)
+        {
+            LanguageComboBox.Items.Add(new ComboBoxItem { Tag = language.Code, Content = language.DisplayName });
+        }
+
         SelectByTag(LanguageComboBox, LanguageManager.CurrentLanguage);
         CrashReportTitleText.Text = LanguageManager.Text("Izvještaji o rušenju");
         CrashReportDescriptionText.Text = LanguageManager.Text("Odaberite hoće li PRITABEX pitati prije slanja anonimnog tehničkog izvještaja. Tajne i sadržaj trezora nikada se ne šalju.");
@@ -1051,8 +1056,8 @@ public sealed partial class SettingsPage : Page
         // when the page re-enters the visual tree.
         CrashReportComboBox.Items.Clear();
         CrashReportComboBox.Items.Add(new ComboBoxItem { Tag = CrashReportPreference.Ask.ToString(), Content = LanguageManager.Text("Pitaj prije slanja") });
-        CrashReportComboBox.Items.Add(new ComboBoxItem { Tag = CrashReportPreference.Always.ToString(), Content = LanguageManager.Text("Uvijek pošalji anonimno") });
-        CrashReportComboBox.Items.Add(new ComboBoxItem { Tag = CrashReportPreference.Never.ToString(), Content = LanguageManager.Text("Nikada ne šalji") });
+        CrashReportComboBox.Items.Add(new ComboBoxItem { Tag = CrashReportPreference.AlwaysSendAnonymous.ToString(), Content = LanguageManager.Text("Uvijek pošalji anonimno") });
+        CrashReportComboBox.Items.Add(new ComboBoxItem { Tag = CrashReportPreference.NeverSend.ToString(), Content = LanguageManager.Text("Nikada ne šalji") });
         SelectByTag(CrashReportComboBox, services.Preferences.CrashReports.ToString());
         RefreshBrowserIntegrationStatus();
         // Passkey status is loaded only when the feature is enabled, so its text stays empty
@@ -1240,7 +1245,7 @@ public sealed partial class SettingsPage : Page
 
         // Restoring needs the source file, both passwords and an explicit confirmation, in that
         // order. Declining any of them leaves nothing changed.
-        var confirmed = await BackupUiService.RequestRestoreConfirmationAsync(XamlRoot);
+        var confirmed = await BackupUiService.ConfirmReplacementAsync(XamlRoot);
         if (!confirmed)
         {
             return;
@@ -1253,8 +1258,7 @@ public sealed partial class SettingsPage : Page
             await AppServices.Current.BackupService.RestoreAsync(
                 sourcePath,
                 credentials.BackupPassword,
-                credentials.CurrentMasterPassword);
-            CryptographicOperations.ZeroMemory(credentials.CurrentMasterPassword);
+                credentials.MasterPassword);
 
             // The vault is locked right after a restore so the next unlock loads the restored data
             // instead of the current session's state.

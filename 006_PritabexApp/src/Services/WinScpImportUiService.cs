@@ -94,7 +94,7 @@ internal static class WinScpImportUiService
         await dialog.ShowLocalizedAsync();
     }
 
-    private static FrameworkElement CreateMetric(string label, int value, int column)
+    internal static FrameworkElement CreateMetric(string label, int value, int column)
     {
         var stack = new StackPanel { Spacing = 2 };
         Grid.SetColumn(stack, column);
