@@ -1125,5 +1125,192 @@ public sealed partial class MainPage : Page
             }
             
         }
-        
+
+        private interface IMainPage_Bindings
+        {
+            void Initialize();
+            void Update();
+            void StopTracking();
+            void DisconnectUnloadedObject(int connectionId);
+        }
+
+        /// <summary>
+        /// The setters the binding classes call. A null value takes targetNullValue when one is given.
+        /// </summary>
+        private static class XamlBindingSetters
+        {
+            private static T OrTargetNull<T>(T value, string targetNullValue) where T : class =>
+                value ?? (targetNullValue is null ? null : (T)global::Microsoft.UI.Xaml.Markup.XamlBindingHelper.ConvertValue(typeof(T), targetNullValue));
+
+            public static void Set_Microsoft_UI_Xaml_UIElement_Visibility(global::Microsoft.UI.Xaml.UIElement obj, global::Microsoft.UI.Xaml.Visibility value) => obj.Visibility = value;
+            public static void Set_Microsoft_UI_Xaml_UIElement_Opacity(global::Microsoft.UI.Xaml.UIElement obj, double value) => obj.Opacity = value;
+            public static void Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(global::Microsoft.UI.Xaml.Controls.TextBlock obj, string value, string targetNullValue) => obj.Text = value ?? targetNullValue ?? string.Empty;
+            public static void Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(global::Microsoft.UI.Xaml.Controls.ItemsControl obj, object value, string targetNullValue) => obj.ItemsSource = value ?? targetNullValue;
+            public static void Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj, object value, string targetNullValue) => obj.SelectedItem = value ?? targetNullValue;
+            public static void Set_Microsoft_UI_Xaml_Controls_ContentControl_Content(global::Microsoft.UI.Xaml.Controls.ContentControl obj, object value, string targetNullValue) => obj.Content = value ?? targetNullValue;
+            public static void Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(global::Microsoft.UI.Xaml.Controls.Control obj, bool value) => obj.IsEnabled = value;
+            public static void Set_Microsoft_UI_Xaml_Controls_ProgressRing_IsActive(global::Microsoft.UI.Xaml.Controls.ProgressRing obj, bool value) => obj.IsActive = value;
+            public static void Set_Microsoft_UI_Xaml_FrameworkElement_Tag(global::Microsoft.UI.Xaml.FrameworkElement obj, object value, string targetNullValue) => obj.Tag = value ?? targetNullValue;
+            public static void Set_Microsoft_UI_Xaml_Controls_Border_Background(global::Microsoft.UI.Xaml.Controls.Border obj, global::Microsoft.UI.Xaml.Media.Brush value, string targetNullValue) => obj.Background = OrTargetNull(value, targetNullValue);
+            public static void Set_Microsoft_UI_Xaml_Controls_Image_Source(global::Microsoft.UI.Xaml.Controls.Image obj, global::Microsoft.UI.Xaml.Media.ImageSource value, string targetNullValue) => obj.Source = OrTargetNull(value, targetNullValue);
+            public static void Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(global::Microsoft.UI.Xaml.Controls.IconElement obj, global::Microsoft.UI.Xaml.Media.Brush value, string targetNullValue) => obj.Foreground = OrTargetNull(value, targetNullValue);
+            public static void Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(global::Microsoft.UI.Xaml.Controls.FontIcon obj, string value, string targetNullValue) => obj.Glyph = value ?? targetNullValue ?? string.Empty;
+            public static void Set_Microsoft_UI_Xaml_Controls_Primitives_RangeBase_Value(global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase obj, double value) => obj.Value = value;
+            // Written only on a change, so the echo of the user's own typing leaves the caret alone.
+            public static void Set_Microsoft_UI_Xaml_Controls_AutoSuggestBox_Text(global::Microsoft.UI.Xaml.Controls.AutoSuggestBox obj, string value, string targetNullValue)
+            {
+                value ??= targetNullValue ?? string.Empty;
+                if (obj.Text != value)
+                {
+                    obj.Text = value;
+                }
+            }
+        }
+
+        private partial class MainPage_obj39_Bindings
+        {
+            private global::Pritabex.App.ViewModels.ServerCategoryGroup dataRoot;
+            private bool initialized = false;
+            private const int NOT_PHASED = (1 << 31);      // 0x80000000
+            private const int DATA_CHANGED = 0x40000000;
+            private bool removedDataContextHandler = false;
+
+            private global::System.WeakReference obj39;
+            private global::Microsoft.UI.Xaml.Controls.GridView obj40;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj41;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj42;
+
+            public void Connect(int connectionId, object target)
+            {
+                switch (connectionId)
+                {
+                    default:
+                        break;
+                    case 39:
+                        this.obj39 = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.StackPanel>());
+                        break;
+                    case 40:
+                        this.obj40 = target.As<global::Microsoft.UI.Xaml.Controls.GridView>();
+                        break;
+                    case 41:
+                        this.obj41 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                    case 42:
+                        this.obj42 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        break;
+                }
+            }
+
+            public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
+            {
+                return null;
+            }
+
+            public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
+            {
+                if (SetDataRoot(args.NewValue))
+                {
+                    Update();
+                }
+            }
+
+            public bool ProcessBinding(uint phase)
+            {
+                throw new global::System.NotSupportedException();
+            }
+
+            public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
+            {
+                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out var nextPhase);
+                return nextPhase;
+            }
+
+            public void ResetTemplate()
+            {
+                Recycle();
+            }
+
+            public void ProcessBindings(global::System.Object item, int itemIndex, int phase, out int nextPhase)
+            {
+                nextPhase = -1;
+
+                if (phase == 0)
+                {
+                    SetDataRoot(item);
+
+                    if (!removedDataContextHandler)
+                    {
+                        removedDataContextHandler = true;
+                        if (this.obj39.Target is global::Microsoft.UI.Xaml.Controls.StackPanel rootElement)
+                        {
+                            rootElement.DataContextChanged -= DataContextChangedHandler;
+                        }
+                    }
+                    initialized = true;
+                }
+                Update_(item.As<global::Pritabex.App.ViewModels.ServerCategoryGroup>(), 1 << phase);
+            }
+
+            public void Recycle()
+            {
+            }
+        }
+
+        private partial class MainPage_obj152_Bindings
+        {
+            public void StopTracking()
+            {
+            }
+
+            public void DisconnectUnloadedObject(int connectionId)
+            {
+                throw new global::System.ArgumentException("No unloadable elements to disconnect.");
+            }
+
+            public bool SetDataRoot(object newDataRoot)
+            {
+                if (newDataRoot is not null)
+                {
+                    dataRoot = newDataRoot.As<global::Pritabex.App.ViewModels.FrequentLoginPreview>();
+                    return true;
+                }
+                return false;
+            }
+
+            private void Update_(global::Pritabex.App.ViewModels.FrequentLoginPreview obj, int phase)
+            {
+                if (obj != null)
+                {
+                    if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                    {
+                        Update_Preview(obj.Preview, phase);
+                        Update_UsageLabel(obj.UsageLabel, phase);
+                    }
+                }
+            }
+
+            // Update_Preview: the login's card values, shown as on the vault card (obj44).
+            private void Update_Preview(global::Pritabex.App.ViewModels.VaultPreviewItem obj, int phase)
+            {
+                if (obj != null && (phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj153, obj.Title, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj154, obj.Subtitle, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(obj156, obj.IconBackground, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj156, obj.FallbackIconVisibility);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj157, obj.SiteIconVisibility);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(obj158, obj.SiteIcon, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(obj159, obj.IconForeground, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(obj159, obj.IconGlyph, null);
+                }
+            }
+
+            private void Update_UsageLabel(string obj, int phase)
+            {
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
+                {
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj155, obj, null);
+                }
+            }
+        }
 }

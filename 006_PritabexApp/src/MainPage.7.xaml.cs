@@ -1,10 +1,331 @@
 using Microsoft.UI.Xaml.Controls;
+using WinRT;
 
 namespace Pritabex.App;
 
 public sealed partial class MainPage : Page
 {
     private partial class MainPage_obj1_Bindings : global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings {
+        private global::Pritabex.App.MainPage dataRoot;
+        private bool initialized = false;
+        private const int NOT_PHASED = (1 << 31);
+        private const int DATA_CHANGED = (1 << 30);
+
+        private global::Microsoft.UI.Xaml.UIElement obj79;
+        private global::Microsoft.UI.Xaml.Controls.ProgressRing obj80;
+        private global::Microsoft.UI.Xaml.UIElement obj81;
+        private global::Microsoft.UI.Xaml.UIElement obj82;
+        private global::Microsoft.UI.Xaml.UIElement obj83;
+        private global::Microsoft.UI.Xaml.UIElement obj84;
+        private global::Microsoft.UI.Xaml.UIElement obj85;
+        private global::Microsoft.UI.Xaml.UIElement obj86;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj87;
+        private global::Microsoft.UI.Xaml.UIElement obj89;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj90;
+        private global::Microsoft.UI.Xaml.UIElement obj92;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj93;
+        private global::Microsoft.UI.Xaml.UIElement obj100;
+        private global::Microsoft.UI.Xaml.UIElement obj101;
+        private global::Microsoft.UI.Xaml.UIElement obj102;
+        private global::Microsoft.UI.Xaml.UIElement obj103;
+        private global::Microsoft.UI.Xaml.UIElement obj104;
+        private global::Microsoft.UI.Xaml.UIElement obj106;
+        private global::Microsoft.UI.Xaml.UIElement obj107;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj108;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj111;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj112;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj117;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj118;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj119;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj120;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj121;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj122;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj123;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj124;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj126;
+        private global::Microsoft.UI.Xaml.UIElement obj127;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj128;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj129;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj130;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj131;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj132;
+        private global::Microsoft.UI.Xaml.Controls.Button obj133;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj134;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj135;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj136;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj137;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj146;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj147;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj148;
+        private global::Microsoft.UI.Xaml.UIElement obj149;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj150;
+        private global::Microsoft.UI.Xaml.UIElement obj161;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj162;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj164;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj169;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj170;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj171;
+        // 172, 176, 181-184, 190 and 219 are the targets of the updaters after FavoriteItemsCount:
+        // total items, score bar, section title and description, search box, WinSCP import,
+        // licence button and the generated password.
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj172;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj175;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase obj176;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj177;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj181;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj182;
+        private global::Microsoft.UI.Xaml.Controls.AutoSuggestBox obj183;
+        private global::Microsoft.UI.Xaml.Controls.Control obj184;
+        private global::Microsoft.UI.Xaml.Controls.Control obj188;
+        private global::Microsoft.UI.Xaml.UIElement obj190;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj217;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj219;
+
+        private MainPage_obj1_BindingsTracking bindingsTracking;
+
+        public MainPage_obj1_Bindings()
+        {
+            this.bindingsTracking = new MainPage_obj1_BindingsTracking(this);
+        }
+
+        // IComponentConnector
+
+        public void Connect(int connectionId, global::System.Object target)
+        {
+            switch (connectionId)
+            {
+                case 79: this.obj79 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 80: this.obj80 = target.As<global::Microsoft.UI.Xaml.Controls.ProgressRing>(); break;
+                case 81: this.obj81 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 82: this.obj82 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 83: this.obj83 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 84: this.obj84 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 85: this.obj85 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 86: this.obj86 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 87: this.obj87 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 89: this.obj89 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 90: this.obj90 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 92: this.obj92 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 93: this.obj93 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 100: this.obj100 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 101: this.obj101 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 102: this.obj102 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 103: this.obj103 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 104: this.obj104 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 106: this.obj106 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 107: this.obj107 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 108: this.obj108 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 111: this.obj111 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 112: this.obj112 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 117: this.obj117 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 118: this.obj118 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 119: this.obj119 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 120: this.obj120 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 121: this.obj121 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 122: this.obj122 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 123:
+                    this.obj123 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj123);
+                    break;
+                case 124: this.obj124 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 126: this.obj126 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 127: this.obj127 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 128: this.obj128 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 129: this.obj129 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 130: this.obj130 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 131: this.obj131 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 132: this.obj132 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 133: this.obj133 = target.As<global::Microsoft.UI.Xaml.Controls.Button>(); break;
+                case 134:
+                    this.obj134 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj134);
+                    break;
+                case 135:
+                    this.obj135 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj135);
+                    break;
+                case 136:
+                    this.obj136 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj136);
+                    break;
+                case 137:
+                    this.obj137 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj137);
+                    break;
+                case 146: this.obj146 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 147: this.obj147 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 148: this.obj148 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 149: this.obj149 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 150: this.obj150 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 161: this.obj161 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 162: this.obj162 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 164: this.obj164 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 169: this.obj169 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 170: this.obj170 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 171: this.obj171 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 172: this.obj172 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 175: this.obj175 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 176: this.obj176 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase>(); break;
+                case 177: this.obj177 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 181: this.obj181 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 182: this.obj182 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 183:
+                    this.obj183 = target.As<global::Microsoft.UI.Xaml.Controls.AutoSuggestBox>();
+                    this.bindingsTracking.RegisterTwoWayListener_183(this.obj183);
+                    break;
+                case 184: this.obj184 = target.As<global::Microsoft.UI.Xaml.Controls.Control>(); break;
+                case 188: this.obj188 = target.As<global::Microsoft.UI.Xaml.Controls.Control>(); break;
+                case 190: this.obj190 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 217: this.obj217 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 219: this.obj219 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                default: break;
+            }
+        }
+
+        public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
+        {
+            return null;
+        }
+
+        // IMainPage_Bindings
+
+        public void Initialize()
+        {
+            if (!initialized)
+            {
+                Update();
+            }
+        }
+
+        public void Update()
+        {
+            this.Update_(dataRoot, NOT_PHASED);
+            initialized = true;
+        }
+
+        public void StopTracking()
+        {
+            bindingsTracking.ReleaseAllListeners();
+            initialized = false;
+        }
+
+        public void DisconnectUnloadedObject(int connectionId)
+        {
+            throw new global::System.ArgumentException("No unloadable elements to disconnect.");
+        }
+
+        public bool SetDataRoot(global::System.Object newDataRoot)
+        {
+            bindingsTracking.ReleaseAllListeners();
+            if (newDataRoot != null)
+            {
+                this.dataRoot = newDataRoot.As<global::Pritabex.App.MainPage>();
+                return true;
+            }
+            return false;
+        }
+
+        private void Update_(global::Pritabex.App.MainPage obj, int phase)
+        {
+            if (obj != null)
+            {
+                Update_ViewModel(obj.ViewModel, phase);
+            }
+        }
+
+        // Two-way: a pick in a selector goes back to the view model. Each selector holds its own
+        // choice type; a null selection (the list being replaced) is not written back.
+        private void UpdateTwoWay_SelectedItem(global::Microsoft.UI.Xaml.Controls.Primitives.Selector selector)
+        {
+            if (!initialized || dataRoot?.ViewModel is not { } viewModel)
+            {
+                return;
+            }
+            switch (selector.SelectedItem)
+            {
+                case global::Pritabex.App.ViewModels.CategoryFilterChoice choice: viewModel.SelectedBucketCategory = choice; break;
+                case global::Pritabex.App.ViewModels.VaultViewModeChoice choice: viewModel.SelectedViewMode = choice; break;
+                case global::Pritabex.App.ViewModels.VaultSortChoice choice: viewModel.SelectedSort = choice; break;
+                case global::Pritabex.App.ViewModels.VaultTypeFilterChoice choice: viewModel.SelectedTypeFilter = choice; break;
+                case global::Pritabex.App.ViewModels.VaultSecurityFilterChoice choice: viewModel.SelectedSecurityFilter = choice; break;
+            }
+        }
+
+        private void UpdateTwoWay_183_Text()
+        {
+            if (initialized && dataRoot?.ViewModel is { } viewModel)
+            {
+                viewModel.SearchText = this.obj183.Text ?? string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Listens to the view model: any change refreshes the scalar values (DATA_CHANGED leaves
+        /// the ItemsSources alone; the collections notify their lists themselves).
+        /// </summary>
+        private class MainPage_obj1_BindingsTracking
+        {
+            private readonly global::System.WeakReference<MainPage_obj1_Bindings> weakRefToBindingObj;
+            private global::Pritabex.App.ViewModels.MainPageViewModel cache_ViewModel = null;
+
+            public MainPage_obj1_BindingsTracking(MainPage_obj1_Bindings obj)
+            {
+                weakRefToBindingObj = new global::System.WeakReference<MainPage_obj1_Bindings>(obj);
+            }
+
+            public MainPage_obj1_Bindings TryGetBindingObject()
+            {
+                if (weakRefToBindingObj.TryGetTarget(out var bindingObject))
+                {
+                    return bindingObject;
+                }
+                ReleaseAllListeners();
+                return null;
+            }
+
+            public void ReleaseAllListeners()
+            {
+                UpdateChildListeners_ViewModel(null);
+            }
+
+            public void PropertyChanged_ViewModel(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
+            {
+                if (TryGetBindingObject() is { } bindings && sender is global::Pritabex.App.ViewModels.MainPageViewModel obj)
+                {
+                    bindings.Update_ViewModel(obj, DATA_CHANGED);
+                }
+            }
+
+            public void UpdateChildListeners_ViewModel(global::Pritabex.App.ViewModels.MainPageViewModel obj)
+            {
+                if (obj != cache_ViewModel)
+                {
+                    if (cache_ViewModel != null)
+                    {
+                        cache_ViewModel.PropertyChanged -= PropertyChanged_ViewModel;
+                        cache_ViewModel = null;
+                    }
+                    if (obj != null)
+                    {
+                        cache_ViewModel = obj;
+                        obj.PropertyChanged += PropertyChanged_ViewModel;
+                    }
+                }
+            }
+
+            public void RegisterTwoWayListener_SelectedItem(global::Microsoft.UI.Xaml.Controls.Primitives.Selector sourceObject)
+            {
+                sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedItemProperty,
+                    (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_SelectedItem((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)sender));
+            }
+
+            public void RegisterTwoWayListener_183(global::Microsoft.UI.Xaml.Controls.AutoSuggestBox sourceObject)
+            {
+                sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.AutoSuggestBox.TextProperty,
+                    (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_183_Text());
+            }
+        }
+
         /// <summary>
         /// Pushes every bound view-model value to its control for the given phase. Values are
         /// written in the order listed. Where one control takes a list and also a selection or
@@ -747,6 +1068,69 @@ public sealed partial class MainPage : Page
             if ((phase & (-1073741823)) != 0)
             {
                 MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj171, obj.ToString(), null);
+            }
+        }
+        private void Update_ViewModel_TotalItems(global::System.Int32 obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj172, obj.ToString(), null);
+            }
+        }
+        private void Update_ViewModel_SecurityScore(global::System.Int32 obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_RangeBase_Value(obj176, obj);
+            }
+        }
+        private void Update_ViewModel_SectionTitle(global::System.String obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj181, obj, null);
+            }
+        }
+        private void Update_ViewModel_SectionDescription(global::System.String obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj182, obj, null);
+            }
+        }
+        private void Update_ViewModel_SearchText(global::System.String obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_AutoSuggestBox_Text(obj183, obj, null);
+            }
+        }
+        private void Update_ViewModel_WinScpImportIsEnabled(global::System.Boolean obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(obj184, obj);
+            }
+        }
+        private void Update_ViewModel_WinScpImportVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj184, obj);
+            }
+        }
+        private void Update_ViewModel_LicenseButtonVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj190, obj);
+            }
+        }
+        private void Update_ViewModel_GeneratedPassword(global::System.String obj, int phase)
+        {
+            if ((phase & (-1073741823)) != 0)
+            {
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj219, obj, null);
             }
         }
     }
