@@ -62,8 +62,8 @@ public sealed partial class MainPage : Page
       <TextBlock Text=""{Binding Name, Mode=OneTime}"" />
       <TextBlock Text=""{Binding Summary, Mode=OneTime}"" />
     </StackPanel>
-    <ToggleSwitch Grid.Column=""2"" IsOn=""{Binding IsVisibleInSidebar, Mode=OneTime}"" Tag=""{Binding Bucket, Mode=OneTime}"" />
-    <Button Grid.Column=""3"" Tag=""{Binding Bucket, Mode=OneTime}"" />
+    <ToggleSwitch x:Name=""VisibilitySwitch"" Grid.Column=""2"" IsOn=""{Binding IsVisibleInSidebar, Mode=OneTime}"" Tag=""{Binding Bucket, Mode=OneTime}"" />
+    <Button x:Name=""EditButton"" Grid.Column=""3"" Tag=""{Binding Bucket, Mode=OneTime}"" />
   </Grid>
 </Border>");
 
@@ -85,7 +85,7 @@ public sealed partial class MainPage : Page
       <TextBlock Text=""{Binding ItemCountLabel, Mode=OneTime}"" />
       <TextBlock Text=""{Binding Color, Mode=OneTime}"" />
     </StackPanel>
-    <Button Grid.Column=""2"" Tag=""{Binding Category, Mode=OneTime}"" />
+    <Button x:Name=""EditButton"" Grid.Column=""2"" Tag=""{Binding Category, Mode=OneTime}"" />
   </Grid>
 </Border>");
 
@@ -96,4 +96,105 @@ public sealed partial class MainPage : Page
   <TextBlock />
   <TextBlock />
 </StackPanel>");
+
+    // The templates below have no bindings of their own: the binding classes of MainPage.6 fill the
+    // named elements (MainPage_obj44/57/152_Bindings), connected when a list realizes a row.
+
+    // Vault card (obj44): icon, title, subtitle, type and date, favourite and lock marks, edit button.
+    internal static DataTemplate CreateVaultCardTemplate() => LoadItemTemplate(@"
+<Border Width=""300"" Padding=""14"" CornerRadius=""8"" BorderThickness=""1""
+        Background=""{ThemeResource CardBackgroundFillColorDefaultBrush}"" BorderBrush=""{ThemeResource CardStrokeColorDefaultBrush}"">
+  <Grid ColumnSpacing=""12"">
+    <Grid.ColumnDefinitions>
+      <ColumnDefinition Width=""Auto"" />
+      <ColumnDefinition Width=""*"" />
+      <ColumnDefinition Width=""Auto"" />
+    </Grid.ColumnDefinitions>
+    <Grid Width=""40"" Height=""40"">
+      <Border x:Name=""IconBorder"" CornerRadius=""8""><FontIcon x:Name=""TypeIcon"" FontSize=""18"" /></Border>
+      <Border x:Name=""SiteIconBorder"" CornerRadius=""8""><Image x:Name=""SiteIconImage"" Width=""40"" Height=""40"" /></Border>
+    </Grid>
+    <StackPanel Grid.Column=""1"" Spacing=""2"">
+      <TextBlock x:Name=""TitleText"" Style=""{ThemeResource BodyStrongTextBlockStyle}"" TextTrimming=""CharacterEllipsis"" />
+      <TextBlock x:Name=""SubtitleText"" Style=""{ThemeResource CaptionTextBlockStyle}"" TextTrimming=""CharacterEllipsis"" />
+      <StackPanel Orientation=""Horizontal"" Spacing=""8"">
+        <TextBlock x:Name=""TypeText"" Style=""{ThemeResource CaptionTextBlockStyle}"" />
+        <TextBlock x:Name=""UpdatedText"" Style=""{ThemeResource CaptionTextBlockStyle}"" />
+      </StackPanel>
+    </StackPanel>
+    <StackPanel Grid.Column=""2"" Spacing=""4"">
+      <FontIcon x:Name=""FavoriteIcon"" Glyph=""&#xE735;"" FontSize=""14"" />
+      <FontIcon x:Name=""LockedIcon"" Glyph=""&#xE72E;"" FontSize=""14"" />
+      <Button x:Name=""EditButton"" Padding=""6""><FontIcon Glyph=""&#xE70F;"" FontSize=""14"" /></Button>
+    </StackPanel>
+  </Grid>
+</Border>");
+
+    // Compact vault row (obj57): the card's values on one line, with the tags.
+    internal static DataTemplate CreateVaultRowTemplate() => LoadItemTemplate(@"
+<Border Padding=""8,6"">
+  <Grid ColumnSpacing=""12"">
+    <Grid.ColumnDefinitions>
+      <ColumnDefinition Width=""Auto"" />
+      <ColumnDefinition Width=""2*"" />
+      <ColumnDefinition Width=""*"" />
+      <ColumnDefinition Width=""*"" />
+      <ColumnDefinition Width=""Auto"" />
+      <ColumnDefinition Width=""Auto"" />
+      <ColumnDefinition Width=""Auto"" />
+    </Grid.ColumnDefinitions>
+    <Grid Width=""32"" Height=""32"">
+      <Border x:Name=""IconBorder"" CornerRadius=""6""><FontIcon x:Name=""TypeIcon"" FontSize=""16"" /></Border>
+      <Border x:Name=""SiteIconBorder"" CornerRadius=""6""><Image x:Name=""SiteIconImage"" Width=""32"" Height=""32"" /></Border>
+    </Grid>
+    <StackPanel Grid.Column=""1"">
+      <TextBlock x:Name=""TitleText"" Style=""{ThemeResource BodyStrongTextBlockStyle}"" TextTrimming=""CharacterEllipsis"" />
+      <TextBlock x:Name=""SubtitleText"" Style=""{ThemeResource CaptionTextBlockStyle}"" TextTrimming=""CharacterEllipsis"" />
+    </StackPanel>
+    <TextBlock x:Name=""TypeText"" Grid.Column=""2"" VerticalAlignment=""Center"" Style=""{ThemeResource CaptionTextBlockStyle}"" />
+    <TextBlock x:Name=""TagsText"" Grid.Column=""3"" VerticalAlignment=""Center"" Style=""{ThemeResource CaptionTextBlockStyle}"" TextTrimming=""CharacterEllipsis"" />
+    <TextBlock x:Name=""UpdatedText"" Grid.Column=""4"" VerticalAlignment=""Center"" Style=""{ThemeResource CaptionTextBlockStyle}"" />
+    <StackPanel Grid.Column=""5"" Orientation=""Horizontal"" Spacing=""4"" VerticalAlignment=""Center"">
+      <FontIcon x:Name=""FavoriteIcon"" Glyph=""&#xE735;"" FontSize=""14"" />
+      <FontIcon x:Name=""LockedIcon"" Glyph=""&#xE72E;"" FontSize=""14"" />
+    </StackPanel>
+    <Button x:Name=""EditButton"" Grid.Column=""6"" Padding=""6""><FontIcon Glyph=""&#xE70F;"" FontSize=""14"" /></Button>
+  </Grid>
+</Border>");
+
+    // Frequent login (obj152): the whole row is a button that opens the login.
+    internal static DataTemplate CreateFrequentLoginTemplate() => LoadItemTemplate(@"
+<Button HorizontalAlignment=""Stretch"" HorizontalContentAlignment=""Stretch"" Padding=""10"">
+  <Grid ColumnSpacing=""12"">
+    <Grid.ColumnDefinitions>
+      <ColumnDefinition Width=""Auto"" />
+      <ColumnDefinition Width=""*"" />
+      <ColumnDefinition Width=""Auto"" />
+    </Grid.ColumnDefinitions>
+    <Grid Width=""32"" Height=""32"">
+      <Border x:Name=""IconBorder"" CornerRadius=""6""><FontIcon x:Name=""TypeIcon"" FontSize=""16"" /></Border>
+      <Border x:Name=""SiteIconBorder"" CornerRadius=""6""><Image x:Name=""SiteIconImage"" Width=""32"" Height=""32"" /></Border>
+    </Grid>
+    <StackPanel Grid.Column=""1"">
+      <TextBlock x:Name=""TitleText"" Style=""{ThemeResource BodyStrongTextBlockStyle}"" TextTrimming=""CharacterEllipsis"" />
+      <TextBlock x:Name=""SubtitleText"" Style=""{ThemeResource CaptionTextBlockStyle}"" TextTrimming=""CharacterEllipsis"" />
+    </StackPanel>
+    <TextBlock x:Name=""UsageText"" Grid.Column=""2"" VerticalAlignment=""Center"" Style=""{ThemeResource CaptionTextBlockStyle}"" />
+  </Grid>
+</Button>");
+
+    // Paired device: name, platform, last contact and a revoke button tagged with the device.
+    internal static DataTemplate CreatePairedDeviceTemplate() => LoadItemTemplate(@"
+<Grid ColumnSpacing=""12"" Padding=""0,6"">
+  <Grid.ColumnDefinitions>
+    <ColumnDefinition Width=""*"" />
+    <ColumnDefinition Width=""Auto"" />
+  </Grid.ColumnDefinitions>
+  <StackPanel>
+    <TextBlock Text=""{Binding Name, Mode=OneTime}"" Style=""{ThemeResource BodyStrongTextBlockStyle}"" />
+    <TextBlock Text=""{Binding Platform, Mode=OneTime}"" Style=""{ThemeResource CaptionTextBlockStyle}"" />
+    <TextBlock Text=""{Binding LastSeenLabel, Mode=OneTime}"" Style=""{ThemeResource CaptionTextBlockStyle}"" />
+  </StackPanel>
+  <Button x:Name=""RevokeButton"" Grid.Column=""1"" VerticalAlignment=""Center"" Tag=""{Binding Device, Mode=OneTime}"" />
+</Grid>");
 }

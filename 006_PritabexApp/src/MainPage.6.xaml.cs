@@ -9,11 +9,176 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 
 using WinRT;
+using Microsoft.UI.Xaml.Markup;
+using Pritabex.App.Services;
 
 namespace Pritabex.App;
 
 public sealed partial class MainPage : Page
 {
+        // Created with the page, so InitializeLayout can connect its elements as it builds them.
+        private readonly MainPage_obj1_Bindings _bindings = new();
+
+        /// <summary>
+        /// Joins the view model to the tree InitializeLayout built: the page is the data root, the
+        /// values are pushed when the page loads and the view model is let go when it unloads.
+        /// </summary>
+        private void InitializeBindings()
+        {
+            _bindings.SetDataRoot(this);
+            Loading += (_, _) => _bindings.Initialize();
+            Unloaded += (_, _) => _bindings.StopTracking();
+        }
+
+        /// <summary>
+        /// A row of a list whose template has a binding class gets its binding object the first
+        /// time it is realized; a recycled row is reset, a reused one bound to its new item.
+        /// </summary>
+        private static void AttachTemplateBindings(ListViewBase list, Func<FrameworkElement, IDataTemplateExtension> create)
+        {
+            list.ContainerContentChanging += (_, args) =>
+            {
+                if (args.ItemContainer?.ContentTemplateRoot is not FrameworkElement root)
+                {
+                    return;
+                }
+                if (DataTemplate.GetExtensionInstance(root) is not { } bindings)
+                {
+                    bindings = create(root);
+                    DataTemplate.SetExtensionInstance(root, bindings);
+                }
+                if (args.InRecycleQueue)
+                {
+                    bindings.ResetTemplate();
+                }
+                else
+                {
+                    bindings.ProcessBindings(args);
+                }
+            };
+        }
+
+        /// <summary>
+        /// XamlReader templates carry no handlers: a realized row gets them here. Each is removed
+        /// before it is added, so a reused row keeps exactly one.
+        /// </summary>
+        private static void AttachRowHandlers(ListViewBase list, Action<FrameworkElement> wire)
+        {
+            list.ContainerContentChanging += (_, args) =>
+            {
+                if (!args.InRecycleQueue && args.ItemContainer?.ContentTemplateRoot is FrameworkElement root)
+                {
+                    wire(root);
+                }
+            };
+        }
+
+        private static T ConnectTemplate<T>(T bindings, FrameworkElement root, int rootId, params (int Id, string Name)[] parts)
+            where T : IComponentConnector
+        {
+            bindings.Connect(rootId, root);
+            foreach (var (id, name) in parts)
+            {
+                bindings.Connect(id, root.FindName(name));
+            }
+            return bindings;
+        }
+
+        private IDataTemplateExtension CreateVaultCardBindings(FrameworkElement root)
+        {
+            var editButton = (Button)root.FindName("EditButton");
+            editButton.Click += EditItemButton_OnClick;
+            return ConnectTemplate(new MainPage_obj44_Bindings(), root, 44,
+                (45, "EditButton"), (46, "TypeText"), (47, "UpdatedText"), (48, "SubtitleText"), (49, "TitleText"),
+                (50, "FavoriteIcon"), (51, "LockedIcon"), (52, "IconBorder"), (53, "SiteIconBorder"), (54, "SiteIconImage"), (55, "TypeIcon"));
+        }
+
+        private IDataTemplateExtension CreateVaultRowBindings(FrameworkElement root)
+        {
+            var editButton = (Button)root.FindName("EditButton");
+            editButton.Click += EditItemButton_OnClick;
+            return ConnectTemplate(new MainPage_obj57_Bindings(), root, 57,
+                (58, "SubtitleText"), (59, "TypeText"), (60, "TagsText"), (61, "UpdatedText"), (62, "TitleText"), (63, "FavoriteIcon"),
+                (64, "LockedIcon"), (65, "EditButton"), (66, "IconBorder"), (67, "SiteIconBorder"), (68, "SiteIconImage"), (69, "TypeIcon"));
+        }
+
+        private IDataTemplateExtension CreateFrequentLoginBindings(FrameworkElement root)
+        {
+            ((Button)root).Click += FrequentLoginButton_OnClick;
+            return ConnectTemplate(new MainPage_obj152_Bindings(), root, 152,
+                (153, "TitleText"), (154, "SubtitleText"), (155, "UsageText"), (156, "IconBorder"), (157, "SiteIconBorder"),
+                (158, "SiteIconImage"), (159, "TypeIcon"));
+        }
+
+        /// <summary>
+        /// A server group (MainPage.5's factory: a grid of cards and two lines of text, matched by
+        /// order): its grid shows and opens the cards like the vault grid.
+        /// </summary>
+        private IDataTemplateExtension CreateServerGroupBindings(FrameworkElement root)
+        {
+            var panel = (StackPanel)root;
+            var cards = (GridView)panel.Children[0];
+            cards.IsItemClickEnabled = true;
+            cards.SelectionMode = ListViewSelectionMode.None;
+            cards.ItemTemplate = CreateVaultCardTemplate();
+            cards.ItemClick += VaultGrid_OnItemClick;
+            AttachTemplateBindings(cards, CreateVaultCardBindings);
+            var bindings = new MainPage_obj39_Bindings();
+            bindings.Connect(39, panel);
+            bindings.Connect(40, cards);
+            bindings.Connect(41, panel.Children[1]);
+            bindings.Connect(42, panel.Children[2]);
+            return bindings;
+        }
+
+        private async void EditItemButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (sender is Button { Tag: Pritabex.Domain.VaultItem item })
+            {
+                await OpenEditorAsync(item.Type, item);
+            }
+        }
+
+        private async void BucketEditButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (sender is Button { Tag: Pritabex.Domain.VaultCategory bucket })
+            {
+                await ShowBucketEditorAsync(bucket);
+            }
+        }
+
+        private async void CategoryEditButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (sender is Button { Tag: Pritabex.Domain.VaultCategory category })
+            {
+                await ShowCategoryEditorAsync(category);
+            }
+        }
+
+        /// <summary>
+        /// Shows or hides a bucket in the sidebar. The row's item, not the switch's Tag, is compared,
+        /// so a switch set by its binding (a row realized or reused) saves nothing.
+        /// </summary>
+        private async void BucketVisibilitySwitch_OnToggled(object sender, RoutedEventArgs e)
+        {
+            if (sender is not ToggleSwitch { DataContext: BucketPreviewItem row } toggle
+                || toggle.IsOn == row.IsVisibleInSidebar
+                || AppServices.Current.Session is not { IsDisposed: false } session)
+            {
+                return;
+            }
+
+            try
+            {
+                await AppServices.Current.VaultCategoryService.SaveAsync(session, row.Bucket with { IsVisibleInSidebar = toggle.IsOn });
+                await LoadCategoriesAsync(session);
+            }
+            catch (Exception exception)
+            {
+                ShowStatus("Buket nije moguće spremiti", exception.Message, InfoBarSeverity.Error);
+            }
+        }
+
         private partial class MainPage_obj39_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
         {
             /// <summary>
