@@ -1134,7 +1134,6 @@ public sealed partial class MainPage : Page
         [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2609")]
         [System.Diagnostics.DebuggerNonUserCode]
         [WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
-        [WinRT.WinRTExposedType(typeof(global::WinRT.Pritabex_AppVtableClasses.Pritabex_App_MainPage_MainPage_obj6_BindingsWinRTTypeDetails))]
         private partial class MainPage_obj152_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
         {
             private global::Pritabex.App.ViewModels.FrequentLoginPreview dataRoot;
