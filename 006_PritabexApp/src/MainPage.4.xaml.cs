@@ -208,8 +208,8 @@ public sealed partial class MainPage : Page
         AttachRowHandlers(bucketList, root =>
         {
             var visibilitySwitch = (ToggleSwitch)root.FindName("VisibilitySwitch");
-            visibilitySwitch.Toggled -= BucketVisibilitySwitch_OnToggled;
-            visibilitySwitch.Toggled += BucketVisibilitySwitch_OnToggled;
+            visibilitySwitch.Toggled -= BucketSidebarToggle_OnToggled;
+            visibilitySwitch.Toggled += BucketSidebarToggle_OnToggled;
             var editButton = (Button)root.FindName("EditButton");
             editButton.Content = LanguageManager.Text("Uredi");
             editButton.Click -= BucketEditButton_OnClick;

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Navigation;
 
 using WinRT;
 using Microsoft.UI.Xaml.Markup;
-using Pritabex.App.Services;
 
 namespace Pritabex.App;
 
@@ -129,54 +128,6 @@ public sealed partial class MainPage : Page
             bindings.Connect(41, panel.Children[1]);
             bindings.Connect(42, panel.Children[2]);
             return bindings;
-        }
-
-        private async void EditItemButton_OnClick(object sender, RoutedEventArgs e)
-        {
-            if (sender is Button { Tag: Pritabex.Domain.VaultItem item })
-            {
-                await OpenEditorAsync(item.Type, item);
-            }
-        }
-
-        private async void BucketEditButton_OnClick(object sender, RoutedEventArgs e)
-        {
-            if (sender is Button { Tag: Pritabex.Domain.VaultCategory bucket })
-            {
-                await ShowBucketEditorAsync(bucket);
-            }
-        }
-
-        private async void CategoryEditButton_OnClick(object sender, RoutedEventArgs e)
-        {
-            if (sender is Button { Tag: Pritabex.Domain.VaultCategory category })
-            {
-                await ShowCategoryEditorAsync(category);
-            }
-        }
-
-        /// <summary>
-        /// Shows or hides a bucket in the sidebar. The row's item, not the switch's Tag, is compared,
-        /// so a switch set by its binding (a row realized or reused) saves nothing.
-        /// </summary>
-        private async void BucketVisibilitySwitch_OnToggled(object sender, RoutedEventArgs e)
-        {
-            if (sender is not ToggleSwitch { DataContext: BucketPreviewItem row } toggle
-                || toggle.IsOn == row.IsVisibleInSidebar
-                || AppServices.Current.Session is not { IsDisposed: false } session)
-            {
-                return;
-            }
-
-            try
-            {
-                await AppServices.Current.VaultCategoryService.SaveAsync(session, row.Bucket with { IsVisibleInSidebar = toggle.IsOn });
-                await LoadCategoriesAsync(session);
-            }
-            catch (Exception exception)
-            {
-                ShowStatus("Buket nije moguće spremiti", exception.Message, InfoBarSeverity.Error);
-            }
         }
 
         private partial class MainPage_obj39_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
