@@ -46,6 +46,7 @@ public sealed partial class MainPage : Page
 </Border>");
 
     // Sidebar bucket: icon, name, summary, visibility switch and an action button tagged with the bucket.
+    // The switch's Tag is bound before IsOn, so a reused row's Toggled sees its new bucket.
     internal static DataTemplate CreateBucketPreviewTemplate() => LoadItemTemplate(@"
 <Border>
   <Grid ColumnSpacing=""12"">
@@ -62,7 +63,7 @@ public sealed partial class MainPage : Page
       <TextBlock Text=""{Binding Name, Mode=OneTime}"" />
       <TextBlock Text=""{Binding Summary, Mode=OneTime}"" />
     </StackPanel>
-    <ToggleSwitch x:Name=""VisibilitySwitch"" Grid.Column=""2"" IsOn=""{Binding IsVisibleInSidebar, Mode=OneTime}"" Tag=""{Binding Bucket, Mode=OneTime}"" />
+    <ToggleSwitch x:Name=""VisibilitySwitch"" Grid.Column=""2"" Tag=""{Binding Bucket, Mode=OneTime}"" IsOn=""{Binding IsVisibleInSidebar, Mode=OneTime}"" />
     <Button x:Name=""EditButton"" Grid.Column=""3"" Tag=""{Binding Bucket, Mode=OneTime}"" />
   </Grid>
 </Border>");
