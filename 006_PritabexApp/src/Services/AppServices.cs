@@ -244,6 +244,8 @@ public sealed class AppServices
     public async Task SetSessionAsync(LocalAccountSession session, CancellationToken cancellationToken = default)
     {
         Session = session;
+        // The browser extension reaches the vault only while it is unlocked; Lock stops this again.
+        BrowserAutofillServer.Start(session);
         Preferences = await AccountService.LoadPreferencesAsync(session, cancellationToken);
         // The license must be initialized with the session before its status is read.
         await LicenseManager.InitializeAsync(session, cancellationToken).ConfigureAwait(false);
