@@ -257,6 +257,12 @@ public sealed class AppServices
             var pairedDevices = await DeviceSyncService.GetDevicesAsync(session, cancellationToken);
             LanSyncServer.Start(session, pairedDevices, licenseStatusForSync.ExpiresAt);
         }
+
+        // The passkey provider runs only while the product switch allows passkeys.
+        if (ProductFeatures.PasskeysEnabled)
+        {
+            PasskeyProviderServer.Start(session);
+        }
     }
 
     /// <summary>
