@@ -22,11 +22,7 @@ public sealed class WindowsPasskeyPlatformRequestValidator : IPasskeyPlatformReq
     public ValidatedPasskeyRequest Validate(PasskeyBridgeRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (request.Type is not ("make_credential" or "get_assertion"))
-        {
-            throw new NotSupportedException("Passkey operacija nije podržana.");
-        }
-
+        // An unknown type is left for the handler, which answers unsupported_operation.
         if (request.EncodedRequest is { Length: > 0 } encoded)
         {
             request = Decode(request, encoded);
