@@ -200,21 +200,8 @@ public sealed partial class MainPage : Page
                 return;
             }
 
-            var confirmation = new ContentDialog
-            {
-                XamlRoot = XamlRoot,
-                Title = "Obrisati kategoriju?",
-                Content = $"Kategorija „{existingCategory.Name}“ bit će trajno uklonjena.",
-                PrimaryButtonText = "Obriši",
-                CloseButtonText = "Odustani",
-                DefaultButton = ContentDialogButton.Close
-            }.ShowLocalizedAsync();
-
-            if (await confirmation != ContentDialogResult.Primary)
-                return;
-
-            await AppServices.Current.VaultCategoryService.DeleteAsync(session, existingCategory);
-            await LoadCategoriesAsync(session);
+            // Confirms, deletes and reports a refusal (e.g. subcategories) on the status banner.
+            await DeleteCategoryAsync(existingCategory, session);
             return;
         }
 
