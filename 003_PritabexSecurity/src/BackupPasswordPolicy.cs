@@ -3,7 +3,7 @@ namespace Pritabex.Security;
 /// <summary>Rules for the password that encrypts a portable backup.</summary>
 public static class BackupPasswordPolicy
 {
-    public const int MinimumLength = 12;
+    public const int MinimumLength = 15;
     public const int MaximumLength = 256;
 
     /// <summary>Throws ArgumentException carrying the Croatian message.</summary>

@@ -1255,14 +1255,15 @@ public sealed partial class SettingsPage : Page
         RestoreBackupButton.IsEnabled = false;
         try
         {
-            await AppServices.Current.BackupService.RestoreAsync(
+            var restored = await AppServices.Current.BackupService.RestoreAsync(
                 sourcePath,
                 credentials.BackupPassword,
                 credentials.MasterPassword);
 
             // The vault is locked right after a restore so the next unlock loads the restored data
-            // instead of the current session's state.
-            ShowStatus("Backup je vraćen. Zaključajte i otključajte PRITABEX prije dodatnih promjena.", InfoBarSeverity.Success);
+            // instead of the current session's state. Locking leaves this page, so the result is
+            // told in a dialog, not in the banner.
+            await BackupUiService.ShowRestoreCompletedAsync(XamlRoot, restored.BackupCreatedAt);
             ((MainWindow)App.Window).LockVault();
         }
         catch (Exception exception) when (exception is ArgumentException
@@ -1350,7 +1351,7 @@ public sealed partial class SettingsPage : Page
                     : LanguageManager.Text("Postavke su sačuvane."),
                 InfoBarSeverity.Success);
         }
-        catch (Exception exception) when (exception is ArgumentException or IOException)
+        catch (Exception exception) when (exception is ArgumentException or IOException or InvalidOperationException)
         {
             ShowStatus(exception.Message, InfoBarSeverity.Error);
         }

@@ -70,8 +70,10 @@ public sealed class TransferServicesTests(TransferServicesFixture fixture) : ICl
     {
         var source = fixture.Source;
         var path = Path.Combine(fixture.Root, "vault.pritabex-backup");
-        var exported = await new VaultBackupService(source.Store, new PortableBackupProtector(), new VaultKeyProtector())
-            .ExportAsync(source.Session, path, BackupPassword);
+        var exporter = new VaultBackupService(source.Store, new PortableBackupProtector(), new VaultKeyProtector());
+        // The backup dialog asks for at least 15 characters.
+        await Assert.ThrowsAsync<ArgumentException>(() => exporter.ExportAsync(source.Session, path, "Backup-lozink"));
+        var exported = await exporter.ExportAsync(source.Session, path, BackupPassword);
         Assert.True(exported.FileSizeBytes > 0);
 
         var restoredVault = new TransferServicesFixture.Vault(Path.Combine(fixture.Root, "restored"));
