@@ -5,6 +5,7 @@ using System.Text.Json;
 using Pritabex.Application.Accounts;
 using Pritabex.Application.Browser;
 using Pritabex.Application.Vaults;
+using Pritabex.App.Services;
 using Pritabex.BrowserBridge;
 using Pritabex.Domain;
 using Pritabex.Security;
@@ -15,40 +16,84 @@ namespace Pritabex.Tests;
 public sealed class BrowserBridgeEndToEndTests : IDisposable
 {
     private const string Origin = $"chrome-extension://{BrowserBridgeConstants.ChromeExtensionId}/";
+    private const string Page = "https://example.com/login";
     private readonly string _directory = Directory.CreateTempSubdirectory("pritabex-bridge-").FullName;
-    private readonly CancellationTokenSource _serverStop = new();
+    private readonly LocalAccountStore _store;
+    private readonly VaultItemService _items;
+    private readonly LoginUsageService _usage;
+    private readonly BrowserLoginCaptureService _capture;
+    private readonly BrowserAutofillPipeServer _server;
 
     public BrowserBridgeEndToEndTests()
     {
         BrowserBridgeSecurity.PipeName = "pritabex-test-" + Guid.NewGuid().ToString("N")[..12];
         BrowserBridgeSecurity.KeyPath = Path.Combine(_directory, "bridge.key");
+        // Built as AppServices builds them.
+        _store = new LocalAccountStore(_directory);
+        _items = new VaultItemService(_store, new VaultKeyProtector());
+        _usage = new LoginUsageService(_store, new VaultKeyProtector());
+        _capture = new BrowserLoginCaptureService(_items);
+        _server = new BrowserAutofillPipeServer(new BrowserAutofillService(_items, _usage), _capture, new BrowserLaunchIntentService());
     }
 
     public void Dispose()
     {
-        _serverStop.Cancel();
+        _server.Dispose();
+        _capture.Dispose();
         Directory.Delete(_directory, true);
     }
 
     [Fact]
-    public async Task HostForwardsVaultRequestsAndStatusToTheApp()
+    public async Task HostFillsThePagesLoginFromTheUnlockedAppAndRecordsItsUse()
     {
-        var server = ServeAsync(_serverStop.Token);
+        var session = await StartAppAsync();
+        var login = await _items.SaveAsync(session, new LoginItem { Title = "Example", Username = "bob", Password = "pw1", Websites = [new Uri(Page)] });
+        await _items.SaveAsync(session, new LoginItem { Title = "Other", Username = "eve", Password = "pw2", Websites = [new Uri("https://other.example/")] });
+        await _items.DeleteAsync(session, await _items.SaveAsync(session, new LoginItem { Title = "Old", Username = "old", Password = "pw3", Websites = [new Uri(Page)] }));
+        var id = login.Id.ToString("N");
+
         var replies = await RunHostAsync(
             """{"v":1,"id":"a1","type":"hello"}""",
-            """{"v":1,"id":"a2","type":"list_logins","page_url":"https://example.com/login"}""");
+            """{"v":1,"id":"a2","type":"status"}""",
+            $$"""{"v":1,"id":"a3","type":"list_logins","page_url":"{{Page}}"}""",
+            $$"""{"v":1,"id":"a4","type":"get_login","page_url":"{{Page}}","item_id":"{{id}}"}""",
+            $$"""{"v":1,"id":"a5","type":"get_login","page_url":"https://other.example/","item_id":"{{id}}"}""",
+            $$"""{"v":1,"id":"a6","type":"record_login_use","page_url":"{{Page}}","item_id":"{{id}}"}""");
 
-        Assert.True(replies[0].GetProperty("data").GetProperty("vault_unlocked").GetBoolean());
         Assert.Equal("hello", replies[0].GetProperty("type").GetString());
-        Assert.Equal("bob", replies[1].GetProperty("data")[0].GetProperty("username").GetString());
-        _serverStop.Cancel();
-        await server;
+        Assert.All(replies[..2], reply => Assert.True(reply.GetProperty("data").GetProperty("vault_unlocked").GetBoolean()));
+        Assert.Equal(id, Assert.Single(replies[2].GetProperty("data").EnumerateArray()).GetProperty("item_id").GetString());
+        Assert.Equal("pw1", replies[3].GetProperty("data").GetProperty("password").GetString());
+        Assert.Equal("login_not_found", replies[4].GetProperty("error").GetProperty("code").GetString());
+        Assert.True(replies[5].GetProperty("ok").GetBoolean());
+        Assert.Equal(login.Id, Assert.Single(await _usage.LoadAsync(session)).ItemId);
+
+        // Once the app stops serving (locked), the host says the app is not reachable.
+        _server.Stop();
+        replies = await RunHostAsync($$"""{"v":1,"id":"a7","type":"list_logins","page_url":"{{Page}}"}""");
+        Assert.Equal("app_unavailable", replies[0].GetProperty("error").GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task LoginTypedOnAPageIsOfferedAndSavedOnConfirm()
+    {
+        var session = await StartAppAsync();
+
+        var replies = await RunHostAsync(
+            $$"""{"v":1,"id":"c1","type":"capture_login","page_url":"{{Page}}","username":"mia","password":"Tajna-77"}""",
+            $$"""{"v":1,"id":"c2","type":"pending_login","page_url":"{{Page}}"}""");
+        var pendingId = replies[1].GetProperty("data").GetProperty("pending_id").GetString();
+        replies = await RunHostAsync($$"""{"v":1,"id":"c3","type":"confirm_login","page_url":"{{Page}}","pending_id":"{{pendingId}}"}""");
+
+        Assert.True(replies[0].GetProperty("ok").GetBoolean());
+        var saved = Assert.IsType<LoginItem>(Assert.Single(await _items.LoadAsync(session)));
+        Assert.Equal(("mia", "Tajna-77"), (saved.Username, saved.Password));
     }
 
     [Fact]
     public async Task TamperedFrameGetsNoAnswer()
     {
-        var server = ServeAsync(_serverStop.Token);
+        await StartAppAsync();
         await using (var pipe = new System.IO.Pipes.NamedPipeClientStream(".", BrowserBridgeSecurity.PipeName, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.CurrentUserOnly))
         {
             await pipe.ConnectAsync(5_000);
@@ -60,18 +105,8 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
         }
 
         // The server still answers the host afterwards.
-        var replies = await RunHostAsync("""{"v":1,"id":"a3","type":"list_logins","page_url":"https://example.com/"}""");
+        var replies = await RunHostAsync($$"""{"v":1,"id":"t1","type":"list_logins","page_url":"{{Page}}"}""");
         Assert.True(replies[0].GetProperty("ok").GetBoolean());
-        _serverStop.Cancel();
-        await server;
-    }
-
-    [Fact]
-    public async Task HostAnswersAppNotReachableWhenNoServerListens()
-    {
-        var replies = await RunHostAsync("""{"v":1,"id":"a4","type":"list_logins","page_url":"https://example.com/"}""");
-
-        Assert.Equal("app_unavailable", replies[0].GetProperty("error").GetProperty("code").GetString());
     }
 
     [Fact]
@@ -92,29 +127,6 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
     }
 
     [Fact]
-    public async Task AutofillOffersOnlyThePagesLoginAndRecordsItsUse()
-    {
-        var store = new LocalAccountStore(_directory);
-        var session = (await new LocalAccountService(store, new VaultKeyProtector())
-            .RegisterAsync(new RegisterLocalAccountRequest("Ana", "ana@example.com", "Plavi-Kamion-42-Ljeto!"))).Session;
-        var items = new VaultItemService(store, new VaultKeyProtector());
-        var usage = new LoginUsageService(store, new VaultKeyProtector());
-        var autofill = new BrowserAutofillService(items, usage);
-        var login = await items.SaveAsync(session, new LoginItem { Title = "Example", Username = "bob", Password = "pw1", Websites = [new Uri("https://example.com/login")] });
-        await items.SaveAsync(session, new LoginItem { Title = "Other", Username = "eve", Password = "pw2", Websites = [new Uri("https://other.example/")] });
-        var deleted = await items.SaveAsync(session, new LoginItem { Title = "Old", Username = "old", Password = "pw3", Websites = [new Uri("https://example.com/")] });
-        await items.DeleteAsync(session, deleted);
-
-        Assert.Equal(login.Id, Assert.Single(await autofill.ListCandidatesAsync(session, "https://example.com/account")).ItemId);
-        Assert.Equal("pw1", (await autofill.GetLoginAsync(session, login.Id, "https://example.com/"))?.Password);
-        Assert.Null(await autofill.GetLoginAsync(session, login.Id, "https://other.example/"));
-        await autofill.RecordLoginUsageAsync(session, login.Id);
-        await autofill.RecordLoginUsageAsync(session, login.Id);
-        Assert.Equal(2, Assert.Single(await usage.LoadAsync(session)).UseCount);
-        await Assert.ThrowsAsync<KeyNotFoundException>(() => autofill.RecordLoginUsageAsync(session, deleted.Id));
-    }
-
-    [Fact]
     public void LaunchIntentIsHandedOutOnceAndOnlyForItsSite()
     {
         var intents = new BrowserLaunchIntentService();
@@ -125,6 +137,14 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
         Assert.Null(intents.Consume("example.com", "eve").Login);
         Assert.Equal(login.Id.ToString("N"), intents.Consume("EXAMPLE.com", "bob").Login?.Id);
         Assert.Null(intents.Consume("example.com", "bob").Login);
+    }
+
+    private async Task<LocalAccountSession> StartAppAsync()
+    {
+        var session = (await new LocalAccountService(_store, new VaultKeyProtector())
+            .RegisterAsync(new RegisterLocalAccountRequest("Ana", "ana@example.com", "Plavi-Kamion-42-Ljeto!"))).Session;
+        _server.Start(session);
+        return session;
     }
 
     private static async Task<JsonElement[]> RunHostAsync(params string[] messages)
@@ -145,47 +165,5 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
     {
         var body = Encoding.UTF8.GetBytes(json);
         return [.. BitConverter.GetBytes(body.Length), .. body];
-    }
-
-    /// <summary>
-    /// The app's side in small: one signed request per connection, an unsigned one is dropped.
-    /// </summary>
-    private static async Task ServeAsync(CancellationToken cancellationToken)
-    {
-        try
-        {
-            while (true)
-            {
-                await using var pipe = await BrowserBridgeSecurity.CreateServerAsync(cancellationToken);
-                await BrowserBridgeSecurity.WaitForTrustedClientAsync(pipe, cancellationToken);
-                var length = BinaryPrimitives.ReadInt32BigEndian(await pipe.ReadExactAsync(4, cancellationToken));
-                var frame = BrowserBridgeSecurity.UnwrapFrame(await pipe.ReadExactAsync(length, cancellationToken));
-                try
-                {
-                    BrowserBridgeSecurity.VerifyRequestSignature(frame);
-                }
-                catch (System.Security.Cryptography.CryptographicException)
-                {
-                    continue;
-                }
-
-                var response = new BrowserBridgeResponse
-                {
-                    Id = frame.Request.Id,
-                    Ok = true,
-                    Type = frame.Request.Type,
-                    Data = frame.Request.Type == "status"
-                        ? new BrowserBridgeStatus(true, true, "Ana")
-                        : new[] { new Pritabex.BrowserBridge.BrowserLoginCandidate(Guid.NewGuid().ToString("N"), "Example", "bob") }
-                };
-                var reply = BrowserBridgeSecurity.WrapFrame(BrowserBridgeFrame.ForResponse(response), frame.Request);
-                var header = new byte[4];
-                BinaryPrimitives.WriteInt32BigEndian(header, reply.Length);
-                await pipe.WriteAsync((byte[])[.. header, .. reply], cancellationToken);
-            }
-        }
-        catch (OperationCanceledException)
-        {
-        }
     }
 }

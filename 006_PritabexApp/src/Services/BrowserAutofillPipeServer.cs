@@ -87,18 +87,23 @@ public sealed class BrowserAutofillPipeServer : IDisposable
     /// </summary>
     private async Task ListenAsync(CancellationToken cancellationToken)
     {
+        NamedPipeServerStream? next = null;
         while (!cancellationToken.IsCancellationRequested)
         {
             NamedPipeServerStream pipe;
             try
             {
-                pipe = await BrowserBridgeSecurity.CreateServerAsync(cancellationToken).ConfigureAwait(false);
+                pipe = next ?? await BrowserBridgeSecurity.CreateServerAsync(cancellationToken).ConfigureAwait(false);
+                next = null;
                 lock (_stateLock)
                 {
                     _activePipe = pipe;
                 }
 
                 await BrowserBridgeSecurity.WaitForTrustedClientAsync(pipe, cancellationToken).ConfigureAwait(false);
+                // The next instance listens before this one closes: on Unix all instances share one
+                // socket that closes with the last, and a client connecting meanwhile would be dropped.
+                next = await BrowserBridgeSecurity.CreateServerAsync(cancellationToken).ConfigureAwait(false);
                 BrowserBridgeFrame frame;
                 try
                 {
@@ -197,6 +202,8 @@ public sealed class BrowserAutofillPipeServer : IDisposable
                 await Task.Delay(250, cancellationToken).ConfigureAwait(false);
             }
         }
+
+        next?.Dispose();
     }
 
     private async ValueTask<BrowserBridgeResponse> HandleVaultRequestAsync(
