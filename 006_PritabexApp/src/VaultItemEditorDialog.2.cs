@@ -163,7 +163,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
             // Only a FormatException's own message reaches the user. Every other failure gets the
             // generic text.
             ValidationInfoBar.Message = exception is FormatException
-                ? exception.Message
+                ? LanguageManager.Text(exception.Message)
                 : LanguageManager.Text("Odabrana QR slika nije mogla biti sigurno pročitana.");
             ValidationInfoBar.Severity = InfoBarSeverity.Error;
             ValidationInfoBar.IsOpen = true;
