@@ -90,7 +90,7 @@ public sealed class BrowserAutofillPipeServer : IDisposable
         NamedPipeServerStream? next = null;
         while (!cancellationToken.IsCancellationRequested)
         {
-            NamedPipeServerStream pipe;
+            NamedPipeServerStream? pipe = null;
             try
             {
                 pipe = next ?? await BrowserBridgeSecurity.CreateServerAsync(cancellationToken).ConfigureAwait(false);
@@ -198,6 +198,8 @@ public sealed class BrowserAutofillPipeServer : IDisposable
             }
             catch
             {
+                // A client refused by the checks would otherwise leave its instance holding the pipe.
+                pipe?.Dispose();
                 // Keeps a repeated setup or client-check failure from spinning the loop.
                 await Task.Delay(250, cancellationToken).ConfigureAwait(false);
             }
