@@ -1,5 +1,4 @@
 using System.Formats.Cbor;
-using System.Globalization;
 using Pritabex.Application.Security;
 using Pritabex.PasskeyBridge;
 
@@ -47,7 +46,8 @@ public sealed class WindowsPasskeyPlatformRequestValidator : IPasskeyPlatformReq
 
         return new ValidatedPasskeyRequest(
             request.Type,
-            RelyingPartyId(request.RelyingPartyId),
+            // The same canonical form PasskeyCredentialService stores.
+            PasskeyCredentialService.NormalizeRelyingPartyId(request.RelyingPartyId ?? string.Empty),
             Text(request.RelyingPartyName),
             request.UserHandle ?? [],
             Text(request.UserName),
@@ -55,24 +55,6 @@ public sealed class WindowsPasskeyPlatformRequestValidator : IPasskeyPlatformReq
             creating ? algorithms : [],
             credentialIds,
             request.ClientDataHash);
-    }
-
-    private static string RelyingPartyId(string? relyingPartyId)
-    {
-        try
-        {
-            // Same canonical form PasskeyCredentialService stores: IDN in xn-- form, lowercase.
-            var normalized = new IdnMapping().GetAscii(relyingPartyId?.Trim() ?? string.Empty).ToLowerInvariant();
-            if (normalized.Length <= 253 && !normalized.EndsWith('.') && Uri.CheckHostName(normalized) == UriHostNameType.Dns)
-            {
-                return normalized;
-            }
-        }
-        catch (ArgumentException)
-        {
-        }
-
-        throw new ArgumentException("Passkey relying-party ID mora biti ispravan naziv domene.", nameof(relyingPartyId));
     }
 
     private static string Text(string? value) => value?.Length > MaximumTextLength

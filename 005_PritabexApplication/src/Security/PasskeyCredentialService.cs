@@ -196,7 +196,7 @@ public sealed partial class PasskeyCredentialService
         }
     }
 
-    private static string NormalizeRelyingPartyId(string relyingPartyId)
+    internal static string NormalizeRelyingPartyId(string relyingPartyId)
     {
         if (string.IsNullOrWhiteSpace(relyingPartyId))
         {
