@@ -1,6 +1,4 @@
-using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using Pritabex.App.Services;
 using Pritabex.Application.Updates;
 
@@ -16,9 +14,7 @@ public sealed class AppShellTests : IDisposable
     public async Task SkippedUpdateIsOfferedAgainOnlyWhenTheUserAsks()
     {
         using var rsa = RSA.Create(2048);
-        const string release = """{"version":"2.1.0","build":210,"is_required":false,"file_size":1,"sha256":"00","signature":"AA==","release_notes":"","download_uri":"http://127.0.0.1/PRITABEX-2.1.0.exe"}""";
-        var service = new ApplicationUpdateService(new HttpClient(new ReleaseHandler(release)),
-            new Uri("http://127.0.0.1/update"), rsa.ExportSubjectPublicKeyInfoPem());
+        var service = UpdateAndDiagnosticsTests.UpdateService(rsa, "2.1.0", "00", "AA==", []);
         var preferences = new UpdatePromptPreferenceStore(Path.Combine(_directory, "update-prompt.json"));
         var coordinator = new UpdateCoordinator(service, preferences, _directory);
 
@@ -40,11 +36,5 @@ public sealed class AppShellTests : IDisposable
     public void SessionLockFollowsTheWorkstationPolicy(uint message, uint code, bool locks)
     {
         Assert.Equal(locks, WindowsSessionLockService.RequiresLock(message, code));
-    }
-
-    private sealed class ReleaseHandler(string release) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(release, Encoding.UTF8, "application/json") });
     }
 }

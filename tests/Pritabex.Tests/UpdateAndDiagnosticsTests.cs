@@ -95,7 +95,7 @@ public sealed class UpdateAndDiagnosticsTests : IDisposable
         await Assert.ThrowsAsync<SupportApiException>(() => refusing.SubmitAsync(submission));
     }
 
-    private static ApplicationUpdateService UpdateService(RSA key, string version, string sha256, string signature, byte[] installer)
+    internal static ApplicationUpdateService UpdateService(RSA key, string version, string sha256, string signature, byte[] installer)
     {
         var handler = new ServerHandler(request => Task.FromResult(request.RequestUri!.AbsolutePath.EndsWith(".exe")
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(installer) }
