@@ -337,9 +337,9 @@ public sealed partial class MainPage : Page
         securitySection.Children.Add(localEmptyText);
         securitySection.Children.Add(noPasswordsText);
 
-        var tagFilterBox = new ComboBox { Header = LanguageManager.Text("Oznaka"), DisplayMemberPath = "Label", HorizontalAlignment = HorizontalAlignment.Stretch };
+        var tagFilterBox = FilterBox("Oznaka");
         tagFilterBox.SelectionChanged += TagFilterBox_OnSelectionChanged;
-        var bucketCategoryComboBox = new ComboBox { Header = LanguageManager.Text("Kategorija"), DisplayMemberPath = "Label", HorizontalAlignment = HorizontalAlignment.Stretch };
+        var bucketCategoryComboBox = FilterBox("Kategorija");
         VaultFilterOptionsGrid = new Grid { ColumnSpacing = 12, RowSpacing = 8 };
         AddColumns(VaultFilterOptionsGrid, Star, Star, Star, Star);
         AddRows(VaultFilterOptionsGrid, GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto);
