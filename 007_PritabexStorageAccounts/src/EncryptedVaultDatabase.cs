@@ -21,6 +21,7 @@ internal static class EncryptedVaultDatabase
     /// needs a new migration step from the current version.
     /// </summary>
     private const int SchemaVersion = 2;
+    private const string CrashReportsMetadataName = "crash_reports";
     private static readonly object InitializationLock = new();
     private static bool _initialized;
 
@@ -282,12 +283,20 @@ internal static class EncryptedVaultDatabase
         {
             return new UserPreferences();
         }
+        // CrashReports has no column in the preferences table; it is kept as a vault_metadata row,
+        // and a file without that row reads as the default.
+        using var crashReportsCommand = connection.CreateCommand();
+        crashReportsCommand.CommandText = "SELECT value FROM vault_metadata WHERE name = $name;";
+        crashReportsCommand.Parameters.AddWithValue("$name", CrashReportsMetadataName);
         return new UserPreferences
         {
             AutoLockMinutes = reader.GetInt32(0),
             ClipboardClearSeconds = reader.GetInt32(1),
             Theme = (AppThemePreference)reader.GetInt32(2),
-            Language = reader.GetString(3)
+            Language = reader.GetString(3),
+            CrashReports = Enum.TryParse<CrashReportPreference>(crashReportsCommand.ExecuteScalar() as string, out var crashReports)
+                ? crashReports
+                : new UserPreferences().CrashReports
         };
     }
 
@@ -813,6 +822,16 @@ internal static class EncryptedVaultDatabase
         command.Parameters.AddWithValue("$theme", (int)preferences.Theme);
         command.Parameters.AddWithValue("$language", preferences.Language);
         command.ExecuteNonQuery();
+
+        using var crashReportsCommand = connection.CreateCommand();
+        crashReportsCommand.Transaction = transaction;
+        crashReportsCommand.CommandText = """
+            INSERT INTO vault_metadata(name, value) VALUES ($name, $value)
+            ON CONFLICT(name) DO UPDATE SET value = excluded.value;
+            """;
+        crashReportsCommand.Parameters.AddWithValue("$name", CrashReportsMetadataName);
+        crashReportsCommand.Parameters.AddWithValue("$value", preferences.CrashReports.ToString());
+        crashReportsCommand.ExecuteNonQuery();
     }
 
     private static void ExecuteNonQuery(

@@ -149,11 +149,13 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
     public async Task PreferencesAndAvatar_AreReadBackAfterUnlockingAgain()
     {
         var services = fixture.CopyVault();
-        using var session = await services.Accounts.UnlockAsync(Password);
-        var preferences = new UserPreferences { AutoLockMinutes = 15, ClipboardClearSeconds = 60, Theme = AppThemePreference.Dark, Language = "hr-HR" };
+        var preferences = new UserPreferences { AutoLockMinutes = 15, ClipboardClearSeconds = 60, Theme = AppThemePreference.Dark, Language = "hr-HR", CrashReports = CrashReportPreference.Ask };
         byte[] avatar = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3];
-        await services.Accounts.SavePreferencesAsync(session, preferences);
-        await services.Accounts.UpdateAvatarAsync(session, avatar);
+        using (var session = await services.Accounts.UnlockAsync(Password))
+        {
+            await services.Accounts.SavePreferencesAsync(session, preferences);
+            await services.Accounts.UpdateAvatarAsync(session, avatar);
+        }
 
         using var again = await services.Accounts.UnlockAsync(Password);
         Assert.Equal(avatar, again.Profile.Avatar);
