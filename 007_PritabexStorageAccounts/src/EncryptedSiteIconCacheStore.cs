@@ -30,8 +30,16 @@ public sealed class EncryptedSiteIconCacheStore : ISiteIconCacheStore
         }
 
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return await JsonSerializer.DeserializeAsync<ProtectedPayload>(stream, cancellationToken: cancellationToken)
-            .ConfigureAwait(false);
+        try
+        {
+            return await JsonSerializer.DeserializeAsync<ProtectedPayload>(stream, cancellationToken: cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (JsonException)
+        {
+            // A damaged file counts as absent, so the icon is fetched again and the file rewritten.
+            return null;
+        }
     }
 
     public Task SaveAsync(Guid accountId, string cacheKey, ProtectedPayload payload, CancellationToken cancellationToken = default)

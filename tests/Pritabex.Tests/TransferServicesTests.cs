@@ -163,6 +163,14 @@ public sealed class TransferServicesTests(TransferServicesFixture fixture) : ICl
         Assert.Equal("image/png", first?.MediaType);
         Assert.Equal(first!.Bytes, second?.Bytes);
         Assert.Equal(requests, handler.Requests);
+
+        // A damaged cache file is fetched again and rewritten.
+        var file = Assert.Single(Directory.GetFiles(Path.Combine(fixture.Source.Directory, "site-icons"), "*.json", SearchOption.AllDirectories));
+        await File.WriteAllTextAsync(file, "garbage");
+        icons.ClearMemoryCache();
+        Assert.Equal(first.Bytes, (await icons.GetIconAsync(fixture.Source.Session, new Uri("https://mail.example.com/")))?.Bytes);
+        Assert.Equal(2 * requests, handler.Requests);
+        Assert.NotEqual("garbage", await File.ReadAllTextAsync(file));
     }
 
     /// <summary>WinSCP's stored form: flag 0xFF, length, no padding, then user, host and password.</summary>
