@@ -49,6 +49,15 @@ public sealed partial class MainWindow : Window
         CenterWindow();
 
         RootFrame.Loaded += RootFrame_OnLoaded;
+        // Every page the frame shows gets its markup texts in the chosen language, as dialogs do in
+        // ShowLocalizedAsync.
+        RootFrame.Navigated += (_, args) =>
+        {
+            if (args.Content is DependencyObject page)
+            {
+                LanguageManager.Apply(page);
+            }
+        };
         RootFrame.ActualThemeChanged += (_, _) => UpdateTitleBarTheme();
         // Passing true also catches presses and keys that child controls already marked handled,
         // so typing into a text box still counts as activity.

@@ -51,6 +51,11 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
             !string.IsNullOrWhiteSpace(existingItem?.IconKey) ||
             _selectedIconImageData is not null;
         Title = LanguageManager.Text(existingItem is null ? "Nova stavka" : "Uredi stavku");
+        // ShowLocalizedAsync's Apply reaches neither date picker headers nor the flyouts' content.
+        LicensePurchasedBox.Header = LanguageManager.Text("Datum kupnje");
+        LicenseExpiresBox.Header = LanguageManager.Text("Datum isteka");
+        LanguageManager.Apply(TotpImportFlyout.Content);
+        LanguageManager.Apply(TotpQrImportFlyout.Content);
         PrimaryButtonClick += OnPrimaryButtonClick;
         // The preview runs on open. The timer starts only if a valid code was produced.
         Opened += (_, _) =>
