@@ -3,7 +3,7 @@ namespace Pritabex.BrowserBridge;
 public static class BrowserBridgeConstants
 {
     public const string ChromeExtensionId = "elbjmohbhfhkkfdnkfehkifiomdbjgh";
-    public const string FirefoxExtensionId = "browser@pritabex.com";
+    public const string FirefoxExtensionId = "browser@pritabex.example";
 
     /// <summary>
     /// Chromium browsers pass the caller as "chrome-extension://ID/", Firefox passes the add-on id.

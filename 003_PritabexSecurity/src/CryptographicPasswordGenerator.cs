@@ -17,7 +17,7 @@ public sealed class CryptographicPasswordGenerator : IPasswordGenerator
         ArgumentNullException.ThrowIfNull(options);
         if (options.Length is < 1 or > MaximumLength)
         {
-            throw new ArgumentException($"Duljina lozinke mora biti između 1 i {MaximumLength}.", nameof(options));
+            throw new ArgumentException($"Dužina lozinke mora biti između 1 i {MaximumLength}.", nameof(options));
         }
 
         var lower = Pool(options.IncludeLowercase, Lowercase, options);
@@ -36,7 +36,7 @@ public sealed class CryptographicPasswordGenerator : IPasswordGenerator
         var required = upperCount + digitCount + symbolCount;
         if (required > options.Length)
         {
-            throw new ArgumentException("Zbroj traženih znakova veći je od duljine lozinke.", nameof(options));
+            throw new ArgumentException("Zbir traženih znakova veći je od dužine lozinke.", nameof(options));
         }
 
         // Exact: the counted kinds appear exactly that often and lowercase fills the rest.
@@ -44,7 +44,7 @@ public sealed class CryptographicPasswordGenerator : IPasswordGenerator
         var filler = options.CharacterCountMode == PasswordCharacterCountMode.Exact ? lower : all;
         if (required < options.Length && filler.Length == 0)
         {
-            throw new ArgumentException("Za točan broj znakova ostatak lozinke zahtijeva mala slova.", nameof(options));
+            throw new ArgumentException("Za tačan broj znakova ostatak lozinke zahtijeva mala slova.", nameof(options));
         }
 
         var characters = new char[options.Length];

@@ -143,7 +143,7 @@ public sealed partial class MainPage : Page
         // which one is seen.
         ShellNavigation.PaneFooter = profilePanel;
 
-        // Rows: header, status banner, licence bar, and the scrolling sections.
+        // Rows: header, status banner, license bar, and the scrolling sections.
         WorkspaceGrid = new Grid { RowSpacing = 12 };
         AddRows(WorkspaceGrid, GridLength.Auto, GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star));
         WorkspaceGrid.SizeChanged += WorkspaceGrid_OnSizeChanged;
@@ -602,7 +602,7 @@ public sealed partial class MainPage : Page
         // Both mode buttons share one handler. As toggle buttons, each flips its own IsChecked on
         // click regardless of the other.
         GeneratorMinimumModeButton.Click += GeneratorCountModeButton_OnClick;
-        GeneratorExactModeButton = new ToggleButton { Tag = "Exact", Content = LanguageManager.Text("Točno") };
+        GeneratorExactModeButton = new ToggleButton { Tag = "Exact", Content = LanguageManager.Text("Tačno") };
         GeneratorExactModeButton.Click += GeneratorCountModeButton_OnClick;
         GeneratorLowercaseBox = new CheckBox { Content = LanguageManager.Text("Mala slova (a-z)"), IsChecked = true };
         // The checkboxes use Click, so setting IsChecked from code does not run
@@ -614,7 +614,7 @@ public sealed partial class MainPage : Page
         GeneratorDigitsBox.Click += GeneratorOption_OnChanged;
         GeneratorSymbolsBox = new CheckBox { Content = LanguageManager.Text("Simboli (!@#$)"), IsChecked = true };
         GeneratorSymbolsBox.Click += GeneratorOption_OnChanged;
-        GeneratorLengthSlider = new Slider { Header = LanguageManager.Text("Duljina lozinke"), Minimum = 8, Maximum = 128, StepFrequency = 1, Value = 24 };
+        GeneratorLengthSlider = new Slider { Header = LanguageManager.Text("Dužina lozinke"), Minimum = 8, Maximum = 128, StepFrequency = 1, Value = 24 };
         // The slider and the number box both raise ValueChanged when set from code. When one
         // mirrors the other's value in its handler, the other's handler runs in turn.
         GeneratorLengthSlider.ValueChanged += GeneratorLengthSlider_OnValueChanged;

@@ -67,7 +67,7 @@ public sealed partial class MainPage : Page
         private global::Microsoft.UI.Xaml.Controls.TextBlock obj171;
         // 172, 176, 181-184, 190 and 219 are the targets of the updaters after FavoriteItemsCount:
         // total items, score bar, section title and description, search box, WinSCP import,
-        // licence button and the generated password.
+        // license button and the generated password.
         private global::Microsoft.UI.Xaml.Controls.TextBlock obj172;
         private global::Microsoft.UI.Xaml.Controls.TextBlock obj175;
         private global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase obj176;

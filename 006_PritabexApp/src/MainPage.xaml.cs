@@ -132,7 +132,7 @@ public sealed partial class MainPage
         }
         else if (preview.IsLocked)
         {
-            // A locked item is past the free edition's limit: the licence page says how to unlock it.
+            // A locked item is past the free edition's limit: the license page says how to unlock it.
             LicenseButton_OnClick(sender, e);
         }
         else

@@ -64,7 +64,7 @@ public sealed class LanSyncTests : IDisposable
     }
 
     [Fact]
-    public async Task SyncIsRefusedOnceTheLicenceHasExpired()
+    public async Task SyncIsRefusedOnceTheLicenseHasExpired()
     {
         var server = await StartAsync(DateTimeOffset.UtcNow.AddSeconds(-1));
         using var phone = await PairAsync(server);

@@ -30,7 +30,7 @@ public class LicensingTests
         }
     }
 
-    /// <summary>Answers as the licence server would: a signed lease on activation, else the given reply.</summary>
+    /// <summary>Answers as the license server would: a signed lease on activation, else the given reply.</summary>
     private sealed class LicenseServer(TimeSpan exp, TimeSpan grace, DateTimeOffset? date = null) : HttpMessageHandler
     {
         public HttpResponseMessage? NextReply { get; set; }

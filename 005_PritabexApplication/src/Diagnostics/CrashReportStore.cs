@@ -1,4 +1,4 @@
-using System.Text.Json;
+using Pritabex.Application.IO;
 
 namespace Pritabex.Application.Diagnostics;
 
@@ -18,7 +18,6 @@ public sealed record PendingCrashReport(
 /// </summary>
 public sealed class CrashReportStore
 {
-    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web);
     private readonly string _path;
 
     public CrashReportStore(string path)
@@ -36,26 +35,10 @@ public sealed class CrashReportStore
             exception?.GetType().FullName ?? "unknown",
             exception?.HResult ?? 0,
             PrivacySafeExceptionFormatter.Format(exception));
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-        var temporaryPath = _path + ".tmp";
-        File.WriteAllBytes(temporaryPath, JsonSerializer.SerializeToUtf8Bytes(report, SerializerOptions));
-        File.Move(temporaryPath, _path, overwrite: true);
+        AtomicJsonFile.Write(_path, report);
     }
 
-    public PendingCrashReport? Load()
-    {
-        try
-        {
-            return File.Exists(_path)
-                ? JsonSerializer.Deserialize<PendingCrashReport>(File.ReadAllBytes(_path), SerializerOptions)
-                : null;
-        }
-        catch (JsonException)
-        {
-            // An unreadable report is worth less than a working start-up.
-            return null;
-        }
-    }
+    public PendingCrashReport? Load() => AtomicJsonFile.Read<PendingCrashReport>(_path);
 
     /// <summary>
     /// Deletes the report only if it is still the one with this id, so a newer crash is kept.

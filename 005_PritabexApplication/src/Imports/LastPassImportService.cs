@@ -61,7 +61,10 @@ public sealed class LastPassImportService
             candidates.Count(candidate => candidate.Disposition == LastPassImportDisposition.Ready),
             candidates.Count(candidate => candidate.Disposition == LastPassImportDisposition.Duplicate),
             candidates.Count(candidate => candidate.Disposition == LastPassImportDisposition.Invalid),
-            CountCategoryNodes(candidates),
+            // Only Ready rows create folders.
+            CountCategoryNodes(candidates
+                .Where(candidate => candidate.Disposition == LastPassImportDisposition.Ready)
+                .Select(candidate => candidate.CategorySegments)),
             [
                 "LastPass CSV ne sadrži priloge.",
                 "LastPass trenutno ne izvozi TOTP kodove ni prilagođena polja u generički CSV.",
@@ -90,15 +93,7 @@ public sealed class LastPassImportService
         // the number actually imported.
         await _itemService.EnsureCanCreateAsync(session, preview.ReadyCount, cancellationToken).ConfigureAwait(false);
         var categories = (await _categoryService.LoadAsync(session, cancellationToken).ConfigureAwait(false)).ToList();
-        // ToDictionary throws if two existing folders share a bucket, a parent and a trimmed name
-        // that differ only in case. Because the lookup ignores case, "Work" and "work" resolve to
-        // the same folder.
-        var categoryLookup = categories
-            .Where(category => !category.IsBucket)
-            .ToDictionary(
-                category => CreateCategoryKey(category.BucketId, category.ParentId, category.Name),
-                category => category,
-                StringComparer.OrdinalIgnoreCase);
+        var categoryLookup = CreateCategoryLookup(categories);
         // Fingerprints are rebuilt from the vault at import time rather than reused from the
         // preview. A row marked Ready can still be skipped if an identical item was saved in
         // between, and a row marked Duplicate can be imported if the matching item has gone.
@@ -127,32 +122,10 @@ public sealed class LastPassImportService
             // The bucket follows the item type, so the same grouping path under a login and under
             // a note produces two separate folder trees.
             var bucketId = DefaultVaultBuckets.ForType(candidate.Item.Type);
-            Guid? parentId = null;
-            foreach (var segment in candidate.CategorySegments)
-            {
-                var key = CreateCategoryKey(bucketId, parentId, segment);
-                if (!categoryLookup.TryGetValue(key, out var category))
-                {
-                    category = await _categoryService.SaveAsync(
-                        session,
-                        new VaultCategory
-                        {
-                            Name = segment,
-                            BucketId = bucketId,
-                            ParentId = parentId,
-                            Color = "#A65AF2",
-                            Icon = "Import",
-                            SortOrder = categories.Count
-                        },
-                        cancellationToken).ConfigureAwait(false);
-                    categories.Add(category);
-                    categoryLookup.Add(key, category);
-                    createdCategories++;
-                }
-                // After the loop, parentId is the deepest folder. A row with no grouping is saved
-                // with a null CategoryId.
-                parentId = category.Id;
-            }
+            var (parentId, created) = await EnsureCategoryPathAsync(
+                _categoryService, session, categories, categoryLookup, bucketId, candidate.CategorySegments, "#A65AF2", cancellationToken)
+                .ConfigureAwait(false);
+            createdCategories += created;
 
             await _itemService.SaveAsync(
                 session,
@@ -547,21 +520,77 @@ public sealed class LastPassImportService
     /// U+001F separates the parts so a name cannot run into a neighbouring id. A null bucket maps
     /// to "legacy" and a null parent maps to "root".
     /// </summary>
+    /// <summary>
+    /// ToDictionary throws if two existing folders share a bucket, a parent and a trimmed name
+    /// that differ only in case. Because the lookup ignores case, "Work" and "work" resolve to the
+    /// same folder.
+    /// </summary>
+    internal static Dictionary<string, VaultCategory> CreateCategoryLookup(IEnumerable<VaultCategory> categories)
+        => categories
+            .Where(category => !category.IsBucket)
+            .ToDictionary(
+                category => CreateCategoryKey(category.BucketId, category.ParentId, category.Name),
+                category => category,
+                StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Finds or creates each folder of the path under the bucket, adding new ones to categories and
+    /// categoryLookup. The id returned is the deepest folder's; an empty path gives null.
+    /// </summary>
+    internal static async Task<(Guid? CategoryId, int CreatedCount)> EnsureCategoryPathAsync(
+        VaultCategoryService categoryService,
+        LocalAccountSession session,
+        List<VaultCategory> categories,
+        Dictionary<string, VaultCategory> categoryLookup,
+        Guid? bucketId,
+        IReadOnlyList<string> segments,
+        string color,
+        CancellationToken cancellationToken)
+    {
+        Guid? parentId = null;
+        var createdCount = 0;
+        foreach (var segment in segments)
+        {
+            var key = CreateCategoryKey(bucketId, parentId, segment);
+            if (!categoryLookup.TryGetValue(key, out var category))
+            {
+                category = await categoryService.SaveAsync(
+                    session,
+                    new VaultCategory
+                    {
+                        Name = segment,
+                        BucketId = bucketId,
+                        ParentId = parentId,
+                        Color = color,
+                        Icon = "Import",
+                        SortOrder = categories.Count
+                    },
+                    cancellationToken).ConfigureAwait(false);
+                categories.Add(category);
+                categoryLookup.Add(key, category);
+                createdCount++;
+            }
+            // After the loop, parentId is the deepest folder. A row with no grouping is saved
+            // with a null CategoryId.
+            parentId = category.Id;
+        }
+        return (parentId, createdCount);
+    }
+
     private static string CreateCategoryKey(Guid? bucketId, Guid? parentId, string name)
         => $"{bucketId?.ToString("N") ?? "legacy"}\u001F{parentId?.ToString("N") ?? "root"}\u001F{name.Trim()}";
 
     /// <summary>
-    /// This counts distinct path prefixes of Ready rows only, for example "A/B" and "A/C" give 3.
-    /// It ignores buckets and existing folders, so the number of folders actually created can
-    /// differ.
+    /// This counts distinct path prefixes, for example "A/B" and "A/C" give 3. It ignores buckets
+    /// and existing folders, so the number of folders actually created can differ.
     /// </summary>
-    private static int CountCategoryNodes(IEnumerable<LastPassImportCandidate> candidates)
+    internal static int CountCategoryNodes(IEnumerable<IReadOnlyList<string>> categoryPaths)
     {
         var nodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var candidate in candidates.Where(candidate => candidate.Disposition == LastPassImportDisposition.Ready))
+        foreach (var segments in categoryPaths)
         {
             var path = string.Empty;
-            foreach (var segment in candidate.CategorySegments)
+            foreach (var segment in segments)
             {
                 path = path.Length == 0 ? segment : path + "\u001F" + segment;
                 nodes.Add(path);

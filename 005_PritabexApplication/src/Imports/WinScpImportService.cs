@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using Pritabex.Application.Accounts;
+using Pritabex.Application.IO;
 using Pritabex.Application.Vaults;
 using Pritabex.Domain;
 
@@ -34,15 +35,8 @@ public sealed class WinScpImportService
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentException.ThrowIfNullOrWhiteSpace(sourcePath);
-        var file = new FileInfo(Path.GetFullPath(sourcePath));
-        if (!file.Exists)
-        {
-            throw new FileNotFoundException("Odabrana WinSCP INI datoteka ne postoji.", file.FullName);
-        }
-        if (file.Length <= 0 || file.Length > MaximumFileSizeBytes)
-        {
-            throw new InvalidDataException("WinSCP INI je prazan ili veći od podržanih 16 MiB.");
-        }
+        var file = BoundedFileReader.CheckSize(
+            sourcePath, MaximumFileSizeBytes, "Odabrana WinSCP INI datoteka ne postoji.", "WinSCP INI je prazan ili veći od podržanih 16 MiB.");
 
         var sections = ParseIni(await File.ReadAllLinesAsync(file.FullName, cancellationToken).ConfigureAwait(false));
         var masterPasswordProtected = sections.TryGetValue("Configuration\\Security", out var security)
@@ -92,7 +86,7 @@ public sealed class WinScpImportService
             applied.Count(candidate => candidate.HasPassword),
             applied.Count(candidate => candidate.DecodedPassword),
             applied.Count(candidate => candidate.ProtectedPassword),
-            CountCategoryNodes(applied))
+            LastPassImportService.CountCategoryNodes(applied.Select(candidate => candidate.CategorySegments)))
         {
             Candidates = candidates
         };
@@ -112,6 +106,7 @@ public sealed class WinScpImportService
 
         await _itemService.EnsureCanCreateAsync(session, preview.ReadyCount, cancellationToken).ConfigureAwait(false);
         var categories = (await _categoryService.LoadAsync(session, cancellationToken).ConfigureAwait(false)).ToList();
+        var categoryLookup = LastPassImportService.CreateCategoryLookup(categories);
         // Servers are matched again against the vault as it is now, not as it was at the preview.
         var existing = await _itemService.LoadAsync(session, cancellationToken).ConfigureAwait(false);
         var servers = existing.OfType<ServerItem>()
@@ -140,32 +135,10 @@ public sealed class WinScpImportService
             }
             else
             {
-                Guid? parentId = null;
-                foreach (var segment in candidate.CategorySegments)
-                {
-                    var category = categories.FirstOrDefault(existingCategory => !existingCategory.IsBucket
-                        && existingCategory.BucketId == DefaultVaultBuckets.ServersId
-                        && existingCategory.ParentId == parentId
-                        && string.Equals(existingCategory.Name.Trim(), segment, StringComparison.OrdinalIgnoreCase));
-                    if (category is null)
-                    {
-                        category = await _categoryService.SaveAsync(
-                            session,
-                            new VaultCategory
-                            {
-                                Name = segment,
-                                BucketId = DefaultVaultBuckets.ServersId,
-                                ParentId = parentId,
-                                Color = "#8E6CEF",
-                                Icon = "Import",
-                                SortOrder = categories.Count
-                            },
-                            cancellationToken).ConfigureAwait(false);
-                        categories.Add(category);
-                        createdCategories++;
-                    }
-                    parentId = category.Id;
-                }
+                var (parentId, created) = await LastPassImportService.EnsureCategoryPathAsync(
+                    _categoryService, session, categories, categoryLookup, DefaultVaultBuckets.ServersId, candidate.CategorySegments, "#8E6CEF", cancellationToken)
+                    .ConfigureAwait(false);
+                createdCategories += created;
 
                 servers[candidate.Fingerprint] = (ServerItem)await _itemService.SaveAsync(
                     session,
@@ -393,20 +366,5 @@ public sealed class WinScpImportService
             }
         }
         return sections;
-    }
-
-    private static int CountCategoryNodes(IEnumerable<WinScpImportCandidate> candidates)
-    {
-        var nodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var candidate in candidates)
-        {
-            var path = string.Empty;
-            foreach (var segment in candidate.CategorySegments)
-            {
-                path = path.Length == 0 ? segment : path + "\u001F" + segment;
-                nodes.Add(path);
-            }
-        }
-        return nodes.Count;
     }
 }

@@ -6,7 +6,7 @@ public interface ICompanionLicenseGrantProvider
 {
     /// <summary>
     /// Needs the account session and a target platform given as a plain string. Null means no
-    /// grant: the device is not activated or the cached licence has no unlimited items.
+    /// grant: the device is not activated or the cached license has no unlimited items.
     /// </summary>
     Task<CompanionLicenseGrant?> CreateCompanionGrantAsync(
         LocalAccountSession session,

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Pritabex.Application.Accounts;
+using Pritabex.Application.IO;
 using Pritabex.Application.Vaults;
 using Pritabex.Domain;
 
@@ -77,15 +78,8 @@ public sealed class VaultExchangeService
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
-        var file = new FileInfo(Path.GetFullPath(path));
-        if (!file.Exists)
-        {
-            throw new FileNotFoundException("Odabrana PRITABEX JSON datoteka ne postoji.", file.FullName);
-        }
-        if (file.Length <= 0 || file.Length > MaximumFileSizeBytes)
-        {
-            throw new InvalidDataException("PRITABEX JSON je prazan ili veći od podržanih 256 MiB.");
-        }
+        var file = BoundedFileReader.CheckSize(
+            path, MaximumFileSizeBytes, "Odabrana PRITABEX JSON datoteka ne postoji.", "PRITABEX JSON je prazan ili veći od podržanih 256 MiB.");
 
         var bytes = await File.ReadAllBytesAsync(file.FullName, cancellationToken).ConfigureAwait(false);
         var sourceHash = SHA256.HashData(bytes);

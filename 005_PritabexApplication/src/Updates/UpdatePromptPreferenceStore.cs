@@ -1,4 +1,4 @@
-using System.Text.Json;
+using Pritabex.Application.IO;
 
 namespace Pritabex.Application.Updates;
 
@@ -7,7 +7,6 @@ namespace Pritabex.Application.Updates;
 /// </summary>
 public sealed class UpdatePromptPreferenceStore
 {
-    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web);
     private readonly string _path;
 
     public UpdatePromptPreferenceStore(string path)
@@ -28,26 +27,10 @@ public sealed class UpdatePromptPreferenceStore
     public void SkipVersion(string version)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(version);
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-        var temporaryPath = _path + ".tmp";
-        File.WriteAllBytes(temporaryPath, JsonSerializer.SerializeToUtf8Bytes(new UpdatePromptState(version), SerializerOptions));
-        File.Move(temporaryPath, _path, overwrite: true);
+        AtomicJsonFile.Write(_path, new UpdatePromptState(version));
     }
 
-    private string? LoadSkippedVersion()
-    {
-        try
-        {
-            return File.Exists(_path)
-                ? JsonSerializer.Deserialize<UpdatePromptState>(File.ReadAllBytes(_path), SerializerOptions)?.SkippedVersion
-                : null;
-        }
-        catch (JsonException)
-        {
-            // A damaged preference only means the prompt comes back.
-            return null;
-        }
-    }
+    private string? LoadSkippedVersion() => AtomicJsonFile.Read<UpdatePromptState>(_path)?.SkippedVersion;
 
     private sealed record UpdatePromptState(string? SkippedVersion);
 }

@@ -2,8 +2,6 @@ using Pritabex.App.Localization;
 using Pritabex.Application.Imports;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Windows.Storage.Pickers;
-using WinRT.Interop;
 
 namespace Pritabex.App.Services;
 
@@ -12,13 +10,7 @@ namespace Pritabex.App.Services;
 /// </summary>
 internal static class LastPassImportUiService
 {
-    public static async Task<string?> PickCsvAsync()
-    {
-        var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary, ViewMode = PickerViewMode.List };
-        picker.FileTypeFilter.Add(".csv");
-        InitializeWithWindow.Initialize(picker, App.WindowHandle);
-        return (await picker.PickSingleFileAsync())?.Path;
-    }
+    public static Task<string?> PickCsvAsync() => WinScpImportUiService.PickFileAsync(".csv");
 
     public static async Task<bool> ConfirmImportAsync(XamlRoot xamlRoot, LastPassImportPreview preview)
     {

@@ -9,10 +9,13 @@ namespace Pritabex.App.Services;
 
 internal static class WinScpImportUiService
 {
-    public static async Task<string?> PickIniAsync()
+    public static Task<string?> PickIniAsync() => PickFileAsync(".ini");
+
+    /// <summary>The import pickers differ only in the file type they offer.</summary>
+    internal static async Task<string?> PickFileAsync(string extension)
     {
         var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary, ViewMode = PickerViewMode.List };
-        picker.FileTypeFilter.Add(".ini");
+        picker.FileTypeFilter.Add(extension);
         // Desktop WinUI pickers need an owner window handle. Without it the picker fails when
         // shown.
         InitializeWithWindow.Initialize(picker, App.WindowHandle);

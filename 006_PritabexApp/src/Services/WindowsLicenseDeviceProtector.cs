@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace Pritabex.App.Services;
 
 /// <summary>
-/// Binds the licence state to this Windows user and device with DPAPI; the account id is the
+/// Binds the license state to this Windows user and device with DPAPI; the account id is the
 /// entropy, so one account's state does not open under another.
 /// </summary>
 public sealed class WindowsLicenseDeviceProtector : ILicenseDeviceProtector
