@@ -9,7 +9,6 @@ using Pritabex.App.Services;
 using Pritabex.BrowserBridge;
 using Pritabex.Domain;
 using Pritabex.Security;
-using Pritabex.Storage.Accounts;
 
 namespace Pritabex.Tests;
 
@@ -18,7 +17,7 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
     private const string Origin = $"chrome-extension://{BrowserBridgeConstants.ChromeExtensionId}/";
     private const string Page = "https://example.com/login";
     private readonly string _directory = Directory.CreateTempSubdirectory("pritabex-bridge-").FullName;
-    private readonly LocalAccountStore _store;
+    private readonly LocalAccountService _accounts;
     private readonly VaultItemService _items;
     private readonly LoginUsageService _usage;
     private readonly BrowserLoginCaptureService _capture;
@@ -29,9 +28,9 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
         BrowserBridgeSecurity.PipeName = "pritabex-test-" + Guid.NewGuid().ToString("N")[..12];
         BrowserBridgeSecurity.KeyPath = Path.Combine(_directory, "bridge.key");
         // Built as AppServices builds them.
-        _store = new LocalAccountStore(_directory);
-        _items = new VaultItemService(_store, new VaultKeyProtector());
-        _usage = new LoginUsageService(_store, new VaultKeyProtector());
+        var services = new StorageServices(_directory);
+        (_accounts, _items) = (services.Accounts, services.Items);
+        _usage = new LoginUsageService(services.Store, new VaultKeyProtector());
         _capture = new BrowserLoginCaptureService(_items);
         _server = new BrowserAutofillPipeServer(new BrowserAutofillService(_items, _usage), _capture, new BrowserLaunchIntentService());
     }
@@ -122,7 +121,10 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
         var reply = await NativeMessagingProtocol.ReadPayloadAsync(process.StandardOutput.BaseStream);
         await process.WaitForExitAsync();
 
-        Assert.Equal("p1", JsonDocument.Parse(reply!).RootElement.GetProperty("id").GetString());
+        var answer = JsonDocument.Parse(reply!).RootElement;
+        Assert.Equal("p1", answer.GetProperty("id").GetString());
+        // No app serves the pipe, so the host answers alone and the vault counts as locked.
+        Assert.False(answer.GetProperty("data").GetProperty("vault_unlocked").GetBoolean());
         Assert.Equal(0, process.ExitCode);
     }
 
@@ -141,7 +143,7 @@ public sealed class BrowserBridgeEndToEndTests : IDisposable
 
     private async Task<LocalAccountSession> StartAppAsync()
     {
-        var session = (await new LocalAccountService(_store, new VaultKeyProtector())
+        var session = (await _accounts
             .RegisterAsync(new RegisterLocalAccountRequest("Ana", "ana@example.com", "Plavi-Kamion-42-Ljeto!"))).Session;
         _server.Start(session);
         return session;

@@ -8,7 +8,6 @@ using Pritabex.Application.Sync;
 using Pritabex.Application.Vaults;
 using Pritabex.Domain;
 using Pritabex.Security;
-using Pritabex.Storage.Accounts;
 
 namespace Pritabex.Tests;
 
@@ -34,6 +33,9 @@ public sealed class LanSyncTests : IDisposable
         server.DevicePaired += (_, device) => paired.TrySetResult(device);
         using var phone = await PairAsync(server);
         Assert.Equal(phone.DeviceId, (await paired.Task.WaitAsync(TimeSpan.FromSeconds(10))).Id);
+        Assert.Equal("Telefon", Assert.Single(await _sync.GetDevicesAsync(_session)).Name);
+        // The free plan gets no companion license from the pairing.
+        Assert.Null(phone.Server.CompanionLicenseGrant);
 
         var note = new SecureNoteItem { Title = "S telefona", Content = "x", Revision = 1 };
         var response = await phone.SyncAsync(1, phone.Record(note));
@@ -75,11 +77,11 @@ public sealed class LanSyncTests : IDisposable
     // Built as 006 AppServices builds them, with one item already in the vault.
     private async Task<LanSyncServer> StartAsync(DateTimeOffset? expiresAt = null)
     {
-        var store = new LocalAccountStore(_directory);
-        _session = (await new LocalAccountService(store, new VaultKeyProtector()).RegisterAsync(
+        var services = new StorageServices(_directory);
+        _session = (await services.Accounts.RegisterAsync(
             new RegisterLocalAccountRequest("Ana", "ana@example.com", "Ljubicasta-Planina-42!"))).Session;
-        await new VaultItemService(store, new VaultKeyProtector()).SaveAsync(_session, new SecureNoteItem { Title = "S računala", Content = "y" });
-        _sync = new DeviceSyncService(store, store, store, new VaultKeyProtector());
+        await services.Items.SaveAsync(_session, new SecureNoteItem { Title = "S računala", Content = "y" });
+        _sync = services.Sync;
         var server = new LanSyncServer(_sync);
         server.Start(_session, [], expiresAt);
         return server;
@@ -99,7 +101,7 @@ public sealed class LanSyncTests : IDisposable
             OfferId = offerId,
             ClientPublicKey = phone.PublicKey,
             Payload = DeviceSyncCryptography.Protect(key, JsonSerializer.SerializeToUtf8Bytes(
-                    new PairingClientPayload { DeviceName = "Pixel", Platform = "android" }, Json),
+                    new PairingClientPayload { DeviceName = "Telefon", Platform = "android", RequestCompanionLicense = true }, Json),
                 DeviceSyncService.PairRequestAad(offerId, phone.PublicKey))
         };
         var reply = await phone.SendAsync(new LanSyncRequest { Pair = hello });

@@ -35,7 +35,6 @@ public class MainPageViewModelTests
     [InlineData("categories", "Nova kategorija", true)]
     [InlineData("all", "Nova stavka", true)]
     [InlineData("security", "Nova stavka", false)]
-    [InlineData("devices", "Nova stavka", false)]
     public void Section_SetsWhatTheNewButtonDoes(string section, string label, bool visible)
     {
         var vm = new MainPageViewModel();

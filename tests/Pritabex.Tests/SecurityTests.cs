@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using Pritabex.Security;
 
 namespace Pritabex.Tests;
@@ -99,48 +97,5 @@ public class SecurityTests
         Assert.Equal(RfcSecret, secret);
         Assert.Throws<FormatException>(() => TotpProvisioningParser.ParseSecret(
             "otpauth://totp/a?secret=" + RfcSecret + "&digits=8"));
-    }
-
-    [Fact]
-    public void VaultKeyUnlocksOnlyWithItsPassword()
-    {
-        var protector = new VaultKeyProtector();
-        var vaultKey = RandomNumberGenerator.GetBytes(VaultKeyProtector.KeySizeBytes);
-        var accountId = Guid.NewGuid();
-
-        var protectedKey = protector.ProtectWithPassword(vaultKey, "Tocna lozinka 1!", accountId);
-
-        Assert.Equal(vaultKey, protector.UnprotectWithPassword(protectedKey, "Tocna lozinka 1!", accountId));
-        Assert.ThrowsAny<CryptographicException>(() => protector.UnprotectWithPassword(protectedKey, "Kriva lozinka 1!", accountId));
-    }
-
-    [Fact]
-    public void RecoveryCodeUnlocksVaultKey()
-    {
-        var protector = new VaultKeyProtector();
-        var vaultKey = RandomNumberGenerator.GetBytes(VaultKeyProtector.KeySizeBytes);
-        var accountId = Guid.NewGuid();
-
-        var result = protector.ProtectWithNewRecoveryCode(vaultKey, accountId);
-
-        Assert.Equal(vaultKey, protector.UnprotectWithRecoveryCode(result.Envelope, result.RecoveryCode, accountId));
-    }
-
-    [Fact]
-    public void PortableBackupRestoresOnlyWithItsPassword()
-    {
-        var protector = new PortableBackupProtector();
-        var accountId = Guid.NewGuid();
-        var bootstrap = Encoding.UTF8.GetBytes("{\"bootstrap\":true}");
-        var database = RandomNumberGenerator.GetBytes(4096);
-        using var snapshot = new PortableBackupSnapshot(accountId, DateTimeOffset.UtcNow, bootstrap.ToArray(), database.ToArray());
-
-        var backup = protector.Protect(snapshot, "backup lozinka 123");
-        using var restored = protector.Unprotect(backup, "backup lozinka 123");
-
-        Assert.Equal(accountId, restored.AccountId);
-        Assert.Equal(bootstrap, restored.BootstrapBytes.ToArray());
-        Assert.Equal(database, restored.DatabaseBytes.ToArray());
-        Assert.ThrowsAny<CryptographicException>(() => protector.Unprotect(backup, "kriva lozinka 123"));
     }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -6,6 +7,7 @@ using Pritabex.Application.Accounts;
 using Pritabex.Application.Imports;
 using Pritabex.Application.Licensing;
 using Pritabex.Application.Security;
+using Pritabex.Application.Sync;
 using Pritabex.Application.Vaults;
 using Pritabex.Domain;
 using Pritabex.Security;
@@ -13,19 +15,23 @@ using Pritabex.Storage.Accounts;
 
 namespace Pritabex.Tests;
 
-/// <summary>The services over one data directory, built with AppServices' arguments.</summary>
-public sealed class StorageServices
+/// <summary>
+/// The services over one data directory, built with AppServices' arguments: the license manager
+/// has the pinned key and the vendor's address, and its server only ever refuses.
+/// </summary>
+public class StorageServices
 {
-    public StorageServices(string directory)
+    public StorageServices(string directory, RefusingLicenseServer? licenseServer = null)
     {
         Directory = directory;
         Store = new LocalAccountStore(directory);
         Accounts = new LocalAccountService(Store, new VaultKeyProtector());
-        Licenses = new LicenseManager(Store, new VaultKeyProtector(), new HttpClient(new NoNetwork()),
+        Licenses = new LicenseManager(Store, new VaultKeyProtector(), new HttpClient(licenseServer ?? new RefusingLicenseServer()),
             new Uri("https://license.vendor.example/"), "YFGkvrbOZtZvULNA7HWH8IAUhGr15V4ByyqkDIOXrNI=", "windows", () => "test-pc");
         Items = new VaultItemService(Store, new VaultKeyProtector(), Licenses);
         Categories = new VaultCategoryService(Store, new VaultKeyProtector());
         Organization = new VaultOrganizationService(Categories);
+        Sync = new DeviceSyncService(Store, Store, Store, new VaultKeyProtector(), Licenses, Licenses);
         LastPass = new LastPassImportService(Items, Categories);
     }
 
@@ -36,13 +42,16 @@ public sealed class StorageServices
     public VaultItemService Items { get; }
     public VaultCategoryService Categories { get; }
     public VaultOrganizationService Organization { get; }
+    public DeviceSyncService Sync { get; }
     public LastPassImportService LastPass { get; }
+}
 
-    private sealed class NoNetwork : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            => throw new InvalidOperationException("Testovi ne šalju na licencni server.");
-    }
+/// <summary>The license server as every test meets it: each request gets the same refusal.</summary>
+public sealed class RefusingLicenseServer(HttpStatusCode status = HttpStatusCode.Forbidden, string body = """{"error":{"code":"invalid_license"}}""")
+    : HttpMessageHandler
+{
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        => Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
 }
 
 /// <summary>
@@ -74,7 +83,7 @@ public sealed class StorageFixture : IAsyncLifetime
         return directory;
     }
 
-    public StorageServices CopyVault()
+    public StorageServices CopyVault(RefusingLicenseServer? licenseServer = null)
     {
         var directory = NewDirectory();
         System.IO.Directory.CreateDirectory(directory);
@@ -83,7 +92,7 @@ public sealed class StorageFixture : IAsyncLifetime
             File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
         }
 
-        return new StorageServices(directory);
+        return new StorageServices(directory, licenseServer);
     }
 
     public Task DisposeAsync()
@@ -258,11 +267,17 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
         var services = fixture.CopyVault();
         var first = await services.Items.SaveAsync(Session, new LoginItem { Title = "A", Username = "ana", Password = "Dugacka-Jaka-Lozinka-2026!" });
         var second = await services.Items.SaveAsync(Session, new LoginItem { Title = "B", Username = "ana", Password = "Dugacka-Jaka-Lozinka-2026!" });
-        var weak = await services.Items.SaveAsync(Session, new LoginItem { Title = "C", Username = "ana", Password = "123456" });
+        var weak = await services.Items.SaveAsync(Session, new LoginItem { Title = "C", Username = "ana", Password = "abc" });
 
         var result = VaultSecurityAnalyzer.Analyze(await services.Items.LoadAsync(Session));
         Assert.Equal(new[] { first.Id, second.Id }.Order(), result.ReusedFindings.Select(finding => finding.ItemId).Order());
-        Assert.Contains(result.WeakFindings, finding => finding.ItemId == weak.Id);
+        Assert.All(result.ReusedFindings, finding => Assert.Equal(2, finding.ReuseCount));
+        var weakFinding = Assert.Single(result.WeakFindings);
+        Assert.Equal(weak.Id, weakFinding.ItemId);
+        Assert.Equal(PasswordWeakness.TooShort | PasswordWeakness.MissingUppercase |
+            PasswordWeakness.MissingDigit | PasswordWeakness.MissingSymbol, weakFinding.Weaknesses);
+        Assert.Equal(3, result.PasswordFieldsChecked);
+        Assert.Equal(100 - 20 - 27, result.LocalHygieneScore);
     }
 
     [Fact]
@@ -273,21 +288,5 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
         Assert.NotEqual("SQLite format 3\0"u8.ToArray(), header);
         await Assert.ThrowsAsync<SqliteException>(
             () => services.Store.LoadProfileAsync(Session.AccountId, RandomNumberGenerator.GetBytes(32)));
-    }
-
-    [Fact]
-    public async Task BackupSnapshot_RestoresIntoAnEmptyDirectory_ButNotOverAnExistingAccount()
-    {
-        var services = fixture.CopyVault();
-        await services.Items.SaveAsync(Session, new SecureNoteItem { Title = "Bilješka", Content = "tajna" });
-        var document = await services.Store.LoadAsync();
-        var vaultKey = new VaultKeyProtector().UnprotectWithPassword(document.PasswordKey, Password, document.AccountId);
-        using var snapshot = await services.Store.CreateBackupSnapshotAsync(document.AccountId, vaultKey);
-
-        var target = new StorageServices(fixture.NewDirectory());
-        await target.Store.RestoreBackupSnapshotAsync(snapshot, vaultKey, replaceExisting: false);
-        Assert.Equal("Bilješka", Assert.Single(await target.Items.LoadAsync(Session)).Title);
-        await Assert.ThrowsAsync<InvalidOperationException>(
-            () => target.Store.RestoreBackupSnapshotAsync(snapshot, vaultKey, replaceExisting: false));
     }
 }

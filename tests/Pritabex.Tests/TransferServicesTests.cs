@@ -25,13 +25,8 @@ public sealed class TransferServicesFixture : IAsyncLifetime
     public Vault Source { get; private set; } = null!;
     public Vault Target { get; private set; } = null!;
 
-    public sealed class Vault(string directory)
+    public sealed class Vault(string directory) : StorageServices(directory)
     {
-        public string Directory { get; } = directory;
-        public LocalAccountStore Store { get; } = new(directory);
-        public LocalAccountService Accounts => new(Store, new VaultKeyProtector());
-        public VaultItemService Items => new(Store, new VaultKeyProtector());
-        public VaultCategoryService Categories => new(Store, new VaultKeyProtector());
         public LocalAccountSession Session { get; set; } = null!;
 
         public async Task RegisterAsync(string name)

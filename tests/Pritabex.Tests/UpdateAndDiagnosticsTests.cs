@@ -2,6 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Pritabex.App.Services;
 using Pritabex.Application.Diagnostics;
 using Pritabex.Application.Updates;
 
@@ -34,17 +35,19 @@ public sealed class UpdateAndDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public async Task EqualVersionIsNotOfferedAndSkippedVersionIsNotOfferedAgain()
+    public async Task SkippedUpdateIsOfferedAgainOnlyWhenTheUserAsks()
     {
         using var rsa = RSA.Create(2048);
-        Assert.Null(await UpdateService(rsa, "1.5.0", "00", "AA==", []).CheckForUpdateAsync("1.5.0"));
-
-        var update = await UpdateService(rsa, "1.6.0", "00", "AA==", []).CheckForUpdateAsync("1.5.0");
+        var service = UpdateService(rsa, "2.1.0", "00", "AA==", []);
         var preferences = new UpdatePromptPreferenceStore(Path.Combine(_directory, "update-prompt.json"));
-        Assert.True(preferences.ShouldOffer(update!, userInitiated: false));
-        preferences.SkipVersion(update!.Version);
-        Assert.False(preferences.ShouldOffer(update, userInitiated: false));
-        Assert.True(preferences.ShouldOffer(update, userInitiated: true));
+        var coordinator = new UpdateCoordinator(service, preferences, _directory);
+
+        Assert.Null(await coordinator.FindUpdateToOfferAsync("2.1.0", userInitiated: true));
+        var offered = await coordinator.FindUpdateToOfferAsync("2.0.0", userInitiated: false);
+        Assert.Equal("2.1.0", offered?.Version);
+        preferences.SkipVersion(offered!.Version);
+        Assert.Null(await coordinator.FindUpdateToOfferAsync("2.0.0", userInitiated: false));
+        Assert.NotNull(await coordinator.FindUpdateToOfferAsync("2.0.0", userInitiated: true));
     }
 
     [Fact]
@@ -95,7 +98,7 @@ public sealed class UpdateAndDiagnosticsTests : IDisposable
         await Assert.ThrowsAsync<SupportApiException>(() => refusing.SubmitAsync(submission));
     }
 
-    internal static ApplicationUpdateService UpdateService(RSA key, string version, string sha256, string signature, byte[] installer)
+    private static ApplicationUpdateService UpdateService(RSA key, string version, string sha256, string signature, byte[] installer)
     {
         var handler = new ServerHandler(request => Task.FromResult(request.RequestUri!.AbsolutePath.EndsWith(".exe")
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(installer) }
