@@ -517,10 +517,6 @@ public sealed class LastPassImportService
     }
 
     /// <summary>
-    /// U+001F separates the parts so a name cannot run into a neighbouring id. A null bucket maps
-    /// to "legacy" and a null parent maps to "root".
-    /// </summary>
-    /// <summary>
     /// ToDictionary throws if two existing folders share a bucket, a parent and a trimmed name
     /// that differ only in case. Because the lookup ignores case, "Work" and "work" resolve to the
     /// same folder.
@@ -577,6 +573,10 @@ public sealed class LastPassImportService
         return (parentId, createdCount);
     }
 
+    /// <summary>
+    /// U+001F separates the parts so a name cannot run into a neighbouring id. A null bucket maps
+    /// to "legacy" and a null parent maps to "root".
+    /// </summary>
     private static string CreateCategoryKey(Guid? bucketId, Guid? parentId, string name)
         => $"{bucketId?.ToString("N") ?? "legacy"}\u001F{parentId?.ToString("N") ?? "root"}\u001F{name.Trim()}";
 
