@@ -150,9 +150,9 @@ public sealed partial class CategoryEditorDialog : ContentDialog
         var bucketId = (BucketBox.SelectedItem as CategoryChoice)?.Id;
         ParentBox.Items.Clear();
         ParentBox.Items.Add(new CategoryChoice(null, LanguageManager.Text("Bez nadkategorije")));
-        // The edited category is left out, so it cannot be chosen as its own parent.
+        // The edited category and its descendants are left out, so none can become its parent.
         foreach (var category in _categories
-                     .Where(category => category.Id != _existingCategory?.Id && category.BucketId == bucketId)
+                     .Where(category => !IsEditedOrBelowIt(category) && category.BucketId == bucketId)
                      .OrderBy(category => category.SortOrder)
                      .ThenBy(category => category.Name))
         {
@@ -160,6 +160,22 @@ public sealed partial class CategoryEditorDialog : ContentDialog
         }
 
         SelectChoice(ParentBox, selectedParent);
+    }
+
+    private bool IsEditedOrBelowIt(VaultCategory category)
+    {
+        // Walks up the parents; the visited set ends a chain that loops without the edited category.
+        var visited = new HashSet<Guid>();
+        for (Guid? id = category.Id; id is { } current && visited.Add(current);
+             id = _categories.FirstOrDefault(candidate => candidate.Id == current)?.ParentId)
+        {
+            if (current == _existingCategory?.Id)
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     private static string DisplayName(VaultCategory bucket)

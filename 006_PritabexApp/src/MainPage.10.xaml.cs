@@ -140,8 +140,21 @@ public sealed partial class MainPage : Page
             if (await confirmation != ContentDialogResult.Primary)
                 return;
 
-            await AppServices.Current.VaultCategoryService.DeleteAsync(session, existingBucket);
-            await LoadCategoriesAsync(session);
+            ViewModel.IsBusy = true;
+            try
+            {
+                await AppServices.Current.VaultCategoryService.DeleteAsync(session, existingBucket);
+                await LoadCategoriesAsync(session);
+            }
+            catch (Exception exception)
+            {
+                ShowStatus("Buket nije obrisan", exception.Message, InfoBarSeverity.Error);
+            }
+            finally
+            {
+                ViewModel.IsBusy = false;
+            }
+
             return;
         }
 

@@ -187,6 +187,11 @@ public sealed partial class MainPage : Page
             await LoadAndroidDownloadQrCodesAsync();
             await AndroidDownloadDialog.ShowAsync();
         }
+        catch (InvalidOperationException exception)
+        {
+            // A failed QR render is shown here rather than escaping the async void handler.
+            ShowStatus("Preuzmi Android aplikaciju", exception.Message, InfoBarSeverity.Error);
+        }
         finally
         {
             AndroidDownloadButton.IsEnabled = true;

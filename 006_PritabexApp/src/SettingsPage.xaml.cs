@@ -520,9 +520,7 @@ public sealed partial class SettingsPage : Page
                                               or CryptographicException)
         {
             ShowStatus(exception.Message, InfoBarSeverity.Error);
-        }
-        finally
-        {
+            // Only here: after a reload, the refreshed status decides whether the button is usable.
             ToggleWindowsHelloButton.IsEnabled = true;
         }
     }

@@ -142,7 +142,8 @@ public sealed partial class UnlockPage : Page
 
     private void MasterPasswordBox_OnKeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key == Windows.System.VirtualKey.Enter)
+        // A disabled button means an unlock or Hello attempt is still running.
+        if (e.Key == Windows.System.VirtualKey.Enter && UnlockButton.IsEnabled)
             UnlockButton_OnClick(UnlockButton, new RoutedEventArgs());
     }
 
@@ -176,7 +177,8 @@ public sealed partial class UnlockPage : Page
 
     private void TwoFactorCodeBox_OnKeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key == Windows.System.VirtualKey.Enter)
+        // A disabled button means an unlock or Hello attempt is still running.
+        if (e.Key == Windows.System.VirtualKey.Enter && UnlockButton.IsEnabled)
             UnlockButton_OnClick(UnlockButton, new RoutedEventArgs());
     }
 

@@ -316,6 +316,8 @@ public sealed partial class VaultItemEditorDialog
             // The drop handler reads _draggedCustomField rather than this text.
             args.Data.SetText(editor.Id.ToString("D"));
         };
+        // Cleared when the drag ends anywhere, so a later foreign drag is not taken for this field.
+        dragHandle.DropCompleted += (_, _) => _draggedCustomField = null;
 
         MenuFlyoutItem moveUp = new() { Text = LanguageManager.Text("Pomjeri polje gore") };
         MenuFlyoutItem moveDown = new() { Text = LanguageManager.Text("Pomjeri polje dolje") };

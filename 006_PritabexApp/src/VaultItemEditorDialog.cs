@@ -293,8 +293,9 @@ public sealed partial class VaultItemEditorDialog : ContentDialog, IComponentCon
                 Password = SecretValuePolicy.Required(
                     LoginPasswordBox.Value,
                     "Lozinka je obavezna."),
-                Websites = VaultItemEditorInputPolicy.ParseWebsite(
-                    LoginWebsiteBox.Text),
+                // The box edits only the first address; the item's further addresses are kept.
+                Websites = [.. VaultItemEditorInputPolicy.ParseWebsite(
+                    LoginWebsiteBox.Text), .. (_existingItem as LoginItem)?.Websites.Skip(1) ?? []],
                 TotpSecret = ParseOptionalTotpSecret(LoginTotpBox.Value),
                 Notes = NullIfWhiteSpace(LoginNotesBox.Text)
             },

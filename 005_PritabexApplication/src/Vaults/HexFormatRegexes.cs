@@ -13,7 +13,7 @@ internal static partial class HexFormatRegexes
 
     /// <summary>IP-shape recognizer.</summary>
     [GeneratedRegex(
-        "^\\d{1,5}\\.\\d{1,5}\\.\\d{1,5}$",
+        "^\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}$",
         RegexOptions.CultureInvariant)]
     public static partial Regex IpLikeRegex();
 }

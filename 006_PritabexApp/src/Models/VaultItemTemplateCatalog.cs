@@ -136,7 +136,7 @@ public static class VaultItemTemplateCatalog
     {
         VaultItemType.Login => LoginGroup,
         VaultItemType.PaymentCard => CardsGroup,
-        VaultItemType.BankAccount => FinanceGroup,
+        VaultItemType.BankAccount => CardsGroup,
         VaultItemType.Identity => IdentityGroup,
         VaultItemType.SoftwareLicense => PermitsGroup,
         VaultItemType.Server => ComputerGroup,

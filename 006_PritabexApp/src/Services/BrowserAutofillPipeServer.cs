@@ -133,7 +133,8 @@ public sealed class BrowserAutofillPipeServer : IDisposable
                     await pipe.DisposeAsync().ConfigureAwait(false);
                     lock (_stateLock)
                     {
-                        _activePipe = null;
+                        // A listener left over from before a restart must not clear the new one's pipe.
+                        if (_activePipe == pipe) _activePipe = null;
                     }
 
                     continue;
@@ -189,7 +190,7 @@ public sealed class BrowserAutofillPipeServer : IDisposable
                 await pipe.DisposeAsync().ConfigureAwait(false);
                 lock (_stateLock)
                 {
-                    _activePipe = null;
+                    if (_activePipe == pipe) _activePipe = null;
                 }
             }
             catch (OperationCanceledException)

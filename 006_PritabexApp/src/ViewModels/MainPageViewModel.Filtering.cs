@@ -164,7 +164,7 @@ public partial class MainPageViewModel
     private bool MatchesSelectedSection(VaultItem item) => _selectedSection switch
     {
         "favorites" => item.IsFavorite,
-        "tags" => item.Tags.Count > 0 && (_selectedTag is null || item.Tags.Contains(_selectedTag)),
+        "tags" => item.Tags.Count > 0 && (_selectedTag is null || item.Tags.Contains(_selectedTag, StringComparer.OrdinalIgnoreCase)),
         "trash" => item.IsDeleted,
         _ when TryGetSelectedBucketId() is { } bucketId => ResolveBucketId(item) == bucketId,
         _ => true
@@ -209,7 +209,7 @@ public partial class MainPageViewModel
     {
         // Drops a selected tag that no active item carries, so the tag view is not left filtering
         // on a tag that no longer exists.
-        if (_selectedTag is not null && !_allItems.Any(item => item.Tags.Contains(_selectedTag)))
+        if (_selectedTag is not null && !_allItems.Any(item => item.Tags.Contains(_selectedTag, StringComparer.OrdinalIgnoreCase)))
         {
             _selectedTag = null;
         }
