@@ -1,4 +1,5 @@
 using Pritabex.App.Localization;
+using Pritabex.Application.Vaults;
 using Pritabex.Domain;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -151,8 +152,11 @@ public sealed partial class CategoryEditorDialog : ContentDialog
         ParentBox.Items.Clear();
         ParentBox.Items.Add(new CategoryChoice(null, LanguageManager.Text("Bez nadkategorije")));
         // The edited category and its descendants are left out, so none can become its parent.
+        HashSet<Guid> excluded = _existingCategory is null
+            ? []
+            : VaultOrganizationService.DescendantCategoryIds(_existingCategory.Id, _categories);
         foreach (var category in _categories
-                     .Where(category => !IsEditedOrBelowIt(category) && category.BucketId == bucketId)
+                     .Where(category => !excluded.Contains(category.Id) && category.BucketId == bucketId)
                      .OrderBy(category => category.SortOrder)
                      .ThenBy(category => category.Name))
         {
@@ -160,22 +164,6 @@ public sealed partial class CategoryEditorDialog : ContentDialog
         }
 
         SelectChoice(ParentBox, selectedParent);
-    }
-
-    private bool IsEditedOrBelowIt(VaultCategory category)
-    {
-        // Walks up the parents; the visited set ends a chain that loops without the edited category.
-        var visited = new HashSet<Guid>();
-        for (Guid? id = category.Id; id is { } current && visited.Add(current);
-             id = _categories.FirstOrDefault(candidate => candidate.Id == current)?.ParentId)
-        {
-            if (current == _existingCategory?.Id)
-            {
-                return true;
-            }
-        }
-
-        return false;
     }
 
     private static string DisplayName(VaultCategory bucket)

@@ -68,7 +68,7 @@ public sealed class VaultOrganizationService
         return await _categoryService.LoadAsync(session, cancellationToken).ConfigureAwait(false);
     }
 
-    private static HashSet<Guid> DescendantCategoryIds(Guid rootId, IReadOnlyList<VaultCategory> categories)
+    public static HashSet<Guid> DescendantCategoryIds(Guid rootId, IReadOnlyList<VaultCategory> categories)
     {
         var ids = new HashSet<Guid> { rootId };
         var queue = new Queue<Guid>();
