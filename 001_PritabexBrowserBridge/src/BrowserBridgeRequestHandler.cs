@@ -10,8 +10,7 @@ public static partial class BrowserBridgeRequestHandler
     {
         // A span cannot live across an await, so the payload is copied first; this call blocks
         // until HandleAsync finishes.
-        var owned = payload.ToArray();
-        return HandleAsync(origin, owned).AsTask().GetAwaiter().GetResult();
+        return HandleAsync(origin, payload.ToArray()).AsTask().GetAwaiter().GetResult();
     }
 
     public static async ValueTask<BrowserBridgeResponse> HandleAsync(

@@ -29,7 +29,7 @@ public static class NativeMessagingProtocol
         // The header is a 4-byte little-endian length, e.g. 10 00 00 00 gives a 16-byte body. Zero
         // and anything over 1 MiB are rejected, so the int cast below cannot overflow.
         var length = BinaryPrimitives.ReadUInt32LittleEndian(header);
-        if (length is 0 or > 1_048_576)
+        if (length is 0 or > BrowserBridgeProtocol.MaxMessageBytes)
         {
             throw new InvalidDataException("Native Messaging poruka ima nedozvoljenu veličinu.");
         }
@@ -50,7 +50,7 @@ public static class NativeMessagingProtocol
 
         var payload = JsonSerializer.SerializeToUtf8Bytes(message, BrowserBridgeJson.Context.BrowserBridgeResponse);
         // Uses the same 1 MiB limit the reader enforces, so every written frame can be read back.
-        if (payload.Length is > 1_048_576 or 0)
+        if (payload.Length is > BrowserBridgeProtocol.MaxMessageBytes or 0)
         {
             throw new InvalidDataException("Native Messaging odgovor ima nedozvoljenu veličinu.");
         }
@@ -72,7 +72,7 @@ public static class NativeMessagingProtocol
         ArgumentNullException.ThrowIfNull(output);
 
         var payload = JsonSerializer.SerializeToUtf8Bytes(message, BrowserBridgeJson.Context.BrowserBridgeRequest);
-        if (payload.Length is > 1_048_576 or 0)
+        if (payload.Length is > BrowserBridgeProtocol.MaxMessageBytes or 0)
         {
             throw new InvalidDataException("Browser bridge zahtjev ima nedozvoljenu veličinu.");
         }
