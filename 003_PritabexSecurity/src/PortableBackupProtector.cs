@@ -323,17 +323,17 @@ public sealed class PortableBackupProtector
         // Lengths are checked before buffers of those sizes are allocated.
         if (accountId == Guid.Empty ||
             bootstrapLength <= 0 ||
-            bootstrapLength > ArgonMemorySizeKiB ||
+            bootstrapLength > PortableBackupSnapshot.MaximumBootstrapSizeBytes ||
             databaseLength <= 0 ||
-            databaseLength > 256L * 1024 * 1024 ||
+            databaseLength > PortableBackupSnapshot.MaximumDatabaseSizeBytes ||
             databaseLength > int.MaxValue)
         {
             throw new InvalidDataException(
                 "PRITABEX backup sadrži neispravne metapodatke.");
         }
 
-        var expectedBootstrapHash = ReadExactBytes(reader, 32);
-        var expectedDatabaseHash = ReadExactBytes(reader, 32);
+        var expectedBootstrapHash = ReadExactBytes(reader, HashSizeBytes);
+        var expectedDatabaseHash = ReadExactBytes(reader, HashSizeBytes);
 
         var expectedRemainingLength = checked(
             bootstrapLength + databaseLength);

@@ -244,8 +244,7 @@ public sealed class VaultKeyProtector
         byte[] subkey = DeriveVaultSubkey(vaultKey, accountId, purpose);
         try
         {
-            byte[] associatedData = CreateVaultPayloadAssociatedData(accountId, purpose);
-            return ProtectPayload(subkey, plaintext, associatedData);
+            return ProtectPayload(subkey, plaintext, CreateVaultPayloadAssociatedData(accountId, purpose));
         }
         finally
         {
@@ -262,8 +261,7 @@ public sealed class VaultKeyProtector
         byte[] subkey = DeriveVaultSubkey(vaultKey, accountId, purpose);
         try
         {
-            byte[] associatedData = CreateVaultPayloadAssociatedData(accountId, purpose);
-            return UnprotectPayload(subkey, payload, associatedData);
+            return UnprotectPayload(subkey, payload, CreateVaultPayloadAssociatedData(accountId, purpose));
         }
         finally
         {
@@ -424,8 +422,7 @@ public sealed class VaultKeyProtector
     /// </summary>
     public static byte[] CreateAssociatedData(Guid accountId, string purpose)
     {
-        byte[] data = Encoding.UTF8.GetBytes($"pritabex:v1:{accountId:D}:{purpose}");
-        return data;
+        return Encoding.UTF8.GetBytes($"pritabex:v1:{accountId:D}:{purpose}");
     }
 
     private static byte[] CreatePasswordAssociatedData(
