@@ -12,5 +12,5 @@ public static class VaultItemIconLimits
     public const int MaximumDimension = 4096;
 
     /// <summary>Maximum pixel count (width × height).</summary>
-    public const long MaximumPixelCount = 4096L * 4096L;
+    public const long MaximumPixelCount = (long)MaximumDimension * MaximumDimension;
 }

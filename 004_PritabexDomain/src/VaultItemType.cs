@@ -35,6 +35,6 @@ public enum VaultItemType
     /// <summary>Passkey (WebAuthn/FIDO2) credential.</summary>
     Passkey,
 
-    /// <summary>User-defined item shape driven by <see cref="VaultItem.CustomFields"/>.</summary>
+    /// <summary>User-defined item shape driven by <see cref="CustomVaultItem.Fields"/>.</summary>
     Custom,
 }
