@@ -585,7 +585,7 @@ internal static class EncryptedVaultDatabase
     {
         EnsureProviderInitialized();
         // 32 bytes is 256 bits. The length is checked before the file is touched.
-        if (vaultKey.Length != 32)
+        if (vaultKey.Length != VaultKeyProtector.KeySizeBytes)
         {
             throw new ArgumentException("Vault key must be 256 bits.", nameof(vaultKey));
         }
