@@ -22,11 +22,11 @@ public sealed class PwnedPasswordService
     private const int MaximumResponseCharacters = 1_048_576;
     private const int MaximumParallelRequests = 4;
 
-    private HttpClient httpClient;
+    private readonly HttpClient _httpClient;
 
     public PwnedPasswordService(HttpClient httpClient)
     {
-        this.httpClient = httpClient;
+        _httpClient = httpClient;
     }
 
     public async Task<CompromisedPasswordScanResult> ScanAsync(
@@ -121,7 +121,7 @@ public sealed class PwnedPasswordService
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/plain"));
 
         // Reading headers first lets the Content-Length check run before any body is read.
-        using var response = await httpClient
+        using var response = await _httpClient
             .SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
@@ -157,14 +157,14 @@ public sealed class PwnedPasswordService
 
         try
         {
-            int bytesRead;
+            int charactersRead;
 
-            while ((bytesRead = await reader
+            while ((charactersRead = await reader
                 .ReadAsync(readBuffer.AsMemory(0, readBuffer.Length), cancellationToken)
                 .ConfigureAwait(false)) > 0)
             {
                 // ReadAsync returns decoded characters, so the limit counts characters, not bytes.
-                responseCharacters += bytesRead;
+                responseCharacters += charactersRead;
 
                 if (responseCharacters > MaximumResponseCharacters)
                 {
@@ -172,7 +172,7 @@ public sealed class PwnedPasswordService
                         "Odgovor servisa za provjeru lozinki je prevelik.");
                 }
 
-                for (var index = 0; index < bytesRead; index++)
+                for (var index = 0; index < charactersRead; index++)
                 {
                     var character = readBuffer[index];
 
@@ -270,7 +270,7 @@ public sealed class PwnedPasswordService
         // Hash the UTF-8 password only; titles, fields, and item IDs never enter the digest.
         var passwordBytes = Encoding.UTF8.GetBytes(candidate.Password);
         // 20 bytes is the SHA-1 digest size; hex encoding doubles it to 40 characters.
-        Span<byte> hashBytes = stackalloc byte[20];
+        Span<byte> hashBytes = stackalloc byte[SHA1.HashSizeInBytes];
 
         try
         {
