@@ -31,7 +31,7 @@ public sealed class LocalAccountService
         this.store = store;
         this.keyProtector = keyProtector;
         this.windowsHelloKeyProvider = windowsHelloKeyProvider;
-        this.totpService = totpService ?? new TotpService(default(TimeProvider));
+        this.totpService = totpService ?? new TotpService();
     }
 
     public Task<bool> ExistsAsync(CancellationToken cancellationToken = default)
@@ -192,7 +192,7 @@ public sealed class LocalAccountService
                 .ConfigureAwait(false);
             // Vault keys are created as 32 random bytes in CreateAccountDocument. Any other length
             // cannot be a valid key.
-            if (vaultKey.Length != 32)
+            if (vaultKey.Length != VaultKeyProtector.KeySizeBytes)
             {
                 throw new CryptographicException("Windows Hello je vratio neispravan ključ trezora.");
             }
@@ -235,7 +235,7 @@ public sealed class LocalAccountService
         // This check and CreateAsync are separate calls, so they do not form one atomic step.
         if (await store.ExistsAsync(cancellationToken).ConfigureAwait(false))
         {
-            // Intentional specific behavior: v1 ne dozvoljava drugi profil na istom uređaju.
+            // v1 ne dozvoljava drugi profil na istom uređaju.
             throw new InvalidOperationException("Lokalni račun već postoji.");
         }
 
@@ -343,7 +343,7 @@ public sealed class LocalAccountService
 
             // No embedded profile means it is kept by the store and read with the vault key.
             await store.EnsureVaultAsync(document, vaultKey, cancellationToken).ConfigureAwait(false);
-            var decryptedProfileFromV2 = DecryptProfile(
+            var storedProfile = DecryptProfile(
                 document,
                 await store.LoadProfileAsync(
                         document.AccountId,
@@ -362,7 +362,7 @@ public sealed class LocalAccountService
                     await store.SaveProfileAsync(
                             document.AccountId,
                             vaultKey,
-                            EncryptProfile(decryptedProfileFromV2, vaultKey, document.AccountId),
+                            EncryptProfile(storedProfile, vaultKey, document.AccountId),
                             cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -390,7 +390,7 @@ public sealed class LocalAccountService
 
             // On success the session takes the vault key, so it is wiped only on the failure paths
             // below.
-            return new LocalAccountSession(document.AccountId, decryptedProfileFromV2, vaultKey);
+            return new LocalAccountSession(document.AccountId, storedProfile, vaultKey);
         }
         // Wrong password covers both envelope and profile tag mismatch scenarios.
         // Grešna lozinka pokriva i slučajeve pokvarenog envelopa i profila.
@@ -481,7 +481,7 @@ public sealed class LocalAccountService
             }
 
             await store.EnsureVaultAsync(document, vaultKey, cancellationToken).ConfigureAwait(false);
-            var profileWithoutLegacy = DecryptProfile(
+            var storedProfile = DecryptProfile(
                 document,
                 await store.LoadProfileAsync(document.AccountId, vaultKey, cancellationToken)
                     .ConfigureAwait(false),
@@ -493,7 +493,7 @@ public sealed class LocalAccountService
                 await store.SaveProfileAsync(
                         document.AccountId,
                         vaultKey,
-                        EncryptProfile(profileWithoutLegacy, vaultKey, document.AccountId),
+                        EncryptProfile(storedProfile, vaultKey, document.AccountId),
                         cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -516,7 +516,7 @@ public sealed class LocalAccountService
                     .ConfigureAwait(false);
             }
 
-            return new LocalAccountSession(document.AccountId, profileWithoutLegacy, vaultKey);
+            return new LocalAccountSession(document.AccountId, storedProfile, vaultKey);
         }
         // Recovery mismatch covers both envelope and profile tag mismatch scenarios.
         // Recovery mismatch pokriva i slučajeve pokvarenog envelopa i profila.
@@ -735,7 +735,7 @@ public sealed class LocalAccountService
         // The authenticator label falls back to the display name when there is no email.
         var label = string.IsNullOrWhiteSpace(session.Profile.Email)
             ? session.Profile.DisplayName
-            : session.Profile.Email!;
+            : session.Profile.Email;
         // RecoveryCodeCount codes are generated; with the current value that is 10.
         var recoveryCodes = Enumerable.Range(0, RecoveryCodeCount)
             .Select(_ => CreateTwoFactorRecoveryCode())
@@ -841,7 +841,7 @@ public sealed class LocalAccountService
     {
         // A fresh 32-byte vault key. The password envelope, recovery envelope and profile are all
         // bound to the same account id.
-        var vaultKey = RandomNumberGenerator.GetBytes(32);
+        var vaultKey = RandomNumberGenerator.GetBytes(VaultKeyProtector.KeySizeBytes);
         try
         {
             var profile = new LocalAccountProfile(displayName, email);
@@ -1161,7 +1161,7 @@ public sealed class LocalAccountService
             ?? throw new InvalidOperationException("Lokalni račun nije kreiran.");
         // Only formats 1 and 2 are understood. Version 1 differs in how the profile is encrypted
         // and where it is kept.
-        if (document.FormatVersion is < 1 or > 2)
+        if (document.FormatVersion is < LocalAccountDocument.MinimumSupportedFormatVersion or > LocalAccountDocument.CurrentFormatVersion)
         {
             throw new InvalidDataException("Format lokalnog računa nije podržan.");
         }

@@ -1,10 +1,3 @@
-using CsvHelper;
-using CsvHelper.Configuration;
-using Pritabex.Application.Accounts;
-using Pritabex.Application.Branding;
-using Pritabex.Application.Vaults;
-using Pritabex.Domain;
-
 namespace Pritabex.Application.Imports;
 
 /// <summary>

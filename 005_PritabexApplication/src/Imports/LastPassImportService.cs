@@ -476,8 +476,7 @@ public sealed class LastPassImportService
         var bytes = JsonSerializer.SerializeToUtf8Bytes(payload, FingerprintJsonOptions);
         try
         {
-            var hash = SHA256.HashData(bytes);
-            return Convert.ToHexString(hash);
+            return Convert.ToHexString(SHA256.HashData(bytes));
         }
         finally
         {

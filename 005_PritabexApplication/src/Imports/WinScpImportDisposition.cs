@@ -1,7 +1,3 @@
-using Pritabex.Application.Accounts;
-using Pritabex.Application.Vaults;
-using Pritabex.Domain;
-
 namespace Pritabex.Application.Imports;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using CsvHelper;
-using CsvHelper.Configuration;
-using Pritabex.Domain;
 namespace Pritabex.Application.Imports;
 public sealed record WinScpImportPreviewRow(
     int SectionNumber,
