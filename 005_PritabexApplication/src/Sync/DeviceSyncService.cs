@@ -42,8 +42,8 @@ public sealed class DeviceSyncService
         Licensing.ICompanionLicenseGrantProvider? companionLicenseGrantProvider = null)
     {
         this.syncStore = syncStore;
-        this.syncItemStore = itemStore;
-        this.syncCategoryStore = categoryStore;
+        syncItemStore = itemStore;
+        syncCategoryStore = categoryStore;
         this.keyProtector = keyProtector;
         // Without a provider, everything counts as paid, so there is no item cap and the device
         // limit is 5.
@@ -103,7 +103,7 @@ public sealed class DeviceSyncService
                 Port = port,
                 ServerPublicKey = state.ServerPublicKey,
                 Secret = Convert.ToBase64String(
-                    System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)),
+                    RandomNumberGenerator.GetBytes(DeviceSyncCryptography.SecretSizeBytes)),
                 ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(2)
             };
             return _activeOffer;
@@ -262,13 +262,13 @@ public sealed class DeviceSyncService
             }
             // The key is derived per counter, so every request and its response use their own key.
             // Both sides must agree on device id and counter for decryption to work.
-            var secret = DeviceSyncCryptography.DeriveSyncKey(state.ServerPrivateKey,
+            var syncKey = DeviceSyncCryptography.DeriveSyncKey(state.ServerPrivateKey,
                 device.PublicKey, device.Id, request.Counter);
             byte[]? plaintext = null;
             try
             {
                 plaintext = DeviceSyncCryptography.Unprotect(
-                    secret,
+                    syncKey,
                     request.Payload,
                     SyncRequestAad(device.Id, request.Counter));
                 var batch = JsonSerializer.Deserialize<DeviceSyncBatch>(plaintext, JsonOptions)
@@ -303,7 +303,7 @@ public sealed class DeviceSyncService
                 try
                 {
                     var encrypted = DeviceSyncCryptography.Protect(
-                        secret,
+                        syncKey,
                         responsePlaintext,
                         SyncResponseAad(device.Id, request.Counter));
                     // LastCounter advances only once the response has been encrypted. A request
@@ -334,7 +334,7 @@ public sealed class DeviceSyncService
             }
             finally
             {
-                CryptographicOperations.ZeroMemory(secret);
+                CryptographicOperations.ZeroMemory(syncKey);
                 if (plaintext is not null)
                 {
                     CryptographicOperations.ZeroMemory(plaintext);
@@ -600,8 +600,8 @@ public sealed class DeviceSyncService
                     // The category id must always match. The inner revision is checked only for
                     // categories that are not deleted.
                     if (!document.RootElement.TryGetProperty("id", out var id) ||
-                        !Guid.TryParse(id.GetString(), out var itemId) ||
-                        itemId != record.Id ||
+                        !Guid.TryParse(id.GetString(), out var categoryId) ||
+                        categoryId != record.Id ||
                         (!record.IsDeleted && (
                             !document.RootElement.TryGetProperty("revision", out var revision) ||
                             revision.GetInt64() != record.Revision)))
@@ -700,12 +700,12 @@ public sealed class DeviceSyncService
         var raw = Convert.FromBase64String(publicKey);
         try
         {
-            using var key = System.Security.Cryptography.ECDiffieHellman.Create();
+            using var key = ECDiffieHellman.Create();
             key.ImportSubjectPublicKeyInfo(raw, out var read);
             // The encoded key must be consumed completely and hold 256 bits. Trailing bytes or
             // other sizes throw.
             if (read != raw.Length || key.KeySize != 256)
-                throw new System.Security.Cryptography.CryptographicException(
+                throw new CryptographicException(
                     "Uređaj mora koristiti P-256 ključ.");
         }
         finally

@@ -4,10 +4,6 @@ namespace Pritabex.Application.Vaults;
 
 public sealed record EncryptedVaultCategoryRecord
 {
-    public EncryptedVaultCategoryRecord()
-    {
-    }
-
     public required Guid Id { get; init; }
     public required long Revision { get; init; }
     public int SchemaVersion { get; init; } = 1;

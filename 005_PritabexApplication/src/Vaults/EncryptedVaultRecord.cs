@@ -5,10 +5,6 @@ namespace Pritabex.Application.Vaults;
 
 public sealed record EncryptedVaultRecord
 {
-    public EncryptedVaultRecord()
-    {
-    }
-
     public required Guid Id { get; init; }
     public required VaultItemType ItemType { get; init; }
     public required long Revision { get; init; }

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using Pritabex.Application.Accounts;
 using Pritabex.Domain;
@@ -53,7 +54,7 @@ public sealed class VaultCategoryService
                 }
                 finally
                 {
-                    System.Security.Cryptography.CryptographicOperations.ZeroMemory(plaintext);
+                    CryptographicOperations.ZeroMemory(plaintext);
                 }
             }
 
@@ -63,7 +64,7 @@ public sealed class VaultCategoryService
         }
         finally
         {
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(vaultKey);
+            CryptographicOperations.ZeroMemory(vaultKey);
         }
     }
 
@@ -120,8 +121,8 @@ public sealed class VaultCategoryService
         }
         finally
         {
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(plaintext);
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(vaultKey);
+            CryptographicOperations.ZeroMemory(plaintext);
+            CryptographicOperations.ZeroMemory(vaultKey);
         }
     }
 
@@ -173,8 +174,8 @@ public sealed class VaultCategoryService
         }
         finally
         {
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(tombstone);
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(vaultKey);
+            CryptographicOperations.ZeroMemory(tombstone);
+            CryptographicOperations.ZeroMemory(vaultKey);
         }
     }
 

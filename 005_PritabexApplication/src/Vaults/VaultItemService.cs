@@ -477,8 +477,8 @@ public sealed class VaultItemService
         }
 
         // Tags must be a list, but it may be empty; blank tags are rejected.
-        if (item.Tags is null || item.Tags.Count > 32 || item.Tags.Any(tag =>
-                string.IsNullOrWhiteSpace(tag) || tag.Trim().Length > 40))
+        if (item.Tags is null || item.Tags.Count > VaultItemEditorInputPolicy.MaximumTagCount || item.Tags.Any(tag =>
+                string.IsNullOrWhiteSpace(tag) || tag.Trim().Length > VaultItemEditorInputPolicy.MaximumTagLength))
         {
             throw new ArgumentException("Stavka može imati najviše 32 oznake, a svaka najviše 40 znakova.", nameof(item));
         }
@@ -526,7 +526,7 @@ public sealed class VaultItemService
 
         // Data and media type go together: both null means no custom icon, and one without the
         // other fails. 1,048,576 bytes is 1 MiB.
-        if (data is null || data.Length == 0 || data.Length > 1_048_576 || string.IsNullOrWhiteSpace(mediaType) ||
+        if (data is null || data.Length == 0 || data.Length > VaultItemIconLimits.MaximumImageBytes || string.IsNullOrWhiteSpace(mediaType) ||
             mediaType.Length > 40)
         {
             throw new ArgumentException("Prilagođena ikona nije ispravna.", nameof(data));
@@ -534,7 +534,7 @@ public sealed class VaultItemService
 
         // 16,777,216 pixels is 4096 × 4096. The declared media type must match the detected one,
         // ignoring case.
-        if (!Branding.RasterImageValidator.TryValidate(data, maxDimension: 4096, maxPixels: 16_777_216L,
+        if (!Branding.RasterImageValidator.TryValidate(data, maxDimension: VaultItemIconLimits.MaximumDimension, maxPixels: VaultItemIconLimits.MaximumPixelCount,
                 out var image) ||
             !string.Equals(image.MediaType, mediaType, StringComparison.OrdinalIgnoreCase))
         {
@@ -545,7 +545,7 @@ public sealed class VaultItemService
     private static void ValidateAttachments(IReadOnlyList<VaultAttachment>? attachments)
     {
         // The list may be empty but not null.
-        if (attachments is null || attachments.Count > 10)
+        if (attachments is null || attachments.Count > VaultAttachmentLimits.MaximumCount)
         {
             throw new ArgumentException(
                 "Stavka može imati najviše 10 privitaka.",
@@ -566,7 +566,7 @@ public sealed class VaultItemService
             // Checks run on the trimmed name. Comparing with Path.GetFileName rejects any name
             // that still carries a path part. The invalid-character set comes from the running
             // platform, so it differs between Windows and Unix.
-            if (string.IsNullOrWhiteSpace(fileName) || fileName.Length > 180 ||
+            if (string.IsNullOrWhiteSpace(fileName) || fileName.Length > VaultAttachmentLimits.MaximumFileNameLength ||
                 fileName is "." or ".." ||
                 fileName.IndexOfAny(['/', '\\']) >= 0 ||
                 !string.Equals(fileName, Path.GetFileName(fileName), StringComparison.Ordinal) ||
@@ -576,14 +576,14 @@ public sealed class VaultItemService
             }
 
             if (string.IsNullOrWhiteSpace(attachment.MediaType) ||
-                attachment.MediaType.Length > 120 ||
+                attachment.MediaType.Length > VaultAttachmentLimits.MaximumMediaTypeLength ||
                 attachment.MediaType.Any(char.IsControl))
             {
                 throw new ArgumentException("Vrsta sadržaja privitka nije ispravna.", nameof(attachments));
             }
 
             if (attachment.Content is null ||
-                attachment.Content.Length > 8_388_608)
+                attachment.Content.Length > VaultAttachmentLimits.MaximumFileBytes)
             {
                 throw new ArgumentException(
                     "Pojedinačni privitak može imati najviše 8 MiB.",
@@ -593,7 +593,7 @@ public sealed class VaultItemService
             // Running total: 8,388,608 is 8 MiB and 20,971,520 is 20 MiB. Two 8 MiB files pass,
             // and a third of 5 MiB fails once the total reaches 21 MiB.
             totalBytes += attachment.Content.Length;
-            if (totalBytes > 20_971_520L)
+            if (totalBytes > VaultAttachmentLimits.MaximumTotalBytes)
             {
                 throw new ArgumentException(
                     "Ukupna veličina privitaka može biti najviše 20 MiB.",

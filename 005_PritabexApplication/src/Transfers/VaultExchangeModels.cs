@@ -1,3 +1,5 @@
+using Pritabex.Domain;
+
 namespace Pritabex.Application.Transfers;
 
 public sealed record VaultExchangeImportPreview(
@@ -56,7 +58,7 @@ internal sealed record VaultExchangeCategory(
 	Guid? BucketSourceId,
 	Guid? ParentSourceId,
 	bool IsVisibleInSidebar,
-	global::Pritabex.Domain.VaultItemType? DefaultItemType,
+	VaultItemType? DefaultItemType,
 	string SystemKey,
 	string Color,
 	string Icon,
@@ -69,7 +71,7 @@ internal sealed record VaultExchangeCategory(
 /// </summary>
 internal sealed record VaultExchangeCandidate(
 	Guid SourceId,
-	global::Pritabex.Domain.VaultItem Item,
+	VaultItem Item,
 	VaultExchangeImportDisposition Disposition,
 	string Reason
 );
