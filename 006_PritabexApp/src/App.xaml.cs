@@ -1,10 +1,8 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Markup;
-using Microsoft.UI.Xaml.Media.Imaging;
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using Pritabex.Application.Diagnostics;
 using Pritabex.App.Localization;

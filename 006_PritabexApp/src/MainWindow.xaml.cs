@@ -3,9 +3,6 @@ using Pritabex.App.Services;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
-using System.Runtime.InteropServices;
-using SecurityCryptography = System.Security.Cryptography;
-using Windows.Storage.Pickers;
 using WinRT.Interop;
 using System;
 using Microsoft.UI.Xaml.Media;
@@ -13,7 +10,6 @@ using Windows.UI;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Windowing;
 using Windows.Graphics;
-using System.Security.Authentication;
 using System.IO;
 
 namespace Pritabex.App;
@@ -29,8 +25,8 @@ public sealed partial class MainWindow : Window
         Interval = TimeSpan.FromSeconds(10)
     };
 
-    private Services.TrayIconService? _trayIcon;
-    private Services.WindowsSessionLockService? _windowsSessionLock;
+    private TrayIconService? _trayIcon;
+    private WindowsSessionLockService? _windowsSessionLock;
     private DateTimeOffset _lastActivity = DateTimeOffset.UtcNow;
     private bool _exitRequested;
     private bool _backgroundNoticeShown;
@@ -183,8 +179,8 @@ public sealed partial class MainWindow : Window
             InitializeTrayIcon();
             InitializeWindowsSessionLock();
             RefreshTheme();
-            var account = await AppServices.Current.AccountService.ExistsAsync();
-            RootFrame.Navigate(account ? typeof(UnlockPage) : typeof(RegistrationPage));
+            var accountExists = await AppServices.Current.AccountService.ExistsAsync();
+            RootFrame.Navigate(accountExists ? typeof(UnlockPage) : typeof(RegistrationPage));
             _autoLockTimer.Start();
         }
         catch (Exception ex)
@@ -233,7 +229,7 @@ public sealed partial class MainWindow : Window
         {
             // Each callback is posted to this window's DispatcherQueue, so the UI work runs on its
             // thread whichever thread invokes the callback.
-            _trayIcon = new Services.TrayIconService(
+            _trayIcon = new TrayIconService(
                 iconPath,
                 () => DispatcherQueue.TryEnqueue(ShowFromBackground),
                 () => DispatcherQueue.TryEnqueue(() =>
@@ -262,7 +258,7 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            _windowsSessionLock = new Services.WindowsSessionLockService(
+            _windowsSessionLock = new WindowsSessionLockService(
                 WindowNative.GetWindowHandle(this),
                 DispatcherQueue,
                 () => AppServices.Current.IsUnlocked,

@@ -8,7 +8,7 @@ using Pritabex.App.Localization;
 
 namespace Pritabex.App.Controls;
 
-public sealed partial class StatusBanner : Microsoft.UI.Xaml.Controls.UserControl
+public sealed partial class StatusBanner : UserControl
 {
     /// <summary>
     /// Until Show is called this holds the enum's default value, so the fallback palette is used at
@@ -59,7 +59,7 @@ public sealed partial class StatusBanner : Microsoft.UI.Xaml.Controls.UserContro
         var isLight = ActualTheme == ElementTheme.Light;
         // Any severity other than Success, Warning or Error, including Informational, gets the
         // blue palette.
-        var p = _severity switch
+        var palette = _severity switch
         {
             InfoBarSeverity.Success when isLight => Palette.From("#EAF7E7", "#95C98C", "#2E7D32", "#FFFFFFFF", "\uE73E"),
             InfoBarSeverity.Success => Palette.From("#3D334017", "#667A9B35", "#6CCB5F", "#FF10220D", "\uE73E"),
@@ -70,11 +70,11 @@ public sealed partial class StatusBanner : Microsoft.UI.Xaml.Controls.UserContro
             _ when isLight => Palette.From("#EAF3FC", "#9ABFE5", "#1769AA", "#FFFFFFFF", "\uE946"),
             _ => Palette.From("#3D172C47", "#665184B5", "#70AEEF", "#FF0B2034", "\uE946"),
         };
-        BannerBorder.Background = new SolidColorBrush(p.Background);
-        BannerBorder.BorderBrush = new SolidColorBrush(p.Border);
-        IconBackground.Background = new SolidColorBrush(p.IconBackground);
-        SeverityIcon.Foreground = new SolidColorBrush(p.IconForeground);
-        SeverityIcon.Glyph = p.Glyph;
+        BannerBorder.Background = new SolidColorBrush(palette.Background);
+        BannerBorder.BorderBrush = new SolidColorBrush(palette.Border);
+        IconBackground.Background = new SolidColorBrush(palette.IconBackground);
+        SeverityIcon.Foreground = new SolidColorBrush(palette.IconForeground);
+        SeverityIcon.Glyph = palette.Glyph;
     }
 
     private sealed record Palette(

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Pritabex.Domain;
 
 namespace Pritabex.App.Models;
