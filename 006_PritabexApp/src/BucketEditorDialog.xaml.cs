@@ -97,8 +97,7 @@ public sealed partial class BucketEditorDialog : ContentDialog
             ? NameBox.Text.Trim()
             : throw new ArgumentException("Naziv buketa je obavezan.");
         // Empty text, non-numbers, -1 and 10000 all fail. The bounds 0 and 9999 are accepted.
-        var sortOrderIsValid = int.TryParse(SortOrderBox.Text, out var sortOrder);
-        if (!sortOrderIsValid || sortOrder is < 0 or > 9999)
+        if (!int.TryParse(SortOrderBox.Text, out var sortOrder) || sortOrder is < 0 or > 9999)
         {
             throw new FormatException("Redoslijed mora biti broj između 0 i 9999.");
         }

@@ -378,7 +378,7 @@ public sealed partial class VaultItemDetailDialog : ContentDialog
             // Seconds left in the current 30-second window, always 1 to 30 and never 0. At Unix
             // time 1000, 1000 % 30 = 10, so it shows 20 s. At 1020 the remainder is 0, so it shows
             // 30.
-            var secondsRemaining = 30 - DateTimeOffset.UtcNow.ToUnixTimeSeconds() % 30;
+            var secondsRemaining = TotpService.DefaultPeriodSeconds - DateTimeOffset.UtcNow.ToUnixTimeSeconds() % TotpService.DefaultPeriodSeconds;
             TotpCountdownText.Text = LanguageManager.Format("Novi kod za {0} s", secondsRemaining);
         }
         catch (FormatException)

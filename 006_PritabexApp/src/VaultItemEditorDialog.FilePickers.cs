@@ -19,9 +19,9 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
     private async void PickAttachmentsButton_Click(object sender, RoutedEventArgs e)
     {
         // A full attachment list stops here, before the picker opens.
-        if (_attachmentEditors.Count >= 10)
+        if (_attachmentEditors.Count >= VaultAttachmentLimits.MaximumCount)
         {
-            ShowAttachmentStatus(LanguageManager.Format("Jedna stavka može imati najviše {0} privitaka.", 10), InfoBarSeverity.Warning);
+            ShowAttachmentStatus(LanguageManager.Format("Jedna stavka može imati najviše {0} privitaka.", VaultAttachmentLimits.MaximumCount), InfoBarSeverity.Warning);
             return;
         }
 
@@ -36,33 +36,32 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
         var files = await picker.PickMultipleFilesAsync();
         if (files.Count == 0) return;
 
-        var added = new List<string>();
+        var rejections = new List<string>();
         foreach (var file in files)
         {
             // The count is checked again for each file because several can be picked at once. Only
             // the first files that fit under 10 are added.
-            if (_attachmentEditors.Count >= 10)
+            if (_attachmentEditors.Count >= VaultAttachmentLimits.MaximumCount)
             {
-                added.Add(LanguageManager.Format("{0}: dostignut je maksimalan broj privitaka", file.Name));
+                rejections.Add(LanguageManager.Format("{0}: dostignut je maksimalan broj privitaka", file.Name));
                 continue;
             }
             var properties = await file.GetBasicPropertiesAsync();
-            // 8388608 bytes is 8 × 1024 × 1024, the 8 MiB per-file limit.
-            if (properties.Size > 8388608ul)
+            if (properties.Size > VaultAttachmentLimits.MaximumFileBytes)
             {
-                added.Add(LanguageManager.Format("{0}: datoteka je veća od {1} MiB", file.Name, 8));
+                rejections.Add(LanguageManager.Format("{0}: datoteka je veća od {1} MiB", file.Name, 8));
                 continue;
             }
-            if (_attachmentEditors.Sum(attachment => attachment.Content.Length) + (long)properties.Size > 20971520L)
+            if (_attachmentEditors.Sum(attachment => attachment.Content.Length) + (long)properties.Size > VaultAttachmentLimits.MaximumTotalBytes)
             {
-                added.Add(LanguageManager.Format("{0}: ukupna veličina bi prešla {1} MiB", file.Name, 20));
+                rejections.Add(LanguageManager.Format("{0}: ukupna veličina bi prešla {1} MiB", file.Name, 20));
                 continue;
             }
             // The reader below needs a file system path. A picked item with no local path is
             // skipped.
             if (string.IsNullOrWhiteSpace(file.Path))
             {
-                added.Add(LanguageManager.Format("{0}: datoteka nije dostupna kao lokalna datoteka", file.Name));
+                rejections.Add(LanguageManager.Format("{0}: datoteka nije dostupna kao lokalna datoteka", file.Name));
                 continue;
             }
             byte[] bytes;
@@ -70,31 +69,31 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
             {
                 bytes = await BoundedFileReader.ReadAllBytesAsync(
                     file.Path,
-                    8388608L);
+                    VaultAttachmentLimits.MaximumFileBytes);
             }
             catch (Exception exception)
             {
-                added.Add(LanguageManager.Format("{0}: čitanje datoteke nije uspjelo ({1})", file.Name, exception.Message));
+                rejections.Add(LanguageManager.Format("{0}: čitanje datoteke nije uspjelo ({1})", file.Name, exception.Message));
                 continue;
             }
 
             // The limits are checked again against the bytes actually read, because the size
             // reported by the file properties may not match the content.
-            if (bytes.Length > 8388608)
+            if (bytes.Length > VaultAttachmentLimits.MaximumFileBytes)
             {
                 // The rejected buffer is zeroed before it is dropped so the file's plaintext is
                 // not left in memory.
                 CryptographicOperations.ZeroMemory(bytes);
-                added.Add(LanguageManager.Format("{0}: datoteka je veća od {1} MiB", file.Name, 8));
+                rejections.Add(LanguageManager.Format("{0}: datoteka je veća od {1} MiB", file.Name, 8));
                 continue;
             }
 
             // The total is recomputed with the real length. For example, 15 MiB already attached
             // plus a 6 MiB file gives 21 MiB, which is over the 20 MiB (20971520 bytes) limit.
-            if (_attachmentEditors.Sum(attachment => attachment.Content.Length) + bytes.Length > 20971520L)
+            if (_attachmentEditors.Sum(attachment => attachment.Content.Length) + bytes.Length > VaultAttachmentLimits.MaximumTotalBytes)
             {
                 CryptographicOperations.ZeroMemory(bytes);
-                added.Add(LanguageManager.Format("{0}: ukupna veličina bi prešla {1} MiB", file.Name, 20));
+                rejections.Add(LanguageManager.Format("{0}: ukupna veličina bi prešla {1} MiB", file.Name, 20));
                 continue;
             }
 
@@ -109,7 +108,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
 
         // If any file was rejected, only the rejection messages are shown, even when other files
         // were added.
-        if (added.Count > 0) ShowAttachmentStatus(string.Join(Environment.NewLine, added), InfoBarSeverity.Warning);
+        if (rejections.Count > 0) ShowAttachmentStatus(string.Join(Environment.NewLine, rejections), InfoBarSeverity.Warning);
         else ShowAttachmentStatus(LanguageManager.Text("Odabrani privitci su dodani i bit će šifrirani nakon spremanja stavke."), InfoBarSeverity.Success);
     }
 
@@ -172,14 +171,14 @@ public sealed partial class VaultItemEditorDialog : ContentDialog
 
     private async Task ExportAttachmentAsync(AttachmentEditor editor)
     {
-        var extension = System.IO.Path.GetExtension(editor.FileName);
+        var extension = Path.GetExtension(editor.FileName);
         // A missing extension, or one longer than 16 characters, becomes .bin, so the picker
         // always offers one concrete file type.
         if (string.IsNullOrWhiteSpace(extension) || extension.Length > 16) extension = ".bin";
         var picker = new Windows.Storage.Pickers.FileSavePicker
         {
             SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.Downloads,
-            SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(editor.FileName),
+            SuggestedFileName = Path.GetFileNameWithoutExtension(editor.FileName),
             DefaultFileExtension = extension
         };
         picker.FileTypeChoices.Add(LanguageManager.Text("Izvorni format"), [extension]);

@@ -44,8 +44,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog, IComponentCon
             LanguageManager.Text("Preuzimanje ikone…");
         try
         {
-            byte[] downloaded = await DownloadIconAsync(iconUri);
-            SetCustomIcon(downloaded);
+            SetCustomIcon(await DownloadIconAsync(iconUri));
             IconPickerStatusText.Text = LanguageManager.Text(
                 "Ikona je preuzeta i spremljena lokalno u šifriranoj stavci.");
         }
@@ -115,8 +114,8 @@ public sealed partial class VaultItemEditorDialog : ContentDialog, IComponentCon
     {
         if (!RasterImageValidator.TryValidate(
                 data,
-                4096,
-                16L * 1024L * 1024L,
+                VaultItemIconLimits.MaximumDimension,
+                VaultItemIconLimits.MaximumPixelCount,
                 out RasterImageInfo imageInfo))
         {
             throw new InvalidDataException(LanguageManager.Text(
@@ -195,7 +194,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog, IComponentCon
             // The declared length is only an early reject. When Content-Length is absent, the
             // pattern is false and only ReadBoundedIconAsync enforces the limit. Because headers
             // were read first, the body has not been buffered at this point.
-            if (response.Content.Headers.ContentLength is > 1024L * 1024L)
+            if (response.Content.Headers.ContentLength is > VaultItemIconLimits.MaximumImageBytes)
             {
                 throw new InvalidDataException(LanguageManager.Text(
                     "Slika ikone može imati najviše 1 MiB."));
@@ -228,7 +227,7 @@ public sealed partial class VaultItemEditorDialog : ContentDialog, IComponentCon
             // The check runs before writing, so target never exceeds 1,048,576 bytes, and exactly
             // that size is accepted. Example: 1,040,000 bytes held plus a 16,384-byte read gives
             // 1,056,384, which is rejected.
-            if (target.Length + read > 1024L * 1024L)
+            if (target.Length + read > VaultItemIconLimits.MaximumImageBytes)
             {
                 throw new InvalidDataException(LanguageManager.Text(
                     "Slika ikone može imati najviše 1 MiB."));
@@ -246,8 +245,8 @@ public sealed partial class VaultItemEditorDialog : ContentDialog, IComponentCon
 
     /// <summary>
     /// Zeroes the array in place, so anyone else holding the same reference also sees zeros. This
-    /// is why the buffer is only ever filled with copies (131, 439) and why BuildItem hands out a
-    /// copy (429).
+    /// is why the buffer is only ever filled with copies (SetCustomIcon, Populate, the constructor)
+    /// and why BuildItem hands out a copy.
     /// </summary>
     private void ClearIconBuffer()
     {

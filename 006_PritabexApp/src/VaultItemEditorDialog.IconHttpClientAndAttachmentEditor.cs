@@ -16,10 +16,6 @@ using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using UwpColor = global::Windows.UI.Color;
-using UwpPoint = global::Windows.Foundation.Point;
-using UwpRect = global::Windows.Foundation.Rect;
-using UwpSize = global::Windows.Foundation.Size;
 
 namespace Pritabex.App;
 

@@ -539,24 +539,24 @@ public sealed partial class VaultItemEditorDialog
 
     private static string CustomFieldTypeLabel(CustomFieldType fieldType) => fieldType switch
     {
-        Pritabex.Domain.CustomFieldType.Text => "Tekst",
-        Pritabex.Domain.CustomFieldType.Username => "Korisničko ime",
-        Pritabex.Domain.CustomFieldType.Password => "Lozinka",
-        Pritabex.Domain.CustomFieldType.Url => "URL adresa",
-        Pritabex.Domain.CustomFieldType.Email => "E-mail",
-        Pritabex.Domain.CustomFieldType.Number => "Broj",
-        Pritabex.Domain.CustomFieldType.Date => "Datum",
-        Pritabex.Domain.CustomFieldType.Checkbox => "Checkbox",
-        Pritabex.Domain.CustomFieldType.MultilineText => "Višeredni tekst",
+        CustomFieldType.Text => "Tekst",
+        CustomFieldType.Username => "Korisničko ime",
+        CustomFieldType.Password => "Lozinka",
+        CustomFieldType.Url => "URL adresa",
+        CustomFieldType.Email => "E-mail",
+        CustomFieldType.Number => "Broj",
+        CustomFieldType.Date => "Datum",
+        CustomFieldType.Checkbox => "Checkbox",
+        CustomFieldType.MultilineText => "Višeredni tekst",
         _ => "Polje"
     };
 
     private static string CustomFieldPlaceholder(CustomFieldType fieldType) => fieldType switch
     {
-        Pritabex.Domain.CustomFieldType.Url => "https://example.com",
-        Pritabex.Domain.CustomFieldType.Email => "ime@example.com",
-        Pritabex.Domain.CustomFieldType.Username => "Korisničko ime ili e-mail",
-        Pritabex.Domain.CustomFieldType.Number => "0",
+        CustomFieldType.Url => "https://example.com",
+        CustomFieldType.Email => "ime@example.com",
+        CustomFieldType.Username => "Korisničko ime ili e-mail",
+        CustomFieldType.Number => "0",
         _ => string.Empty
     };
 
@@ -572,7 +572,7 @@ public sealed partial class VaultItemEditorDialog
 
         // The result is passed to RestoreMainWindowAfterAll in finally, so it runs on every exit,
         // including the early returns and failures.
-        bool reopenedMainWindow = FileDialogLauncher.BeginProcess();
+        bool ownsWindowRestore = FileDialogLauncher.BeginProcess();
         try
         {
             (bool success, StorageFile? selectedFile) = await FileDialogLauncher.CompleteAsync(async () =>
@@ -587,12 +587,12 @@ public sealed partial class VaultItemEditorDialog
                 picker.FileTypeFilter.Add(".gif");
                 picker.FileTypeFilter.Add(".tif");
                 picker.FileTypeFilter.Add(".tiff");
-                IntPtr picksWindow = WindowHandleCache.Resolve(this.XamlRoot?.Content);
-                if (picksWindow == IntPtr.Zero)
+                IntPtr windowHandle = WindowHandleCache.Resolve(XamlRoot?.Content);
+                if (windowHandle == IntPtr.Zero)
                 {
                     throw new InvalidOperationException("Glavni prozor nije spreman za današnje odabire slike.");
                 }
-                WinRT.Interop.InitializeWithWindow.Initialize(picker, picksWindow);
+                WinRT.Interop.InitializeWithWindow.Initialize(picker, windowHandle);
                 return await picker.PickSingleFileAsync();
             });
             // success false means the picker flow itself did not finish. A null file with success
@@ -644,7 +644,7 @@ public sealed partial class VaultItemEditorDialog
         }
         finally
         {
-            FileDialogLauncher.RestoreMainWindowAfterAll(reopenedMainWindow);
+            FileDialogLauncher.RestoreMainWindowAfterAll(ownsWindowRestore);
         }
     }
 
