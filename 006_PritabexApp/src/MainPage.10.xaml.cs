@@ -1,15 +1,9 @@
 using Microsoft.UI.Xaml.Input;
-using System.Drawing.Imaging;
 using Pritabex.Domain;
 using Pritabex.Application.Accounts;
 using Pritabex.App.Localization;
 using Pritabex.App.Services;
 using Windows.Graphics;
-using Applications = Pritabex.Application;
-using WinFormsGraphics = System.Drawing.Graphics;
-using WinFormsRectangle = System.Drawing.Rectangle;
-using UiImage = Microsoft.UI.Xaml.Controls.Image;
-using WinFormsBitmap = System.Drawing.Bitmap;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Security.Cryptography;
 using Microsoft.UI.Dispatching;

@@ -53,7 +53,7 @@ public sealed partial class MainPage
         Grid.SetRow(DashboardSecuritySummary,
             tablet ? 1 : 0);
         DashboardHeroLayout.ColumnDefinitions[0].Width =
-            new GridLength(1, GridUnitType.Star);
+            Star;
         // In tablet mode the summary moves to row 1, so the second hero column collapses to zero
         // width.
         DashboardHeroLayout.ColumnDefinitions[1].Width =
@@ -89,11 +89,11 @@ public sealed partial class MainPage
         }
 
         DashboardColumnsGrid.ColumnDefinitions[0].Width = tablet
-            ? new GridLength(1, GridUnitType.Star)
+            ? Star
             : new GridLength(640);
         DashboardColumnsGrid.ColumnDefinitions[1].Width = tablet
             ? new GridLength(0)
-            : new GridLength(1, GridUnitType.Star);
+            : Star;
         // The minimum width is cleared in tablet mode; otherwise the 330 px minimum would keep the
         // zero-width column visible.
         DashboardColumnsGrid.ColumnDefinitions[1].MinWidth = tablet ? 0 : 330;
@@ -116,7 +116,7 @@ public sealed partial class MainPage
         for (var index = 0; index < grid.ColumnDefinitions.Count; index++)
         {
             grid.ColumnDefinitions[index].Width = index < columnCount
-                ? new GridLength(1, GridUnitType.Star)
+                ? Star
                 : new GridLength(0);
         }
 
@@ -183,7 +183,7 @@ public sealed partial class MainPage
         // at a time.
         _updateCheckCancellation?.Cancel();
         _updateCheckCancellation?.Dispose();
-        _updateCheckCancellation = new System.Threading.CancellationTokenSource();
+        _updateCheckCancellation = new CancellationTokenSource();
         await AppServices.Current.UpdateCoordinator.CheckAndNotifyAsync(
             XamlRoot,
             false,
@@ -258,7 +258,7 @@ public sealed partial class MainPage
         }
     }
 
-    private async System.Threading.Tasks.Task RefreshLoginUsageAsync()
+    private async Task RefreshLoginUsageAsync()
     {
         var session = AppServices.Current.Session;
         if (session is null || session.IsDisposed)
@@ -272,9 +272,9 @@ public sealed partial class MainPage
                 await AppServices.Current.LoginUsageService.LoadAsync(session));
         }
         catch (Exception exception) when (
-            exception is System.IO.InvalidDataException or
+            exception is InvalidDataException or
             System.Security.Cryptography.CryptographicException or
-            System.IO.IOException)
+            IOException)
         {
             // Autofill usage updates are opportunistic;
             // manual refresh will retry later.
@@ -304,7 +304,7 @@ public sealed partial class MainPage
         }
     }
 
-    private async System.Threading.Tasks.Task ApplyProfileAvatarAsync(
+    private async Task ApplyProfileAvatarAsync(
         byte[]? avatar)
     {
         BitmapImage? bitmap = null;
@@ -316,7 +316,7 @@ public sealed partial class MainPage
         }
         catch (Exception exception) when (exception is
             ArgumentException or
-            System.IO.InvalidDataException or
+            InvalidDataException or
             System.Runtime.InteropServices.COMException)
         {
             // Invalid avatar bytes should never block workspace loading.
@@ -333,7 +333,7 @@ public sealed partial class MainPage
             : Visibility.Collapsed;
     }
 
-    private async System.Threading.Tasks.Task LoadVaultAsync(
+    private async Task LoadVaultAsync(
         bool showBusy = true)
     {
         var session = AppServices.Current.Session;
@@ -361,7 +361,7 @@ public sealed partial class MainPage
                 .GetStatusAsync(session);
             // All five loads run concurrently. If any of them faults, WhenAll throws and the catch
             // below resets the view. The later awaits only read tasks that have already completed.
-            await System.Threading.Tasks.Task.WhenAll(
+            await Task.WhenAll(
                 itemsTask,
                 deletedItemsTask,
                 categoriesTask,
@@ -395,9 +395,9 @@ public sealed partial class MainPage
                     .LoadAsync(session);
             }
             catch (Exception exception) when (exception is
-                System.IO.InvalidDataException or
+                InvalidDataException or
                 System.Security.Cryptography.CryptographicException or
-                System.IO.IOException)
+                IOException)
             {
                 loginUsage = [];
             }
@@ -484,7 +484,7 @@ public sealed partial class MainPage
         LicenseExpirationInfoBar.IsOpen = true;
     }
 
-    private async System.Threading.Tasks.Task LoadCategoriesAsync(
+    private async Task LoadCategoriesAsync(
         Pritabex.Application.Accounts.LocalAccountSession session)
     {
         var categories = await AppServices.Current.VaultCategoryService

@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.ApplicationModel.DataTransfer;
-using LocalizedLanguageManager = Pritabex.App.Localization.LanguageManager;
 
 namespace Pritabex.App;
 
@@ -88,7 +87,7 @@ public sealed partial class MainPage : Page
 
     private void TagFilterBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (e.AddedItems.FirstOrDefault() is ViewModels.TagFilterChoice choice)
+        if (e.AddedItems.FirstOrDefault() is TagFilterChoice choice)
         {
             ViewModel.SelectTag(choice.Tag);
         }
@@ -138,7 +137,7 @@ public sealed partial class MainPage : Page
                      bucket => bucket.IsVisibleInSidebar
                          && (ProductFeatures.PasskeysEnabled
                              || bucket.DefaultItemType
-                             != Domain.VaultItemType.Passkey)))
+                             != VaultItemType.Passkey)))
         {
             ShellNavigation.MenuItems.Insert(
                 insertIndex++,
@@ -146,7 +145,7 @@ public sealed partial class MainPage : Page
                 {
                     Content = string.IsNullOrWhiteSpace(bucket.SystemKey)
                         ? bucket.Name
-                        : LocalizedLanguageManager.Text(bucket.Name),
+                        : LanguageManager.Text(bucket.Name),
                     Tag = $"bucket:{bucket.Id:D}",
                     Icon = new FontIcon
                     {
@@ -228,10 +227,10 @@ public sealed partial class MainPage : Page
         var device = ViewModel.PairedDevices.FirstOrDefault(device => device.Id == deviceId);
         var confirmed = await BucketManagementDialog.ConfirmDeleteAsync(
             XamlRoot,
-            LocalizedLanguageManager.Text("Osvoji uređaj"),
-            LocalizedLanguageManager.Format(
+            LanguageManager.Text("Osvoji uređaj"),
+            LanguageManager.Format(
                 "Uređaj „{0}“ više neće moći šifrirati sinkronizacijske pakete. Takav uređaj morat ćete ponovo uparivati.",
-                device?.Name ?? LocalizedLanguageManager.Text("odabrani uređaj")));
+                device?.Name ?? LanguageManager.Text("odabrani uređaj")));
         if (!confirmed)
         {
             return;
@@ -283,7 +282,7 @@ public sealed partial class MainPage : Page
     {
         try
         {
-            return await QrCodeBitmapRenderer.RenderPngAsync(value);
+            return await CreateQrCodeImageAsync(value);
         }
         catch (Exception exception) when (
             exception is not OutOfMemoryException &&
@@ -291,7 +290,7 @@ public sealed partial class MainPage : Page
             exception is not AccessViolationException)
         {
             throw new InvalidOperationException(
-                LocalizedLanguageManager.Text(
+                LanguageManager.Text(
                     "QR slika nije valjana ili premašuje OCR kapacitet."),
                 exception);
         }
@@ -442,9 +441,9 @@ public sealed partial class MainPage : Page
                                             GeneratorUppercaseBox.IsChecked == true ||
                                             GeneratorDigitsBox.IsChecked == true ||
                                             GeneratorSymbolsBox.IsChecked == true
-                ? LocalizedLanguageManager.Text(
+                ? LanguageManager.Text(
                     "Odabrane količine nisu usklađene s ukupnim brojem znakova.")
-                : LocalizedLanguageManager.Text(
+                : LanguageManager.Text(
                     "Uključite najmanje jednu grupu znakova.");
             GeneratorErrorInfoBar.IsOpen = true;
             CopyGeneratedPasswordButton.IsEnabled = false;
@@ -539,13 +538,13 @@ public sealed partial class MainPage : Page
                 Windows.UI.Color.FromArgb(255, 35, 139, 78)),
         };
 
-        GeneratorStrengthLabel.Text = LocalizedLanguageManager.Text(
+        GeneratorStrengthLabel.Text = LanguageManager.Text(
             label);
         GeneratorStrengthCard.Background =
-            new Microsoft.UI.Xaml.Media.SolidColorBrush(color);
+            new SolidColorBrush(color);
         ToolTipService.SetToolTip(
             GeneratorStrengthCard,
-            LocalizedLanguageManager.Format(
+            LanguageManager.Format(
                 "Procijenjena entropija: {0:N0} bita",
                 strength.EstimatedEntropyBits));
     }
@@ -569,7 +568,7 @@ public sealed partial class MainPage : Page
         _securityScanCancellation?.Dispose();
         _securityScanCancellation = scanCancellation;
         CompromisedPasswordScanButton.IsEnabled = false;
-        CompromisedPasswordScanButton.Content = LocalizedLanguageManager.Text(
+        CompromisedPasswordScanButton.Content = LanguageManager.Text(
             "Traženje");
         CancelSecurityScanButton.Visibility = Visibility.Visible;
         try
@@ -590,7 +589,7 @@ public sealed partial class MainPage : Page
 
             CancelSecurityScanButton.Visibility = Visibility.Collapsed;
             CompromisedPasswordScanButton.IsEnabled = true;
-            CompromisedPasswordScanButton.Content = LocalizedLanguageManager.Text(
+            CompromisedPasswordScanButton.Content = LanguageManager.Text(
                 "Traži u upućenim oknima");
             scanCancellation.Dispose();
         }
@@ -646,24 +645,24 @@ public sealed partial class MainPage : Page
         grid.ColumnDefinitions.Add(
             new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(
-            new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            new ColumnDefinition { Width = Star });
 
         AddLocationRow(
             grid,
             row: 0,
-            LocalizedLanguageManager.Text("Stavka"),
+            LanguageManager.Text("Stavka"),
             item.Title);
         AddLocationRow(
             grid,
             row: 1,
-            LocalizedLanguageManager.Text("Polje"),
+            LanguageManager.Text("Polje"),
             SecurityFindingLocalization.FieldLabel(finding.FieldLabel));
         AddLocationRow(
             grid,
             row: 2,
-            LocalizedLanguageManager.Text("Razina rizika"),
-            finding.Lifecycle == Security.SecurityFindingLifecycle.Reopened
-                ? LocalizedLanguageManager.Text("Ponovno otvoreno")
+            LanguageManager.Text("Razina rizika"),
+            finding.Lifecycle == SecurityFindingLifecycle.Reopened
+                ? LanguageManager.Text("Ponovno otvoreno")
                 : finding.Severity);
 
         var primaryButton = "Popravi ovo mjesto";
@@ -678,19 +677,19 @@ public sealed partial class MainPage : Page
         var dialog = new ContentDialog
         {
             XamlRoot = XamlRoot,
-            Title = LocalizedLanguageManager.Text(title),
+            Title = LanguageManager.Text(title),
             Content = grid,
             PrimaryButtonText = primaryButton is null
                 ? null
-                : LocalizedLanguageManager.Text(primaryButton),
-            SecondaryButtonText = LocalizedLanguageManager.Text(secondaryButton),
+                : LanguageManager.Text(primaryButton),
+            SecondaryButtonText = LanguageManager.Text(secondaryButton),
             DefaultButton = ContentDialogButton.Close,
         };
 
         if (dialog.PrimaryButtonText is not null &&
             await dialog.ShowAsync() == ContentDialogResult.Primary)
         {
-            await ViewItem(item);
+            await ShowItemDetailsAsync(item);
         }
     }
 
@@ -706,36 +705,36 @@ public sealed partial class MainPage : Page
         grid.ColumnDefinitions.Add(
             new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(
-            new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            new ColumnDefinition { Width = Star });
 
-        AddLocationRow(grid, row: 0, LocalizedLanguageManager.Text("Stavka"), item.Title);
+        AddLocationRow(grid, row: 0, LanguageManager.Text("Stavka"), item.Title);
         AddLocationRow(
             grid,
             row: 1,
-            LocalizedLanguageManager.Text("Polje"),
+            LanguageManager.Text("Polje"),
             SecurityFindingLocalization.FieldLabel(finding.FieldLabel));
         AddLocationRow(
             grid,
             row: 2,
-            LocalizedLanguageManager.Text("Razina rizika"),
+            LanguageManager.Text("Razina rizika"),
             finding.Severity);
 
         var primaryButton = "Rotiraj";
         var secondaryButton = "Zatvori";
         // The action depends on the lifecycle. Resolved findings offer no action, and Ignored ones
-        // can be made active again. A hash in _activeCompromisedPasswordFindingHashes offers a
+        // can be made active again. A hash in _rotatedCompromisedPasswordHashes offers a
         // retry, and anything else offers rotation.
-        if (finding.Lifecycle == Security.SecurityFindingLifecycle.Resolved)
+        if (finding.Lifecycle == SecurityFindingLifecycle.Resolved)
         {
             primaryButton = null;
             secondaryButton = "Zatvori";
         }
-        else if (finding.Lifecycle == Security.SecurityFindingLifecycle.Ignored)
+        else if (finding.Lifecycle == SecurityFindingLifecycle.Ignored)
         {
             primaryButton = "Ukloni iz preskočenih";
             secondaryButton = "Zatvori";
         }
-        else if (_activeCompromisedPasswordFindingHashes.Contains(finding.CredentialHash))
+        else if (_rotatedCompromisedPasswordHashes.Contains(finding.CredentialHash))
         {
             primaryButton = "Pokušaj ponovo";
         }
@@ -743,12 +742,12 @@ public sealed partial class MainPage : Page
         var dialog = new ContentDialog
         {
             XamlRoot = XamlRoot,
-            Title = LocalizedLanguageManager.Text("Procurjela lozinka"),
+            Title = LanguageManager.Text("Procurjela lozinka"),
             Content = grid,
             PrimaryButtonText = primaryButton is null
                 ? null
-                : LocalizedLanguageManager.Text(primaryButton),
-            SecondaryButtonText = LocalizedLanguageManager.Text(secondaryButton),
+                : LanguageManager.Text(primaryButton),
+            SecondaryButtonText = LanguageManager.Text(secondaryButton),
             DefaultButton = primaryButton is null
                 ? ContentDialogButton.Close
                 : ContentDialogButton.Primary,
@@ -760,21 +759,21 @@ public sealed partial class MainPage : Page
             return;
         }
 
-        if (finding.Lifecycle == Security.SecurityFindingLifecycle.Resolved)
+        if (finding.Lifecycle == SecurityFindingLifecycle.Resolved)
         {
             return;
         }
 
         // This dispatch follows the same order as the button choice above, so the action run
         // always matches the label the user clicked.
-        if (finding.Lifecycle == Security.SecurityFindingLifecycle.Ignored)
+        if (finding.Lifecycle == SecurityFindingLifecycle.Ignored)
         {
             await ViewModel.SetCompromisedPasswordLifecycleAsync(
                 finding,
-                Security.SecurityFindingLifecycle.Active,
+                SecurityFindingLifecycle.Active,
                 item.Id);
         }
-        else if (_activeCompromisedPasswordFindingHashes.Contains(finding.CredentialHash))
+        else if (_rotatedCompromisedPasswordHashes.Contains(finding.CredentialHash))
         {
             await RetryCompromisedPasswordCheckAsync(finding, item);
         }
@@ -790,17 +789,17 @@ public sealed partial class MainPage : Page
     {
         var lines = new List<string>
         {
-            LocalizedLanguageManager.Format("Stavka: {0}", item.Title),
-            LocalizedLanguageManager.Format(
+            LanguageManager.Format("Stavka: {0}", item.Title),
+            LanguageManager.Format(
                 "Polje: {0}",
-                Localization.SecurityFindingLocalization.FieldLabel(fieldLabel)),
+                SecurityFindingLocalization.FieldLabel(fieldLabel)),
         };
         switch (item)
         {
-            case Domain.LoginItem login:
+            case LoginItem login:
                 if (!string.IsNullOrWhiteSpace(login.Username))
                 {
-                    lines.Add(LocalizedLanguageManager.Format(
+                    lines.Add(LanguageManager.Format(
                         "Korisnički identitet: {0}",
                         login.Username));
                 }
@@ -816,33 +815,33 @@ public sealed partial class MainPage : Page
                     .ToArray();
                 if (websites.Length > 0)
                 {
-                    lines.Add(LocalizedLanguageManager.Format(
+                    lines.Add(LanguageManager.Format(
                         "Web lokacija: {0}",
                         string.Join(", ", websites)));
                 }
 
                 break;
-            case Domain.ServerItem server:
+            case ServerItem server:
                 lines.Add(server.Port is { } port
-                    ? LocalizedLanguageManager.Format(
+                    ? LanguageManager.Format(
                         "Server: {0}:{1}",
                         server.Host,
                         port)
-                    : LocalizedLanguageManager.Format(
+                    : LanguageManager.Format(
                         "Server: {0}",
                         server.Host));
                 if (!string.IsNullOrWhiteSpace(server.Username))
                 {
-                    lines.Add(LocalizedLanguageManager.Format(
+                    lines.Add(LanguageManager.Format(
                         "Korisničko ime: {0}",
                         server.Username));
                 }
 
                 break;
-            case Domain.SecretKeyItem key:
+            case SecretKeyItem key:
                 if (!string.IsNullOrWhiteSpace(key.PublicIdentifier))
                 {
-                    lines.Add(LocalizedLanguageManager.Format(
+                    lines.Add(LanguageManager.Format(
                         "Identifikator: {0}",
                         key.PublicIdentifier));
                 }

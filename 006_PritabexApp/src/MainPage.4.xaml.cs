@@ -91,7 +91,7 @@ public sealed partial class MainPage : Page
     /// Builds the whole element tree in code and subscribes every handler. Call it only once: a
     /// second call would create a fresh tree and add the three accelerators to the page again, so
     /// each would be invoked twice. Elements the view model drives are connected to the page's
-    /// binding object (MainPage.7) under their ids as they are made.
+    /// binding object (_bindings) under their ids as they are made.
     /// </summary>
     private void InitializeLayout()
     {
@@ -145,10 +145,10 @@ public sealed partial class MainPage : Page
 
         // Rows: header, status banner, license bar, and the scrolling sections.
         WorkspaceGrid = new Grid { RowSpacing = 12 };
-        AddRows(WorkspaceGrid, GridLength.Auto, GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star));
+        AddRows(WorkspaceGrid, GridLength.Auto, GridLength.Auto, GridLength.Auto, Star);
         WorkspaceGrid.SizeChanged += WorkspaceGrid_OnSizeChanged;
         WorkspaceHeaderGrid = new Grid { ColumnSpacing = 12, RowSpacing = 8 };
-        AddColumns(WorkspaceHeaderGrid, new GridLength(1, GridUnitType.Star), GridLength.Auto);
+        AddColumns(WorkspaceHeaderGrid, Star, GridLength.Auto);
         AddRows(WorkspaceHeaderGrid, GridLength.Auto, GridLength.Auto, GridLength.Auto);
         StatusBanner = new Pritabex.App.Controls.StatusBanner();
         Grid.SetRow(StatusBanner, 1);

@@ -98,10 +98,10 @@ public sealed partial class MainPage : Page
   <TextBlock />
 </StackPanel>");
 
-    // The templates below have no bindings of their own: the binding classes of MainPage.6 fill the
-    // named elements (MainPage_obj44/57/152_Bindings), connected when a list realizes a row.
+    // The templates below have no bindings of their own: VaultCardBindings, VaultRowBindings and
+    // FrequentLoginBindings fill the named elements, connected when a list realizes a row.
 
-    // Vault card (obj44): icon, title, subtitle, type and date, favourite and lock marks, edit button.
+    // Vault card (VaultCardBindings): icon, title, subtitle, type and date, favourite and lock marks, edit button.
     internal static DataTemplate CreateVaultCardTemplate() => LoadItemTemplate(@"
 <Border Width=""300"" Padding=""14"" CornerRadius=""8"" BorderThickness=""1""
         Background=""{ThemeResource CardBackgroundFillColorDefaultBrush}"" BorderBrush=""{ThemeResource CardStrokeColorDefaultBrush}"">
@@ -131,7 +131,7 @@ public sealed partial class MainPage : Page
   </Grid>
 </Border>");
 
-    // Compact vault row (obj57): the card's values on one line, with the tags.
+    // Compact vault row (VaultRowBindings): the card's values on one line, with the tags.
     internal static DataTemplate CreateVaultRowTemplate() => LoadItemTemplate(@"
 <Border Padding=""8,6"">
   <Grid ColumnSpacing=""12"">
@@ -163,7 +163,7 @@ public sealed partial class MainPage : Page
   </Grid>
 </Border>");
 
-    // Frequent login (obj152): the whole row is a button that opens the login.
+    // Frequent login (FrequentLoginBindings): the whole row is a button that opens the login.
     internal static DataTemplate CreateFrequentLoginTemplate() => LoadItemTemplate(@"
 <Button HorizontalAlignment=""Stretch"" HorizontalContentAlignment=""Stretch"" Padding=""10"">
   <Grid ColumnSpacing=""12"">

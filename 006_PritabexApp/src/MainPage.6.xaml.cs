@@ -16,7 +16,7 @@ namespace Pritabex.App;
 public sealed partial class MainPage : Page
 {
         // Created with the page, so InitializeLayout can connect its elements as it builds them.
-        private readonly MainPage_obj1_Bindings _bindings = new();
+        private readonly PageBindings _bindings = new();
 
         /// <summary>
         /// Joins the view model to the tree InitializeLayout built: the page is the data root, the
@@ -87,7 +87,7 @@ public sealed partial class MainPage : Page
         {
             var editButton = (Button)root.FindName("EditButton");
             editButton.Click += EditItemButton_OnClick;
-            return ConnectTemplate(new MainPage_obj44_Bindings(), root, 44,
+            return ConnectTemplate(new VaultCardBindings(), root, 44,
                 (45, "EditButton"), (46, "TypeText"), (47, "UpdatedText"), (48, "SubtitleText"), (49, "TitleText"),
                 (50, "FavoriteIcon"), (51, "LockedIcon"), (52, "IconBorder"), (53, "SiteIconBorder"), (54, "SiteIconImage"), (55, "TypeIcon"));
         }
@@ -96,7 +96,7 @@ public sealed partial class MainPage : Page
         {
             var editButton = (Button)root.FindName("EditButton");
             editButton.Click += EditItemButton_OnClick;
-            return ConnectTemplate(new MainPage_obj57_Bindings(), root, 57,
+            return ConnectTemplate(new VaultRowBindings(), root, 57,
                 (58, "SubtitleText"), (59, "TypeText"), (60, "TagsText"), (61, "UpdatedText"), (62, "TitleText"), (63, "FavoriteIcon"),
                 (64, "LockedIcon"), (65, "EditButton"), (66, "IconBorder"), (67, "SiteIconBorder"), (68, "SiteIconImage"), (69, "TypeIcon"));
         }
@@ -104,13 +104,13 @@ public sealed partial class MainPage : Page
         private IDataTemplateExtension CreateFrequentLoginBindings(FrameworkElement root)
         {
             ((Button)root).Click += FrequentLoginButton_OnClick;
-            return ConnectTemplate(new MainPage_obj152_Bindings(), root, 152,
+            return ConnectTemplate(new FrequentLoginBindings(), root, 152,
                 (153, "TitleText"), (154, "SubtitleText"), (155, "UsageText"), (156, "IconBorder"), (157, "SiteIconBorder"),
                 (158, "SiteIconImage"), (159, "TypeIcon"));
         }
 
         /// <summary>
-        /// A server group (MainPage.5's factory: a grid of cards and two lines of text, matched by
+        /// A server group (CreateServerCategoryGroupTemplate: a grid of cards and two lines of text, matched by
         /// order): its grid shows and opens the cards like the vault grid.
         /// </summary>
         private IDataTemplateExtension CreateServerGroupBindings(FrameworkElement root)
@@ -122,7 +122,7 @@ public sealed partial class MainPage : Page
             cards.ItemTemplate = CreateVaultCardTemplate();
             cards.ItemClick += VaultGrid_OnItemClick;
             AttachTemplateBindings(cards, CreateVaultCardBindings);
-            var bindings = new MainPage_obj39_Bindings();
+            var bindings = new ServerGroupBindings();
             bindings.Connect(39, panel);
             bindings.Connect(40, cards);
             bindings.Connect(41, panel.Children[1]);
@@ -130,7 +130,7 @@ public sealed partial class MainPage : Page
             return bindings;
         }
 
-        private partial class MainPage_obj39_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
+        private partial class ServerGroupBindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
         {
             /// <summary>
             /// Initialize
@@ -211,7 +211,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj40, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(cards, obj, null);
                 }
             }
             // Update_Name
@@ -220,7 +220,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj41, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(nameText, obj, null);
                 }
             }
             // Update_ItemCountLabel
@@ -229,16 +229,15 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj42, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(itemCountText, obj, null);
                 }
             }
         }
 
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2609")]
         [System.Diagnostics.DebuggerNonUserCode]
-        [WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
-        [WinRT.WinRTExposedType(typeof(global::WinRT.Pritabex_AppVtableClasses.Pritabex_App_MainPage_MainPage_obj6_BindingsWinRTTypeDetails))]
-        private class MainPage_obj44_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
+        [WinRTRuntimeClassName("Microsoft.UI.Xaml.IDataTemplateExtension")]
+        [WinRTExposedType(typeof(WinRT.Pritabex_AppVtableClasses.MainPageTemplateBindingsWinRTTypeDetails))]
+        private class VaultCardBindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
         {
             private global::Pritabex.App.ViewModels.VaultPreviewItem dataRoot;
             private bool initialized = false;
@@ -247,20 +246,20 @@ public sealed partial class MainPage : Page
             private bool removedDataContextHandler = false;
 
 
-            private global::System.WeakReference obj44;
-            private global::Microsoft.UI.Xaml.Controls.Button obj45;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj46;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj47;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj48;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj49;
-            private global::Microsoft.UI.Xaml.Controls.FontIcon obj50;
-            private global::Microsoft.UI.Xaml.Controls.FontIcon obj51;
-            private global::Microsoft.UI.Xaml.Controls.Border obj52;
-            private global::Microsoft.UI.Xaml.Controls.Border obj53;
-            private global::Microsoft.UI.Xaml.Controls.Image obj54;
-            private global::Microsoft.UI.Xaml.Controls.FontIcon obj55;
+            private global::System.WeakReference root;
+            private global::Microsoft.UI.Xaml.Controls.Button editButton;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock typeText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock updatedText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock subtitleText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock titleText;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon favoriteIcon;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon lockedIcon;
+            private global::Microsoft.UI.Xaml.Controls.Border iconBorder;
+            private global::Microsoft.UI.Xaml.Controls.Border siteIconBorder;
+            private global::Microsoft.UI.Xaml.Controls.Image siteIconImage;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon typeIcon;
 
-            public MainPage_obj44_Bindings()
+            public VaultCardBindings()
             {
             }
 
@@ -276,49 +275,47 @@ public sealed partial class MainPage : Page
                     default:
                         break;
                     case 44:
-                        this.obj44 = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Border>());
+                        this.root = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Border>());
                         break;
                     case 45:
-                        this.obj45 = target.As<global::Microsoft.UI.Xaml.Controls.Button>();
+                        this.editButton = target.As<global::Microsoft.UI.Xaml.Controls.Button>();
                         break;
                     case 46:
-                        this.obj46 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.typeText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 47:
-                        this.obj47 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.updatedText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 48:
-                        this.obj48 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.subtitleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 49:
-                        this.obj49 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.titleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 50:
-                        this.obj50 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        this.favoriteIcon = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
                         break;
                     case 51:
-                        this.obj51 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        this.lockedIcon = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
                         break;
                     case 52:
-                        this.obj52 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        this.iconBorder = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
                         break;
                     case 53:
-                        this.obj53 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        this.siteIconBorder = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
                         break;
                     case 54:
-                        this.obj54 = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
+                        this.siteIconImage = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
                         break;
                     case 55:
-                        this.obj55 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        this.typeIcon = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
                         break;
                 }
             }
-            [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
             public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId ,object target)
             {
-                global::Microsoft.UI.Xaml.Markup.IComponentConnector returnValue = null;
-                return returnValue;
+                return null;
             }
             
             public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
@@ -344,8 +341,7 @@ public sealed partial class MainPage : Page
             /// </summary>
             public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
             {
-                int nextPhase = -1;
-                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out nextPhase);
+                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out var nextPhase);
                 return nextPhase;
             }
 
@@ -371,7 +367,7 @@ public sealed partial class MainPage : Page
                     if (!removedDataContextHandler)
                     {
                         removedDataContextHandler = true;
-                        if (this.obj44.Target is global::Microsoft.UI.Xaml.Controls.Border rootElement)
+                        if (this.root.Target is global::Microsoft.UI.Xaml.Controls.Border rootElement)
                         {
                             rootElement.DataContextChanged -= DataContextChangedHandler;
                         }
@@ -514,9 +510,9 @@ public sealed partial class MainPage : Page
             {
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
-                    if (this.obj44.Target is null) return;
+                    if (this.root.Target is null) return;
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Opacity((global::Microsoft.UI.Xaml.Controls.Border)this.obj44.Target, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Opacity((global::Microsoft.UI.Xaml.Controls.Border)this.root.Target, obj);
                 }
             }
             // Update_Item
@@ -525,7 +521,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_FrameworkElement_Tag(obj45, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_FrameworkElement_Tag(editButton, obj, null);
                 }
             }
             // Update_EditVisibility
@@ -534,7 +530,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj45, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(editButton, obj);
                 }
             }
             // Update_Type
@@ -543,7 +539,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj46, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(typeText, obj, null);
                 }
             }
             // Update_UpdatedLabel
@@ -552,7 +548,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj47, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(updatedText, obj, null);
                 }
             }
             // Update_Subtitle
@@ -561,7 +557,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj48, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(subtitleText, obj, null);
                 }
             }
             // Update_Title
@@ -570,7 +566,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj49, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(titleText, obj, null);
                 }
             }
             // Update_FavoriteVisibility
@@ -579,7 +575,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj50, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(favoriteIcon, obj);
                 }
             }
             // Update_LockedVisibility
@@ -588,7 +584,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj51, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(lockedIcon, obj);
                 }
             }
             // Update_IconBackground
@@ -597,7 +593,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(obj52, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(iconBorder, obj, null);
                 }
             }
             // Update_FallbackIconVisibility
@@ -606,7 +602,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj52, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(iconBorder, obj);
                 }
             }
             // Update_SiteIconVisibility
@@ -615,7 +611,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj53, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(siteIconBorder, obj);
                 }
             }
             // Update_SiteIcon
@@ -624,7 +620,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(obj54, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(siteIconImage, obj, null);
                 }
             }
             // Update_IconForeground
@@ -633,7 +629,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(obj55, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(typeIcon, obj, null);
                 }
             }
             // Update_IconGlyph
@@ -642,18 +638,17 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(obj55, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(typeIcon, obj, null);
                 }
             }
 
         }
         
 
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2609")]
         [System.Diagnostics.DebuggerNonUserCode]
-        [WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
-        [WinRT.WinRTExposedType(typeof(global::WinRT.Pritabex_AppVtableClasses.Pritabex_App_MainPage_MainPage_obj6_BindingsWinRTTypeDetails))]
-        private class MainPage_obj57_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
+        [WinRTRuntimeClassName("Microsoft.UI.Xaml.IDataTemplateExtension")]
+        [WinRTExposedType(typeof(WinRT.Pritabex_AppVtableClasses.MainPageTemplateBindingsWinRTTypeDetails))]
+        private class VaultRowBindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
         {
             private global::Pritabex.App.ViewModels.VaultPreviewItem dataRoot;
             private bool initialized = false;
@@ -662,21 +657,21 @@ public sealed partial class MainPage : Page
             private bool removedDataContextHandler = false;
 
 
-            private global::System.WeakReference obj57;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj58;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj59;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj60;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj61;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj62;
-            private global::Microsoft.UI.Xaml.Controls.FontIcon obj63;
-            private global::Microsoft.UI.Xaml.Controls.FontIcon obj64;
-            private global::Microsoft.UI.Xaml.Controls.Button obj65;
-            private global::Microsoft.UI.Xaml.Controls.Border obj66;
-            private global::Microsoft.UI.Xaml.Controls.Border obj67;
-            private global::Microsoft.UI.Xaml.Controls.Image obj68;
-            private global::Microsoft.UI.Xaml.Controls.FontIcon obj69;
+            private global::System.WeakReference root;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock subtitleText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock typeText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock tagsText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock updatedText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock titleText;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon favoriteIcon;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon lockedIcon;
+            private global::Microsoft.UI.Xaml.Controls.Button editButton;
+            private global::Microsoft.UI.Xaml.Controls.Border iconBorder;
+            private global::Microsoft.UI.Xaml.Controls.Border siteIconBorder;
+            private global::Microsoft.UI.Xaml.Controls.Image siteIconImage;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon typeIcon;
 
-            public MainPage_obj57_Bindings()
+            public VaultRowBindings()
             {
             }
 
@@ -692,52 +687,50 @@ public sealed partial class MainPage : Page
                     default:
                         break;
                     case 57:
-                        this.obj57 = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Border>());
+                        this.root = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Border>());
                         break;
                     case 58:
-                        this.obj58 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.subtitleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 59:
-                        this.obj59 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.typeText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 60:
-                        this.obj60 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.tagsText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 61:
-                        this.obj61 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.updatedText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 62:
-                        this.obj62 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.titleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 63:
-                        this.obj63 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        this.favoriteIcon = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
                         break;
                     case 64:
-                        this.obj64 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        this.lockedIcon = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
                         break;
                     case 65:
-                        this.obj65 = target.As<global::Microsoft.UI.Xaml.Controls.Button>();
+                        this.editButton = target.As<global::Microsoft.UI.Xaml.Controls.Button>();
                         break;
                     case 66:
-                        this.obj66 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        this.iconBorder = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
                         break;
                     case 67:
-                        this.obj67 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        this.siteIconBorder = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
                         break;
                     case 68:
-                        this.obj68 = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
+                        this.siteIconImage = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
                         break;
                     case 69:
-                        this.obj69 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        this.typeIcon = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
                         break;
                 }
             }
-            [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
             public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId ,object target)
             {
-                global::Microsoft.UI.Xaml.Markup.IComponentConnector returnValue = null;
-                return returnValue;
+                return null;
             }
             
             public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
@@ -763,8 +756,7 @@ public sealed partial class MainPage : Page
             /// </summary>
             public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
             {
-                int nextPhase = -1;
-                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out nextPhase);
+                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out var nextPhase);
                 return nextPhase;
             }
 
@@ -790,7 +782,7 @@ public sealed partial class MainPage : Page
                     if (!removedDataContextHandler)
                     {
                         removedDataContextHandler = true;
-                        if (this.obj57.Target is global::Microsoft.UI.Xaml.Controls.Border rootElement)
+                        if (this.root.Target is global::Microsoft.UI.Xaml.Controls.Border rootElement)
                         {
                             rootElement.DataContextChanged -= DataContextChangedHandler;
                         }
@@ -937,9 +929,9 @@ public sealed partial class MainPage : Page
             {
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
-                    if (this.obj57.Target is null) return;
+                    if (this.root.Target is null) return;
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Opacity((global::Microsoft.UI.Xaml.Controls.Border)this.obj57.Target, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Opacity((global::Microsoft.UI.Xaml.Controls.Border)this.root.Target, obj);
                 }
             }
             // Update_Subtitle
@@ -948,7 +940,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj58, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(subtitleText, obj, null);
                 }
             }
             // Update_Type
@@ -957,7 +949,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj59, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(typeText, obj, null);
                 }
             }
             // Update_TagsLabel
@@ -966,7 +958,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj60, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(tagsText, obj, null);
                 }
             }
             // Update_UpdatedLabel
@@ -975,7 +967,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj61, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(updatedText, obj, null);
                 }
             }
             // Update_Title
@@ -984,7 +976,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj62, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(titleText, obj, null);
                 }
             }
             // Update_FavoriteVisibility
@@ -993,7 +985,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj63, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(favoriteIcon, obj);
                 }
             }
             // Update_LockedVisibility
@@ -1002,7 +994,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj64, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(lockedIcon, obj);
                 }
             }
             // Update_Item
@@ -1011,7 +1003,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_FrameworkElement_Tag(obj65, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_FrameworkElement_Tag(editButton, obj, null);
                 }
             }
             // Update_EditVisibility
@@ -1020,7 +1012,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj65, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(editButton, obj);
                 }
             }
             // Update_IconBackground
@@ -1029,7 +1021,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(obj66, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(iconBorder, obj, null);
                 }
             }
             // Update_FallbackIconVisibility
@@ -1038,7 +1030,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj66, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(iconBorder, obj);
                 }
             }
             // Update_SiteIconVisibility
@@ -1047,7 +1039,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj67, obj);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(siteIconBorder, obj);
                 }
             }
             // Update_SiteIcon
@@ -1056,7 +1048,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(obj68, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(siteIconImage, obj, null);
                 }
             }
             // Update_IconForeground
@@ -1065,7 +1057,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(obj69, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(typeIcon, obj, null);
                 }
             }
             // Update_IconGlyph
@@ -1074,7 +1066,7 @@ public sealed partial class MainPage : Page
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // global::Pritabex.App.MainPage
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(obj69, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(typeIcon, obj, null);
                 }
             }
 
@@ -1082,10 +1074,9 @@ public sealed partial class MainPage : Page
         
 
 
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2609")]
         [System.Diagnostics.DebuggerNonUserCode]
-        [WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
-        private partial class MainPage_obj152_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
+        [WinRTRuntimeClassName("Microsoft.UI.Xaml.IDataTemplateExtension")]
+        private partial class FrequentLoginBindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings
         {
             private global::Pritabex.App.ViewModels.FrequentLoginPreview dataRoot;
             private bool initialized = false;
@@ -1094,16 +1085,16 @@ public sealed partial class MainPage : Page
             private bool removedDataContextHandler = false;
 
 
-            private global::System.WeakReference obj152;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj153;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj154;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj155;
-            private global::Microsoft.UI.Xaml.Controls.Border obj156;
-            private global::Microsoft.UI.Xaml.Controls.Border obj157;
-            private global::Microsoft.UI.Xaml.Controls.Image obj158;
-            private global::Microsoft.UI.Xaml.Controls.FontIcon obj159;
+            private global::System.WeakReference root;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock titleText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock subtitleText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock usageText;
+            private global::Microsoft.UI.Xaml.Controls.Border iconBorder;
+            private global::Microsoft.UI.Xaml.Controls.Border siteIconBorder;
+            private global::Microsoft.UI.Xaml.Controls.Image siteIconImage;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon typeIcon;
 
-            public MainPage_obj152_Bindings()
+            public FrequentLoginBindings()
             {
             }
 
@@ -1119,37 +1110,35 @@ public sealed partial class MainPage : Page
                     default:
                         break;
                     case 152:
-                        this.obj152 = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Button>());
+                        this.root = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.Button>());
                         break;
                     case 153:
-                        this.obj153 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.titleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 154:
-                        this.obj154 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.subtitleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 155:
-                        this.obj155 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.usageText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 156:
-                        this.obj156 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        this.iconBorder = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
                         break;
                     case 157:
-                        this.obj157 = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
+                        this.siteIconBorder = target.As<global::Microsoft.UI.Xaml.Controls.Border>();
                         break;
                     case 158:
-                        this.obj158 = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
+                        this.siteIconImage = target.As<global::Microsoft.UI.Xaml.Controls.Image>();
                         break;
                     case 159:
-                        this.obj159 = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
+                        this.typeIcon = target.As<global::Microsoft.UI.Xaml.Controls.FontIcon>();
                         break;
                 }
             }
-            [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
             public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId ,object target)
             {
-                global::Microsoft.UI.Xaml.Markup.IComponentConnector returnValue = null;
-                return returnValue;
+                return null;
             }
             
             public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
@@ -1175,8 +1164,7 @@ public sealed partial class MainPage : Page
             /// </summary>
             public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
             {
-                int nextPhase = -1;
-                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out nextPhase);
+                ProcessBindings(args.Item, args.ItemIndex, (int)(args.Phase), out var nextPhase);
                 return nextPhase;
             }
 
@@ -1202,7 +1190,7 @@ public sealed partial class MainPage : Page
                     if (!removedDataContextHandler)
                     {
                         removedDataContextHandler = true;
-                        if (this.obj152.Target is global::Microsoft.UI.Xaml.Controls.Button rootElement)
+                        if (this.root.Target is global::Microsoft.UI.Xaml.Controls.Button rootElement)
                         {
                             rootElement.DataContextChanged -= DataContextChangedHandler;
                         }
@@ -1282,7 +1270,7 @@ public sealed partial class MainPage : Page
             }
         }
 
-        private partial class MainPage_obj39_Bindings
+        private partial class ServerGroupBindings
         {
             private global::Pritabex.App.ViewModels.ServerCategoryGroup dataRoot;
             private bool initialized = false;
@@ -1290,10 +1278,10 @@ public sealed partial class MainPage : Page
             private const int DATA_CHANGED = 0x40000000;
             private bool removedDataContextHandler = false;
 
-            private global::System.WeakReference obj39;
-            private global::Microsoft.UI.Xaml.Controls.GridView obj40;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj41;
-            private global::Microsoft.UI.Xaml.Controls.TextBlock obj42;
+            private global::System.WeakReference root;
+            private global::Microsoft.UI.Xaml.Controls.GridView cards;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock nameText;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock itemCountText;
 
             public void Connect(int connectionId, object target)
             {
@@ -1302,16 +1290,16 @@ public sealed partial class MainPage : Page
                     default:
                         break;
                     case 39:
-                        this.obj39 = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.StackPanel>());
+                        this.root = new global::System.WeakReference(target.As<global::Microsoft.UI.Xaml.Controls.StackPanel>());
                         break;
                     case 40:
-                        this.obj40 = target.As<global::Microsoft.UI.Xaml.Controls.GridView>();
+                        this.cards = target.As<global::Microsoft.UI.Xaml.Controls.GridView>();
                         break;
                     case 41:
-                        this.obj41 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.nameText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                     case 42:
-                        this.obj42 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
+                        this.itemCountText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>();
                         break;
                 }
             }
@@ -1356,7 +1344,7 @@ public sealed partial class MainPage : Page
                     if (!removedDataContextHandler)
                     {
                         removedDataContextHandler = true;
-                        if (this.obj39.Target is global::Microsoft.UI.Xaml.Controls.StackPanel rootElement)
+                        if (this.root.Target is global::Microsoft.UI.Xaml.Controls.StackPanel rootElement)
                         {
                             rootElement.DataContextChanged -= DataContextChangedHandler;
                         }
@@ -1371,7 +1359,7 @@ public sealed partial class MainPage : Page
             }
         }
 
-        private partial class MainPage_obj152_Bindings
+        private partial class FrequentLoginBindings
         {
             public void StopTracking()
             {
@@ -1404,19 +1392,19 @@ public sealed partial class MainPage : Page
                 }
             }
 
-            // Update_Preview: the login's card values, shown as on the vault card (obj44).
+            // Update_Preview: the login's card values, shown as on the vault card (root).
             private void Update_Preview(global::Pritabex.App.ViewModels.VaultPreviewItem obj, int phase)
             {
                 if (obj != null && (phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj153, obj.Title, null);
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj154, obj.Subtitle, null);
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(obj156, obj.IconBackground, null);
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj156, obj.FallbackIconVisibility);
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj157, obj.SiteIconVisibility);
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(obj158, obj.SiteIcon, null);
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(obj159, obj.IconForeground, null);
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(obj159, obj.IconGlyph, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(titleText, obj.Title, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(subtitleText, obj.Subtitle, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Border_Background(iconBorder, obj.IconBackground, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(iconBorder, obj.FallbackIconVisibility);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(siteIconBorder, obj.SiteIconVisibility);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Image_Source(siteIconImage, obj.SiteIcon, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_IconElement_Foreground(typeIcon, obj.IconForeground, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_FontIcon_Glyph(typeIcon, obj.IconGlyph, null);
                 }
             }
 
@@ -1424,7 +1412,7 @@ public sealed partial class MainPage : Page
             {
                 if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
-                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj155, obj, null);
+                    global::Pritabex.App.MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(usageText, obj, null);
                 }
             }
         }

@@ -5,87 +5,84 @@ namespace Pritabex.App;
 
 public sealed partial class MainPage : Page
 {
-    private partial class MainPage_obj1_Bindings : global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings {
+    private partial class PageBindings : global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainPage_Bindings {
         private global::Pritabex.App.MainPage dataRoot;
         private bool initialized = false;
         private const int NOT_PHASED = (1 << 31);
         private const int DATA_CHANGED = (1 << 30);
 
-        private global::Microsoft.UI.Xaml.UIElement obj79;
-        private global::Microsoft.UI.Xaml.Controls.ProgressRing obj80;
-        private global::Microsoft.UI.Xaml.UIElement obj81;
-        private global::Microsoft.UI.Xaml.UIElement obj82;
-        private global::Microsoft.UI.Xaml.UIElement obj83;
-        private global::Microsoft.UI.Xaml.UIElement obj84;
-        private global::Microsoft.UI.Xaml.UIElement obj85;
-        private global::Microsoft.UI.Xaml.UIElement obj86;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj87;
-        private global::Microsoft.UI.Xaml.UIElement obj89;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj90;
-        private global::Microsoft.UI.Xaml.UIElement obj92;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj93;
-        private global::Microsoft.UI.Xaml.UIElement obj100;
-        private global::Microsoft.UI.Xaml.UIElement obj101;
-        private global::Microsoft.UI.Xaml.UIElement obj102;
-        private global::Microsoft.UI.Xaml.UIElement obj103;
-        private global::Microsoft.UI.Xaml.UIElement obj104;
-        private global::Microsoft.UI.Xaml.UIElement obj106;
-        private global::Microsoft.UI.Xaml.UIElement obj107;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj108;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj111;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj112;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj117;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj118;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj119;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj120;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj121;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj122;
-        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj123;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj124;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj126;
-        private global::Microsoft.UI.Xaml.UIElement obj127;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj128;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj129;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj130;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj131;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj132;
-        private global::Microsoft.UI.Xaml.Controls.Button obj133;
-        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj134;
-        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj135;
-        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj136;
-        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector obj137;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj146;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj147;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj148;
-        private global::Microsoft.UI.Xaml.UIElement obj149;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj150;
-        private global::Microsoft.UI.Xaml.UIElement obj161;
-        private global::Microsoft.UI.Xaml.Controls.ItemsControl obj162;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj164;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj169;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj170;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj171;
-        // 172, 176, 181-184, 190 and 219 are the targets of the updaters after FavoriteItemsCount:
-        // total items, score bar, section title and description, search box, WinSCP import,
-        // license button and the generated password.
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj172;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj175;
-        private global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase obj176;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj177;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj181;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj182;
-        private global::Microsoft.UI.Xaml.Controls.AutoSuggestBox obj183;
-        private global::Microsoft.UI.Xaml.Controls.Control obj184;
-        private global::Microsoft.UI.Xaml.Controls.Control obj188;
-        private global::Microsoft.UI.Xaml.UIElement obj190;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj217;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock obj219;
+        private global::Microsoft.UI.Xaml.UIElement busyOverlay;
+        private global::Microsoft.UI.Xaml.Controls.ProgressRing busyRing;
+        private global::Microsoft.UI.Xaml.UIElement dashboardSection;
+        private global::Microsoft.UI.Xaml.UIElement itemsSection;
+        private global::Microsoft.UI.Xaml.UIElement securitySection;
+        private global::Microsoft.UI.Xaml.UIElement devicesSection;
+        private global::Microsoft.UI.Xaml.UIElement categoriesSection;
+        private global::Microsoft.UI.Xaml.UIElement bucketsSection;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl bucketList;
+        private global::Microsoft.UI.Xaml.UIElement emptyCategoryPanel;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl categoryGrid;
+        private global::Microsoft.UI.Xaml.UIElement deviceEmptyText;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl deviceList;
+        private global::Microsoft.UI.Xaml.UIElement weakBlock;
+        private global::Microsoft.UI.Xaml.UIElement reusedBlock;
+        private global::Microsoft.UI.Xaml.UIElement localEmptyText;
+        private global::Microsoft.UI.Xaml.UIElement noPasswordsText;
+        private global::Microsoft.UI.Xaml.UIElement compromisedNotScannedText;
+        private global::Microsoft.UI.Xaml.UIElement compromisedBlock;
+        private global::Microsoft.UI.Xaml.UIElement compromisedEmptyText;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl compromisedPasswordList;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl reusedPasswordList;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl weakPasswordList;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock compromisedStatusText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock reusedCountText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock weakCountText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock securityScoreText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock securityStatusText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock securityFieldsText;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector bucketCategoryComboBox;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl tagFilterBox;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock itemsCountText;
+        private global::Microsoft.UI.Xaml.UIElement emptyResultsPanel;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl vaultGrid;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl vaultList;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl serverGroupList;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock emptyStateTitleText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock emptyStateDescriptionText;
+        private global::Microsoft.UI.Xaml.Controls.Button emptyResultsNewItemButton;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector vaultViewModeBox;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector vaultSortBox;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector vaultTypeFilterBox;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.Selector vaultSecurityFilterBox;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock summaryCompromisedText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock summaryReusedText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock summaryWeakText;
+        private global::Microsoft.UI.Xaml.UIElement frequentLoginsEmptyText;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl frequentLoginList;
+        private global::Microsoft.UI.Xaml.UIElement emptyVaultPanel;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl recentItemsGrid;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock lastUpdatedText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock pairedDeviceCountText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock categoryCountText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock favoriteItemsText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock totalItemsText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock summaryStatusText;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase summaryScoreBar;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock summaryScoreText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock sectionTitleText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock sectionDescriptionText;
+        private global::Microsoft.UI.Xaml.Controls.AutoSuggestBox vaultSearchBox;
+        private global::Microsoft.UI.Xaml.Controls.Control importWinScpButton;
+        private global::Microsoft.UI.Xaml.Controls.Control newItemButton;
+        private global::Microsoft.UI.Xaml.UIElement licenseButton;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock newItemButtonLabel;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock generatedPasswordText;
 
-        private MainPage_obj1_BindingsTracking bindingsTracking;
+        private PageBindingsTracking bindingsTracking;
 
-        public MainPage_obj1_Bindings()
+        public PageBindings()
         {
-            this.bindingsTracking = new MainPage_obj1_BindingsTracking(this);
+            this.bindingsTracking = new PageBindingsTracking(this);
         }
 
         // IComponentConnector
@@ -94,90 +91,90 @@ public sealed partial class MainPage : Page
         {
             switch (connectionId)
             {
-                case 79: this.obj79 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 80: this.obj80 = target.As<global::Microsoft.UI.Xaml.Controls.ProgressRing>(); break;
-                case 81: this.obj81 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 82: this.obj82 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 83: this.obj83 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 84: this.obj84 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 85: this.obj85 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 86: this.obj86 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 87: this.obj87 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 89: this.obj89 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 90: this.obj90 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 92: this.obj92 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 93: this.obj93 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 100: this.obj100 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 101: this.obj101 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 102: this.obj102 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 103: this.obj103 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 104: this.obj104 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 106: this.obj106 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 107: this.obj107 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 108: this.obj108 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 111: this.obj111 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 112: this.obj112 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 117: this.obj117 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 118: this.obj118 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 119: this.obj119 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 120: this.obj120 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 121: this.obj121 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 122: this.obj122 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 79: this.busyOverlay = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 80: this.busyRing = target.As<global::Microsoft.UI.Xaml.Controls.ProgressRing>(); break;
+                case 81: this.dashboardSection = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 82: this.itemsSection = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 83: this.securitySection = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 84: this.devicesSection = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 85: this.categoriesSection = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 86: this.bucketsSection = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 87: this.bucketList = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 89: this.emptyCategoryPanel = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 90: this.categoryGrid = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 92: this.deviceEmptyText = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 93: this.deviceList = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 100: this.weakBlock = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 101: this.reusedBlock = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 102: this.localEmptyText = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 103: this.noPasswordsText = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 104: this.compromisedNotScannedText = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 106: this.compromisedBlock = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 107: this.compromisedEmptyText = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 108: this.compromisedPasswordList = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 111: this.reusedPasswordList = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 112: this.weakPasswordList = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 117: this.compromisedStatusText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 118: this.reusedCountText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 119: this.weakCountText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 120: this.securityScoreText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 121: this.securityStatusText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 122: this.securityFieldsText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
                 case 123:
-                    this.obj123 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
-                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj123);
+                    this.bucketCategoryComboBox = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.bucketCategoryComboBox);
                     break;
-                case 124: this.obj124 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 126: this.obj126 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 127: this.obj127 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 128: this.obj128 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 129: this.obj129 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 130: this.obj130 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 131: this.obj131 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 132: this.obj132 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 133: this.obj133 = target.As<global::Microsoft.UI.Xaml.Controls.Button>(); break;
+                case 124: this.tagFilterBox = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 126: this.itemsCountText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 127: this.emptyResultsPanel = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 128: this.vaultGrid = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 129: this.vaultList = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 130: this.serverGroupList = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 131: this.emptyStateTitleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 132: this.emptyStateDescriptionText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 133: this.emptyResultsNewItemButton = target.As<global::Microsoft.UI.Xaml.Controls.Button>(); break;
                 case 134:
-                    this.obj134 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
-                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj134);
+                    this.vaultViewModeBox = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.vaultViewModeBox);
                     break;
                 case 135:
-                    this.obj135 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
-                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj135);
+                    this.vaultSortBox = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.vaultSortBox);
                     break;
                 case 136:
-                    this.obj136 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
-                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj136);
+                    this.vaultTypeFilterBox = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.vaultTypeFilterBox);
                     break;
                 case 137:
-                    this.obj137 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
-                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.obj137);
+                    this.vaultSecurityFilterBox = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.Selector>();
+                    this.bindingsTracking.RegisterTwoWayListener_SelectedItem(this.vaultSecurityFilterBox);
                     break;
-                case 146: this.obj146 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 147: this.obj147 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 148: this.obj148 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 149: this.obj149 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 150: this.obj150 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 161: this.obj161 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 162: this.obj162 = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
-                case 164: this.obj164 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 169: this.obj169 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 170: this.obj170 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 171: this.obj171 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 172: this.obj172 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 175: this.obj175 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 176: this.obj176 = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase>(); break;
-                case 177: this.obj177 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 181: this.obj181 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 182: this.obj182 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 146: this.summaryCompromisedText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 147: this.summaryReusedText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 148: this.summaryWeakText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 149: this.frequentLoginsEmptyText = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 150: this.frequentLoginList = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 161: this.emptyVaultPanel = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 162: this.recentItemsGrid = target.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(); break;
+                case 164: this.lastUpdatedText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 169: this.pairedDeviceCountText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 170: this.categoryCountText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 171: this.favoriteItemsText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 172: this.totalItemsText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 175: this.summaryStatusText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 176: this.summaryScoreBar = target.As<global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase>(); break;
+                case 177: this.summaryScoreText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 181: this.sectionTitleText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 182: this.sectionDescriptionText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
                 case 183:
-                    this.obj183 = target.As<global::Microsoft.UI.Xaml.Controls.AutoSuggestBox>();
-                    this.bindingsTracking.RegisterTwoWayListener_183(this.obj183);
+                    this.vaultSearchBox = target.As<global::Microsoft.UI.Xaml.Controls.AutoSuggestBox>();
+                    this.bindingsTracking.RegisterTwoWayListener_SearchText(this.vaultSearchBox);
                     break;
-                case 184: this.obj184 = target.As<global::Microsoft.UI.Xaml.Controls.Control>(); break;
-                case 188: this.obj188 = target.As<global::Microsoft.UI.Xaml.Controls.Control>(); break;
-                case 190: this.obj190 = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
-                case 217: this.obj217 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
-                case 219: this.obj219 = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 184: this.importWinScpButton = target.As<global::Microsoft.UI.Xaml.Controls.Control>(); break;
+                case 188: this.newItemButton = target.As<global::Microsoft.UI.Xaml.Controls.Control>(); break;
+                case 190: this.licenseButton = target.As<global::Microsoft.UI.Xaml.UIElement>(); break;
+                case 217: this.newItemButtonLabel = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
+                case 219: this.generatedPasswordText = target.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(); break;
                 default: break;
             }
         }
@@ -251,11 +248,11 @@ public sealed partial class MainPage : Page
             }
         }
 
-        private void UpdateTwoWay_183_Text()
+        private void UpdateTwoWay_SearchText()
         {
             if (initialized && dataRoot?.ViewModel is { } viewModel)
             {
-                viewModel.SearchText = this.obj183.Text ?? string.Empty;
+                viewModel.SearchText = this.vaultSearchBox.Text ?? string.Empty;
             }
         }
 
@@ -263,17 +260,17 @@ public sealed partial class MainPage : Page
         /// Listens to the view model: any change refreshes the scalar values (DATA_CHANGED leaves
         /// the ItemsSources alone; the collections notify their lists themselves).
         /// </summary>
-        private class MainPage_obj1_BindingsTracking
+        private class PageBindingsTracking
         {
-            private readonly global::System.WeakReference<MainPage_obj1_Bindings> weakRefToBindingObj;
+            private readonly global::System.WeakReference<PageBindings> weakRefToBindingObj;
             private global::Pritabex.App.ViewModels.MainPageViewModel cache_ViewModel = null;
 
-            public MainPage_obj1_BindingsTracking(MainPage_obj1_Bindings obj)
+            public PageBindingsTracking(PageBindings obj)
             {
-                weakRefToBindingObj = new global::System.WeakReference<MainPage_obj1_Bindings>(obj);
+                weakRefToBindingObj = new global::System.WeakReference<PageBindings>(obj);
             }
 
-            public MainPage_obj1_Bindings TryGetBindingObject()
+            public PageBindings TryGetBindingObject()
             {
                 if (weakRefToBindingObj.TryGetTarget(out var bindingObject))
                 {
@@ -319,10 +316,10 @@ public sealed partial class MainPage : Page
                     (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_SelectedItem((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)sender));
             }
 
-            public void RegisterTwoWayListener_183(global::Microsoft.UI.Xaml.Controls.AutoSuggestBox sourceObject)
+            public void RegisterTwoWayListener_SearchText(global::Microsoft.UI.Xaml.Controls.AutoSuggestBox sourceObject)
             {
                 sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.AutoSuggestBox.TextProperty,
-                    (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_183_Text());
+                    (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_SearchText());
             }
         }
 
@@ -339,10 +336,9 @@ public sealed partial class MainPage : Page
             bindingsTracking.UpdateChildListeners_ViewModel(obj);
             if (obj != null)
             {
-                // -1073741823 is 0xC0000001, which sets bits 0, 30 and 31. Scalar values
-                // (visibilities, flags, labels, counts and selections) are written for a phase
-                // carrying any of these bits.
-                if ((phase & (-1073741823)) != 0)
+                // Scalar values (visibilities, flags, labels, counts and selections) are written
+                // for a phase carrying bit 0, NOT_PHASED or DATA_CHANGED.
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_BusyVisibility(obj.BusyVisibility, phase);
                     Update_ViewModel_IsBusy(obj.IsBusy, phase);
@@ -353,36 +349,36 @@ public sealed partial class MainPage : Page
                     Update_ViewModel_CategoriesVisibility(obj.CategoriesVisibility, phase);
                     Update_ViewModel_BucketsVisibility(obj.BucketsVisibility, phase);
                 }
-                // 0x80000001 sets bits 0 and 31 only, a subset of the scalar mask. A phase
-                // carrying only bit 30 refreshes labels and visibilities but leaves every
+                // The collection mask leaves out DATA_CHANGED: a phase carrying only DATA_CHANGED
+                // refreshes labels and visibilities but leaves every
                 // ItemsSource as it is. Any phase that resets a collection also refreshes the
                 // scalars.
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     Update_ViewModel_VisibleBuckets(obj.VisibleBuckets, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_CategoryEmptyVisibility(obj.CategoryEmptyVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
-                    // VisibleCategories and CategoryGridVisibility below both target obj90, so the
+                    // VisibleCategories and CategoryGridVisibility below both target categoryGrid, so the
                     // items are in place before the element is shown or hidden.
                     Update_ViewModel_VisibleCategories(obj.VisibleCategories, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_CategoryGridVisibility(obj.CategoryGridVisibility, phase);
                     Update_ViewModel_DeviceEmptyVisibility(obj.DeviceEmptyVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
-                    // PairedDevices and DeviceListVisibility below share obj93, in the same
+                    // PairedDevices and DeviceListVisibility below share deviceList, in the same
                     // items-first order.
                     Update_ViewModel_PairedDevices(obj.PairedDevices, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_DeviceListVisibility(obj.DeviceListVisibility, phase);
                     Update_ViewModel_WeakFindingsVisibility(obj.WeakFindingsVisibility, phase);
@@ -393,13 +389,13 @@ public sealed partial class MainPage : Page
                     Update_ViewModel_CompromisedFindingsVisibility(obj.CompromisedFindingsVisibility, phase);
                     Update_ViewModel_CompromisedEmptyVisibility(obj.CompromisedEmptyVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     Update_ViewModel_CompromisedPasswordFindings(obj.CompromisedPasswordFindings, phase);
                     Update_ViewModel_ReusedPasswordFindings(obj.ReusedPasswordFindings, phase);
                     Update_ViewModel_WeakPasswordFindings(obj.WeakPasswordFindings, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_CompromisedPasswordStatusLabel(obj.CompromisedPasswordStatusLabel, phase);
                     Update_ViewModel_ReusedPasswordCount(obj.ReusedPasswordCount, phase);
@@ -408,48 +404,48 @@ public sealed partial class MainPage : Page
                     Update_ViewModel_SecurityStatusLabel(obj.SecurityStatusLabel, phase);
                     Update_ViewModel_SecurityPasswordFieldsLabel(obj.SecurityPasswordFieldsLabel, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // BucketCategoryChoices, SelectedBucketCategory and
-                    // BucketCategoryFilterVisibility all target obj123. The choices must be
+                    // BucketCategoryFilterVisibility all target bucketCategoryComboBox. The choices must be
                     // assigned before the selection, because a Selector keeps a SelectedItem only
                     // when it is among its items. Applying the selection first could leave the
                     // filter with no choice shown.
                     Update_ViewModel_BucketCategoryChoices(obj.BucketCategoryChoices, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_SelectedBucketCategory(obj.SelectedBucketCategory, phase);
                     Update_ViewModel_BucketCategoryFilterVisibility(obj.BucketCategoryFilterVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
-                    // AvailableTags and TagFilterVisibility below both target obj124.
+                    // AvailableTags and TagFilterVisibility below both target tagFilterBox.
                     Update_ViewModel_AvailableTags(obj.AvailableTags, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_TagFilterVisibility(obj.TagFilterVisibility, phase);
                     Update_ViewModel_ItemsCountLabel(obj.ItemsCountLabel, phase);
                     Update_ViewModel_EmptyStateVisibility(obj.EmptyStateVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // One VisibleItems collection feeds both the grid and the list.
                     // ItemsGridVisibility and ItemsListVisibility below decide which of the two is
                     // seen.
                     Update_ViewModel_VisibleItems(obj.VisibleItems, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_ItemsGridVisibility(obj.ItemsGridVisibility, phase);
                     Update_ViewModel_ItemsListVisibility(obj.ItemsListVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     Update_ViewModel_ServerGroups(obj.ServerGroups, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_ServerGroupsVisibility(obj.ServerGroupsVisibility, phase);
                     Update_ViewModel_EmptyStateTitle(obj.EmptyStateTitle, phase);
@@ -458,55 +454,55 @@ public sealed partial class MainPage : Page
                     Update_ViewModel_NewItemIsEnabled(obj.NewItemIsEnabled, phase);
                     Update_ViewModel_NewItemVisibility(obj.NewItemVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     // Each choice list from here on is set before its selected value, for the same
                     // reason as the bucket category filter. Swapping a pair could leave that
                     // selector without a selection after a pass.
                     Update_ViewModel_ViewModeChoices(obj.ViewModeChoices, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_SelectedViewMode(obj.SelectedViewMode, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     Update_ViewModel_SortChoices(obj.SortChoices, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_SelectedSort(obj.SelectedSort, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     Update_ViewModel_TypeFilterChoices(obj.TypeFilterChoices, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_SelectedTypeFilter(obj.SelectedTypeFilter, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     Update_ViewModel_SecurityFilterChoices(obj.SecurityFilterChoices, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_SelectedSecurityFilter(obj.SelectedSecurityFilter, phase);
                     Update_ViewModel_FrequentLoginsEmptyVisibility(obj.FrequentLoginsEmptyVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     Update_ViewModel_FrequentLogins(obj.FrequentLogins, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_FrequentLoginsVisibility(obj.FrequentLoginsVisibility, phase);
                 }
-                if ((phase & 0x80000001) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
                 {
                     Update_ViewModel_RecentItems(obj.RecentItems, phase);
                 }
-                if ((phase & (-1073741823)) != 0)
+                if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                 {
                     Update_ViewModel_LastUpdatedLabel(obj.LastUpdatedLabel, phase);
                     Update_ViewModel_PairedDeviceCount(obj.PairedDeviceCount, phase);
@@ -530,9 +526,9 @@ public sealed partial class MainPage : Page
         /// </summary>
         private void Update_ViewModel_BusyVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj79, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(busyOverlay, obj);
             }
         }
         /// <summary>
@@ -542,51 +538,51 @@ public sealed partial class MainPage : Page
         /// </summary>
         private void Update_ViewModel_IsBusy(global::System.Boolean obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ProgressRing_IsActive(obj80, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ProgressRing_IsActive(busyRing, obj);
             }
         }
         private void Update_ViewModel_DashboardVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj81, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(dashboardSection, obj);
             }
         }
         private void Update_ViewModel_ItemsVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj82, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(itemsSection, obj);
             }
         }
         private void Update_ViewModel_SecurityVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj83, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(securitySection, obj);
             }
         }
         private void Update_ViewModel_DevicesVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj84, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(devicesSection, obj);
             }
         }
         private void Update_ViewModel_CategoriesVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj85, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(categoriesSection, obj);
             }
         }
         private void Update_ViewModel_BucketsVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj86, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(bucketsSection, obj);
             }
         }
         /// <summary>
@@ -596,333 +592,332 @@ public sealed partial class MainPage : Page
         /// </summary>
         private void Update_ViewModel_VisibleBuckets(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.BucketPreviewItem> obj, int phase)
         {
-            // -2147483647 is 0x80000001, the same mask the caller uses for collections.
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj87, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(bucketList, obj, null);
             }
         }
         private void Update_ViewModel_CategoryEmptyVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj89, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(emptyCategoryPanel, obj);
             }
         }
         private void Update_ViewModel_VisibleCategories(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.CategoryPreviewItem> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj90, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(categoryGrid, obj, null);
             }
         }
         private void Update_ViewModel_CategoryGridVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj90, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(categoryGrid, obj);
             }
         }
         private void Update_ViewModel_DeviceEmptyVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj92, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(deviceEmptyText, obj);
             }
         }
         private void Update_ViewModel_PairedDevices(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.PairedDevicePreview> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj93, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(deviceList, obj, null);
             }
         }
         private void Update_ViewModel_DeviceListVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj93, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(deviceList, obj);
             }
         }
         private void Update_ViewModel_WeakFindingsVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj100, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(weakBlock, obj);
             }
         }
         private void Update_ViewModel_ReusedFindingsVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj101, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(reusedBlock, obj);
             }
         }
         private void Update_ViewModel_LocalSecurityEmptyVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj102, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(localEmptyText, obj);
             }
         }
         private void Update_ViewModel_SecurityNoPasswordsVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj103, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(noPasswordsText, obj);
             }
         }
         private void Update_ViewModel_CompromisedNotScannedVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj104, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(compromisedNotScannedText, obj);
             }
         }
         private void Update_ViewModel_CompromisedFindingsVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj106, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(compromisedBlock, obj);
             }
         }
         private void Update_ViewModel_CompromisedEmptyVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj107, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(compromisedEmptyText, obj);
             }
         }
         private void Update_ViewModel_CompromisedPasswordFindings(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.CompromisedPasswordPreview> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj108, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(compromisedPasswordList, obj, null);
             }
         }
         private void Update_ViewModel_ReusedPasswordFindings(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.SecurityFindingPreview> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj111, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(reusedPasswordList, obj, null);
             }
         }
         private void Update_ViewModel_WeakPasswordFindings(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.SecurityFindingPreview> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj112, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(weakPasswordList, obj, null);
             }
         }
         /// <summary>
-        /// The same status text is written to obj117 and obj146, so both show one value after every
+        /// The same status text is written to compromisedStatusText and summaryCompromisedText, so both show one value after every
         /// pass.
         /// </summary>
         private void Update_ViewModel_CompromisedPasswordStatusLabel(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj117, obj, null);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj146, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(compromisedStatusText, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(summaryCompromisedText, obj, null);
             }
         }
         /// <summary>
-        /// The count goes to obj118 and obj147. int.ToString() uses the general format with no
+        /// The count goes to reusedCountText and summaryReusedText. int.ToString() uses the general format with no
         /// group separator, so 1234 shows as "1234", not "1,234", and 0 shows as "0" rather than an
         /// empty text.
         /// </summary>
         private void Update_ViewModel_ReusedPasswordCount(global::System.Int32 obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj118, obj.ToString(), null);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj147, obj.ToString(), null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(reusedCountText, obj.ToString(), null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(summaryReusedText, obj.ToString(), null);
             }
         }
         /// <summary>
-        /// The same two-target pattern as the reused count, here obj119 and obj148.
+        /// The same two-target pattern as the reused count, here weakCountText and summaryWeakText.
         /// </summary>
         private void Update_ViewModel_WeakPasswordCount(global::System.Int32 obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj119, obj.ToString(), null);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj148, obj.ToString(), null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(weakCountText, obj.ToString(), null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(summaryWeakText, obj.ToString(), null);
             }
         }
         /// <summary>
-        /// The score text is written to both obj120 and obj177. The two displays change together.
+        /// The score text is written to both securityScoreText and summaryScoreText. The two displays change together.
         /// </summary>
         private void Update_ViewModel_SecurityScoreDisplay(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj120, obj, null);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj177, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(securityScoreText, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(summaryScoreText, obj, null);
             }
         }
         /// <summary>
-        /// The status label is written to both obj121 and obj175.
+        /// The status label is written to both securityStatusText and summaryStatusText.
         /// </summary>
         private void Update_ViewModel_SecurityStatusLabel(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj121, obj, null);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj175, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(securityStatusText, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(summaryStatusText, obj, null);
             }
         }
         private void Update_ViewModel_SecurityPasswordFieldsLabel(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj122, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(securityFieldsText, obj, null);
             }
         }
         private void Update_ViewModel_BucketCategoryChoices(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.CategoryFilterChoice> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj123, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(bucketCategoryComboBox, obj, null);
             }
         }
         /// <summary>
-        /// The caller runs this after Update_ViewModel_BucketCategoryChoices, so obj123 already
+        /// The caller runs this after Update_ViewModel_BucketCategoryChoices, so bucketCategoryComboBox already
         /// holds the choices when the selection is applied.
         /// </summary>
         private void Update_ViewModel_SelectedBucketCategory(global::Pritabex.App.ViewModels.CategoryFilterChoice obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(obj123, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(bucketCategoryComboBox, obj, null);
             }
         }
         private void Update_ViewModel_BucketCategoryFilterVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj123, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(bucketCategoryComboBox, obj);
             }
         }
         private void Update_ViewModel_AvailableTags(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.TagFilterChoice> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj124, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(tagFilterBox, obj, null);
             }
         }
         private void Update_ViewModel_TagFilterVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj124, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(tagFilterBox, obj);
             }
         }
         private void Update_ViewModel_ItemsCountLabel(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj126, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(itemsCountText, obj, null);
             }
         }
         /// <summary>
-        /// One visibility drives both obj127 and obj161, so the two empty-state elements always
+        /// One visibility drives both emptyResultsPanel and emptyVaultPanel, so the two empty-state elements always
         /// show and hide together.
         /// </summary>
         private void Update_ViewModel_EmptyStateVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj127, obj);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj161, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(emptyResultsPanel, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(emptyVaultPanel, obj);
             }
         }
         /// <summary>
-        /// The same collection instance goes to obj128 and obj129. A change to VisibleItems reaches
+        /// The same collection instance goes to vaultGrid and vaultList. A change to VisibleItems reaches
         /// both the grid and the list, whichever of them is visible.
         /// </summary>
         private void Update_ViewModel_VisibleItems(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.VaultPreviewItem> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj128, obj, null);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj129, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(vaultGrid, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(vaultList, obj, null);
             }
         }
         private void Update_ViewModel_ItemsGridVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj128, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(vaultGrid, obj);
             }
         }
         private void Update_ViewModel_ItemsListVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj129, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(vaultList, obj);
             }
         }
         private void Update_ViewModel_ServerGroups(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.ServerCategoryGroup> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj130, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(serverGroupList, obj, null);
             }
         }
         private void Update_ViewModel_ServerGroupsVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj130, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(serverGroupList, obj);
             }
         }
         private void Update_ViewModel_EmptyStateTitle(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj131, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(emptyStateTitleText, obj, null);
             }
         }
         private void Update_ViewModel_EmptyStateDescription(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj132, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(emptyStateDescriptionText, obj, null);
             }
         }
         /// <summary>
-        /// The button label goes to obj133 as Content and to obj217 as TextBlock text. obj188 takes
+        /// The button label goes to emptyResultsNewItemButton as Content and to newItemButtonLabel as TextBlock text. newItemButton takes
         /// IsEnabled and Visibility below but gets no text here.
         /// </summary>
         private void Update_ViewModel_NewItemButtonText(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ContentControl_Content(obj133, obj, null);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj217, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ContentControl_Content(emptyResultsNewItemButton, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(newItemButtonLabel, obj, null);
             }
         }
         /// <summary>
-        /// obj133 and obj188 are enabled and disabled together from one value.
+        /// emptyResultsNewItemButton and newItemButton are enabled and disabled together from one value.
         /// </summary>
         private void Update_ViewModel_NewItemIsEnabled(global::System.Boolean obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(obj133, obj);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(obj188, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(emptyResultsNewItemButton, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(newItemButton, obj);
             }
         }
         /// <summary>
-        /// obj133 and obj188 are shown and hidden together from one value.
+        /// emptyResultsNewItemButton and newItemButton are shown and hidden together from one value.
         /// </summary>
         private void Update_ViewModel_NewItemVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj133, obj);
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj188, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(emptyResultsNewItemButton, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(newItemButton, obj);
             }
         }
         /// <summary>
@@ -932,117 +927,117 @@ public sealed partial class MainPage : Page
         /// </summary>
         private void Update_ViewModel_ViewModeChoices(global::System.Collections.Generic.IReadOnlyList<global::Pritabex.App.ViewModels.VaultViewModeChoice> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj134, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(vaultViewModeBox, obj, null);
             }
         }
         /// <summary>
         /// The caller runs this after Update_ViewModel_ViewModeChoices, so the chosen mode is
-        /// already among obj134's items.
+        /// already among vaultViewModeBox's items.
         /// </summary>
         private void Update_ViewModel_SelectedViewMode(global::Pritabex.App.ViewModels.VaultViewModeChoice obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(obj134, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(vaultViewModeBox, obj, null);
             }
         }
         private void Update_ViewModel_SortChoices(global::System.Collections.Generic.IReadOnlyList<global::Pritabex.App.ViewModels.VaultSortChoice> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj135, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(vaultSortBox, obj, null);
             }
         }
         /// <summary>
         /// The caller runs this after Update_ViewModel_SortChoices, so the chosen sort is already
-        /// among obj135's items.
+        /// among vaultSortBox's items.
         /// </summary>
         private void Update_ViewModel_SelectedSort(global::Pritabex.App.ViewModels.VaultSortChoice obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(obj135, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(vaultSortBox, obj, null);
             }
         }
         private void Update_ViewModel_TypeFilterChoices(global::System.Collections.Generic.IReadOnlyList<global::Pritabex.App.ViewModels.VaultTypeFilterChoice> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj136, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(vaultTypeFilterBox, obj, null);
             }
         }
         /// <summary>
         /// The caller runs this after Update_ViewModel_TypeFilterChoices, so the chosen filter is
-        /// already among obj136's items.
+        /// already among vaultTypeFilterBox's items.
         /// </summary>
         private void Update_ViewModel_SelectedTypeFilter(global::Pritabex.App.ViewModels.VaultTypeFilterChoice obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(obj136, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(vaultTypeFilterBox, obj, null);
             }
         }
         private void Update_ViewModel_SecurityFilterChoices(global::System.Collections.Generic.IReadOnlyList<global::Pritabex.App.ViewModels.VaultSecurityFilterChoice> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj137, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(vaultSecurityFilterBox, obj, null);
             }
         }
         /// <summary>
         /// The caller runs this after Update_ViewModel_SecurityFilterChoices, so the chosen filter
-        /// is already among obj137's items.
+        /// is already among vaultSecurityFilterBox's items.
         /// </summary>
         private void Update_ViewModel_SelectedSecurityFilter(global::Pritabex.App.ViewModels.VaultSecurityFilterChoice obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(obj137, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_Selector_SelectedItem(vaultSecurityFilterBox, obj, null);
             }
         }
         private void Update_ViewModel_FrequentLoginsEmptyVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj149, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(frequentLoginsEmptyText, obj);
             }
         }
         private void Update_ViewModel_FrequentLogins(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.FrequentLoginPreview> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj150, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(frequentLoginList, obj, null);
             }
         }
         /// <summary>
-        /// FrequentLogins and this visibility both target obj150. The items were assigned earlier
+        /// FrequentLogins and this visibility both target frequentLoginList. The items were assigned earlier
         /// in the same pass.
         /// </summary>
         private void Update_ViewModel_FrequentLoginsVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj150, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(frequentLoginList, obj);
             }
         }
         /// <summary>
         /// RecentItems uses the same VaultPreviewItem type as VisibleItems but is a separate
-        /// property, bound only to obj162.
+        /// property, bound only to recentItemsGrid.
         /// </summary>
         private void Update_ViewModel_RecentItems(global::System.Collections.ObjectModel.ObservableCollection<global::Pritabex.App.ViewModels.VaultPreviewItem> obj, int phase)
         {
-            if ((phase & (-2147483647)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj162, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(recentItemsGrid, obj, null);
             }
         }
         private void Update_ViewModel_LastUpdatedLabel(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj164, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(lastUpdatedText, obj, null);
             }
         }
         /// <summary>
@@ -1051,86 +1046,86 @@ public sealed partial class MainPage : Page
         /// </summary>
         private void Update_ViewModel_PairedDeviceCount(global::System.Int32 obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj169, obj.ToString(), null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(pairedDeviceCountText, obj.ToString(), null);
             }
         }
         private void Update_ViewModel_CategoryCount(global::System.Int32 obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj170, obj.ToString(), null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(categoryCountText, obj.ToString(), null);
             }
         }
         private void Update_ViewModel_FavoriteItemsCount(global::System.Int32 obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj171, obj.ToString(), null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(favoriteItemsText, obj.ToString(), null);
             }
         }
         private void Update_ViewModel_TotalItems(global::System.Int32 obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj172, obj.ToString(), null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(totalItemsText, obj.ToString(), null);
             }
         }
         private void Update_ViewModel_SecurityScore(global::System.Int32 obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_RangeBase_Value(obj176, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Primitives_RangeBase_Value(summaryScoreBar, obj);
             }
         }
         private void Update_ViewModel_SectionTitle(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj181, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(sectionTitleText, obj, null);
             }
         }
         private void Update_ViewModel_SectionDescription(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj182, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(sectionDescriptionText, obj, null);
             }
         }
         private void Update_ViewModel_SearchText(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_AutoSuggestBox_Text(obj183, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_AutoSuggestBox_Text(vaultSearchBox, obj, null);
             }
         }
         private void Update_ViewModel_WinScpImportIsEnabled(global::System.Boolean obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(obj184, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(importWinScpButton, obj);
             }
         }
         private void Update_ViewModel_WinScpImportVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj184, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(importWinScpButton, obj);
             }
         }
         private void Update_ViewModel_LicenseButtonVisibility(global::Microsoft.UI.Xaml.Visibility obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj190, obj);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(licenseButton, obj);
             }
         }
         private void Update_ViewModel_GeneratedPassword(global::System.String obj, int phase)
         {
-            if ((phase & (-1073741823)) != 0)
+            if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
             {
-                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(obj219, obj, null);
+                MainPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(generatedPasswordText, obj, null);
             }
         }
     }

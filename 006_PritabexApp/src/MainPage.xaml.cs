@@ -39,7 +39,7 @@ public sealed partial class MainPage
     private string? _requestedSection;
     private int _responsiveColumnCount;
     // Findings whose rotation was started but not re-checked yet: their dialog offers a new check.
-    private readonly HashSet<string> _activeCompromisedPasswordFindingHashes = [];
+    private readonly HashSet<string> _rotatedCompromisedPasswordHashes = [];
 
     public MainPage()
     {
@@ -75,7 +75,7 @@ public sealed partial class MainPage
     private async void NewItemButton_OnClick(object sender, RoutedEventArgs e) => await CreateInSelectedSectionAsync();
 
     /// <summary>
-    /// The button's label follows the section (Filtering UpdateSectionActions), and so does its
+    /// The button's label follows the section (MainPageViewModel.UpdateSectionActions), and so does its
     /// action: empty the trash, a new bucket, a new category, or a new item from a template.
     /// </summary>
     private async Task CreateInSelectedSectionAsync()
@@ -306,8 +306,6 @@ public sealed partial class MainPage
         }
     }
 
-    private Task ViewItem(VaultItem item) => ShowItemDetailsAsync(item);
-
     /// <summary>
     /// Opens the login's first web address. With autofill, the intent is registered first, so the
     /// extension fills that login once the page asks for it.
@@ -436,15 +434,15 @@ public sealed partial class MainPage
         try
         {
             var result = await AppServices.Current.CompromisedPasswordService.ScanAsync([item]);
-            _activeCompromisedPasswordFindingHashes.Remove(finding.CredentialHash);
+            _rotatedCompromisedPasswordHashes.Remove(finding.CredentialHash);
             if (result.Findings.Any(found =>
-                    Localization.SecurityFindingLocalization.FieldLabel(found.FieldLabel) == finding.FieldLabel))
+                    SecurityFindingLocalization.FieldLabel(found.FieldLabel) == finding.FieldLabel))
             {
                 ShowStatus("Lozinka je i dalje kompromitovana", "Promijenite je u uređivaču stavke.", InfoBarSeverity.Warning);
                 return;
             }
 
-            await ViewModel.SetCompromisedPasswordLifecycleAsync(finding, Security.SecurityFindingLifecycle.Resolved, item.Id);
+            await ViewModel.SetCompromisedPasswordLifecycleAsync(finding, SecurityFindingLifecycle.Resolved, item.Id);
             ShowStatus("Provjera je završena", "Lozinka više nije pronađena u kompromitovanim podacima.", InfoBarSeverity.Success);
         }
         catch (Exception exception)
@@ -461,21 +459,13 @@ public sealed partial class MainPage
     {
         foreach (var finding in ViewModel.CompromisedPasswordFindings.Where(finding => finding.ItemId == item.Id))
         {
-            _activeCompromisedPasswordFindingHashes.Add(finding.CredentialHash);
+            _rotatedCompromisedPasswordHashes.Add(finding.CredentialHash);
         }
 
         await OpenEditorAsync(item.Type, item);
     }
 
-    /// <summary>
-    /// The pairing QR code is the same PNG rendering as every other QR code on the page.
-    /// </summary>
-    private static class QrCodeBitmapRenderer
-    {
-        public static Task<BitmapImage> RenderPngAsync(string value) => CreateQrCodeImageAsync(value);
-    }
-
-    private async Task OfferFirstRunChecklistAsync(Pritabex.Application.Accounts.LocalAccountSession session)
+    private async Task OfferFirstRunChecklistAsync(LocalAccountSession session)
     {
         // Returns without loading or showing anything while a checklist is already open, so a
         // second call cannot stack another one.
@@ -493,21 +483,21 @@ public sealed partial class MainPage
         }
     }
 
-    private async Task<Pritabex.Application.Onboarding.FirstRunChecklistState> LoadDetectedFirstRunStateAsync(
-        Pritabex.Application.Accounts.LocalAccountSession session)
+    private async Task<FirstRunChecklistState> LoadDetectedFirstRunStateAsync(
+        LocalAccountSession session)
     {
-        var state = await Pritabex.App.Services.AppServices.Current.FirstRunChecklistStore.LoadAsync(session.AccountId, default);
+        var state = await AppServices.Current.FirstRunChecklistStore.LoadAsync(session.AccountId, default);
         // Only IO, data-format and cryptography failures while querying Windows Hello are
         // swallowed, leaving the stored status in place. Any other exception propagates to the
         // caller.
         try
         {
-            var windowsHello = await Pritabex.App.Services.AppServices.Current.AccountService.GetWindowsHelloStatusAsync(default);
+            var windowsHello = await AppServices.Current.AccountService.GetWindowsHelloStatusAsync(default);
             // Detection only promotes a step to Completed. A disabled Windows Hello leaves
             // whatever status was stored rather than reopening it.
             if (windowsHello.IsEnabled)
             {
-                state = state with { WindowsHello = Pritabex.Application.Onboarding.FirstRunChecklistStepStatus.Completed };
+                state = state with { WindowsHello = FirstRunChecklistStepStatus.Completed };
             }
         }
         catch (Exception exception) when (
@@ -519,20 +509,20 @@ public sealed partial class MainPage
         // skipped.
         if (ViewModel.PairedDeviceCount > 0)
         {
-            state = state with { AndroidPairing = Pritabex.Application.Onboarding.FirstRunChecklistStepStatus.Completed };
+            state = state with { AndroidPairing = FirstRunChecklistStepStatus.Completed };
         }
 
         return state;
     }
 
-    private static Microsoft.UI.Xaml.Controls.CheckBox CreateChecklistCheckBox(
+    private static CheckBox CreateChecklistCheckBox(
         string label,
-        Pritabex.Application.Onboarding.FirstRunChecklistStepStatus status)
+        FirstRunChecklistStepStatus status)
     {
-        var localizedLabel = Pritabex.App.Localization.LanguageManager.Text(label);
-        var checkBox = new Microsoft.UI.Xaml.Controls.CheckBox
+        var localizedLabel = LanguageManager.Text(label);
+        var checkBox = new CheckBox
         {
-            IsChecked = status == Pritabex.Application.Onboarding.FirstRunChecklistStepStatus.Completed,
+            IsChecked = status == FirstRunChecklistStepStatus.Completed,
             VerticalAlignment = VerticalAlignment.Top
         };
         // The checkbox has no visible content. This name is its accessible label and also the
@@ -541,8 +531,8 @@ public sealed partial class MainPage
         return checkBox;
     }
 
-    private static Microsoft.UI.Xaml.Controls.Border CreateChecklistRow(
-        Microsoft.UI.Xaml.Controls.CheckBox checkBox,
+    private static Border CreateChecklistRow(
+        CheckBox checkBox,
         string description,
         string actionLabel,
         Action action)
@@ -550,68 +540,68 @@ public sealed partial class MainPage
         // The row title is read back from the checkbox's automation name, so the checkbox must
         // come from CreateChecklistCheckBox, which sets that name to the localized label.
         var label = Microsoft.UI.Xaml.Automation.AutomationProperties.GetName(checkBox);
-        var actionButton = new Microsoft.UI.Xaml.Controls.Button
+        var actionButton = new Button
         {
-            Content = Pritabex.App.Localization.LanguageManager.Text(actionLabel),
+            Content = LanguageManager.Text(actionLabel),
             MinWidth = 154,
-            HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Left,
-            VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Bottom
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Bottom
         };
         actionButton.Click += (_, _) => action();
-        var text = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 3 };
-        text.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock
+        var text = new StackPanel { Spacing = 3 };
+        text.Children.Add(new TextBlock
         {
             Text = label,
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            TextWrapping = Microsoft.UI.Xaml.TextWrapping.WrapWholeWords
+            TextWrapping = TextWrapping.WrapWholeWords
         });
-        text.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock
+        text.Children.Add(new TextBlock
         {
-            Text = Pritabex.App.Localization.LanguageManager.Text(description),
-            Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"],
-            TextWrapping = Microsoft.UI.Xaml.TextWrapping.WrapWholeWords
+            Text = LanguageManager.Text(description),
+            Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"],
+            TextWrapping = TextWrapping.WrapWholeWords
         });
 
         // The checkbox sits alone in the auto-width column 0. The text takes row 0 and the action
         // button row 1 of the star-width column 1, so the button sits under the description.
-        var layout = new Microsoft.UI.Xaml.Controls.Grid { ColumnSpacing = 12, RowSpacing = 10 };
-        layout.ColumnDefinitions.Add(new Microsoft.UI.Xaml.Controls.ColumnDefinition { Width = Microsoft.UI.Xaml.GridLength.Auto });
-        layout.ColumnDefinitions.Add(new Microsoft.UI.Xaml.Controls.ColumnDefinition { Width = new Microsoft.UI.Xaml.GridLength(1, Microsoft.UI.Xaml.GridUnitType.Star) });
-        layout.RowDefinitions.Add(new Microsoft.UI.Xaml.Controls.RowDefinition { Height = Microsoft.UI.Xaml.GridLength.Auto });
-        layout.RowDefinitions.Add(new Microsoft.UI.Xaml.Controls.RowDefinition { Height = Microsoft.UI.Xaml.GridLength.Auto });
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(checkBox, 0);
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(text, 1);
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(actionButton, 1);
-        Microsoft.UI.Xaml.Controls.Grid.SetRow(actionButton, 1);
+        var layout = new Grid { ColumnSpacing = 12, RowSpacing = 10 };
+        layout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        layout.ColumnDefinitions.Add(new ColumnDefinition { Width = Star });
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Grid.SetColumn(checkBox, 0);
+        Grid.SetColumn(text, 1);
+        Grid.SetColumn(actionButton, 1);
+        Grid.SetRow(actionButton, 1);
         layout.Children.Add(checkBox);
         layout.Children.Add(text);
         layout.Children.Add(actionButton);
-        return new Microsoft.UI.Xaml.Controls.Border
+        return new Border
         {
-            Padding = new Microsoft.UI.Xaml.Thickness(14),
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(10),
-            BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
-            BorderBrush = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"],
-            Background = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["CardBackgroundFillColorDefaultBrush"],
+            Padding = new Thickness(14),
+            CornerRadius = new CornerRadius(10),
+            BorderThickness = new Thickness(1),
+            BorderBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"],
+            Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["CardBackgroundFillColorDefaultBrush"],
             Child = layout
         };
     }
 
-    private static Pritabex.Application.Onboarding.FirstRunChecklistStepStatus StatusFrom(
-        Microsoft.UI.Xaml.Controls.CheckBox checkBox,
-        Pritabex.Application.Onboarding.FirstRunChecklistStepStatus currentStatus)
+    private static FirstRunChecklistStepStatus StatusFrom(
+        CheckBox checkBox,
+        FirstRunChecklistStepStatus currentStatus)
     {
         // An unticked box never downgrades a step: Pending becomes Deferred, and any other stored
         // status (Deferred or Completed) is returned unchanged. A ticked box always yields
         // Completed.
         if (checkBox.IsChecked != true)
         {
-            return currentStatus != Pritabex.Application.Onboarding.FirstRunChecklistStepStatus.Pending
+            return currentStatus != FirstRunChecklistStepStatus.Pending
                 ? currentStatus
-                : Pritabex.Application.Onboarding.FirstRunChecklistStepStatus.Deferred;
+                : FirstRunChecklistStepStatus.Deferred;
         }
 
-        return Pritabex.Application.Onboarding.FirstRunChecklistStepStatus.Completed;
+        return FirstRunChecklistStepStatus.Completed;
     }
 
     private async Task OpenFirstRunChecklistActionAsync(FirstRunChecklistAction action)
@@ -640,7 +630,7 @@ public sealed partial class MainPage
                 break;
             case FirstRunChecklistAction.AndroidPairing:
                 var devicesItem = ShellNavigation.MenuItems
-                    .OfType<Microsoft.UI.Xaml.Controls.NavigationViewItem>()
+                    .OfType<NavigationViewItem>()
                     .FirstOrDefault(static item => string.Equals(item.Tag?.ToString(), "devices", StringComparison.Ordinal));
                 // If no menu item is tagged "devices", the action does nothing and shows no
                 // message.

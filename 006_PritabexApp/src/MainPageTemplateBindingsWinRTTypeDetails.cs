@@ -3,10 +3,10 @@ using System.Runtime.InteropServices;
 namespace WinRT.Pritabex_AppVtableClasses;
 
 /// <summary>
-/// The COM interfaces the item-template binding classes (MainPage.6) expose to XAML, so a
+/// The COM interfaces the item-template binding classes (VaultCardBindings, VaultRowBindings) expose to XAML, so a
 /// DataTemplate can hold them as its extension instance.
 /// </summary>
-internal sealed class Pritabex_App_MainPage_MainPage_obj6_BindingsWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
+internal sealed class MainPageTemplateBindingsWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
 {
     public ComWrappers.ComInterfaceEntry[] GetExposedInterfaces() =>
     [
