@@ -575,7 +575,7 @@ public sealed partial class MainPage : Page
         {
             await ViewModel.FindCompromisedPasswordsAsync(
                 session,
-                AppServices.Current.BreachedPasswordRangeClient,
+                AppServices.Current.CompromisedPasswordService,
                 scanCancellation.Token);
         }
         finally
@@ -722,7 +722,7 @@ public sealed partial class MainPage : Page
         var primaryButton = "Rotiraj";
         var secondaryButton = "Zatvori";
         // The action depends on the lifecycle. Resolved findings offer no action, and Ignored ones
-        // can be made active again. A hash in _rotatedCompromisedPasswordHashes offers a
+        // can be made active again. A key in _rotatedCompromisedPasswordKeys offers a
         // retry, and anything else offers rotation.
         if (finding.Lifecycle == SecurityFindingLifecycle.Resolved)
         {
@@ -734,7 +734,7 @@ public sealed partial class MainPage : Page
             primaryButton = "Ukloni iz preskočenih";
             secondaryButton = "Zatvori";
         }
-        else if (_rotatedCompromisedPasswordHashes.Contains(finding.CredentialHash))
+        else if (_rotatedCompromisedPasswordKeys.Contains(finding.CredentialKey))
         {
             primaryButton = "Pokušaj ponovo";
         }
@@ -773,7 +773,7 @@ public sealed partial class MainPage : Page
                 SecurityFindingLifecycle.Active,
                 item.Id);
         }
-        else if (_rotatedCompromisedPasswordHashes.Contains(finding.CredentialHash))
+        else if (_rotatedCompromisedPasswordKeys.Contains(finding.CredentialKey))
         {
             await RetryCompromisedPasswordCheckAsync(finding, item);
         }

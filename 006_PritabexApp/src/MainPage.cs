@@ -39,7 +39,7 @@ public sealed partial class MainPage
     private string? _requestedSection;
     private int _responsiveColumnCount;
     // Findings whose rotation was started but not re-checked yet: their dialog offers a new check.
-    private readonly HashSet<string> _rotatedCompromisedPasswordHashes = [];
+    private readonly HashSet<string> _rotatedCompromisedPasswordKeys = [];
 
     public MainPage()
     {
@@ -434,7 +434,7 @@ public sealed partial class MainPage
         try
         {
             var result = await AppServices.Current.CompromisedPasswordService.ScanAsync([item]);
-            _rotatedCompromisedPasswordHashes.Remove(finding.CredentialHash);
+            _rotatedCompromisedPasswordKeys.Remove(finding.CredentialKey);
             if (result.Findings.Any(found =>
                     SecurityFindingLocalization.FieldLabel(found.FieldLabel) == finding.FieldLabel))
             {
@@ -459,7 +459,7 @@ public sealed partial class MainPage
     {
         foreach (var finding in ViewModel.CompromisedPasswordFindings.Where(finding => finding.ItemId == item.Id))
         {
-            _rotatedCompromisedPasswordHashes.Add(finding.CredentialHash);
+            _rotatedCompromisedPasswordKeys.Add(finding.CredentialKey);
         }
 
         await OpenEditorAsync(item.Type, item);

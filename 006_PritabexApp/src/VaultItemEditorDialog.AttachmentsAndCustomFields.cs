@@ -564,7 +564,7 @@ public sealed partial class VaultItemEditorDialog
     {
         // Only one file picker may be open at a time. A second click reports this and starts
         // nothing.
-        if (FileDialogLauncher.IsInProcess)
+        if (FileDialogLauncher.IsPickerOpen)
         {
             IconPickerStatusText.Text = "Postojeći prozor za odabir datoteke je i dalje otvoren.";
             return;
@@ -572,7 +572,7 @@ public sealed partial class VaultItemEditorDialog
 
         // The result is passed to RestoreMainWindowAfterAll in finally, so it runs on every exit,
         // including the early returns and failures.
-        bool ownsWindowRestore = FileDialogLauncher.BeginProcess();
+        bool ownsWindowRestore = FileDialogLauncher.BeginPicker();
         try
         {
             (bool success, StorageFile? selectedFile) = await FileDialogLauncher.CompleteAsync(async () =>

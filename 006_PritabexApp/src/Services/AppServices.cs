@@ -61,15 +61,15 @@ public sealed class AppServices
     {
         // Per-user, non-roaming location. Every store, cache and preference file below is rooted
         // here.
-        DataDirectory = System.IO.Path.Combine(
+        DataDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "PRITABEX",
             "Data");
         FirstRunChecklistStore = new FirstRunChecklistStore(DataDirectory);
-        CrashReportStore = new CrashReportStore(System.IO.Path.Combine(DataDirectory, "pending-crash-report.json"));
+        CrashReportStore = new CrashReportStore(Path.Combine(DataDirectory, "pending-crash-report.json"));
         // Each outbound endpoint gets its own client with redirects and cookies off, so timeouts
         // can differ: support 20 s, license 15 s, icons 8 s, updates 10 min.
-        var supportHttpClient = new System.Net.Http.HttpClient(new System.Net.Http.SocketsHttpHandler
+        var supportHttpClient = new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
             AutomaticDecompression = System.Net.DecompressionMethods.All,
@@ -147,7 +147,7 @@ public sealed class AppServices
             new WindowsPasskeyPlatformRequestValidator()));
         // Only redirects are disabled here. Decompression and cookies keep the handler defaults,
         // unlike the other clients.
-        var compromisedPasswordHttpClient = new System.Net.Http.HttpClient(new System.Net.Http.SocketsHttpHandler
+        var compromisedPasswordHttpClient = new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = false
         })
@@ -156,7 +156,7 @@ public sealed class AppServices
         };
         CompromisedPasswordService = new PwnedPasswordService(compromisedPasswordHttpClient);
         var siteIconCacheStore = new EncryptedSiteIconCacheStore(DataDirectory);
-        var siteIconHttpClient = new System.Net.Http.HttpClient(new System.Net.Http.SocketsHttpHandler
+        var siteIconHttpClient = new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
             AutomaticDecompression = System.Net.DecompressionMethods.All,
@@ -169,7 +169,7 @@ public sealed class AppServices
             siteIconCacheStore,
             new SiteIconFetcher(siteIconHttpClient),
             new VaultKeyProtector());
-        var updateHttpClient = new System.Net.Http.HttpClient(new System.Net.Http.SocketsHttpHandler
+        var updateHttpClient = new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
             AutomaticDecompression = System.Net.DecompressionMethods.All,
@@ -184,7 +184,7 @@ public sealed class AppServices
             new Uri("https://vendor.example/api/v1/apps/pritabex/update"),
             UpdateSigningPublicKey);
         UpdatePromptPreferenceStore = new UpdatePromptPreferenceStore(
-            System.IO.Path.Combine(DataDirectory, "update-prompt.json"));
+            Path.Combine(DataDirectory, "update-prompt.json"));
         UpdateCoordinator = new UpdateCoordinator(
             UpdateService,
             UpdatePromptPreferenceStore,
@@ -220,7 +220,6 @@ public sealed class AppServices
     public PasskeyCredentialService PasskeyCredentialService { get; }
     public PasskeyProviderPipeServer PasskeyProviderServer { get; }
     public PwnedPasswordService CompromisedPasswordService { get; }
-    public PwnedPasswordService BreachedPasswordRangeClient => CompromisedPasswordService;
     public SiteIconService SiteIconService { get; }
     public ApplicationUpdateService UpdateService { get; }
     public UpdatePromptPreferenceStore UpdatePromptPreferenceStore { get; }

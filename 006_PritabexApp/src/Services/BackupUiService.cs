@@ -49,30 +49,30 @@ internal static class BackupUiService
 
     public static async Task<string?> RequestNewBackupPasswordAsync(XamlRoot xamlRoot)
     {
-        var passwordBox = new Microsoft.UI.Xaml.Controls.PasswordBox
+        var passwordBox = new PasswordBox
         {
             Header = "Backup lozinka",
             PlaceholderText = "Najmanje 15 znakova",
-            MaxLength = 256,
-            PasswordRevealMode = Microsoft.UI.Xaml.Controls.PasswordRevealMode.Peek
+            MaxLength = BackupPasswordPolicy.MaximumLength,
+            PasswordRevealMode = PasswordRevealMode.Peek
         };
-        var confirmBox = new Microsoft.UI.Xaml.Controls.PasswordBox
+        var confirmBox = new PasswordBox
         {
             Header = "Potvrdite backup lozinku",
-            MaxLength = 256,
-            PasswordRevealMode = Microsoft.UI.Xaml.Controls.PasswordRevealMode.Peek
+            MaxLength = BackupPasswordPolicy.MaximumLength,
+            PasswordRevealMode = PasswordRevealMode.Peek
         };
-        var errorBar = new Microsoft.UI.Xaml.Controls.InfoBar
+        var errorBar = new InfoBar
         {
             IsOpen = false,
-            Severity = Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error
+            Severity = InfoBarSeverity.Error
         };
-        var panel = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 12, Width = 430 };
-        panel.Children.Add(new Microsoft.UI.Xaml.Controls.InfoBar
+        var panel = new StackPanel { Spacing = 12, Width = 430 };
+        panel.Children.Add(new InfoBar
         {
             IsOpen = true,
             IsClosable = false,
-            Severity = Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+            Severity = InfoBarSeverity.Warning,
             Title = "Dvije lozinke su obavezne za restore",
             Message = "Backup lozinka štiti datoteku, ali ne zamjenjuje originalnu master lozinku sefa. Sačuvajte obje."
         });
@@ -80,14 +80,14 @@ internal static class BackupUiService
         panel.Children.Add(confirmBox);
         panel.Children.Add(errorBar);
 
-        var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        var dialog = new ContentDialog
         {
             XamlRoot = xamlRoot,
             Title = "Zaštitite PRITABEX backup",
             Content = panel,
             PrimaryButtonText = "Kreiraj backup",
             CloseButtonText = "Odustani",
-            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary
+            DefaultButton = ContentDialogButton.Primary
         };
         string? password = null;
         // Cancelling Closing keeps the dialog open, so a rejected password lets the user retry in
@@ -96,7 +96,7 @@ internal static class BackupUiService
         {
             // Close, Escape and any other non-primary result clear both boxes and leave the result
             // null.
-            if (args.Result != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
+            if (args.Result != ContentDialogResult.Primary)
             {
                 passwordBox.Password = string.Empty;
                 confirmBox.Password = string.Empty;
@@ -140,26 +140,26 @@ internal static class BackupUiService
 
     public static async Task<BackupRestoreCredentials?> RequestRestoreCredentialsAsync(XamlRoot xamlRoot)
     {
-        var backupPasswordBox = new Microsoft.UI.Xaml.Controls.PasswordBox
+        var backupPasswordBox = new PasswordBox
         {
             Header = "Backup lozinka",
-            MaxLength = 256,
-            PasswordRevealMode = Microsoft.UI.Xaml.Controls.PasswordRevealMode.Peek
+            MaxLength = BackupPasswordPolicy.MaximumLength,
+            PasswordRevealMode = PasswordRevealMode.Peek
         };
-        var masterPasswordBox = new Microsoft.UI.Xaml.Controls.PasswordBox
+        var masterPasswordBox = new PasswordBox
         {
             Header = "Originalna master lozinka sefa",
-            MaxLength = 256,
-            PasswordRevealMode = Microsoft.UI.Xaml.Controls.PasswordRevealMode.Peek
+            MaxLength = MasterPasswordPolicy.MaximumLength,
+            PasswordRevealMode = PasswordRevealMode.Peek
         };
-        var errorBar = new Microsoft.UI.Xaml.Controls.InfoBar
+        var errorBar = new InfoBar
         {
             IsOpen = false,
-            Severity = Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error
+            Severity = InfoBarSeverity.Error
         };
 
-        var panel = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 12, Width = 430 };
-        panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock
+        var panel = new StackPanel { Spacing = 12, Width = 430 };
+        panel.Children.Add(new TextBlock
         {
             Text = "PRITABEX će prvo autentificirati backup, a zatim provjeriti master lozinku i integritet baze prije vraćanja podataka.",
             TextWrapping = TextWrapping.Wrap
@@ -168,21 +168,21 @@ internal static class BackupUiService
         panel.Children.Add(masterPasswordBox);
         panel.Children.Add(errorBar);
 
-        var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        var dialog = new ContentDialog
         {
             XamlRoot = xamlRoot,
             Title = "Otključajte backup",
             Content = panel,
             PrimaryButtonText = "Provjeri backup",
             CloseButtonText = "Odustani",
-            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary
+            DefaultButton = ContentDialogButton.Primary
         };
 
         BackupRestoreCredentials? credentials = null;
         dialog.Closing += (_, args) =>
         {
             // On cancel, both boxes are cleared and the credentials stay null.
-            if (args.Result != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
+            if (args.Result != ContentDialogResult.Primary)
             {
                 backupPasswordBox.Password = string.Empty;
                 masterPasswordBox.Password = string.Empty;
@@ -211,28 +211,28 @@ internal static class BackupUiService
 
     public static async Task<bool> ConfirmReplacementAsync(XamlRoot xamlRoot)
     {
-        var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        var dialog = new ContentDialog
         {
             XamlRoot = xamlRoot,
             Title = "Zamijeniti trenutni sef?",
             Content = "Postojeći lokalni sef bit će zamijenjen provjerenim sadržajem backupa. Nakon restorea aplikacija će se zaključati.",
             PrimaryButtonText = "Zamijeni i vrati backup",
             CloseButtonText = "Odustani",
-            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Close
+            DefaultButton = ContentDialogButton.Close
         };
         // Any result other than Primary, including dismissal, counts as declined.
-        return await dialog.ShowLocalizedAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary;
+        return await dialog.ShowLocalizedAsync() == ContentDialogResult.Primary;
     }
 
     public static async Task ShowRestoreCompletedAsync(XamlRoot xamlRoot, DateTimeOffset backupCreatedAt)
     {
-        var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        var dialog = new ContentDialog
         {
             XamlRoot = xamlRoot,
             Title = "Backup je uspješno vraćen",
             Content = $"Sef iz backupa kreiranog {backupCreatedAt.ToLocalTime():dd.MM.yyyy. HH:mm} je provjeren i vraćen. Prijavite se ponovo.",
             CloseButtonText = "Nastavi",
-            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Close
+            DefaultButton = ContentDialogButton.Close
         };
         await dialog.ShowLocalizedAsync();
     }

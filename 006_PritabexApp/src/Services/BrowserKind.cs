@@ -1,9 +1,3 @@
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Pritabex.Security;
-
 namespace Pritabex.App.Services
 {
     public enum BrowserKind

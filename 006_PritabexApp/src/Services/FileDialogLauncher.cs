@@ -6,12 +6,12 @@ namespace Pritabex.App.Services;
 /// <summary>Lets one file picker at a time run and brings the main window back after it.</summary>
 public static class FileDialogLauncher
 {
-    private static int _open;
+    private static int _openPickers;
 
-    public static bool IsInProcess => Volatile.Read(ref _open) > 0;
+    public static bool IsPickerOpen => Volatile.Read(ref _openPickers) > 0;
 
     /// <summary>True when this call opened the first picker, so it owns restoring the window.</summary>
-    public static bool BeginProcess() => Interlocked.Increment(ref _open) == 1;
+    public static bool BeginPicker() => Interlocked.Increment(ref _openPickers) == 1;
 
     /// <summary>Success is false when the picker itself failed (a COM error), not when cancelled.</summary>
     public static async Task<(bool Success, StorageFile? File)> CompleteAsync(Func<Task<StorageFile?>> pick)
@@ -28,7 +28,7 @@ public static class FileDialogLauncher
 
     public static void RestoreMainWindowAfterAll(bool owner)
     {
-        if (Interlocked.Decrement(ref _open) == 0 && owner)
+        if (Interlocked.Decrement(ref _openPickers) == 0 && owner)
         {
             App.Window?.Activate();
         }

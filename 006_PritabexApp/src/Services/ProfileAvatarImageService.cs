@@ -101,7 +101,7 @@ internal static class ProfileAvatarImageService
             // Rewinding lets the DataReader read from the start. The cap of 512 × 1024 = 524,288
             // bytes also keeps the checked casts below within range.
             output.Seek(0);
-            if (output.Size > 512 * 1024)
+            if (output.Size > LocalAccountService.MaximumAvatarBytes)
             {
                 throw new InvalidDataException("Obrađena profilna slika je prevelika.");
             }

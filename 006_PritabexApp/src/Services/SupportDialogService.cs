@@ -3,6 +3,7 @@ using Pritabex.App.Localization;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using System.Net.Mail;
+using System.Reflection;
 
 namespace Pritabex.App.Services;
 
@@ -149,8 +150,8 @@ internal static class SupportEnvironment
     /// Drops build metadata after '+', so "1.4.2+abc" becomes "1.4.2". Otherwise it uses the
     /// assembly version's first three parts, then "1.0.0".
     /// </summary>
-    public static string AppVersion => System.Reflection.CustomAttributeExtensions
-        .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(typeof(SupportEnvironment).Assembly)
+    public static string AppVersion => typeof(SupportEnvironment).Assembly
+        .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
         ?.InformationalVersion?.Split('+', 2)[0]
         ?? typeof(SupportEnvironment).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
     public static string OsVersion => Environment.OSVersion.VersionString;

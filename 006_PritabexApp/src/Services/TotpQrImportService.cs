@@ -17,7 +17,7 @@ public static class TotpQrImportService
         ArgumentNullException.ThrowIfNull(file);
         var properties = await file.GetBasicPropertiesAsync().AsTask(cancellationToken);
         // Rejects empty files and anything over 10,485,760 bytes before opening the stream.
-        if (properties.Size is > (ulong)MaximumFileBytes or 0)
+        if (properties.Size is > MaximumFileBytes or 0)
             throw new FormatException("QR slika mora biti manja od 10 MiB.");
 
         await using var input = await file.OpenStreamForReadAsync();
@@ -31,8 +31,8 @@ public static class TotpQrImportService
             BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, new BitmapTransform(),
             ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.DoNotColorManage).AsTask(cancellationToken);
         // Bgra8 output matches the BGRA32 layout of 4 bytes per pixel.
-        var source = new ZXing.RGBLuminanceSource(pixels.DetachPixelData(), (int)decoder.PixelWidth, (int)decoder.PixelHeight,
-            ZXing.RGBLuminanceSource.BitmapFormat.BGRA32);
+        var source = new RGBLuminanceSource(pixels.DetachPixelData(), (int)decoder.PixelWidth, (int)decoder.PixelHeight,
+            RGBLuminanceSource.BitmapFormat.BGRA32);
         var reader = new BarcodeReaderGeneric
         {
             AutoRotate = true,

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Windows.Security.Credentials.UI;
 using Pritabex.Application.Accounts;
+using Pritabex.Security;
 
 namespace Pritabex.App.Services;
 
@@ -79,7 +80,7 @@ public sealed class WindowsHelloKeyProvider(Func<nint> windowHandleProvider)
         cancellationToken.ThrowIfCancellationRequested();
         // Only a 32-byte vault key for a non-empty account is accepted. Anything else is rejected
         // before any key is touched.
-        if (accountId == Guid.Empty || vaultKey.Length != 32)
+        if (accountId == Guid.Empty || vaultKey.Length != VaultKeyProtector.KeySizeBytes)
         {
             throw new ArgumentException(
                 "Windows Hello zahtjev sadrži neispravan ključ trezora."

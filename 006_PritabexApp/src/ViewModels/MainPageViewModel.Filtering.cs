@@ -88,7 +88,7 @@ public partial class MainPageViewModel
             .GroupBy(entry => entry.ItemId)
             .ToDictionary(group => group.Key, group => group.Max(entry => entry.UseCount));
 
-        var filtered = Pritabex.Application.Vaults.VaultItemListQuery.Apply(
+        var filtered = VaultItemListQuery.Apply(
                 matching,
                 SelectedTypeFilter?.ItemType,
                 SelectedSecurityFilter?.Filter ?? VaultSecurityFilter.All,

@@ -15,7 +15,7 @@ public partial class MainPageViewModel
     public void SelectSection(string section)
     {
         _selectedSection = string.IsNullOrWhiteSpace(section) ? "home" : section;
-        var title = _selectedSection switch
+        var (title, description) = _selectedSection switch
         {
             "all" => (LanguageManager.Text("Sve stavke"), LanguageManager.Text("Pretražite i organizujte cijeli lokalni trezor.")),
             "favorites" => (LanguageManager.Text("Omiljene stavke"), LanguageManager.Text("Brz pristup stavkama koje ste označili kao omiljene.")),
@@ -31,8 +31,8 @@ public partial class MainPageViewModel
                 : (LanguageManager.Text("Pregled trezora"), LanguageManager.Text("Najvažnije informacije i nedavno izmijenjene stavke."))
         };
 
-        SectionTitle = title.Item1;
-        SectionDescription = title.Item2;
+        SectionTitle = title;
+        SectionDescription = description;
         DashboardVisibility = _selectedSection == "home" ? Visibility.Visible : Visibility.Collapsed;
         GeneratorVisibility = _selectedSection == "generator" ? Visibility.Visible : Visibility.Collapsed;
         SecurityVisibility = _selectedSection == "security" ? Visibility.Visible : Visibility.Collapsed;
@@ -127,7 +127,7 @@ public partial class MainPageViewModel
 
         // A choice with no category id that is not uncategorized is "all categories" and matches
         // everything.
-        return SelectedBucketCategory.CategoryId is { } categoryId
+        return SelectedBucketCategory.CategoryId is not null
             ? item.CategoryId is { } itemCategoryId && selectedCategoryIds?.Contains(itemCategoryId) == true
             : true;
     }

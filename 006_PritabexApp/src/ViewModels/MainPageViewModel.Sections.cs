@@ -137,7 +137,7 @@ public partial class MainPageViewModel
             WeakPasswordFindings.Add(new SecurityFindingPreview(
                 finding.ItemId,
                 finding.ItemTitle,
-                Localization.SecurityFindingLocalization.FieldLabel(finding.FieldLabel),
+                SecurityFindingLocalization.FieldLabel(finding.FieldLabel),
                 BuildWeaknessLabel(finding.Weaknesses),
                 LanguageManager.Text("Generišite dugu jedinstvenu lozinku i zamijenite postojeću vrijednost."))
             {
@@ -151,7 +151,7 @@ public partial class MainPageViewModel
             ReusedPasswordFindings.Add(new SecurityFindingPreview(
                 finding.ItemId,
                 finding.ItemTitle,
-                Pritabex.App.Localization.SecurityFindingLocalization.FieldLabel(finding.FieldLabel),
+                SecurityFindingLocalization.FieldLabel(finding.FieldLabel),
                 LanguageManager.Format("Ista lozinka se koristi u {0} polja", finding.ReuseCount),
                 LanguageManager.Text("Zamijenite je jedinstvenom lozinkom koja se ne koristi u drugim stavkama."))
             {

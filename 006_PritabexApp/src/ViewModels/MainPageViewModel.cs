@@ -54,13 +54,13 @@ public partial class MainPageViewModel : ObservableObject
     [ObservableProperty] public partial string SectionDescription { get; set; } = LanguageManager.Text("Najvažnije informacije i nedavno izmijenjene stavke.");
     [ObservableProperty] public partial string SearchText { get; set; } = string.Empty;
     [ObservableProperty] public partial string GeneratedPassword { get; set; } = string.Empty;
-    [ObservableProperty] public partial int TotalItems { get; set; } = 0;
-    [ObservableProperty] public partial int FavoriteItemsCount { get; set; } = 0;
-    [ObservableProperty] public partial int CategoryCount { get; set; } = 0;
-    [ObservableProperty] public partial int PairedDeviceCount { get; set; } = 0;
-    [ObservableProperty] public partial int WeakPasswordCount { get; set; } = 0;
-    [ObservableProperty] public partial int ReusedPasswordCount { get; set; } = 0;
-    [ObservableProperty] public partial int CompromisedPasswordCount { get; set; } = 0;
+    [ObservableProperty] public partial int TotalItems { get; set; }
+    [ObservableProperty] public partial int FavoriteItemsCount { get; set; }
+    [ObservableProperty] public partial int CategoryCount { get; set; }
+    [ObservableProperty] public partial int PairedDeviceCount { get; set; }
+    [ObservableProperty] public partial int WeakPasswordCount { get; set; }
+    [ObservableProperty] public partial int ReusedPasswordCount { get; set; }
+    [ObservableProperty] public partial int CompromisedPasswordCount { get; set; }
     [ObservableProperty] public partial int SecurityScore { get; set; } = 100;
     [ObservableProperty] public partial string SecurityScoreDisplay { get; set; } = "—";
     [ObservableProperty] public partial string SecurityStatusLabel { get; set; } = LanguageManager.Text("Odlično");
@@ -115,13 +115,13 @@ public partial class MainPageViewModel : ObservableObject
     /// </summary>
     public VaultItemType DefaultNewItemType => SelectedBucket?.DefaultItemType ?? default(VaultItemType);
     public string SelectedSection => _selectedSection;
-    public IReadOnlyList<Pritabex.Domain.VaultCategory> Categories => _allCategories;
-    public IReadOnlyList<Pritabex.Domain.VaultCategory> Buckets => _buckets;
-    public Pritabex.Domain.VaultCategory? SelectedBucket => TryGetSelectedBucketId() is { } bucketId
+    public IReadOnlyList<VaultCategory> Categories => _allCategories;
+    public IReadOnlyList<VaultCategory> Buckets => _buckets;
+    public VaultCategory? SelectedBucket => TryGetSelectedBucketId() is { } bucketId
         ? _buckets.FirstOrDefault(bucket => bucket.Id == bucketId)
         : null;
-    public IReadOnlyList<Pritabex.Domain.VaultItem> DeletedItems => _deletedItems;
-    public IReadOnlyList<Pritabex.Domain.VaultItem> ActiveItems => _allItems;
+    public IReadOnlyList<VaultItem> DeletedItems => _deletedItems;
+    public IReadOnlyList<VaultItem> ActiveItems => _allItems;
 
     public ObservableCollection<VaultPreviewItem> VisibleItems { get; } = [];
     public ObservableCollection<ServerCategoryGroup> ServerGroups { get; } = [];
@@ -260,7 +260,7 @@ public partial class MainPageViewModel : ObservableObject
             CompromisedPasswordFindings.Add(new CompromisedPasswordPreview(
                 finding.ItemId,
                 finding.ItemTitle,
-                Localization.SecurityFindingLocalization.FieldLabel(finding.FieldLabel),
+                SecurityFindingLocalization.FieldLabel(finding.FieldLabel),
                 finding.Occurrences,
                 finding.Occurrences == 1
                     ? LanguageManager.Text("Pronađena jednom u poznatim kompromitovanim podacima")

@@ -1,3 +1,4 @@
+using Pritabex.App.Localization;
 using Pritabex.App.Models;
 using Pritabex.Domain;
 using Microsoft.UI.Xaml;
@@ -44,14 +45,14 @@ public sealed record VaultPreviewItem(
         return new VaultPreviewItem(
             item,
             item.Title,
-            isLocked ? Localization.LanguageManager.Text("Zaključano · aktivirajte PRITABEX Pro") : GetSubtitle(item),
+            isLocked ? LanguageManager.Text("Zaključano · aktivirajte PRITABEX Pro") : GetSubtitle(item),
             string.IsNullOrWhiteSpace(categoryPath) ? GetTypeLabel(item.Type) : GetTypeLabel(item.Type) + " · " + categoryPath,
             isLocked ? "\uE72E" : VaultItemIconCatalog.ResolveGlyph(item.IconKey, item.Type),
             background,
             foreground,
             item.IsDeleted
-                ? Localization.LanguageManager.Format("Obrisano {0:g}", (item.DeletedAt ?? item.UpdatedAt).ToLocalTime())
-                : Localization.LanguageManager.Format("Izmijenjeno {0:g}", item.UpdatedAt.ToLocalTime()),
+                ? LanguageManager.Format("Obrisano {0:g}", (item.DeletedAt ?? item.UpdatedAt).ToLocalTime())
+                : LanguageManager.Format("Izmijenjeno {0:g}", item.UpdatedAt.ToLocalTime()),
             isLocked ? string.Empty : string.Join(" · ", item.Tags.OrderBy(static tag => tag, StringComparer.OrdinalIgnoreCase)),
             isLocked || !item.IsFavorite ? Visibility.Collapsed : Visibility.Visible,
             isLocked,
@@ -99,23 +100,23 @@ public sealed record VaultPreviewItem(
         BankAccountItem account => account.BankName ?? MaskIban(account.Iban),
         PasskeyItem passkey => passkey.UserName + " · " + passkey.RelyingPartyId,
         CustomVaultItem custom => GetCustomSubtitle(custom),
-        _ => Localization.LanguageManager.Text("Šifrirana stavka"),
+        _ => LanguageManager.Text("Šifrirana stavka"),
     };
 
     public static string GetTypeLabel(VaultItemType type) => type switch
     {
-        VaultItemType.Login => Localization.LanguageManager.Text("Lozinka"),
+        VaultItemType.Login => LanguageManager.Text("Lozinka"),
         VaultItemType.Passkey => "Passkey",
-        VaultItemType.SoftwareLicense => Localization.LanguageManager.Text("Softverska licenca"),
-        VaultItemType.SecureNote => Localization.LanguageManager.Text("Sigurna bilješka"),
-        VaultItemType.Identity => Localization.LanguageManager.Text("Identitet i adresa"),
-        VaultItemType.PaymentCard => Localization.LanguageManager.Text("Platna kartica"),
-        VaultItemType.BankAccount => Localization.LanguageManager.Text("Bankovni račun"),
-        VaultItemType.Server => Localization.LanguageManager.Text("Server"),
-        VaultItemType.SshKey => Localization.LanguageManager.Text("SSH ključ"),
-        VaultItemType.ApiCredential => Localization.LanguageManager.Text("API / sigurni ključ"),
-        VaultItemType.Custom => Localization.LanguageManager.Text("Prilagođena stavka"),
-        _ => Localization.LanguageManager.Text("Stavka"),
+        VaultItemType.SoftwareLicense => LanguageManager.Text("Softverska licenca"),
+        VaultItemType.SecureNote => LanguageManager.Text("Sigurna bilješka"),
+        VaultItemType.Identity => LanguageManager.Text("Identitet i adresa"),
+        VaultItemType.PaymentCard => LanguageManager.Text("Platna kartica"),
+        VaultItemType.BankAccount => LanguageManager.Text("Bankovni račun"),
+        VaultItemType.Server => LanguageManager.Text("Server"),
+        VaultItemType.SshKey => LanguageManager.Text("SSH ključ"),
+        VaultItemType.ApiCredential => LanguageManager.Text("API / sigurni ključ"),
+        VaultItemType.Custom => LanguageManager.Text("Prilagođena stavka"),
+        _ => LanguageManager.Text("Stavka"),
     };
 
     /// <summary>
@@ -165,13 +166,13 @@ public sealed record VaultPreviewItem(
         {
             // Zero fields also take the plural format, giving "0 …".
             return item.Fields.Count is 1
-                ? Localization.LanguageManager.Text("1 prilagođeno polje")
-                : Localization.LanguageManager.Format("{0} prilagođenih polja", item.Fields.Count);
+                ? LanguageManager.Text("1 prilagođeno polje")
+                : LanguageManager.Format("{0} prilagođenih polja", item.Fields.Count);
         }
 
         // Boolean text that does not parse as true displays as the "no" text.
         var display = firstValue.FieldType == CustomFieldType.Checkbox
-            ? bool.TryParse(firstValue.Value, out var value) && value ? Localization.LanguageManager.Text("Da") : Localization.LanguageManager.Text("Ne")
+            ? bool.TryParse(firstValue.Value, out var value) && value ? LanguageManager.Text("Da") : LanguageManager.Text("Ne")
             : Truncate(firstValue.Value);
         return firstValue.Label + ": " + display;
     }
@@ -181,6 +182,6 @@ public sealed record VaultPreviewItem(
     /// A blank IBAN shows the generic bank account label.
     /// </summary>
     private static string MaskIban(string? value) => string.IsNullOrWhiteSpace(value)
-        ? Localization.LanguageManager.Text("Bankovni račun")
+        ? LanguageManager.Text("Bankovni račun")
         : "•••• " + LastFour(value.Replace(" ", string.Empty, StringComparison.Ordinal));
 }

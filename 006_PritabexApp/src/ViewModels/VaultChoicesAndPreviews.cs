@@ -26,7 +26,7 @@ public sealed record CompromisedPasswordPreview(
     /// <summary>
     /// Names the credential (item and field), not its password.
     /// </summary>
-    public string CredentialHash => $"{ItemId:N}/{FieldLabel}";
+    public string CredentialKey => $"{ItemId:N}/{FieldLabel}";
 }
 
 public sealed record SecurityFindingPreview(
