@@ -39,7 +39,7 @@ public class TranslationCatalogTests
             root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("Pritabex.sln");
         }
 
-        var app = Path.Combine(root, "006_PritabexApp");
+        var app = Path.Combine(root, "Pritabex.App");
         var catalog = JsonSerializer.Deserialize<Dictionary<string, string>>(
             File.ReadAllText(Path.Combine(app, "Localization", language + ".json")))!;
         var sources = TranslatedLiterals(Directory.EnumerateFiles(Path.Combine(app, "src"), "*.cs", SearchOption.AllDirectories)
